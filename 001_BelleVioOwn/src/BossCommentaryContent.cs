@@ -46,6 +46,10 @@ public static class CommentaryCatalog
                 return first + replacement[1..];
             });
 
+    /// <summary>Random supportive line of the mood, with no recent lines to avoid.</summary>
+    public static CommentaryLine Next(VerdictMood mood, Random? random = null)
+        => Next(mood, CommentaryTone.Support, [], random);
+
     /// <summary>Random selector that avoids the latest spoken lines in the pool.</summary>
     public static CommentaryLine Next(VerdictMood mood, CommentaryTone tone,
         IEnumerable<string> recent, Random? random = null)

@@ -29,7 +29,7 @@ public static class BossVerdicts
         var preferredHistory = role switch
         {
             CommentaryDuty.Tanking => comparableTanking,
-            CommentaryDuty.Healing or CommentaryDuty.SupportHealing => comparableHealing,
+            CommentaryDuty.Healing or CommentaryDuty.Mixed => comparableHealing,
             _ => comparable,
         };
         // Baselines take at most the five newest comparable wins, so the medians follow recent
@@ -118,7 +118,7 @@ public static class BossVerdicts
             }
 
             var healingScenario = role is CommentaryDuty.Healing
-                    or CommentaryDuty.SupportHealing;
+                    or CommentaryDuty.Mixed;
             var healingComparable = healingScenario && fight.IsComparable(isBoss, CommentaryDuty.Healing);
             if (healingComparable && healingBaseline.Length >= MinimumSamples)
             {

@@ -71,6 +71,7 @@ public enum CommentaryReason
     LivePaceGain,
     LiveHealingGain,
     EpisodeRecovery,
+    Achievement,
 }
 
 public enum CommentaryDuty

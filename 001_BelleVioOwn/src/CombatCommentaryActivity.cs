@@ -161,7 +161,7 @@ public sealed class CombatCommentaryActivity
         if (_pending is null)
         {
             var line = FarmCommentary.Next(CommentaryTone.Unfiltered, [], null);
-            // IsActivityComment marker + ActivityBatchKey keep the whole
+            // IsActivityComment marker + ActivityId keep the whole
             // observed-activity line together as one batch.
             _pending = new BossVerdict(
                 VerdictMood.Roast,
@@ -174,7 +174,7 @@ public sealed class CombatCommentaryActivity
                 false,
                 false,
                 true,
-                ActivityBatchKey: "activity:" + Guid.NewGuid().ToString("N"));
+                ActivityId: "activity:" + Guid.NewGuid().ToString("N"));
         }
         return _pending;
     }

@@ -114,7 +114,7 @@ public sealed class CombatCommentaryContext
                 true,
                 "pause:" + Guid.NewGuid().ToString("N"),
                 "action-pause",
-                ReasonCode: CommentaryReason.Unspecified,
+                Reason: CommentaryReason.Unspecified,
                 Duty: CommentaryDuty.Unknown);
         }
         return _pending;

@@ -18,11 +18,11 @@ public static class CommentaryAssurance
         // A confirmed reason is kept unchanged, apart from the confidence attached to it.
         if (confidence.Level == CommentaryConfidenceLevel.High)
             return verdict with { Confidence = confidence };
-        // Alternatives skip the current reason, NotReady, ActionPause and duplicates, in their
+        // Alternatives skip the current reason, InsufficientEvidence, ActionPause and duplicates, in their
         // listed order. The first one that reaches High wins.
         foreach (var reason in (verdict.Reasons ?? []).Where(r =>
             r != verdict.Reason &&
-            r is not (CommentaryReason.NotReady or CommentaryReason.ActionPause)).Distinct())
+            r is not (CommentaryReason.InsufficientEvidence or CommentaryReason.ActionPause)).Distinct())
         {
             // The old confidence is cleared so a live-comparison reason cannot reuse the High it
             // inherited.
@@ -46,7 +46,7 @@ public static class CommentaryAssurance
         ArgumentNullException.ThrowIfNull(history);
         // Previews are never observations, so they can never reach High.
         if (verdict.IsPreview) return Missing("Ручной пример не является наблюдением боя.");
-        if (verdict.Reason is CommentaryReason.Observing or CommentaryReason.NotReady)
+        if (verdict.Reason is CommentaryReason.Unspecified or CommentaryReason.InsufficientEvidence)
             return Missing("Нет подтверждённого повода.");
         // Any capture problem in the live view blocks every reason below it.
         if (live?.Problems is { Length: > 0 }) return Missing("Есть пропуски или ошибки захвата.");
@@ -66,7 +66,7 @@ public static class CommentaryAssurance
                 "Причина паузы неизвестна; АФК и выполнение механики не определяются."
             ], 0);
         }
-        if (verdict.Reason is CommentaryReason.PreferLiveComparison or CommentaryReason.DriftedLeading)
+        if (verdict.Reason is CommentaryReason.LivePaceGain or CommentaryReason.LiveHealingGain)
             return verdict.Confidence is { Level: CommentaryConfidenceLevel.High } && live is { Finished: null } &&
                 live.Progress is { Attempt: { } activeAttempt } &&
                 activeAttempt is { Killed: false, Health: > 0 } &&
@@ -82,13 +82,13 @@ public static class CommentaryAssurance
             live is { Finished: null } &&
             live.Activity is { OwnKey: > 0, OwnDead: false } farmActivity &&
             farmActivity.OwnTarget is { NpcId: > 0 } && farmActivity.LastOwnActionAt is not null &&
-            (live.Participants.Any(p => p.IsOwn && p.Key == farmActivity.OwnKey && p.Identified && p.Role != CommentaryDuty.None) ||
-             live.Encounter?.Own is { IsOwn: true } own && own.Role != CommentaryDuty.None && own.Key == farmActivity.OwnKey))
+            (live.Participants.Any(p => p.IsOwn && p.Key == farmActivity.OwnKey && p.Identified && p.Role != CombatRole.Unknown) ||
+             live.Encounter?.Own is { IsOwn: true } own && own.Role != CombatRole.Unknown && own.Key == farmActivity.OwnKey))
             return High("Наблюдались собственные действия на обычных целях; длительность серии проверена источником повода.");
         var fight = verdict.Comparison?.Current;
         if (fight is null || !CommentaryFacts.ContextKnown(fight) || !fight.Reliable || fight.ReusedIdentity)
             return Missing("Не хватает надёжных сведений о персонаже и цели.");
-        if (verdict.Duty == CommentaryDuty.None) return Missing("Наблюдаемый вклад выбранной роли пока неизвестен.");
+        if (verdict.Duty == CommentaryDuty.Unknown) return Missing("Наблюдаемый вклад выбранной роли пока неизвестен.");
         if (verdict.Reason == CommentaryReason.LongFarm)
         {
             // A finished farm claim needs a kill with positive damage. The checks on this fight
@@ -113,7 +113,7 @@ public static class CommentaryAssurance
             return previous?.Defeated == true ? High("Подтверждена победа после личного поражения на той же цели.") : Missing("Предыдущая личная неудача на этой цели не подтверждена.");
         }
         if (verdict.Reason == CommentaryReason.HealingParticipation)
-            return verdict.Duty is CommentaryDuty.Healing or CommentaryDuty.HealingStatus &&
+            return verdict.Duty is CommentaryDuty.Healing or CommentaryDuty.Mixed &&
                 fight.IsComparable(verdict.IsBoss, CommentaryDuty.Healing)
                 ? High("Наблюдалось собственное лечение в пределах этой попытки; качество лечения не оценивается.")
                 : Missing("Лечение не относится к измеренному отрезку этой цели.");
@@ -141,7 +141,7 @@ public static class CommentaryAssurance
              verdict.Reason is CommentaryReason.DpsDecline or CommentaryReason.EpisodeRecovery && IsSupport(fight)))
             return Missing("Повод про урон не соответствует наблюдаемой роли.");
         bool healingReason = verdict.Reason is CommentaryReason.HealingProgress or CommentaryReason.HealingRecord;
-        if (healingReason && verdict.Duty is not (CommentaryDuty.Healing or CommentaryDuty.HealingStatus) ||
+        if (healingReason && verdict.Duty is not (CommentaryDuty.Healing or CommentaryDuty.Mixed) ||
             healingReason && !fight.IsComparable(verdict.IsBoss, CommentaryDuty.Healing))
             return Missing("Повод про лечение не соответствует измеренной роли.");
         var values = baseline.Select(f => healingReason ? CommentaryFacts.HealingRate(f) : f.Dps).ToArray();
@@ -228,7 +228,7 @@ internal static class CommentaryFacts
     /// known.
     /// </summary>
     internal static bool ContextKnown(FightSummary f) => !string.IsNullOrWhiteSpace(f.Player) &&
-        f.Server is >= 1000 and <= 2999 && f.Role != CommentaryDuty.None && f.NpcId > 0 &&
+        f.Server is >= 1000 and <= 2999 && f.Role != CombatRole.Unknown && f.NpcId > 0 &&
         f.MapId is > 0 && f.MaximumHealth is > 0;
 
     internal static bool SameTarget(FightSummary a, FightSummary b) => a.Player == b.Player &&

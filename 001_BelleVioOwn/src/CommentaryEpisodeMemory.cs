@@ -69,7 +69,7 @@ public sealed class CommentaryEpisodeMemory
             verdict.Comparison is not { Samples: >= 3 } comparison || comparison.DpsChange is not >= -5m || verdict.Duty != CommentaryDuty.Damage)
             return verdict;
         // Verdicts that already celebrate growth or a record are left as they are.
-        if (verdict.Reason is CommentaryReason.DpsGrowth or CommentaryReason.DpsRecord or
+        if (verdict.Reason is CommentaryReason.DpsProgress or CommentaryReason.DpsRecord or
             CommentaryReason.Comeback or CommentaryReason.HealingRecord || !comparison.Current.Killed ||
             !comparison.Current.IsComparable(verdict.IsBoss) || CommentaryDuties.IsSupport(comparison.Current)) return verdict;
         var current = comparison.Current;
@@ -107,7 +107,7 @@ public sealed class CommentaryEpisodeMemory
         // Any later positive verdict consumes the weak attempt, so one recovery is never announced
         // twice.
         if (context.Weak is { } weak && CommentaryFacts.CompletedBefore(weak, current) && verdict.Reason is
-            CommentaryReason.DpsGrowth or CommentaryReason.DpsRecord or CommentaryReason.FasterKill or
+            CommentaryReason.DpsProgress or CommentaryReason.DpsRecord or CommentaryReason.FasterVictory or
             CommentaryReason.Comeback or CommentaryReason.EpisodeRecovery) context.Weak = null;
     }
 

@@ -114,5 +114,5 @@ public static class CommentaryJournal
         Confidence.Level: CommentaryConfidenceLevel.High,
     } && ((v.Reason == CommentaryReason.LivePaceGain && v.Duty == CommentaryDuty.Damage)
           || (v.Reason == CommentaryReason.LiveHealingGain
-              && v.Duty is CommentaryDuty.Healing or CommentaryDuty.Shield));
+              && v.Duty is CommentaryDuty.Healing or CommentaryDuty.Mixed));
 }

@@ -84,14 +84,14 @@ public sealed class CommentaryRelevance
         if (reason == CommentaryReason.DpsProgress && comparison.DpsChange >= (verdict.IsBoss ? 10m : 20m)) return true;
         if (verdict.IsBoss && reason == CommentaryReason.NearDpsRecord && comparison.DpsChange >= 5m) return true;
         if (reason is CommentaryReason.HealingRecord or CommentaryReason.HealingProgress
-            && verdict.Duty is CommentaryDuty.Healing or CommentaryDuty.Support
+            && verdict.Duty is CommentaryDuty.Healing or CommentaryDuty.Mixed
             && fight.Workload is { HealingTargetScoped: true, Healing: > 0m, HealingTicks: >= 3 })
             return true;
         if (reason == CommentaryReason.FasterVictory
             && comparison.TimeChangeSeconds <= -Math.Max(2d, fight.Elapsed.TotalSeconds / 9d)) return true;
         if (reason == CommentaryReason.SurvivalImproved && comparison.MedianDeaths >= 1m && fight.Deaths == 0) return true;
         if (reason == CommentaryReason.DpsDecline && !CommentaryDuties.IsSupport(fight)
-            && verdict.Duty is not CommentaryDuty.Healing and not CommentaryDuty.Support and not CommentaryDuty.Tanking
+            && verdict.Duty is not CommentaryDuty.Healing and not CommentaryDuty.Mixed and not CommentaryDuty.Tanking
             && comparison.DpsChange <= (verdict.IsBoss ? -15m : -25m))
         {
             _declines.TryGetValue(key, out var previous);
@@ -154,7 +154,7 @@ public sealed class CommentaryRelevance
         // 10 minutes.
         int cooldown = IsFarm(verdict) ? 600
             : verdict.Situation == "action-pause" ? 300
-            : verdict.Reason is CommentaryReason.FarmReflection or CommentaryReason.FarmContinuation ? 600
+            : verdict.Reason is CommentaryReason.LongFarm ? 600
             : frequency switch
             {
                 CommentaryFrequency.Rare => 300,
@@ -241,6 +241,6 @@ public sealed class CommentaryRelevance
             : verdict.Situation == "action-pause" ? "pause"
             : verdict.Reason == CommentaryReason.Achievement
                 ? (verdict.IsBoss ? "boss/" : "mob/")
-                    + (verdict.Mood is VerdictMood.Warning or VerdictMood.Hype ? "setback" : "achievement")
+                    + (verdict.Mood is VerdictMood.Wipe or VerdictMood.Roast ? "setback" : "achievement")
             : $"{verdict.Reason}/{verdict.Comparison?.Current.Player}/{verdict.Comparison?.Current.Server}/{verdict.Comparison?.Current.MapId}/{verdict.Comparison?.Current.NpcId}/{verdict.Comparison?.Current.MaximumHealth}/{verdict.Duty}";
 }

@@ -29,7 +29,7 @@ public static class CommentaryVisual
     /// A new array is built on every call. Validation checks a stored artwork name against this
     /// list, so renaming a file here invalidates saved records that name it.
     /// </summary>
-    public static IReadOnlyList<string> Assets(VerdictMood mood) => Array.AsReadOnly(mood switch
+    public static IReadOnlyList<string> Assets(VerdictMood mood) => Array.AsReadOnly<string>(mood switch
     {
         VerdictMood.Record => ["record.png", "record-02.png", "record-03.png"],
         VerdictMood.FirstKill => ["firstkill.png", "firstkill-02.png", "firstkill-03.png"],

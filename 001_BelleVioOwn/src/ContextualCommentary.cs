@@ -75,6 +75,10 @@ public static class ContextualCommentary
     /// </summary>
     public static IReadOnlyList<string> RequiredTexts => Array.AsReadOnly(NewLines.Select(l => l.Text).ToArray());
 
+    /// <summary>Picks a line in the supportive tone.</summary>
+    public static CommentaryLine Next(BossVerdict verdict, IEnumerable<string> recent, Random? random = null)
+        => Next(verdict, CommentaryTone.Support, recent, random);
+
     public static CommentaryLine Next(BossVerdict verdict, CommentaryTone tone,
         IEnumerable<string> recent, Random? random = null)
     {
@@ -129,9 +133,9 @@ public static class ContextualCommentary
         // Undefined enum values, such as casts from out-of-range integers, are treated as lacking
         // evidence rather than raising an error.
         if (!Enum.IsDefined(reason) || !Enum.IsDefined(verdict.Duty)) return CommentaryReason.InsufficientEvidence;
-        // InformationalProgress is never returned as is. It is rerouted first to LongFarm, then to
+        // Unspecified is never returned as is. It is rerouted first to LongFarm, then to
         // ActionPause, and otherwise by mood. Unknown moods fall back to InsufficientEvidence.
-        if (reason == CommentaryReason.InformationalProgress)
+        if (reason == CommentaryReason.Unspecified)
             reason = verdict.IsFarmComment ? CommentaryReason.LongFarm
                 : verdict.Situation == "action-pause" ? CommentaryReason.ActionPause
                 : verdict.Mood switch
@@ -153,20 +157,20 @@ public static class ContextualCommentary
             && verdict.Duty is not (CommentaryDuty.Damage or CommentaryDuty.Tanking))
             return CommentaryReason.InsufficientEvidence;
         if (reason is CommentaryReason.HealingRecord or CommentaryReason.HealingProgress or CommentaryReason.HealingParticipation
-            && verdict.Duty is not (CommentaryDuty.Healing or CommentaryDuty.HybridSupport))
+            && verdict.Duty is not (CommentaryDuty.Healing or CommentaryDuty.Mixed))
             return CommentaryReason.InsufficientEvidence;
         if (reason == CommentaryReason.TankingSurvival && verdict.Duty != CommentaryDuty.Tanking)
             return CommentaryReason.InsufficientEvidence;
         if (reason is CommentaryReason.LivePaceGain or CommentaryReason.EpisodeRecovery && verdict.Duty != CommentaryDuty.Damage)
             return CommentaryReason.InsufficientEvidence;
-        if (reason == CommentaryReason.LiveHealingGain && verdict.Duty is not (CommentaryDuty.Healing or CommentaryDuty.HybridSupport))
+        if (reason == CommentaryReason.LiveHealingGain && verdict.Duty is not (CommentaryDuty.Healing or CommentaryDuty.Mixed))
             return CommentaryReason.InsufficientEvidence;
         return reason;
     }
 
     /// <summary>
     /// Any reason not listed here maps to Learning. That includes InsufficientEvidence and
-    /// InformationalProgress.
+    /// Unspecified.
     /// </summary>
     private static VerdictMood Mood(CommentaryReason reason) => reason switch
     {

@@ -8,7 +8,7 @@ public sealed record CombatView(
     decimal Dps,
     bool Complete,
     string Notice,
-    KnownTarget Target,
+    KnownTarget? Target,
     IReadOnlyList<ParticipantTotals> Participants,
     HealingView? Healing = null,
     decimal RecentDps = 0,

@@ -136,4 +136,74 @@ public sealed partial class FightEngine
         foreach (var key in recentHealing.Keys.ToArray()) recentHealing[key] /= seconds;
         return (recentDamage, recentHealing);
     }
+
+    /// <summary>
+    /// Projects the fight: a running fight is measured up to now, but never short of its last
+    /// event, a finished one up to its end. Every rate divides by the same elapsed seconds, and the
+    /// view is complete only without notices and with every row identified.
+    /// </summary>
+    public CombatView Read(DateTimeOffset now, bool focusTarget = false)
+    {
+        if (focusTarget && _target is { } focus) return ReadFocus(now, focus);
+        var elapsed = _first is { } begin ? (_finished ?? (now > _last!.Value ? now : _last.Value)) - begin : TimeSpan.Zero;
+        var seconds = (decimal)elapsed.Ticks / TimeSpan.TicksPerSecond;
+        var timeline = _skipTimeline || _first is null ? null : ReadTimeline(now, elapsed);
+        var (recentDamage, recentHealing) = RecentTotals(now);
+        var participants = _sums.Select(entry =>
+        {
+            var abilities = entry.Value.Select(skill => new AbilityTotals(skill.Key, skill.Value.Damage, skill.Value.Hits,
+                    skill.Value.Critical, Rate(skill.Value.Damage, seconds), recentDamage.GetValueOrDefault((entry.Key, skill.Key)),
+                    skill.Value.Max, timeline?.Casts.GetValueOrDefault((entry.Key, skill.Key)) ?? 0))
+                .OrderByDescending(ability => ability.Damage).ToArray();
+            var (name, role, own, identified) = Describe(entry.Key);
+            var damage = abilities.Sum(ability => ability.Damage);
+            decimal[]? line = null;
+            timeline?.Lines.TryGetValue(entry.Key, out line);
+            return new ParticipantTotals(entry.Key, name, role, own, identified, damage, Rate(damage, seconds),
+                _damage > 0 ? damage * 100 / _damage : 0m, abilities.Sum(ability => ability.Hits),
+                abilities.Sum(ability => ability.CriticalHits), abilities, abilities.Sum(ability => ability.RecentDps),
+                _taken.GetValueOrDefault(entry.Key), line?.Select(value => value / (decimal)timeline!.Step).ToArray(),
+                timeline?.Uses.GetValueOrDefault(entry.Key), _deaths.GetValueOrDefault(entry.Key),
+                _recaps.TryGetValue(entry.Key, out var recaps) ? [.. recaps] : null, timeline?.Cadences.GetValueOrDefault(entry.Key));
+        }).OrderByDescending(participant => participant.Damage).ThenBy(participant => participant.Key).ToArray();
+        var healers = _healingSums.Select(entry =>
+        {
+            var abilities = entry.Value.Select(skill => new HealingAbilityTotals(skill.Key, skill.Value.Healing,
+                    skill.Value.SelfHealing, skill.Value.Ticks, Rate(skill.Value.Healing, seconds),
+                    recentHealing.GetValueOrDefault((entry.Key, skill.Key))))
+                .OrderByDescending(ability => ability.Healing).ToArray();
+            var (name, role, own, identified) = Describe(entry.Key);
+            var healing = abilities.Sum(ability => ability.Healing);
+            return new HealerTotals(entry.Key, name, role, own, identified, healing, Rate(healing, seconds),
+                _healing > 0 ? healing * 100 / _healing : 0m, abilities.Sum(ability => ability.SelfHealing),
+                abilities.Sum(ability => ability.Ticks), abilities, abilities.Sum(ability => ability.RecentHps));
+        }).OrderByDescending(healer => healer.Healing).ThenBy(healer => healer.Key).ToArray();
+        return new CombatView(_first, _finished, elapsed, _damage, Rate(_damage, seconds),
+            _notices.Count == 0 && participants.All(participant => participant.Identified) && healers.All(healer => healer.Identified),
+            string.Join(" ", _notices), _target is { } target ? _targets.GetValueOrDefault(target) : null, participants,
+            new HealingView(_healing, Rate(_healing, seconds), healers), participants.Sum(participant => participant.RecentDps),
+            healers.Sum(healer => healer.RecentHps), string.Join(" ", _problems), timeline?.Step ?? 0,
+            Activity: ReadCombatActivity(), Progress: ReadProgress(now));
+    }
+
+    /// <summary>
+    /// A finished fight builds its timeline once; a running one rebuilds it at most every
+    /// TimelineRefresh, and only when new hits arrived.
+    /// </summary>
+    private TimelineCache ReadTimeline(DateTimeOffset now, TimeSpan elapsed)
+    {
+        var finished = _finished is not null;
+        if (_timeline is not { } cache || cache.Finished != finished
+            || cache.Hits != _hits.Count && (now - cache.At >= TimelineRefresh || now < cache.At))
+            _timeline = BuildTimeline(_first!.Value, elapsed, finished, now);
+        return _timeline;
+    }
+
+    /// <summary>Name, role and own flag of a row; a row is identified by a name or a skill class.</summary>
+    private (string Name, CombatRole Role, bool IsOwn, bool Identified) Describe(ulong key)
+    {
+        var actor = _actors.GetValueOrDefault(key);
+        var role = DisplayRole(key, actor);
+        return (SourceName(key), role, key == _ownActor, actor is not null || role != CombatRole.Unknown);
+    }
 }

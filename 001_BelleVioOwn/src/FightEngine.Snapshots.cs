@@ -10,6 +10,7 @@ public sealed partial class FightEngine
     /// </summary>
     internal bool EventBudgetReached => _hits.Count + _heals.Count >= MaximumHits;
     internal DateTimeOffset? LastActivity => _last;
+    internal bool HasActivity => LastActivity is not null;
     internal bool TargetAlive => _encounterTargets.Any(target => !_defeatedTargets.Contains(target));
     /// <summary>
     /// False with no encounter targets, so an empty fight never counts as won.

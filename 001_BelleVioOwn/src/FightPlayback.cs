@@ -1,5 +1,3 @@
-using CombatCore;
-
 namespace BelleVio.Own;
 
 /// <summary>
@@ -30,7 +28,7 @@ public sealed class FightPlayback
         _missingEnd = anchor is not null && !hasEnd;
         Duration = events.Length == 0 ? TimeSpan.Zero : events[^1].At;
         if (_missingEnd)
-            Engine.MarkIncomplete(MissingEnd, final: true);
+            Engine.MarkIncomplete(MissingEnd, problem: true);
         // Applies every event at zero offset, so the engine already holds the opening state before
         // the first Advance call.
         Advance(TimeSpan.Zero);
@@ -65,7 +63,7 @@ public sealed class FightPlayback
     /// </summary>
     internal void ApplyTo(FightEngine engine)
     {
-        if (_missingEnd) engine.MarkIncomplete(MissingEnd, final: true);
+        if (_missingEnd) engine.MarkIncomplete(MissingEnd, problem: true);
         foreach (var (_, apply) in _events) apply(engine);
         engine.End(EncounterEndReason.Unknown);
     }

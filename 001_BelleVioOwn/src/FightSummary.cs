@@ -93,7 +93,7 @@ public sealed record FightSummary
     // at least three incoming hits before either is compared.
     public bool IsComparable(bool isBoss, CommentaryDuty duty) => duty switch
     {
-        CommentaryDuty.Healing or CommentaryDuty.Support => HasComparisonContext &&
+        CommentaryDuty.Healing or CommentaryDuty.Mixed => HasComparisonContext &&
             Elapsed >= TimeSpan.FromSeconds(isBoss ? 5 : 3) &&
             Workload is { HealingTargetScoped: true, Healing: > 0 } healing &&
             healing.HealingTicks >= 3,

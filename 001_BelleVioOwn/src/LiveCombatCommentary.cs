@@ -1,5 +1,3 @@
-using CombatCore;
-
 namespace BelleVio.Own;
 
 /// <summary>
@@ -52,7 +50,7 @@ public sealed class LiveCombatCommentary
             !current.ReusedIdentity && !current.Killed &&
             current.Health is > 0 && !current.OwnDeadAtEnd && current.Deaths <= 0 &&
             !string.IsNullOrWhiteSpace(current.Cohort) && current.IsComparable(true, duty);
-        if (!knownContext || duty is not (CommentaryDuty.Damage or CommentaryDuty.Healing or CommentaryDuty.Tank) ||
+        if (!knownContext || duty is not (CommentaryDuty.Damage or CommentaryDuty.Healing or CommentaryDuty.Mixed) ||
             (activity.OwnTarget is { Key: var targetKey, NpcId: var boss } &&
              (boss != current.NpcId || targetKey != current.TargetKey || activity.OwnTarget.Health is <= 0)))
             return Invalidate("Нет надёжного живого контекста известного босса и подходящей роли.");
@@ -107,7 +105,7 @@ public sealed class LiveCombatCommentary
         // trend.
         if (snapshot.Revision == _lastRevision || point.Seconds == _lastSeconds) return _pending;
         Remember(snapshot, point);
-        bool healing = duty is CommentaryDuty.Healing or CommentaryDuty.Tank;
+        bool healing = duty is CommentaryDuty.Healing or CommentaryDuty.Mixed;
         // At most five past wins of the same cohort are used, each needing the same checkpoint
         // with a measured contribution for the role.
         var history5 = CommentaryFacts.CompatibleWins(current, history, true, duty)
@@ -144,16 +142,16 @@ public sealed class LiveCombatCommentary
         // An existing pending cue is returned as is, so its id and text stay the same until it is
         // shown or discarded.
         if (_pending is not null) return _pending;
-        var reason = healing ? CommentaryReason.CadenceHealingAboveBaseline : CommentaryReason.CadenceDamageAboveBaseline;
+        var reason = healing ? CommentaryReason.LiveHealingGain : CommentaryReason.LivePaceGain;
         _pendingSince = now;
-        _pending = new BossVerdict(VerdictMood.Comparable, "",
+        _pending = new BossVerdict(VerdictMood.Progress, "",
             $"{current.Name} · {point.Seconds} с · {history5.Length} сопоставимых профиля\n" +
             $"Наблюдаемый {(healing ? "объём лечения" : "личный урон")} к медиане на той же отметке: {change:+0.0;-0.0;0}%.\n" +
             "Отличие сохранялось в трёх контрольных точках хотя бы 10 секунд. Итог боя и качество исполнения не предсказываются.",
-            null, null, false, currentBest: false, currentLeader: false, live: true,
-            id: "pace:" + Guid.NewGuid().ToString("N"), bossId: "live-pace",
-            primaryReason: reason, duty: duty, reasons: [reason],
-            confidence: new CommentaryConfidence(CommentaryConfidenceLevel.High,
+            null, null, false, IsBoss: false, IsFarmComment: false, IsActivityComment: true,
+            ActivityId: "pace:" + Guid.NewGuid().ToString("N"), Situation: "live-pace",
+            Reason: reason, Duty: duty, Reasons: [reason],
+            Confidence: new CommentaryConfidence(CommentaryConfidenceLevel.High,
                 ["Три реальные контрольные точки текущего боя.",
                  "Совпадают прошедшее время, роль и наблюдаемый состав; учтён обычный разброс."], history5.Length));
         StateText = "Устойчивое положительное отличие подтверждено; живая реплика ожидает показа.";

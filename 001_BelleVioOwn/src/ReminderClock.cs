@@ -58,6 +58,21 @@ public sealed partial class ReminderClock
     readonly bool _phaseMarksSupplied;       // отметки восстановлены из сохранённого состояния
     readonly Dictionary<string, ReminderPhaseMarks> _marks;
 
+    /// <summary>
+    /// Clock over the rules, each in its own time zone; restored marks and the last poll keep
+    /// phases that were already given from being given again.
+    /// </summary>
+    public ReminderClock(IEnumerable<ReminderRule> rules, string source = "", DateTimeOffset? lastPoll = null,
+        IReadOnlyDictionary<string, ReminderPhaseMarks>? marks = null)
+    {
+        _rules = rules.ToArray();
+        _source = source;
+        _zones = _rules.Select(rule => rule.TimeZoneId).Distinct().ToDictionary(id => id, TimeZoneInfo.FindSystemTimeZoneById);
+        _lastPoll = lastPoll;
+        _phaseMarksSupplied = marks is not null;
+        _marks = marks is null ? new(StringComparer.Ordinal) : new(marks, StringComparer.Ordinal);
+    }
+
     /// <summary>Снимок отметок фаз по ключам правил — для сохранения вызывающим.</summary>
     public IReadOnlyDictionary<string, ReminderPhaseMarks> Marks
     {

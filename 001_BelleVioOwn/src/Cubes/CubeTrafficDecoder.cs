@@ -327,11 +327,11 @@ public sealed class CubeTrafficDecoder
                 // At the cap, whichever entry enumerates first is evicted.
                 if (!existing && cubes.Count >= MaximumKnownCubes) cubes.Remove(cubes.First().Key);
                 cubes[id] = position;
-                events.Add(new CubeEvent(existing ? CubeEventKind.Updated : CubeEventKind.Spawned, id, position, at, 0, 0, template));
+                events.Add(new CubeEvent(existing ? CubeEventKind.Visible : CubeEventKind.Spawn, id, position, at, 0, 0, template));
                 return;
             case 13880 or 13882:
                 if (!cubes.TryGetValue(id, out var current) || ReadVarint(rest, out var damage, out var damageWidth) != VarintState.Complete) return;
-                events.Add(new CubeEvent(kind == 13880 ? CubeEventKind.Damaged : CubeEventKind.Interacted, id, current, at, damage, 0, cubeTemplate));
+                events.Add(new CubeEvent(kind == 13880 ? CubeEventKind.Opening : CubeEventKind.Opened, id, current, at, damage, 0, cubeTemplate));
                 return;
             case 13877:
                 if (rest.IsEmpty || !cubes.TryGetValue(id, out var removed)) return;

@@ -5,8 +5,6 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
 using BelleVio.Own.Cubes;
-using BelleVio.Own.Protocol;
-using BelleVio.Own.Simulation;
 
 namespace BelleVio.Own.Network;
 

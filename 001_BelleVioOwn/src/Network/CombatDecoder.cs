@@ -129,7 +129,7 @@ public sealed partial class CombatDecoder
         var idleTimeout = _engine.TargetAlive ? TargetAliveIdleTimeout : IdleTimeout;
         if (_closed is null && _engine.LastActivity is { } last && now - last > idleTimeout)
             Close("Бой завершён: нет урона и лечения.", last,
-                _engine.AllTargetsDefeated ? EncounterEndReason.Cleared : EncounterEndReason.Idle);
+                _engine.AllTargetsDefeated ? EncounterEndReason.TargetsDefeated : EncounterEndReason.Inactivity);
     }
 
     public void ResetFight()
@@ -411,9 +411,9 @@ public sealed partial class CombatDecoder
         if (attempts >= 8) return false;
         attempts++;
         if (GameBundle.Expand(payload, out var messages, out var containerBytes)
-            && messages.All(frame => !GameWire.IsKnownOpcode(frame.Opcode) || GameWire.TryEvents(frame.Opcode, frame.Payload.Span, time, events)))
+            && messages.All(frame => !GameWire.IsKnownOpcode(frame.Opcode) || GameWire.TryEvents(frame.Opcode, frame.Body.Span, time, events)))
         {
-            result = (true, events, messages.Any(frame => GameMetadata.IsStrongAnchor(frame.Opcode, frame.Payload.Span)));
+            result = (true, events, messages.Any(frame => GameMetadata.IsStrongAnchor(frame.Opcode, frame.Body.Span)));
         }
         cache[offset] = result;
         return true;
@@ -457,7 +457,7 @@ public sealed partial class CombatDecoder
             // A bundle frame that was already counted once is replaced by its inner messages, so
             // Frames grows by the message count plus the nested containers, minus one.
             Bundles += extra; Frames += messages.Count + extra - 1;
-            foreach (var message in messages) ProcessMessage(message.Opcode, message.Payload.Span, time);
+            foreach (var message in messages) ProcessMessage(message.Opcode, message.Body.Span, time);
         }
         else ProcessMessage(opcode, payload, time);
     }

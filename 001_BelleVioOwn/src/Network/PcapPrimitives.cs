@@ -6,8 +6,41 @@ public sealed record CapturedPacket(DateTimeOffset Time, int LinkType, uint Orig
 
 public sealed class PcapWriter(Stream stream, int linkType, uint snapshot, DateTimeOffset start) : IDisposable
 {
-    private readonly System.IO.FileStream _stream = stream as System.IO.FileStream ?? throw new InvalidOperationException("Поток рабочего PCAP недоступен.");
+    private readonly System.IO.FileStream _stream = WriteHeader(stream as System.IO.FileStream ?? throw new InvalidOperationException("Поток рабочего PCAP недоступен."), linkType, snapshot);
     private readonly uint _snapshot = snapshot;
+
+    /// <summary>Starts a new capture file; an existing file is never overwritten.</summary>
+    public PcapWriter(string path, int linkType, uint snapshot)
+        : this(new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.Read), linkType, snapshot, DateTimeOffset.UtcNow)
+    {
+    }
+
+    /// <summary>Appends one record in microseconds; bytes beyond the snapshot length are cut off.</summary>
+    public void Write(DateTimeOffset time, uint originalLength, byte[] bytes)
+    {
+        var captured = (uint)Math.Min(bytes.Length, _snapshot);
+        var ticks = time.UtcTicks - DateTimeOffset.UnixEpoch.UtcTicks;
+        Span<byte> header = stackalloc byte[16];
+        BinaryPrimitives.WriteUInt32LittleEndian(header, (uint)(ticks / TimeSpan.TicksPerSecond));
+        BinaryPrimitives.WriteUInt32LittleEndian(header[4..], (uint)(ticks % TimeSpan.TicksPerSecond / TimeSpan.TicksPerMicrosecond));
+        BinaryPrimitives.WriteUInt32LittleEndian(header[8..], captured);
+        BinaryPrimitives.WriteUInt32LittleEndian(header[12..], Math.Max(originalLength, captured));
+        _stream.Write(header);
+        _stream.Write(bytes, 0, (int)captured);
+    }
+
+    /// <summary>Writes the classic little-endian global header, version 2.4, that PcapFile.Read reads.</summary>
+    private static FileStream WriteHeader(FileStream stream, int linkType, uint snapshot)
+    {
+        Span<byte> header = stackalloc byte[24];
+        BinaryPrimitives.WriteUInt32LittleEndian(header, 0xA1B2C3D4);
+        BinaryPrimitives.WriteUInt16LittleEndian(header[4..], 2);
+        BinaryPrimitives.WriteUInt16LittleEndian(header[6..], 4);
+        BinaryPrimitives.WriteUInt32LittleEndian(header[16..], snapshot);
+        BinaryPrimitives.WriteUInt32LittleEndian(header[20..], (uint)linkType);
+        stream.Write(header);
+        return stream;
+    }
 
     public void Flush() => _stream.Flush(flushToDisk: true);
     public void Dispose() => _stream.Dispose();

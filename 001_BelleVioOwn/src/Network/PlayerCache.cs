@@ -31,6 +31,24 @@ public static class PlayerCache
         }
     }
 
+    /// <summary>
+    /// Hands the decoder the players saved for its map, unless the file is older than MaximumAge;
+    /// a missing, oversized or unreadable file restores nothing.
+    /// </summary>
+    public static void Restore(string path, CombatDecoder decoder, DateTimeOffset now)
+    {
+        try
+        {
+            if (!File.Exists(path) || new FileInfo(path).Length > MaximumBytes) return;
+            if (JsonSerializer.Deserialize<Snapshot>(File.ReadAllBytes(path), Json) is not { Players: { } players } snapshot
+                || now - snapshot.Saved > MaximumAge) return;
+            decoder.Restore(snapshot.Map, players.Where(Valid).Take(MaximumPlayers));
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
+        {
+        }
+    }
+
     private sealed record Snapshot(int Map, DateTimeOffset Saved, KnownActor[] Players);
 
     private static bool Valid(KnownActor p) => p is

@@ -58,6 +58,16 @@ public static partial class PresentMon
         }
     }
 
+    /// <summary>Runs PresentMon once to end the named ETW session, waiting up to 8 seconds.</summary>
+    private static async Task StopSessionAsync(string path, string session)
+    {
+        var start = StartInfo(path);
+        foreach (var argument in new[] { "--session_name", session, "--terminate_existing_session" })
+            start.ArgumentList.Add(argument);
+        using var process = Process.Start(start) ?? throw new IOException("PresentMon не запустился.");
+        await process.WaitForExitAsync(CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(8));
+    }
+
     /// <summary>
     /// Keeps only the last non-blank line, cut to 512 characters; returns empty when there is none.
     /// </summary>

@@ -1,0 +1,30 @@
+using BelleVio.Own;
+using BelleVio.Own.Network;
+
+namespace BelleVio.Tests;
+
+public class ArchiveTests : IDisposable
+{
+    readonly string _folder = Directory.CreateTempSubdirectory("bellevio-").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, true);
+
+    [Fact]
+    public void SavedFightReadsBackAndATamperedRateIsRejected()
+    {
+        var view = CombatPcap.Read(Wire.Pcap(Path.Combine(_folder, "fight.pcap"), Wire.Fight())).Combat;
+        var archive = Path.Combine(_folder, "archive");
+
+        CombatArchive.Save(archive, view);
+
+        var read = Assert.Single(CombatArchive.Enumerate(archive));
+        Assert.Equal((view.Damage, view.Dps, view.Elapsed, view.Notice), (read.Damage, read.Dps, read.Elapsed, read.Notice));
+        Assert.Equal(view.Participants.Select(p => (p.Key, p.Name, p.Damage, p.Share)), read.Participants.Select(p => (p.Key, p.Name, p.Damage, p.Share)));
+        Assert.Equal(view.Encounter!.Targets[0].Killed, read.Encounter!.Targets[0].Killed);
+        var path = Directory.GetFiles(archive, "fight-*.json").Single();
+        File.WriteAllText(path, File.ReadAllText(path).Replace("\"dps\": 1800", "\"dps\": 1900"));
+        var unreadable = new List<string>();
+        Assert.Empty(CombatArchive.Enumerate(archive, unreadable.Add));
+        Assert.Contains("DPS не совпадает", Assert.Single(unreadable));
+    }
+}
