@@ -1,9 +1,112 @@
+using System.Text.Encodings.Web;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using BelleVio.Own;
 using BelleVio.Own.Network;
 
 class Program
 {
+    const string Usage = """
+        Использование: BelleVio.Part live [адаптер] [запись.pcap]
+                       BelleVio.Part decode файл.pcap [XXXX | all:XXXX | all:* | bad:XXXX | bad:*]
+                       BelleVio.Part trace файл.pcap id [id ...]
+                       BelleVio.Part streams файл.pcap
+                       BelleVio.Part export файл.pcap новая-папка
+        """;
+
+    static readonly JsonSerializerOptions Report = new()
+    {
+        WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping, Converters = { new JsonStringEnumConverter() }
+    };
+
+    static int Main(string[] args)
+    {
+        try
+        {
+            switch (args)
+            {
+                case ["live", ..] when args.Length <= 3:
+                    using (var cancellation = new CancellationTokenSource())
+                    {
+                        Console.CancelKeyPress += CancelOnInterrupt(cancellation);
+                        CapturePump.RunAsync(args.ElementAtOrDefault(1), args.ElementAtOrDefault(2), WriteStatus, cancellation.Token)
+                            .GetAwaiter().GetResult();
+                    }
+                    return 0;
+                case ["decode", var path]:
+                    return Decode(path, _ => { });
+                case ["decode", var path, { Length: 4 }]:
+                    return Decode(path, decoder => decoder.MessageSeen += OpcodePayloadPrinter(args));
+                case ["decode", var path, ['a', 'l', 'l', ':', _, ..]]:
+                    return Decode(path, decoder => decoder.MessageSeen += FilteredPayloadPrinter(args));
+                case ["decode", var path, ['b', 'a', 'd', ':', _, ..]]:
+                    return Decode(path, decoder => decoder.RejectedMessage += FilteredPayloadPrinter(args));
+                case ["trace", var path, .. var ids] when ids.Length > 0 && ids.All(id => ulong.TryParse(id, out _)):
+                    return Decode(path, decoder => decoder.Decoded += TraceEntities([.. ids.Select(ulong.Parse)]));
+                case ["streams", var path]:
+                    var streams = new TcpStreams();
+                    var packets = Pass(path, streams, piece => streams.Accept(piece, IgnorePayload), IgnoreDelivery);
+                    Print(new { Packets = packets, streams.Count, streams.Gaps, streams.MidstreamStarts, streams.DeliveredBytes,
+                        streams.PendingBytes, streams.UnresolvedStreams });
+                    return 0;
+                case ["export", var path, var folder]:
+                    Print(PcapInspection.Export(path, folder));
+                    return 0;
+                default:
+                    Console.Error.WriteLine(Usage);
+                    return 2;
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            return 0;
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException
+            or PlatformNotSupportedException or InvalidOperationException or NotSupportedException)
+        {
+            Console.Error.WriteLine(error.Message);
+            return 1;
+        }
+    }
+
+    /// <summary>Decodes every TCP stream of the file and prints the counters, actors, opcodes and last fight.</summary>
+    static int Decode(string path, Action<CombatDecoder> attach)
+    {
+        var decoder = new CombatDecoder();
+        attach(decoder);
+        var frameStreams = new TcpStreams();
+        var feed = FeedDecoder(decoder, frameStreams);
+        var packets = Pass(path, frameStreams, piece => frameStreams.Accept(piece, feed), feed);
+        var view = decoder.Finish(frameStreams.UnresolvedStreams > 0);
+        Print(new
+        {
+            Packets = packets, decoder.Frames, decoder.Hits, decoder.RejectedHits, decoder.Heals, decoder.RejectedHeals,
+            decoder.Metadata, decoder.RejectedMetadata, decoder.UnknownFrames, decoder.Bundles, decoder.BadBundles,
+            decoder.Resyncs, frameStreams.Gaps, decoder.Encounters, decoder.MetadataFailures, view.Damage, view.Elapsed,
+            view.Notice, view.Problems,
+            Actors = decoder.KnownPlayers.Select(DescribeActor),
+            Opcodes = decoder.OpcodeStats.OrderByDescending(RejectedCount).ThenByDescending(SeenCount).Select(DescribeOpcode),
+            Participants = view.Participants.Select(DescribeParticipant),
+        });
+        return 0;
+    }
+
+    /// <summary>Hands every parsed TCP piece of the file to accept, then drains the streams.</summary>
+    static long Pass(string path, TcpStreams streams, Action<TcpPiece> accept, Action<TcpDelivery> deliver)
+    {
+        long packets = 0;
+        foreach (var packet in PcapFile.Read(path))
+        {
+            packets++;
+            if (TcpPacket.TryParse(packet.Bytes, packet.LinkType, packet.Time, out var piece, out _)) accept(piece);
+            streams.Poll(packet.Time, deliver);
+        }
+        streams.Finish(deliver);
+        return packets;
+    }
+
+    static void Print(object value) => Console.WriteLine(JsonSerializer.Serialize(value, Report));
+
     static void WriteStatus(TransportStatus status) =>
         Console.WriteLine(JsonSerializer.Serialize(status));
 

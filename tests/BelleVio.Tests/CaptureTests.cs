@@ -14,10 +14,12 @@ public class CaptureTests : IDisposable
     static TcpDelivery Delivery(double at, byte[] bytes, bool first = false) =>
         new(1, Flow, 0, Wire.Start.AddSeconds(at), first, bytes, first);
 
-    [Fact]
-    public void PcapDecodesTheFinishedFightWithItsParticipantsCriticalHitAndHeal()
+    [Theory]
+    [InlineData(1)]
+    [InlineData(101)]
+    public void PcapDecodesTheFinishedFightWithItsParticipantsCriticalHitAndHeal(int link)
     {
-        var capture = CombatPcap.Read(Wire.Pcap(Path.Combine(_folder, "fight.pcap"), Wire.Fight()));
+        var capture = CombatPcap.Read(Wire.Pcap(Path.Combine(_folder, "fight.pcap"), Wire.Fight(), link));
 
         var fight = Assert.Single(capture.Fights!);
         Assert.Equal(EncounterEndReason.TargetsDefeated, fight.Encounter!.EndReason);

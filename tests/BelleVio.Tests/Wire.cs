@@ -55,10 +55,10 @@ static class Wire
         (5, Death(Npc)),
     ];
 
-    /// <summary>Writes one server-to-client TCP connection over Ethernet/IPv4, with its handshake.</summary>
-    public static string Pcap(string path, IEnumerable<(double At, byte[] Bytes)> segments)
+    /// <summary>Writes one server-to-client TCP connection over Ethernet (link 1) or raw IPv4 (link 101), with its handshake.</summary>
+    public static string Pcap(string path, IEnumerable<(double At, byte[] Bytes)> segments, int link = 1)
     {
-        using var writer = new PcapWriter(path, 1, 65535);
+        using var writer = new PcapWriter(path, link, 65535);
         uint serverSeq = 0x6B3C0000, clientSeq = 0x2F1A0000;
         void Packet(double at, bool fromServer, uint seq, byte flags, byte[] payload)
         {
@@ -72,7 +72,7 @@ static class Wire
             BinaryPrimitives.WriteUInt32BigEndian(ip.AsSpan(24), seq);
             ip[32] = 0x50; ip[33] = flags;
             payload.CopyTo(ip, 40);
-            byte[] frame = [2, 0, 0, 0, 0, 2, 2, 0, 0, 0, 0, 1, 8, 0, .. ip];
+            byte[] frame = link == 1 ? [2, 0, 0, 0, 0, 2, 2, 0, 0, 0, 0, 1, 8, 0, .. ip] : ip;
             writer.Write(Start.AddSeconds(at), (uint)frame.Length, frame);
         }
         Packet(0, false, clientSeq, 0x02, []);

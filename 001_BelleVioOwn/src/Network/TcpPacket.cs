@@ -206,6 +206,9 @@ public static class TcpPacket
                 if (type is not 0x0800 and not 0x86DD)
                     return false;
                 break;
+            // Raw IP has no link header; the version nibble picks the branch, as for loopback.
+            case 101:
+                break;
             default:
                 return Bad($"Тип канала {linkType} не поддержан.", out problem);
         }
