@@ -48,6 +48,20 @@ public sealed partial class App : Application {
         DataMode.History => Tr.T("История · снимок"),
         _ => Tr.T("Ожидание")
     };
+    /// <summary>Creates what the readonly fields need; the timer drives Tick four times a second.</summary>
+    public App() {
+        _timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
+        _cubeAlerts = new();
+        // ReleaseUpdater limits each request by the client's timeout.
+        _updateClient = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
+        _commentaryTime = TimeProvider.System;
+        Status = ProtocolNotice;
+    }
+    private System.Windows.Forms.ToolStripMenuItem Tray(string text, Action action) {
+        var item = new System.Windows.Forms.ToolStripMenuItem(text, null, (_, _) => action());
+        _tray!.ContextMenuStrip!.Items.Add(item);
+        return item;
+    }
     [STAThread]
     public static void Main() {
         // Self-checks run before anything else so a broken selection or schedule parser fails at
@@ -136,7 +150,7 @@ public sealed partial class App : Application {
         menu.Items.Add(characterLine);
         menu.Opening += (_, _) => {
             // A saved character name takes priority over the one detected from traffic.
-            string? name = Settings.Character?.Name ?? CharacterIdentity.Current?.Name;
+            string? name = Settings.LastOwnCharacter?.Name ?? OwnCharacter?.Name;
             character.Text = name is null ? "" : Tr.T("Текущий: ") + name;
             characterLine.Visible = character.Visible = name is not null;
         };
@@ -158,40 +172,8 @@ public sealed partial class App : Application {
             EventManager.RegisterClassHandler(typeof(FrameworkElement), FrameworkElement.ToolTipOpeningEvent, new System.Windows.Controls.ToolTipEventHandler((object sender, System.Windows.Controls.ToolTipEventArgs _) => {
                 if (sender is FrameworkElement element && element.ToolTip is string text) element.ToolTip = Tr.T(text);
             }));
-        _timer.Tick += (_, _) => {
-            // The timer can still tick during shutdown; stopping here keeps reminders and settings
-            // from being written after close begins.
-            if (_closing) return;
-            Bind(Settings.BossReminders, _bossClock.Rules);
-            Bind(Settings.Reminders, _clock?.Marks);
-            // Calendar marks are copied into settings each tick so a save stores which events were
-            // already announced.
-            Settings.CalendarReminderMarks = _clock?.Marks ?? Settings.CalendarReminderMarks;
-            if (_clock is not null) {
-                foreach (string item in _clock.Poll(DateTimeOffset.Now)) DeliverReminder($"{Tr.T("Наш график")} · {item}");
-            }
-            var confirmed = _bossClock.Poll(DateTimeOffset.Now);
-            // Settings are saved only when a one-minute or spawn notice fired, so the notified
-            // state persists without writing every second.
-            if ((confirmed.Oneminutes.Length > 0 || confirmed.Spawns.Length > 0) && Settings.BossReminders.Any(x => x.Enabled)) SaveSettings();
-            foreach (var (boss, warning) in confirmed.Warnings)
-                DeliverReminder($"{Tr.T("Наш регион · предупреждение")} · {boss.Name} · {Tr.F("через {0} мин.", boss.LeadMinutes)} · {warning:dd.MM HH:mm}" + ScheduleInput.Suffix(boss.Attribution, boss.Source, boss.Confidence));
-            foreach (var boss in confirmed.Oneminutes)
-                DeliverReminder($"{Tr.T("Наш регион")} · {boss.Name} · {Tr.F("через {0} мин.", BossReminderClock.WarningMinutes)} · {boss.DeathAt!.Value:dd.MM HH:mm}" + ScheduleInput.Suffix(boss.Attribution, boss.Source, boss.Confidence));
-            foreach (var boss in confirmed.Spawns)
-                DeliverReminder($"{Tr.T("Наш регион · появление")} · {boss.Name} · {DateTimeOffset.Now:dd.MM HH:mm}" + ScheduleInput.Suffix(boss.Attribution, boss.Source, boss.Confidence));
-            // On a UTC day change the world events section is reset unless the user is browsing
-            // it, so browsing is not interrupted.
-            if (confirmed.UtcDayChanged && Settings.WorldEventsSection?.Browsing != true)
-                Settings.WorldEventsSection = new(false, null, 0, true, false, "en-US", null, null, null, false, null, null, null);
-            if (!ShowEuBossCalendar && confirmed.UtcDayChanged) BossFeedCatalog.ResetCalendar();
-            // Collected reminders are flushed once per tick, giving one toast and one sound per
-            // batch instead of one per reminder.
-            FlushReminders();
-            // An interaction notice is cleared twelve seconds after Report set it.
-            if (_noticeUntil <= DateTimeOffset.UtcNow) _interactionNotice = null;
-            Changed?.Invoke();
-        };
+        // The timer can still tick during shutdown; Tick is skipped once close begins.
+        _timer.Tick += (_, _) => { if (!_closing) Tick(); };
         _timer.Start();
         OpenControls();
         StartPerformance();

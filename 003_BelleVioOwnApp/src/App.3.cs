@@ -3,14 +3,6 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Threading;
 using BelleVio.Own.Cubes;
-using BelleVio.Own.Capture;
-using BelleVio.Own.Data;
-using BelleVio.Own.Filtering;
-using BelleVio.Own.Meter;
-using BelleVio.Own.Simulation;
-using BelleVio.Own.Ui;
-using BelleVio.Own.Update;
-using BelleVio.Own.Native.Memory;
 
 namespace BelleVio.Own.App;
 
@@ -153,7 +145,7 @@ public sealed partial class App : Application
     /// error, no connection, and finally search progress.
     /// </summary>
     public string CubeSearchStatus =>
-        Mode is DataMode.Live or DataMode.Earlier or DataMode.File or DataMode.Sample
+        Mode is DataMode.Replay or DataMode.History or DataMode.Pcap or DataMode.Demo
             ? Tr.T("Поиск кубов работает при подключении к игре. Сейчас открыт другой источник данных.")
             : _captureProblem is not null
             ? Tr.T("Подключение недоступно: ") + _captureProblem
@@ -196,7 +188,7 @@ public sealed partial class App : Application
         // A manual choice is pinned as "key:npcId:level". The automatic sync keeps it only while
         // that exact target and catalogue remain.
         _manualLootTarget = target is not null &&
-            Mode is DataMode.Capture or DataMode.Earlier or DataMode.File or DataMode.Sample
+            Mode is DataMode.Capture or DataMode.History or DataMode.Pcap or DataMode.Demo
             ? $"{target.Key}:{target.NpcId}:{target.Level}"
             : null;
         ReadLoot(npcId, level);
@@ -356,7 +348,7 @@ public sealed partial class App : Application
     private void SyncLoot(DateTimeOffset now)
     {
         InvalidateCaptureLoot();
-        if (Mode is not (DataMode.Capture or DataMode.Earlier or DataMode.File or DataMode.Sample) || Catalog is null || View.Target is not { } target)
+        if (Mode is not (DataMode.Capture or DataMode.History or DataMode.Pcap or DataMode.Demo) || Catalog is null || View.Target is not { } target)
         {
             ClearAutomaticLoot();
             return;

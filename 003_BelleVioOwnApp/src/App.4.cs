@@ -14,16 +14,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using System.Windows.Threading;
-using BelleVio.Own.Analytics;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using BelleVio.Own.Capture;
 using BelleVio.Own.Updates;
 using Microsoft.Win32;
-using BelleVio.Own.Content;
-using BelleVio.Own.Traffic;
-using BelleVio.Own.Recognition;
-using BelleVio.Own.Strings;
 
 namespace BelleVio.Own.App;
 
@@ -304,12 +298,12 @@ public sealed partial class App : Application
         var progress = new Progress<UpdateDownloadProgress>(value =>
         {
             if (_closing || !ReferenceEquals(_updateDownload, cancellation)) return;
-            if (value.Phase == UpdateDownloadPhase.Transfer)
+            if (value.Phase == UpdateDownloadPhase.Downloading)
                 SetUpdate("downloading", Tr.T("Загружаем ") + release.Version,
                     Tr.F("{0:0.0} / {1:0.0} МБ · можно продолжать играть", value.ReceivedBytes / 1048576.0,
                         value.TotalBytes / 1048576.0),
                     value.Percent);
-            else if (value.Phase == UpdateDownloadPhase.Verification)
+            else if (value.Phase == UpdateDownloadPhase.Verifying)
                 SetUpdate("verifying", Tr.T("Проверяем обновление"),
                     Tr.T("Проверяем целостность и формат установщика…"));
         });

@@ -158,14 +158,14 @@ public sealed partial class App : System.Windows.Application
             Changed?.Invoke();
         }
     }
-    public string CaptureHeadline => Mode is DataMode.Offline or DataMode.Demo
+    public string CaptureHeadline => Mode is DataMode.History or DataMode.Demo
         or DataMode.Pcap or DataMode.Replay ? ModeLabel
         : _captureProblem is not null ? Tr.T("Нужно проверить подключение")
         : IsCapturing ? CaptureFeedback.Read(_transport, DateTimeOffset.UtcNow - _captureStarted,
             DateTimeOffset.UtcNow - _lastPacketAt).Headline
         : _waitingForGame ? Tr.T("Ожидание AION 2")
         : Tr.T("Измерение остановлено");
-    public string CaptureDetail => Mode is DataMode.Offline or DataMode.Demo
+    public string CaptureDetail => Mode is DataMode.History or DataMode.Demo
         or DataMode.Pcap or DataMode.Replay ? Status
         : _captureProblem is not null ? _captureProblem
         : IsCapturing ? CaptureFeedback.Read(_transport,
@@ -177,8 +177,8 @@ public sealed partial class App : System.Windows.Application
     /// down.
     /// </summary>
     private bool CanAutoConnect => !_closing && AutoCaptureEnabled && !_autoCapturePaused
-        && !Busy && !IsCapturing && Mode is DataMode.Idle or DataMode.Combat;
-    public bool CaptureNeedsAttention => Mode is DataMode.Idle or DataMode.Combat
+        && !Busy && !IsCapturing && Mode is DataMode.Idle or DataMode.Capture;
+    public bool CaptureNeedsAttention => Mode is DataMode.Idle or DataMode.Capture
         && (_captureProblem is not null
             || (IsCapturing && CaptureFeedback.Read(_transport,
                 DateTimeOffset.UtcNow - _captureStarted, DateTimeOffset.UtcNow - _lastPacketAt).NeedsAction));

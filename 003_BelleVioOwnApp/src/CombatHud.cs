@@ -31,7 +31,6 @@ using NativeLayout = System.Runtime.InteropServices.LayoutKind;
 using NativeMarshalAs = System.Runtime.InteropServices.MarshalAsAttribute;
 using NativeStructLayout = System.Runtime.InteropServices.StructLayoutAttribute;
 using NativeUnmanagedType = System.Runtime.InteropServices.UnmanagedType;
-using Own.Core;
 using SkiaSharp;
 using Shapes = System.Windows.Shapes;
 using UserControl = System.Windows.Controls.UserControl;
@@ -112,12 +111,4 @@ public sealed class SatelliteWidget : HudWindow
         Left = point.X;
         Top = point.Y;
     }
-}
-
-public sealed class WidgetState
-{
-    public bool Enabled { get; set; }
-    public double Width { get; set; }
-    public Dictionary<string, double[]> Placements { get; set; } = new();
-    public string Screen { get; set; } = "";
 }

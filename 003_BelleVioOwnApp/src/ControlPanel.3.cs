@@ -1,4 +1,3 @@
-using BelleVio.Own.Core;
 using Microsoft.Win32;
 using System;
 using System.IO;

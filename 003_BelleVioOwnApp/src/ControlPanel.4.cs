@@ -5,10 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using BelleVio.Own.Capture;
-using BelleVio.Own.DataCollection;
-using BelleVio.Own.Reporting;
-using BelleVio.Own.Replay;
 using BelleVio.Own.Updates;
 
 namespace BelleVio.Own.App;

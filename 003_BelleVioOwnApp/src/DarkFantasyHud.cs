@@ -103,15 +103,15 @@ internal static class DarkFantasyHud
     // Цвет класса несёт свою фольгу — остальные панели и карточки нейтральные.
     internal static Color RoleColor(CombatRole role) => role switch
     {
-        CombatRole.DamageDealer => Color.FromRgb(232, 72, 60),
-        CombatRole.Channeler => Color.FromRgb(245, 150, 45),
-        CombatRole.Support => Color.FromRgb(232, 222, 92),
-        CombatRole.Healer => Color.FromRgb(70, 200, 95),
-        CombatRole.Summoner => Color.FromRgb(60, 205, 225),
-        CombatRole.Archer => Color.FromRgb(65, 120, 240),
+        CombatRole.Gladiator => Color.FromRgb(232, 72, 60),
+        CombatRole.Sorcerer => Color.FromRgb(245, 150, 45),
+        CombatRole.Chanter => Color.FromRgb(232, 222, 92),
+        CombatRole.Cleric => Color.FromRgb(70, 200, 95),
+        CombatRole.Spiritmaster => Color.FromRgb(60, 205, 225),
+        CombatRole.Ranger => Color.FromRgb(65, 120, 240),
         CombatRole.Assassin => Color.FromRgb(150, 90, 235),
-        CombatRole.Executor => Color.FromRgb(235, 85, 185),
-        CombatRole.Target => Color.FromRgb(170, 115, 70),
+        CombatRole.Templar => Color.FromRgb(235, 85, 185),
+        CombatRole.Brawler => Color.FromRgb(170, 115, 70),
         _ => Color.FromRgb(111, 132, 145)
     };
 

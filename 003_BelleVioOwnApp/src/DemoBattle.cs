@@ -21,8 +21,8 @@ public sealed class DemoBattle
         _start = start;
         CombatRole[] roles =
         [
-            CombatRole.DamageDealer, CombatRole.Summoner, CombatRole.Assassin,
-            CombatRole.Healer, CombatRole.Channeler, CombatRole.Support
+            CombatRole.Gladiator, CombatRole.Spiritmaster, CombatRole.Assassin,
+            CombatRole.Cleric, CombatRole.Sorcerer, CombatRole.Chanter
         ];
         string[] names = ["Астер", "Нэри", "Тень", "Арден", "Ритм", "Вы"];
         for (int i = 0; i < names.Length; i++)
@@ -59,7 +59,7 @@ public sealed class DemoBattle
             _hits++;
         }
         // End runs on every call once all steps have been played, not only on the first such call.
-        if (_hits == Ticks) Engine.End(EncounterEndReason.Changed);
+        if (_hits == Ticks) Engine.End(EncounterEndReason.Stopped);
         return Engine.Read(now, false);
     }
 }

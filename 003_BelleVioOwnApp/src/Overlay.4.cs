@@ -12,9 +12,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using System.Windows.Input;
-using BelleVio.Own.Game;
-using BelleVio.Own.Native;
-using BelleVio.Own.Settings;
 using SkiaSharp;
 using System.Text.Json;
 
@@ -276,7 +273,7 @@ public sealed partial class Overlay : HudWindow
         }
     }
 
-    private static class Native
+    internal static class Native
     {
         [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW")] private static extern nint Get64(nint window, int index);
         [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "GetWindowLongW")] private static extern int Get32(nint window, int index);

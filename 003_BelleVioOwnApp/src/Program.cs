@@ -6,14 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using BelleVio.Own.App.Strings;
 using BelleVio.Own.App;
-using BelleVio.Own.Application.Abstractions;
-using BelleVio.Own.Application.Composite;
-using BelleVio.Own.Combat;
-using BelleVio.Own.External;
-using BelleVio.Domain.Combat;
-using BelleVio.Domain.Packets;
 
 namespace BelleVio.Own.App;
 
@@ -305,7 +298,7 @@ public sealed partial class Overlay : HudWindow
                 }
                 else _app.ShowOverlay();
                 break;
-            case HotkeyAction.Metric: _app.SetMetric(_app.Metric == MeterMetric.Damage ? MeterMetric.Healing : MeterMetric.Damage); break;
+            case HotkeyAction.Metric: _app.SetMetric(_app.Metric == MeterMetric.Dps ? MeterMetric.Hps : MeterMetric.Dps); break;
             case HotkeyAction.Layout:
                 CycleLayout();
                 break;
@@ -335,7 +328,7 @@ public sealed partial class Overlay : HudWindow
     private string HotkeyHelp => HotkeyText.Help(_app.HotkeyMap);
     private string Key(HotkeyAction action) => _app.HotkeyMap[action];
     private bool Browsing => _historyIndex >= 0 && _history is not null && _historyIndex < _history.Count;
-    private bool IsArchive => Browsing || _app.Mode is DataMode.Archive or DataMode.Replay;
+    private bool IsArchive => Browsing || _app.Mode is DataMode.History or DataMode.Replay;
     private void AddCubeBanner()
     {
         _cubeBannerText = DarkFantasyHud.Text("", 12, DarkFantasyHud.Gold);

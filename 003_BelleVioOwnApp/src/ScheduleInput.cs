@@ -32,7 +32,6 @@ using NativeLayout = System.Runtime.InteropServices.LayoutKind;
 using NativeMarshalAs = System.Runtime.InteropServices.MarshalAsAttribute;
 using NativeStructLayout = System.Runtime.InteropServices.StructLayoutAttribute;
 using NativeUnmanagedType = System.Runtime.InteropServices.UnmanagedType;
-using Own.Core;
 using Shapes = System.Windows.Shapes;
 using UserControl = System.Windows.Controls.UserControl;
 using WindowsApplication = System.Windows.Application;

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.IO;
 using System.Text.Json;
-using System.Windows;
 
 namespace BelleVio.Own.App;
 

@@ -126,7 +126,7 @@ internal static class Ui
         {
             CombatRole.Gladiator => Tr.T("Гладиатор"), CombatRole.Templar => Tr.T("Страж"), CombatRole.Assassin => Tr.T("Убийца"),
             CombatRole.Ranger => Tr.T("Стрелок"), CombatRole.Sorcerer => Tr.T("Волшебник"), CombatRole.Spiritmaster => Tr.T("Заклинатель"),
-            CombatRole.Cleric => Tr.T("Целитель"), CombatRole.Chanter => Tr.T("Чародей"), CombatRole.Gunslinger => Tr.T("Боец"),
+            CombatRole.Cleric => Tr.T("Целитель"), CombatRole.Chanter => Tr.T("Чародей"), CombatRole.Brawler => Tr.T("Боец"),
             _ => Tr.T("Класс неизвестен")
         };
 

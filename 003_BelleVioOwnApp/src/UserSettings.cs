@@ -24,9 +24,9 @@ public sealed class UserSettings
     public bool AutoStartCapture { get; set; } = true;
     public bool NcProfiles { get; set; } = true;
     public bool BossCommentary { get; set; } = true;
-    public CommentaryTone CommentaryTone { get; set; } = CommentaryTone.Balanced;
+    public CommentaryTone CommentaryTone { get; set; } = CommentaryTone.Banter;
     public bool CommentarySound { get; set; } = true;
-    public CommentaryFrequency CommentaryFrequency { get; set; } = CommentaryFrequency.Notable;
+    public CommentaryFrequency CommentaryFrequency { get; set; } = CommentaryFrequency.Normal;
     public bool CommentaryPauseReactions { get; set; } = true;
     public bool CommentaryLiveComparison { get; set; } = true;
     public string[] RecentCommentaryIds { get; set; } = [];
@@ -98,3 +98,11 @@ public sealed class UserSettings
 /// entry counts minutes from UTC midnight; for example, 90 is 01:30 UTC.
 /// </summary>
 public sealed record ReminderPreference(bool Enabled, int LeadMinutes, int[] UtcMinutesOfDay = null);
+
+public sealed class WidgetState
+{
+    public bool Enabled { get; set; }
+    public double Width { get; set; }
+    public Dictionary<string, double[]> Placements { get; set; } = new();
+    public string Screen { get; set; } = "";
+}

@@ -3,17 +3,13 @@ using BelleVio.Own.Network;
 
 namespace BelleVio.Tests;
 
-public class ArchiveTests : IDisposable
+public class ArchiveTests : TempFolder
 {
-    readonly string _folder = Directory.CreateTempSubdirectory("bellevio-").FullName;
-
-    public void Dispose() => Directory.Delete(_folder, true);
-
     [Fact]
     public void SavedFightReadsBackAndATamperedRateIsRejected()
     {
-        var view = CombatPcap.Read(Wire.Pcap(Path.Combine(_folder, "fight.pcap"), Wire.Fight())).Combat;
-        var archive = Path.Combine(_folder, "archive");
+        var view = CombatPcap.Read(Wire.Pcap(Path.Combine(Folder, "fight.pcap"), Wire.Fight())).Combat;
+        var archive = Path.Combine(Folder, "archive");
 
         CombatArchive.Save(archive, view);
 

@@ -4,12 +4,9 @@ using BelleVio.Own.Network;
 
 namespace BelleVio.Tests;
 
-public class CaptureTests : IDisposable
+public class CaptureTests : TempFolder
 {
-    readonly string _folder = Directory.CreateTempSubdirectory("bellevio-").FullName;
     static readonly FlowKey Flow = new(new Peer(IPAddress.Loopback, 13328), new Peer(IPAddress.Loopback, 50000));
-
-    public void Dispose() => Directory.Delete(_folder, true);
 
     static TcpDelivery Delivery(double at, byte[] bytes, bool first = false) =>
         new(1, Flow, 0, Wire.Start.AddSeconds(at), first, bytes, first);
@@ -19,7 +16,7 @@ public class CaptureTests : IDisposable
     [InlineData(101)]
     public void PcapDecodesTheFinishedFightWithItsParticipantsCriticalHitAndHeal(int link)
     {
-        var capture = CombatPcap.Read(Wire.Pcap(Path.Combine(_folder, "fight.pcap"), Wire.Fight(), link));
+        var capture = CombatPcap.Read(Wire.Pcap(Path.Combine(Folder, "fight.pcap"), Wire.Fight(), link));
 
         var fight = Assert.Single(capture.Fights!);
         Assert.Equal(EncounterEndReason.TargetsDefeated, fight.Encounter!.EndReason);

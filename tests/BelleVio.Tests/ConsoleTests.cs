@@ -2,14 +2,11 @@ using System.Diagnostics;
 
 namespace BelleVio.Tests;
 
-public class ConsoleTests : IDisposable
+public class ConsoleTests : TempFolder
 {
-    readonly string _folder = Directory.CreateTempSubdirectory("bellevio-").FullName;
     readonly string _pcap;
 
-    public ConsoleTests() => _pcap = Wire.Pcap(Path.Combine(_folder, "fight.pcap"), Wire.Fight());
-
-    public void Dispose() => Directory.Delete(_folder, true);
+    public ConsoleTests() => _pcap = Wire.Pcap(Path.Combine(Folder, "fight.pcap"), Wire.Fight());
 
     static (int Code, string Output, string Errors) Run(params string[] args)
     {
@@ -59,7 +56,7 @@ public class ConsoleTests : IDisposable
     public void StreamsAndExportWorkOnTransportAlone()
     {
         Assert.Contains("\"DeliveredBytes\": 156,", Run("streams", _pcap).Output);
-        var folder = Path.Combine(_folder, "export");
+        var folder = Path.Combine(Folder, "export");
         Assert.Equal(0, Run("export", _pcap, folder).Code);
         Assert.Equal(["000001.bin", "chunks.jsonl", "report.json"], Directory.GetFiles(folder).Select(Path.GetFileName).Order());
     }
@@ -68,7 +65,7 @@ public class ConsoleTests : IDisposable
     public void LiveMissingFilesAndWrongArgumentsFailWithAPlainMessage()
     {
         if (!OperatingSystem.IsWindows()) Assert.Equal((1, "Захват игры доступен на Windows."), Trim(Run("live")));
-        Assert.Equal(1, Run("decode", Path.Combine(_folder, "missing.pcap")).Code);
+        Assert.Equal(1, Run("decode", Path.Combine(Folder, "missing.pcap")).Code);
         Assert.StartsWith("Использование:", Run("decode").Errors);
         Assert.Equal(2, Run("trace", _pcap, "Alice").Code);
 
