@@ -19,10 +19,10 @@ public sealed partial class ControlPanel : Window
         // Show/hide goes through TrySave, but lock/unlock calls SaveSettings directly.
         _show.Checked += (_, _) => { _app.Overlay.Visibility = Visibility.Visible; TrySave(); };
         _show.Unchecked += (_, _) => { _app.Overlay.Visibility = Visibility.Hidden; TrySave(); };
-        _lock.Checked += (_, _) => { _app.Overlay.Locked = true; _app.SaveSettings(); };
-        _lock.Unchecked += (_, _) => { _app.Overlay.Locked = false; _app.SaveSettings(); };
-        overlayBox.Children.Add(Flow(Button(Tr.T("DPS · урон"), () => _app.Overlay.StateForButton(OverlayState.Damage)),
-            Button(Tr.T("HPS · лечение"), () => _app.Overlay.StateForButton(OverlayState.Healing))));
+        _lock.Checked += (_, _) => { _app.SetLocked(true); _app.SaveSettings(); };
+        _lock.Unchecked += (_, _) => { _app.SetLocked(false); _app.SaveSettings(); };
+        overlayBox.Children.Add(Flow(Button(Tr.T("DPS · урон"), () => _app.SetMetric(MeterMetric.Dps)),
+            Button(Tr.T("HPS · лечение"), () => _app.SetMetric(MeterMetric.Hps))));
         overlayBox.Children.Add(Wrap(Tr.T(
             "Перетащите оверлей за заголовок — у края экрана он прилипнет; размер меняйте за любой край. " +
             "Положение запоминается для каждого монитора. Ваша строка выделена золотым и закрепляется внизу, если ушла за прокрутку."), 12));
@@ -58,11 +58,11 @@ public sealed partial class ControlPanel : Window
         PartBox(Tr.T("Скрывать отдельные таймеры во время боя"), _app.Settings.HideTimersInCombat,
             on => { _app.Settings.HideTimersInCombat = on; _app.SaveSettings(); _app.Refresh(); });
         PartBox(Tr.T("Служебные кнопки оверлея — только при наведении курсора"), _app.Settings.HoverControls,
-            on => { _app.Settings.HoverControls = on; _app.SaveSettings(); _app.Refresh(); _app.Overlay.UpdateGrip(); });
+            on => { _app.Settings.HoverControls = on; _app.SaveSettings(); _app.Refresh(); _app.Overlay.UpdateChrome(); });
         PartBox(Tr.T("Приглушать оверлей вне боя"), _app.Settings.FadeOutOfCombat, on =>
-        { _app.Settings.FadeOutOfCombat = on; _app.SaveSettings(); _app.Overlay.FadeOnly(); });
+        { _app.Settings.FadeOutOfCombat = on; _app.SaveSettings(); _app.Overlay.UpdateFade(); });
         PartBox(Tr.T("Компактные строки участников"), _app.Settings.CompactRows, on =>
-        { _app.Settings.CompactRows = on; _app.Overlay.CompactOnly(); });
+        { _app.Settings.CompactRows = on; _app.SaveSettings(); _app.Refresh(); });
         appear.Children.Add(Section(Tr.T("Части оверлея и расстановка"), parts));
 
         var style = new StackPanel();
@@ -112,7 +112,7 @@ public sealed partial class ControlPanel : Window
             _app.Settings.OverlayScale = scale.Value;
             scaleLabel.Text = scale.Value.ToString("0%");
             _app.SaveSettings();
-            _app.Overlay.ApplyScale();
+            _app.Overlay.SetLook(_app.Settings.BackgroundAlpha, _app.Settings.OverlayScale);
         };
         style.Children.Add(Ui.Text(Tr.T("Масштаб оверлея"), 13));
         style.Children.Add(scale);
@@ -206,7 +206,7 @@ public sealed partial class ControlPanel : Window
             _app.Settings.BackgroundAlpha = alpha.Value;
             alphaLabel.Text = alpha.Value.ToString("0.00");
             _app.SaveSettings();
-            _app.Overlay.ApplyGlass();
+            _app.Overlay.SetLook(_app.Settings.BackgroundAlpha, _app.Settings.OverlayScale);
         };
         glassBox.Children.Add(alpha);
         glassBox.Children.Add(alphaLabel);

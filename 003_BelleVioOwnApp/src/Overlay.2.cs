@@ -89,7 +89,7 @@ public sealed partial class Overlay : HudWindow
             foreach(var variant in variants){
                 var text=variant.Monster.Name+Tr.T(" · ур. ")+variant.Monster.Level+Tr.T(" · справочник");
                 if(variant.Profile is{} exact){
-                    var open=DarkFantasyHud.Button(text+" →",()=>_app.LoadLoot(exact.Monster.Id,exact.Monster.Level));open.FontSize=12;open.MinHeight=24;open.Padding=new(0);open.Background=Brushes.Transparent;open.BorderThickness=new(0);open.HorizontalAlignment=HorizontalAlignment.Left;open.ToolTip=Tr.T("Оставить этот профиль в превью. Игровой уровень не меняется.\nNPC ID ")+exact.Monster.Id+"\n"+exact.Source+"\n"+exact.Caveat;_sink.Children.Add(open);NoDrops(exact);
+                    var open=DarkFantasyHud.Button(text+" →",()=>_app.LoadLoot(exact.Monster.Id,exact.Monster.Level));open.FontSize=12;open.MinHeight=24;open.Padding=new(0);open.Background=Brushes.Transparent;open.BorderThickness=new(0);open.HorizontalAlignment=HorizontalAlignment.Left;open.ToolTip=Tr.T("Оставить этот профиль в превью. Игровой уровень не меняется.\nNPC ID ")+exact.Monster.Id+"\n"+exact.Source+"\n"+exact.Caveat;_sink.Children.Add(open);AddLootSummary(exact);
                 }else{
                     _sink.Children.Add(DarkFantasyHud.Text(text,12,DarkFantasyHud.Muted));
                     var unavailable=DarkFantasyHud.Text(Tr.T("Профиль недоступен"),11,DarkFantasyHud.Gold);unavailable.ToolTip=variant.Notice;_sink.Children.Add(unavailable);
@@ -111,7 +111,7 @@ public sealed partial class Overlay : HudWindow
         }
         var title=DarkFantasyHud.Text(Tr.T("Возможная добыча · ")+profile.Monster.Name+Tr.T(" · ур. ")+profile.Monster.Level,12,DarkFantasyHud.Gold);title.ToolTip="NPC ID "+profile.Monster.Id+"\n"+profile.Source+"\n"+profile.Caveat;_sink.Children.Add(title);
         _sink.Children.Add(DarkFantasyHud.Text(Tr.T("Справочник NPC · не полученные предметы"),11,DarkFantasyHud.Muted));
-        NoDrops(profile);
+        AddLootSummary(profile);
     }
     public static string Chance(LootDrop item)=>ChanceText.Format(item.MinimumPercent,item.MaximumPercent);
     void AddTimers(bool framed=true)
@@ -193,7 +193,7 @@ public sealed partial class Overlay : HudWindow
                 // seconds left shows a compact 90-second value. A fresh exact report shows the due
                 // time. A stale report keeps only the old observation time, with no countdown.
                 string caption(DateTimeOffset timestamp)=>fresh
-                    ? boss.Estimated ? Tr.T("Ожид. появление · ")+DarkFantasyHud.Compact((due-timestamp).TotalSeconds,true) : Tr.T("След. отметка · ")+due.ToLocalTime().ToString("dd.MM HH:mm")
+                    ? boss.Estimated ? Tr.T("Ожид. появление · ")+Ui.Duration(due-timestamp) : Tr.T("След. отметка · ")+due.ToLocalTime().ToString("dd.MM HH:mm")
                     : (boss.Estimated ? Tr.T("Старый прогноз · ") : Tr.T("Старая отметка · ")+observed?.ToLocalTime().ToString("dd.MM HH:mm"));
                 // The caption is shown once for now, then passed to TimerRow for later updates.
                 // The remaining time is measured against serverNow, not the local clock, so the
@@ -205,7 +205,7 @@ public sealed partial class Overlay : HudWindow
                 // The text is rebuilt from scratch on every call, so clearing the inlines first
                 // keeps repeated refreshes from stacking. Added to _timerDetails so the
                 // elapsed-since-report text keeps advancing without rebuilding the panel.
-                void refresh(DateTimeOffset timestamp){report.Inlines.Clear();report.Inlines.Add(new Run(boss.Name+Tr.T(" · ")){Foreground=DarkFantasyHud.Text1});report.Inlines.Add(new Run(state+(observed==null?"":Tr.T(" · ")+Ui.Elapsed(timestamp,observed.Value))){Foreground=DarkFantasyHud.Muted});}
+                void refresh(DateTimeOffset timestamp){report.Inlines.Clear();report.Inlines.Add(new Run(boss.Name+Tr.T(" · ")){Foreground=DarkFantasyHud.Ink});report.Inlines.Add(new Run(state+(observed==null?"":Tr.T(" · ")+Ui.Duration(timestamp-observed.Value)+Tr.T(" назад"))){Foreground=DarkFantasyHud.Muted});}
                 refresh(now);_timerDetails.Add(refresh);panel.Children.Add(report);
             }
         }

@@ -252,7 +252,7 @@ public sealed partial class Overlay : HudWindow
                 : new System.Windows.Controls.Image { Source = picture, Width = 20, Height = 20 };
             icon.ToolTip = picture is null ? Tr.T("Иконка предмета недоступна") : drop.Name;
             row.Children.Add(icon);
-            AddCell(row, drop.Name, 1, 13, RarityInk(RowSelection.Rarity(drop.Rarity).Foreground), false);
+            AddCell(row, drop.Name, 1, 13, RarityInk(RowSelection.Rarity(drop.Rarity).Order), false);
             AddCell(row, Chance(drop), 2, 11, DarkFantasyHud.Muted, true);
             row.ToolTip = drop.Name + " · " + RowSelection.Rarity(drop.Rarity).Label + "\n" + profile.Source + "\n" + profile.Caveat;
             _sink!.Children.Add(row);

@@ -19,10 +19,10 @@ public sealed partial class Overlay : HudWindow
     private readonly ScrollViewer _scroll;
     private readonly StackPanel _content = new();
     private readonly Dictionary<ulong, BarMotion> _barMotions = [];
-    private readonly List<(Border Host, Grid Fill, BarMotion Motion)>
+    private readonly List<(Grid Host, Border Bar, BarMotion Motion)>
         _barBindings = [];
     private readonly Dictionary<ulong, BarMotion> _rowMotions = [];
-    private readonly List<(TranslateTransform Offset, int Row, BarMotion Motion)>
+    private readonly List<(TranslateTransform Translate, int TargetIndex, BarMotion Motion)>
         _rowBindings = [];
     private readonly Dictionary<ulong, ParticipantBinding> _participants = [];
     private RowIdentity[] _rowIdentity = [];
@@ -50,7 +50,7 @@ public sealed partial class Overlay : HudWindow
     private DateTimeOffset? _fightStart;
     private int _historyIndex = -1;
     private IReadOnlyList<CombatView> _history;
-    private (ColumnKind Kind, string Label, double Width, string Format)[]
+    private (ColumnKind Kind, string Title, double Width, string Tooltip)[]
         _columns = [];
     private Window _details;
     private readonly List<Button> _chrome = [];
@@ -202,13 +202,13 @@ public sealed partial class Overlay : HudWindow
         UpdateChrome();
         UpdateFade();
     }
-    private void UpdateChrome()
+    public void UpdateChrome()
     {
         bool show = !_app.Settings.HoverControls || Hovered || Arranging;
         foreach (Button button in _chrome)
             button.Opacity = show ? 1 : 0;
     }
-    private void UpdateFade()
+    public void UpdateFade()
     {
         // Fading needs every condition at once; a cube banner keeps full opacity so its text stays
         // readable.

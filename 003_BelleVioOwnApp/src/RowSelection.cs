@@ -1,49 +1,4 @@
-using System;
-using System.Buffers.Binary;
-using System.Collections;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
-using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.IO.Compression;
-using System.IO.Packaging;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Text.Json;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Input;
-using System.Windows.Interop;
-using System.Windows.Markup;
-using System.Windows.Media;
-using System.Windows.Media.Effects;
-using System.Windows.Threading;
-using Drawing = System.Drawing;
-using InputMouse = System.Windows.Input.Mouse;
-using Media = System.Windows.Media;
-using NativeCallingConvention = System.Runtime.InteropServices.CallingConvention;
-using NativeCharSet = System.Runtime.InteropServices.CharSet;
-using NativeDllImport = System.Runtime.InteropServices.DllImportAttribute;
-using NativeFieldOffset = System.Runtime.InteropServices.FieldOffsetAttribute;
-using NativeLayout = System.Runtime.InteropServices.LayoutKind;
-using NativeMarshalAs = System.Runtime.InteropServices.MarshalAsAttribute;
-using NativeStructLayout = System.Runtime.InteropServices.StructLayoutAttribute;
-using NativeUnmanagedType = System.Runtime.InteropServices.UnmanagedType;
-using SkiaSharp;
-using Shapes = System.Windows.Shapes;
-using UserControl = System.Windows.Controls.UserControl;
-using WindowsApplication = System.Windows.Application;
-using DrawingBitmap = System.Drawing.Bitmap;
-using DrawingGraphics = System.Drawing.Graphics;
-using DrawingIcon = System.Drawing.Icon;
-using DrawingIconExtractor = System.Drawing.Icon;
-using DrawingRectangle = System.Drawing.Rectangle;
-using DrawingSmoothing = System.Drawing.Drawing2D.SmoothingMode;
 
 namespace BelleVio.Own.App;
 
@@ -162,7 +117,7 @@ public static class RowSelection
     /// Unknown non-blank grades are shown trimmed with order 0, the same order as a missing grade,
     /// which shows a dash.
     /// </summary>
-    public static ValueTuple<string, int> Rarity(string? grade) => grade?.Trim().ToLowerInvariant() switch
+    public static (string Label, int Order) Rarity(string? grade) => grade?.Trim().ToLowerInvariant() switch
     {
         "common" => (Tr.T("Обычный"), 1),
         "rare" => (Tr.T("Редкий"), 2),
