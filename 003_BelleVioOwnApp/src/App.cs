@@ -578,6 +578,17 @@ public sealed partial class App : System.Windows.Application
         Changed?.Invoke();
     }
 
+    public void ToggleTargetWidget(bool on) => ToggleWidget(TargetWidget, on);
+    public void ToggleTimersWidget(bool on) => ToggleWidget(TimersWidget, on);
+    public void ToggleHealingWidget(bool on) => ToggleWidget(HealingWidget, on);
+    public void ToggleLootWidget(bool on) => ToggleWidget(LootWidget, on);
+
+    private void ToggleWidget(SatelliteWidget? widget, bool on)
+    {
+        widget?.SetEnabled(on);
+        Refresh();
+    }
+
     public void SaveProfile(string name)
     {
         // This saves the current overlay size along with the column, scale and layout settings. An

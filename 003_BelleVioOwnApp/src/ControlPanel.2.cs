@@ -19,8 +19,8 @@ public sealed partial class ControlPanel : Window
         // Show/hide goes through TrySave, but lock/unlock calls SaveSettings directly.
         _show.Checked += (_, _) => { _app.Overlay.Visibility = Visibility.Visible; TrySave(); };
         _show.Unchecked += (_, _) => { _app.Overlay.Visibility = Visibility.Hidden; TrySave(); };
-        _lock.Checked += (_, _) => { _app.SetLocked(true); _app.SaveSettings(); };
-        _lock.Unchecked += (_, _) => { _app.SetLocked(false); _app.SaveSettings(); };
+        _lock.Checked += (_, _) => { if (!_sync) { _app.SetLocked(true); _app.SaveSettings(); } };
+        _lock.Unchecked += (_, _) => { if (!_sync) { _app.SetLocked(false); _app.SaveSettings(); } };
         overlayBox.Children.Add(Flow(Button(Tr.T("DPS · урон"), () => _app.SetMetric(MeterMetric.Dps)),
             Button(Tr.T("HPS · лечение"), () => _app.SetMetric(MeterMetric.Hps))));
         overlayBox.Children.Add(Wrap(Tr.T(
@@ -37,10 +37,10 @@ public sealed partial class ControlPanel : Window
         // after hotkeys change.
         arrange.ToolTip = _app.HotkeyMap[HotkeyAction.Arrange];
         parts.Children.Add(Flow(arrange,
-            Button(Tr.T("Справа столбцом"), () => _app.ArrangeParts("right")),
-            Button(Tr.T("Снизу по центру"), () => _app.ArrangeParts("bottom")),
-            Button(Tr.T("Компактно в углу"), () => _app.ArrangeParts("corner")),
-            Button(Tr.T("Раздельно"), () => _app.ArrangeParts("all"))));
+            Button(Tr.T("Справа столбцом"), () => _app.ApplyPreset(LayoutPreset.RightColumn)),
+            Button(Tr.T("Снизу по центру"), () => _app.ApplyPreset(LayoutPreset.BottomCenter)),
+            Button(Tr.T("Компактно в углу"), () => _app.ApplyPreset(LayoutPreset.CompactCorner)),
+            Button(Tr.T("Раздельно"), () => _app.ApplyPreset(LayoutPreset.Separate))));
         parts.Children.Add(Wrap(Tr.T(
             "«Раздельно» включает все отдельные окна — урон, лечение, цель, добыча, таймеры — и расставляет их. " +
             "Вернуть всё в одно окно: снимите флажки ниже."), 12));
@@ -144,8 +144,8 @@ public sealed partial class ControlPanel : Window
         focus.IsChecked = _app.FocusTarget;
         // Turning on target focus also stops a running replay, because the focus view is for the
         // live fight. Turning it off leaves replay state alone.
-        focus.Checked += (_, _) => { _app.SetFocus(true); if (_app.ReplayRunning) _app.StopReplay(); };
-        focus.Unchecked += (_, _) => _app.SetFocus(false);
+        focus.Checked += (_, _) => { _app.FocusTarget = true; if (_app.CanControlReplay && !_app.ReplayPaused) _app.ToggleReplayPause(); };
+        focus.Unchecked += (_, _) => _app.FocusTarget = false;
         style.Children.Add(focus);
         style.Children.Add(Wrap(Tr.T("Смерти считаются по игровому сообщению смерти; воскрешение того же игрока не разделяет бой."), 12));
         appear.Children.Add(Section(Tr.T("Режим, масштаб и колонки"), style));
@@ -232,6 +232,15 @@ public sealed partial class ControlPanel : Window
             "Объём распознанных событий лечения; эффективность и перелечение не определены. " +
             "Поддерживаются периодическое лечение и прямое самолечение.", 12));
         return appear;
+
+        void PartBox(string text, bool isChecked, Action<bool> changed)
+        {
+            var box = Check(text);
+            box.IsChecked = isChecked;
+            box.Checked += (_, _) => changed(true);
+            box.Unchecked += (_, _) => changed(false);
+            parts.Children.Add(box);
+        }
     }
 
     private UIElement ProfileEditor()
@@ -244,9 +253,9 @@ public sealed partial class ControlPanel : Window
         {
             var lines = RowSelection.Profiles.Select(name =>
             {
-                var profile = RowSelection.Profile(_app.Settings, name);
-                return RowSelection.ProfileTitle(name) + ": " +
-                    profile.Mode + ", " + profile.Scale.ToString("0.##") + "x";
+                var profile = _app.Settings.OverlayProfiles.GetValueOrDefault(name);
+                return RowSelection.ProfileTitle(name) + ": " + (profile is null ? Tr.T("не сохранён") :
+                    profile.Layout + ", " + profile.Scale.ToString("0.##") + "x");
             });
             // The summary is rebuilt from Settings after every save, apply or toggle, so it shows
             // the stored profiles and not what the widgets display.
@@ -259,7 +268,7 @@ public sealed partial class ControlPanel : Window
                     // Settings are saved before the profile is taken from them, so the snapshot
                     // and the stored settings match at the moment of capture.
                     _app.SaveSettings();
-                    RowSelection.SaveProfileFromSettings(_app.Settings, profileName);
+                    _app.SaveProfile(profileName);
                     _app.Report(RowSelection.ProfileTitle(profileName) + ": сохранен");
                     ShowProfiles();
                 }),
@@ -268,7 +277,7 @@ public sealed partial class ControlPanel : Window
                     // A profile is applied onto Settings, and only then is it saved and refreshed.
                     // The column checkboxes and scale slider on this page are built once and are
                     // not updated by this.
-                    RowSelection.ApplyProfile(_app.Settings, profileName);
+                    _app.ApplyProfile(profileName);
                     _app.SaveSettings(); _app.Refresh();
                     _app.Report(RowSelection.ProfileTitle(profileName) + ": применен");
                     ShowProfiles();
@@ -280,7 +289,7 @@ public sealed partial class ControlPanel : Window
             _app.Settings.AutoProfile = true;
             // Switching on runs an immediate check against the current live party size. Refresh
             // happens only when ApplyForPartySize reports that a profile was applied.
-            if (RowSelection.ApplyForPartySize(_app.Settings, _app.Truth.Live)) _app.Refresh();
+            _app.SwitchProfileFor(_app.View.Participants.Count);
             _app.SaveSettings(); _app.Report(Tr.T("Автопрофиль включен")); ShowProfiles();
         };
         auto.Unchecked += (_, _) => { _app.Settings.AutoProfile = false; _app.SaveSettings(); ShowProfiles(); };

@@ -262,7 +262,7 @@ public sealed partial class ControlPanel
             {
                 // Here the result of ApplyCalendar is not checked, and the baseline is reset
                 // afterwards in either case.
-                ReminderDrafts.ApplyCalendar(_app.Settings, rule.Key, () => _app.ConfigureReminder(rule, enabled.IsChecked == true, 5));
+                ReminderDrafts.ApplyCalendar(_app.Settings, rule.Key, () => _app.ConfigureReminderAlert(rule, enabled.IsChecked == true, 5));
                 editor.Initial = editor.Read();
             })));
             panel.Children.Add(new Border

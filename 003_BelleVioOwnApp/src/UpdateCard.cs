@@ -180,6 +180,26 @@ internal sealed partial class UpdateCard : Border
         _icon.BeginAnimation(OpacityProperty, new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(160)) { FillBehavior = FillBehavior.HoldEnd });
     }
 
+    /// <summary>
+    /// The rail shows while work runs: the download fills to its percent, checking, verifying and
+    /// installing run a segment back and forth; other phases hide it.
+    /// </summary>
+    void UpdateRail(bool animate)
+    {
+        bool busy = _phase is "checking" or "verifying" or "installing";
+        _rail.Visibility = busy || _phase == "downloading" ? Visibility.Visible : Visibility.Collapsed;
+        _fill.Background = _segment.Background = Ui.Accent;
+        _segment.Visibility = busy ? Visibility.Visible : Visibility.Collapsed;
+        _fill.Visibility = busy ? Visibility.Collapsed : Visibility.Visible;
+        double width = _track.ActualWidth * (_progress ?? 0) / 100d;
+        _fill.BeginAnimation(WidthProperty, animate && _animate && IsLoaded
+            ? new DoubleAnimation(width, TimeSpan.FromMilliseconds(240)) { FillBehavior = FillBehavior.HoldEnd } : null);
+        _fill.Width = width;
+        _segmentPosition.BeginAnimation(TranslateTransform.XProperty, busy && _animate && IsLoaded
+            ? new DoubleAnimation(-_segment.Width, _track.ActualWidth, TimeSpan.FromSeconds(1.4)) { RepeatBehavior = RepeatBehavior.Forever, AutoReverse = true }
+            : null);
+    }
+
     void StopAnimations()
     {
         _segmentPosition.BeginAnimation(TranslateTransform.XProperty, null);
