@@ -7,3 +7,6 @@ public sealed record Hit(DateTimeOffset Time, ulong Source, ulong Target, uint A
 /// <summary>One healing event; a source equal to its target is self-healing.</summary>
 public sealed record Heal(DateTimeOffset Time, ulong Source, ulong Target, uint Ability, long Amount,
     string? Identity = null, bool Periodic = false);
+
+/// <summary>Combat seen in one capture update: when, and how many hits and heals arrived since the previous one.</summary>
+public sealed record CombatEvent(DateTimeOffset At, long Hits, long Heals);

@@ -37,7 +37,7 @@ public sealed partial class App : Application
             .Distinct().Take(32))
         {
             var identity = NcKey(item.Key, item.Name);
-            if (identity is { } key && (!_ncProfiles.TryGetValue(key, out var cached) || cached.Expires <= now))
+            if (identity is { } key && (!_ncProfiles.TryGetValue(key, out var cached) || cached.ExpiresAt <= now))
             {
                 // Only one lookup starts per tick, and the next one is held back at least one
                 // second, so the profile site receives at most one request per second.
@@ -49,7 +49,7 @@ public sealed partial class App : Application
             }
         }
     }
-    async Task ReadNcProfileAsync((string Server, int Job, string Level) identity)
+    async Task ReadNcProfileAsync((string Region, int ServerId, string Name) identity)
     {
         // The generation is captured before the await; StopNcProfiles bumps it, so a reply that
         // arrives after profiles were switched off or restarted is discarded instead of cached.
@@ -63,7 +63,7 @@ public sealed partial class App : Application
             _ncHttp ??= new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler { AllowAutoRedirect = false });
             _ncClient ??= new NcCharacterClient(_ncHttp);
             var profile = await _ncClient.LookupAsync(
-                identity.Server, identity.Job, identity.Level, cancellation.Token);
+                identity.Region, identity.ServerId, identity.Name, cancellation.Token);
             // The identity is checked again after the await because the player may have left the
             // fight while the request was in flight; caching then would hold an entry nobody
             // shows.
@@ -101,11 +101,11 @@ public sealed partial class App : Application
     /// Keeps at most 256 identities. When a new key would push past that, the entry that expires
     /// first is evicted; updating an existing key never evicts anything.
     /// </summary>
-    void RememberNcProfile((string Server, int Job, string Level) identity, NcCharacterProfile? profile,
+    void RememberNcProfile((string Region, int ServerId, string Name) identity, NcCharacterProfile? profile,
         DateTimeOffset expires)
     {
         if (_ncProfiles.Count >= 256 && !_ncProfiles.ContainsKey(identity))
-            _ncProfiles.Remove(_ncProfiles.MinBy(pair => pair.Value.Expires).Key);
+            _ncProfiles.Remove(_ncProfiles.MinBy(pair => pair.Value.ExpiresAt).Key);
         _ncProfiles[identity] = (profile, expires);
     }
     /// <summary>
@@ -140,7 +140,7 @@ public sealed partial class App : Application
         finally { if (!_closing) { Busy = false; Changed?.Invoke(); } }
         // A fresh capture starts only after the old one has fully finished, so the two never write
         // at the same time. Busy is already cleared, and the new capture is not awaited.
-        if (!_closing) StartCaptureAsync(manual: true);
+        if (!_closing) _ = StartCaptureAsync(record: true);
     }
     public async Task StopRecordingAsync()
     {
@@ -568,7 +568,7 @@ public sealed partial class App : Application
             .Where(id => id > 0).ToHashSet();
     }
     public int CommentaryBossCount => CommentaryBossIds().Count;
-    void QueueCompletedNpcAttempt(FightSummary fight)
+    internal void QueueCompletedNpcAttempt(FightSummary fight)
     {
         if (!CanCommentaryCapture || !Overlay.IsVisible || fight.Started < _commentaryNotBefore
             || !CommentaryFresh(fight, CommentaryNow)) return;

@@ -181,7 +181,7 @@ public sealed partial class App : System.Windows.Application
     public bool CaptureNeedsAttention => Mode is DataMode.Idle or DataMode.Capture
         && (_captureProblem is not null
             || (IsCapturing && CaptureFeedback.Read(_transport,
-                DateTimeOffset.UtcNow - _captureStarted, DateTimeOffset.UtcNow - _lastPacketAt).NeedsAction));
+                DateTimeOffset.UtcNow - _captureStarted, DateTimeOffset.UtcNow - _lastPacketAt).Warning));
     public bool IsRecording => IsCapturing && _captureRecording;
     public bool CanMarkCapture => _study is not null && IsCapturing && !Busy;
     public bool CanControlReplay => !Busy && Mode == DataMode.Replay
@@ -327,7 +327,7 @@ public sealed partial class App : System.Windows.Application
             .ThenBy(boss => boss.ExpectedAt ?? DateTimeOffset.MaxValue)];
     }
 
-    private void OwnBossServerDetected(int id)
+    internal void OwnBossServerDetected(int id)
     {
         if (_ownBossServerId == id)
             return;
@@ -628,7 +628,7 @@ public sealed partial class App : System.Windows.Application
     private bool _captureLootLoading;
 
     private readonly Dictionary<ulong, KnownActor> _ncActors = [];
-    private readonly Dictionary<(string Name, int Level, string Class), (NcCharacterProfile Profile, DateTimeOffset ExpiresAt)> _ncProfiles = [];
+    private readonly Dictionary<(string Region, int ServerId, string Name), (NcCharacterProfile? Profile, DateTimeOffset ExpiresAt)> _ncProfiles = [];
     private HttpClient? _ncHttp;
     private NcCharacterClient? _ncClient;
     private CancellationTokenSource? _ncRequest;

@@ -151,10 +151,10 @@ public sealed partial class App : Application
                 ApplyCubeOwner(update.View, update.Metrics);
                 _snapshot = update.View; last = update.View;
                 _lastPacketAt = update.ObservedAt;
-                Latency = update.Metrics.LatencyMedianMs;
+                Latency = update.Metrics.Latency;
                 if (update.Archive is { } archive)
                 {
-                    if (historyWriter.Enqueue(archive.Id, archive.Fight))
+                    if (historyWriter.Enqueue(archive.Fight))
                         Status += "\n" + Tr.T("Сохранение боя в историю…");
                     else
                         Status += "\n" + Tr.T("Бой просмотра закрыт; сохранение истории не прервано.");
@@ -194,33 +194,34 @@ public sealed partial class App : Application
         }
         finally
         {
-            if (Dispatcher.CheckAccess()) Complete();
-            else await Dispatcher.InvokeAsync(Complete);
+            if (Dispatcher.CheckAccess()) await Complete();
+            else await await Dispatcher.InvokeAsync(Complete);
             cancellation.Dispose();
             finished.TrySetResult(_captureProblem == null);
             if (_captureFinished == finished) _captureFinished = null;
             Changed?.Invoke();
         }
 
-        void Complete()
+        async Task Complete()
         {
             string path;
             try
             {
-                archiveState = historyWriter.Complete();
+                archiveState = await historyWriter.CompleteAsync();
                 path = SettingsStore.HistoryPath;
             }
             catch (Exception error)
             {
                 archiveState = new ArchiveWriterState(archiveState?.Saved ?? 0, archiveState?.Unsaved ?? [],
-                    archiveState?.Unretained ?? 0, error.Message, error.Message, archiveState?.Recovery ?? []);
+                    archiveState?.Unretained ?? 0, Failure: error.Message, LastEncounter: null, Pending: 0,
+                    RecoveryFailure: error.Message, Recovery: archiveState?.Recovery ?? []);
                 _captureRecoveryFailure = error.Message;
                 path = SettingsStore.HistoryPath;
             }
             if (archiveState.Saved > 0L)
             {
                 CaptureHistoryNotice = Tr.T("История боя: ") + path + ".";
-                if (archiveState.Saved > 75) CaptureHistoryNotice += Tr.F(" Сохранены последние {0}; удалены старшие бои.", CombatArchive.RetainLimit);
+                if (archiveState.Saved > 75) CaptureHistoryNotice += Tr.F(" Сохранены последние {0}; удалены старшие бои.", 75);
                 if (archiveState.Unretained > 0) CaptureHistoryNotice += Tr.F(" Не удержано снимков: {0}.", archiveState.Unretained);
             }
             else CaptureHistoryNotice = archiveState.Failure ?? Tr.T("Бои для сохранения не подтверждены декодером.");
@@ -410,7 +411,7 @@ public sealed partial class App : Application
         Task<(int, string?)>? work = null;
         try
         {
-            work = Task.Run<(int, string?)>(() => { int saved = 0; string? failure = null; foreach (var item in Enumerable.Reverse(fights)) { try { if (CombatArchive.Save(directory, item, Armory, Loot) is null) failure = Tr.T("Бой без игрового содержимого не сохранён."); else saved++; } catch (Exception error) when (IsArchiveFailure(error)) { failure = error.Message; } } return (saved, failure); });
+            work = Task.Run<(int, string?)>(() => { int saved = 0; string? failure = null; foreach (var item in Enumerable.Reverse(fights)) { try { if (item.Started is null) failure = Tr.T("Бой без игрового содержимого не сохранён."); else { CombatArchive.Save(directory, item); saved++; } } catch (Exception error) when (IsArchiveFailure(error)) { failure = error.Message; } } return (saved, failure); });
             _historySaveWork = work;
             var result = await work;
             if (mode == DataMode.Pcap) _pcapSavedCount += result.Item1; // повтор сохранит только хвост, а не дублирует бои
@@ -483,7 +484,7 @@ public sealed partial class App : Application
         var failures = new List<string>();
         try
         {
-            var result = CombatArchive.ReadAll(SettingsStore.HistoryPath, failures.Add);
+            var result = CombatArchive.Enumerate(SettingsStore.HistoryPath, failures.Add).ToArray();
             if (failures.Count > 0) Report(Tr.F("История: пропущено записей {0}; файлы сохранены. ", failures.Count) + failures[0]);
             return result;
         }
@@ -496,7 +497,7 @@ public sealed partial class App : Application
         var result = await Task.Run(() =>
         {
             var failures = new List<string>();
-            return (CombatArchive.ReadAll(directory, failures.Add), failures);
+            return ((IReadOnlyList<CombatView>)CombatArchive.Enumerate(directory, failures.Add).ToArray(), failures);
         });
         if (!_closing && result.failures.Count > 0) Report(Tr.F("История: пропущено записей {0}; файлы сохранены. ", result.failures.Count) + result.failures[0]);
         return result.Item1;

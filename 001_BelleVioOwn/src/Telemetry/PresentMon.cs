@@ -58,6 +58,45 @@ public static partial class PresentMon
         }
     }
 
+    /// <summary>
+    /// Runs the pinned PresentMon on AION2.exe and reports its FPS about once a second until
+    /// cancelled; an executable whose SHA-256 differs is refused, and the session is always ended.
+    /// </summary>
+    public static async Task RunAsync(string path, Action<FpsReading> report, CancellationToken cancellation)
+    {
+        await using (var file = File.OpenRead(path))
+            if (Convert.ToHexStringLower(await System.Security.Cryptography.SHA256.HashDataAsync(file, cancellation)) != Sha256)
+                throw new InvalidDataException("PresentMon не совпадает с проверенной версией.");
+        var session = "BelleVio-" + Environment.ProcessId;
+        var start = StartInfo(path);
+        foreach (var argument in new[] { "--process_name", "AION2.exe", "--output_stdout", "--v1_metrics", "--session_name", session, "--stop_existing_session" })
+            start.ArgumentList.Add(argument);
+        start.RedirectStandardOutput = start.RedirectStandardError = true;
+        using var child = Process.Start(start) ?? throw new IOException("PresentMon не запустился.");
+        var errors = ReadMessageAsync(child.StandardError, CancellationToken.None);
+        var csv = new PresentMonCsv();
+        var frames = new PresentMonAccumulator();
+        var clock = Stopwatch.StartNew();
+        var reported = TimeSpan.Zero;
+        report(new FpsReading(null, "Ожидание кадров AION2.exe"));
+        try
+        {
+            await foreach (var line in Lines(child.StandardOutput, cancellation))
+            {
+                if (csv.Accept(line, out var frame)) frames.Accept(frame, clock.Elapsed.TotalSeconds);
+                if (clock.Elapsed - reported < TimeSpan.FromSeconds(1)) continue;
+                reported = clock.Elapsed;
+                report(frames.Read(reported.TotalSeconds, GameProcesses()));
+            }
+            // The output ends only when PresentMon stops on its own, which is a failure.
+            throw new IOException("PresentMon завершился: " + await errors);
+        }
+        finally
+        {
+            await StopAsync(child, path, session);
+        }
+    }
+
     /// <summary>Runs PresentMon once to end the named ETW session, waiting up to 8 seconds.</summary>
     private static async Task StopSessionAsync(string path, string session)
     {
