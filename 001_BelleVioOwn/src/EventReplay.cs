@@ -208,7 +208,9 @@ public static class FarmCommentary
             line.Text,
             $"{fight.Name} · ваш урон {fight.Damage:N0}\n{context}",
             comparison,
-            line.Id);
+            line.Id,
+            IsBoss: false,
+            IsFarmComment: true);
     }
 
     private static IReadOnlyList<FarmCommentaryLine> Load()

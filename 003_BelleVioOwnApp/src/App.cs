@@ -667,7 +667,7 @@ public sealed partial class App : System.Windows.Application
     private MediaPlayer? _verdictSound;
     private int _commentaryGeneration;
     private bool _verdictIsPreview;
-    private readonly CommentaryVoiceCache _commentaryVoice = new();
+    private readonly CommentaryVoiceCache _commentaryVoice = new(Path.Combine(SettingsStore.DirectoryPath, "voice"));
     private readonly Dictionary<string, FightSummary> _completedNpcAttempts = [];
     private readonly HashSet<string> _liveNpcAttemptIds = [];
     private int _npcEncounterGeneration;
@@ -678,6 +678,6 @@ public sealed partial class App : System.Windows.Application
     private TimeProvider? _commentaryTime;
     private DateTimeOffset _commentaryVoiceUntil;
     private readonly List<CommentaryEntry> _commentaryEntries = [];
-    private Task? _commentaryJournalWork;
+    private Task _commentaryJournalWork = Task.CompletedTask;
     private bool _commentaryEntriesLoaded;
 }

@@ -326,6 +326,7 @@ public sealed partial class ControlPanel : Window
             options.Children.Add(box);
         }
         page.Children.Add(Section(Tr.T("Настройки"), options));
+        page.Children.Add(Flow(Button(Tr.T("Показать пример реплики"), _app.PreviewCommentary)));
         page.Children.Add(_commentaryState);
         page.Children.Add(_commentaryLast);
         page.Children.Add(Section(Tr.T("Последние решения"), _commentaryDecisions));
