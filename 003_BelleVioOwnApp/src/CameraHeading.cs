@@ -11,6 +11,8 @@ internal sealed partial class CameraHeading
     private long? _calibration;
 
     public bool Anchored => _anchored;
+    /// <summary>A full turn is being measured.</summary>
+    public bool Calibrating => _calibration is not null;
 
     /// <summary>
     /// Null until north is anchored, while calibrating, or when the scale is zero or not finite.

@@ -43,3 +43,12 @@ internal static class CubeSearchPresentation
         return display;
     }
 }
+
+/// <summary>The cube search as the UI shows it: the fresh player position, the available cubes and the nearest one.</summary>
+internal sealed record CubeSearchDisplay(CubePosition? Player, TrackedCube[] Available, TrackedCube? Nearest)
+{
+    public double PlayerAgeSeconds { get; init; }
+    public string Status { get; init; } = "";
+    /// <summary>A position older than ten seconds still guides, with a prompt to stop for a fresh one.</summary>
+    public bool PlayerStale => PlayerAgeSeconds > 10;
+}
