@@ -364,7 +364,7 @@ public sealed partial class Overlay : HudWindow
         button.BorderThickness = new(0, 0, 0, 1);
         button.ToolTip = (metric == MeterMetric.Hps
             ? Tr.T("Лечение: среднее за бой, текущее за 5 секунд. ")
-              + "Хил/с — среднее лечение за бой; текущее — за последние 5 секунд. Объём распознанных событий лечения; эффективность и перелечение не определены. Поддерживаются периодическое лечение и прямое самолечение."
+              + Tr.T("Хил/с — среднее лечение за бой; текущее — за последние 5 секунд. Объём распознанных событий лечения; эффективность и перелечение не определены. Поддерживаются периодическое лечение и прямое самолечение.")
             : Tr.T("Урон: средний DPS за бой, текущий — за 5 секунд.")) + " " + Key(HotkeyAction.Metric);
         System.Windows.Automation.AutomationProperties.SetName(button, metric == MeterMetric.Hps ? Tr.T("Показать HPS, лечение") : Tr.T("Показать DPS, урон"));
         System.Windows.Automation.AutomationProperties.SetItemStatus(button, current ? Tr.T("Выбрано") : "");
