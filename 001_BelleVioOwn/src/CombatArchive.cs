@@ -22,6 +22,9 @@ public static class CombatArchive
         Converters = { new JsonStringEnumConverter<CombatRole>() }
     };
 
+    /// <summary>The history keeps this many of the newest fights; saving one deletes older ones.</summary>
+    public const int RetainLimit = 75;
+
     public static void Save(string directory, CombatView view) => Save(directory, view, Guid.NewGuid());
 
     internal static void Save(string directory, CombatView view, Guid id)
@@ -32,6 +35,9 @@ public static class CombatArchive
         if (view.Started is null) return;
         var path = ArchivePath(directory, view, id);
         Write(path, view);
+        // Names begin with the fight's start time, so their order is the fights' age.
+        foreach (var old in Directory.EnumerateFiles(directory, "fight-*.json").Order().SkipLast(RetainLimit).ToArray())
+            File.Delete(old);
     }
 
     internal static void SaveRecovery(string directory, ArchiveRecovery entry)

@@ -55,6 +55,8 @@ public sealed partial class App : Application {
         // ReleaseUpdater limits each request by the client's timeout.
         _updateClient = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
         _commentaryTime = TimeProvider.System;
+        // Read by the overlay and the panel before PresentMon reports.
+        Performance = new(null, Tr.T("Ожидание кадров AION2.exe"));
         Status = ProtocolNotice;
     }
     private System.Windows.Forms.ToolStripMenuItem Tray(string text, Action action) {
@@ -292,7 +294,7 @@ public sealed partial class App : Application {
         var cancellation = new CancellationTokenSource();
         _fps = cancellation;
         try {
-            string executable = Path.Combine(AppContext.BaseDirectory, "vendor", "PresentMon", "PresentMon-2.6.0-x64.exe");
+            string executable = Path.Combine(AppContext.BaseDirectory, "vendor", "PresentMon", Telemetry.PresentMon.FileName);
             _fpsWork = Task.Run(() => MeasurePerformanceAsync(executable, cancellation.Token), cancellation.Token);
             await _fpsWork;
         } catch (OperationCanceledException) {

@@ -236,7 +236,7 @@ public sealed partial class App : Application
             if (level is null && npcs.Count > 1)
             {
                 var variants = new List<LootVariant>();
-                foreach (var monster in npcs.Take(4))
+                foreach (var monster in npcs.Take(MaximumLootVariants))
                 {
                     try
                     {

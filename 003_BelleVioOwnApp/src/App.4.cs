@@ -240,7 +240,7 @@ public sealed partial class App : Application
         if (!CanCheckUpdates) return;
         using var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(15));
         _updateCheck = cancellation;
-        SetUpdate("checking", Tr.T("Проверяем обновления"), Tr.T("Соединяемся с release-host.example…"));
+        SetUpdate("checking", Tr.T("Проверяем обновления"), Tr.F("Соединяемся с {0}…", ProductInfo.FeedUri.Host));
         var download = false;
         try
         {
@@ -378,7 +378,7 @@ public sealed partial class App : Application
             // Uninstall.exe is taken as the sign of an installed copy; a copy without it cannot be
             // updated in place, so the user is sent to install instead.
             if (!File.Exists(Path.Combine(AppContext.BaseDirectory, "Uninstall.exe")))
-                throw new InvalidOperationException(Tr.T("Эта копия запущена без установки. Установите новую версию с release-host.example."));
+                throw new InvalidOperationException(Tr.F("Эта копия запущена без установки. Установите новую версию с {0}.", ProductInfo.FeedUri.Host));
         }
         catch (Exception exception)
         {

@@ -409,7 +409,7 @@ public sealed partial class App : System.Windows.Application
             {
                 AllowAutoRedirect = false,
             });
-            string url = "https://www.aion2timers.com/api/fieldboss.php?action=feed&server="
+            string url = BossFeedReader.Endpoint + "?action=feed&server="
                 + Uri.EscapeDataString(server.Key);
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
             request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));

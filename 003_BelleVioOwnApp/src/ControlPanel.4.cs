@@ -306,6 +306,7 @@ public sealed partial class ControlPanel : Window
         _sync = true;
         _mode.Text = _app.ModeLabel;
         _headline.Text = _app.CaptureHeadline;
+        _headline.Foreground = _app.CaptureNeedsAttention ? Ui.Gold : Ui.Ink;
         _detail.Text = _app.CaptureDetail;
         var interaction = _app.InteractionNotice;
         // Long notices are cut to 300 characters (297 plus an ellipsis); the full text remains in

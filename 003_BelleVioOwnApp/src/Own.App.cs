@@ -221,7 +221,7 @@ public sealed partial class App : Application
             if (archiveState.Saved > 0L)
             {
                 CaptureHistoryNotice = Tr.T("История боя: ") + path + ".";
-                if (archiveState.Saved > 75) CaptureHistoryNotice += Tr.F(" Сохранены последние {0}; удалены старшие бои.", 75);
+                if (archiveState.Saved > 75) CaptureHistoryNotice += Tr.F(" Сохранены последние {0}; удалены старшие бои.", CombatArchive.RetainLimit);
                 if (archiveState.Unretained > 0) CaptureHistoryNotice += Tr.F(" Не удержано снимков: {0}.", archiveState.Unretained);
             }
             else CaptureHistoryNotice = archiveState.Failure ?? Tr.T("Бои для сохранения не подтверждены декодером.");

@@ -23,4 +23,17 @@ public class ArchiveTests : TempFolder
         Assert.Empty(CombatArchive.Enumerate(archive, unreadable.Add));
         Assert.Contains("DPS не совпадает", Assert.Single(unreadable));
     }
+
+    [Fact]
+    public void TheHistoryKeepsTheNewestFightsOnly()
+    {
+        var archive = Path.Combine(Folder, "archive");
+        for (var hour = 0; hour <= CombatArchive.RetainLimit; hour++)
+            CombatArchive.Save(archive, CombatPcap.Read(Wire.Pcap(Path.Combine(Folder, $"{hour}.pcap"),
+                Wire.Fight().Select(segment => (segment.At + hour * 3600, segment.Bytes)))).Combat);
+
+        var kept = CombatArchive.Enumerate(archive).Select(fight => fight.Started!.Value).ToArray();
+        Assert.Equal(CombatArchive.RetainLimit, kept.Length);
+        Assert.True(kept.Min() > Wire.Start.AddHours(1));
+    }
 }
