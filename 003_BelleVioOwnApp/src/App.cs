@@ -59,7 +59,7 @@ public sealed partial class App : System.Windows.Application
     private Task? _historySaveWork;
     private IReadOnlyList<CombatView>? _pcapFights;
     private int _pcapSavedCount;
-    private IReadOnlyList<CombatView>? _captureUnsaved;
+    private IReadOnlyList<CombatView>? _captureUnsaved = [];
     private IReadOnlyList<ArchiveRecovery>? _captureRecovery;
     private string? _captureRecoveryFailure;
     private readonly ConcurrentQueue<CombatView> _recentFights = new();

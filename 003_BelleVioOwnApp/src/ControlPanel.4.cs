@@ -315,7 +315,7 @@ public sealed partial class ControlPanel : Window
         _interactionStrip.ToolTip = interaction;
         _interactionStrip.Visibility = interaction.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
         // Only the first line is shown here; the full notice is appended to the status text below.
-        var historyNotice = _app.CaptureHistoryNotice.Split('\n')[0];
+        var historyNotice = (_app.CaptureHistoryNotice ?? "").Split('\n')[0];
         _historyNotice.Text = historyNotice;
         _historyNotice.Visibility = historyNotice.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
         _autoCapture.IsChecked = _app.AutoCaptureEnabled;
@@ -364,7 +364,7 @@ public sealed partial class ControlPanel : Window
             : Tr.T("Текущей цели нет.") +
               (_app.Settings.BossTimeLimits.Count > 0 ? Tr.T(" Сохранено лимитов: ") + _app.Settings.BossTimeLimits.Count + "." : "");
         if (_app.View.Notice.Length > 0) _status.Text += Tr.T("\nДанные боя: ") + _app.View.Notice;
-        if (_app.CaptureHistoryNotice.Length > 0) _status.Text += "\n" + _app.CaptureHistoryNotice;
+        if (_app.CaptureHistoryNotice is { Length: > 0 } historyDetail) _status.Text += "\n" + historyDetail;
         _performance.Text = _app.Performance.Message + Tr.T("\nПинг — оценка по подтверждениям TCP ACK, включая задержку подтверждения сервера. Это не ICMP-пинг и не значение клиента игры; без свежих пакетов значение скрывается.");
         var dataNotice = _app.DataNotice.Split('\n')[0];
         _data.Text = dataNotice.Length <= 500 ? dataNotice : dataNotice[..500] + "…";

@@ -50,12 +50,14 @@ public sealed partial class Overlay : HudWindow
             view.Target?.Key ?? 0, view.HasActivity, _app.Loot ?? (object)"", _app.LootVariants.Count, _app.LootCaption,
             string.Join("|", timers), _app.Settings.TimersExpanded, _app.Settings.HideTimersInCombat, _app.ShowEuBossCalendar,
             _app.TargetWidget?.Enabled == true, _app.TimersWidget?.Enabled == true, _app.LootWidget?.Enabled == true,
-            _app.Settings.DiscordWebhook.Length > 0, HotkeyHelp, Tr.Language,
+            _app.Settings.DiscordWebhook.Length > 0, HotkeyHelp, Tr.Language, _app.Settings.BackgroundAlpha, _app.Settings.OverlayScale,
         ];
         if (_staticState is null || !_staticState.SequenceEqual(state))
         {
             _staticState = state;
             _timerIdentity = timers;
+            // The saved or profile look reaches the meter as it reaches the widgets.
+            SetLook(_app.Settings.BackgroundAlpha, _app.Settings.OverlayScale);
             _content.Children.Clear();
             _chrome.Clear();
             _timers.Clear();

@@ -150,6 +150,7 @@ public sealed partial class App : Application
                 ViewModels.Reset(update.AllowVerdicts);
                 ApplyCubeOwner(update.View, update.Metrics);
                 _snapshot = update.View; last = update.View;
+                if (Settings.AutoProfile && update.View.HasActivity) SwitchProfileFor(update.View.Participants.Count);
                 _lastPacketAt = update.ObservedAt;
                 Latency = update.Metrics.Latency;
                 if (update.Archive is { } archive)
@@ -196,6 +197,8 @@ public sealed partial class App : Application
         {
             if (Dispatcher.CheckAccess()) await Complete();
             else await await Dispatcher.InvokeAsync(Complete);
+            // The capture has ended, so IsCapturing turns false unless a newer capture took over.
+            if (_capture == cancellation) _capture = null;
             cancellation.Dispose();
             finished.TrySetResult(_captureProblem == null);
             if (_captureFinished == finished) _captureFinished = null;
