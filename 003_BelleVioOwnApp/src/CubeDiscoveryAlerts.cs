@@ -59,13 +59,16 @@ internal sealed class CubeDiscoveryAlerts
         var status = CubeSearchPresentation.Build(snapshot, now);
         var live = snapshot.Flow == discovery.Flow && snapshot.Generation == discovery.Generation &&
             status.Available.Any(item => item.Id == discovery.Id);
-        var state = live ? Tr.T("Доступен")
-            : current is { Available: false } ? Tr.T(current.State)
-            : Tr.T("Актуальная доступность не подтверждена");
+        var state = State(live, current);
         return Tr.F("Куб замечен в {0:HH:mm:ss} · #{1} · {2}\n{3}", discovery.At.ToLocalTime(), discovery.Id,
             state,
             live ? NavigationOrCoordinates(status.Player, current!.Position) : Coordinates(discovery.Position));
     }
+
+    /// <summary>Available while live; otherwise the tracker's state of an unavailable cube, or unconfirmed.</summary>
+    internal static string State(bool live, TrackedCube? current) => live ? Tr.T("Доступен")
+        : current is { Available: false } ? Tr.T(current.State)
+        : Tr.T("Актуальная доступность не подтверждена");
 
     private static string NavigationOrCoordinates(CubePosition? player, CubePosition cube)
         => player is { } from

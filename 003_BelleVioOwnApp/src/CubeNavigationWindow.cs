@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Interop;
 using System.Windows.Media;
 
 namespace BelleVio.Own.App;
@@ -29,13 +28,7 @@ internal sealed class CubeNavigationWindow : Window
     {
         _app = app;
         Title = "BelleVio";
-        WindowStyle = WindowStyle.None;
-        AllowsTransparency = true;
-        Background = Brushes.Transparent;
-        ResizeMode = ResizeMode.NoResize;
-        Topmost = true;
-        ShowInTaskbar = false;
-        ShowActivated = false;
+        HudWindow.Float(this);
         Width = GuideWidth;
         SizeToContent = SizeToContent.Height;
         _hint.TextWrapping = TextWrapping.Wrap;
@@ -134,14 +127,8 @@ internal sealed class CubeNavigationWindow : Window
         }
     }
 
-    /// <summary>WS_EX_TOOLWINDOW and WS_EX_NOACTIVATE always; WS_EX_TRANSPARENT unless arranging.</summary>
-    private void ApplyClickThrough()
-    {
-        var handle = new WindowInteropHelper(this).Handle;
-        if (handle == IntPtr.Zero) return;
-        var style = Overlay.Native.GetStyle(handle) | 0x80 | 0x08000000;
-        Overlay.Native.SetStyle(handle, _arranging ? style & ~(nint)0x20 : style | 0x20);
-    }
+    /// <summary>Never takes the focus; clicks pass to the game unless arranging.</summary>
+    private void ApplyClickThrough() => HudWindow.PassClicks(this, !_arranging, HudWindow.Passive);
 
     [StructLayout(LayoutKind.Sequential)]
     private struct NativePoint { public int X, Y; }

@@ -17,9 +17,7 @@ internal static class CubeNoticePresentation
         var live = sameSession ? display.Available.FirstOrDefault(cube => cube.Id == discovery.Id) : null;
         var current = sameSession ? snapshot.Cubes.FirstOrDefault(cube => cube.Id == discovery.Id) : null;
         var position = live?.Position ?? discovery.Position;
-        var status = live is not null ? Tr.T("Доступен")
-            : current is { Available: false } ? Tr.T(current.State)
-            : Tr.T("Актуальная доступность не подтверждена");
+        var status = CubeDiscoveryAlerts.State(live is not null, current);
         var (navigation, detail) = live is not null && display.Player is { } player
             ? (Tr.F("{0} · {1:0} ед.", Tr.T(CubeTracker.Direction(player, position)), CubeTracker.Distance(player, position)),
                 position.Z - player.Z is var height && Math.Abs(height) < 1 ? Tr.T("На вашей высоте")

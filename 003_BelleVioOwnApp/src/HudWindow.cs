@@ -21,13 +21,7 @@ public abstract class HudWindow : Window
     {
         Host = host;
         Title = title;
-        WindowStyle = WindowStyle.None;
-        AllowsTransparency = true;
-        Background = Brushes.Transparent;
-        ResizeMode = ResizeMode.NoResize;
-        Topmost = true;
-        ShowInTaskbar = false;
-        ShowActivated = false;
+        Float(this);
         MinWidth = minWidth;
         MinHeight = minHeight;
         MaxWidth = 1600;
@@ -190,13 +184,31 @@ public abstract class HudWindow : Window
         OnHoverChanged(hovered);
     }
 
-    /// <summary>WS_EX_TRANSPARENT on the extended style makes the layered window transparent to clicks.</summary>
-    void ApplyClickThrough()
+    void ApplyClickThrough() => PassClicks(this, Locked && !Arranging);
+
+    /// <summary>WS_EX_NOACTIVATE and WS_EX_TOOLWINDOW: a window that never takes the focus and stays off Alt+Tab.</summary>
+    internal const nint Passive = 0x08000000 | 0x80;
+
+    /// <summary>A borderless, transparent, topmost window outside the taskbar that does not activate when shown.</summary>
+    internal static void Float(Window window)
     {
-        if (Handle == 0) return;
+        window.WindowStyle = WindowStyle.None;
+        window.AllowsTransparency = true;
+        window.Background = Brushes.Transparent;
+        window.ResizeMode = ResizeMode.NoResize;
+        window.Topmost = true;
+        window.ShowInTaskbar = false;
+        window.ShowActivated = false;
+    }
+
+    /// <summary>WS_EX_TRANSPARENT on the extended style makes the layered window transparent to clicks; extra styles are added as they are.</summary>
+    internal static void PassClicks(Window window, bool through, nint extra = 0)
+    {
+        var handle = new WindowInteropHelper(window).Handle;
+        if (handle == 0) return;
         const nint Transparent = 0x20;
-        var style = Overlay.Native.GetStyle(Handle);
-        Overlay.Native.SetStyle(Handle, Locked && !Arranging ? style | Transparent : style & ~Transparent);
+        var style = Overlay.Native.GetStyle(handle) | extra;
+        Overlay.Native.SetStyle(handle, through ? style | Transparent : style & ~Transparent);
     }
 
     /// <summary>While arranging, the edges resize the borderless window; the end of a move or resize saves it.</summary>

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
@@ -15,13 +14,7 @@ public sealed class VerdictToast : Window
 {
     public VerdictToast(BossVerdict verdict, Box area, Box? guide, TimeSpan shown)
     {
-        WindowStyle = WindowStyle.None;
-        AllowsTransparency = true;
-        Background = Brushes.Transparent;
-        ResizeMode = ResizeMode.NoResize;
-        Topmost = true;
-        ShowActivated = false;
-        ShowInTaskbar = false;
+        HudWindow.Float(this);
         Focusable = false;
         IsHitTestVisible = false;
 
@@ -58,12 +51,8 @@ public sealed class VerdictToast : Window
 
         var timer = new DispatcherTimer { Interval = shown };
         timer.Tick += (_, _) => Close();
-        // WS_EX_TRANSPARENT, WS_EX_TOOLWINDOW and WS_EX_NOACTIVATE: clicks pass to the game, which keeps the focus.
-        SourceInitialized += (_, _) =>
-        {
-            var handle = new WindowInteropHelper(this).Handle;
-            Overlay.Native.SetStyle(handle, Overlay.Native.GetStyle(handle) | 0x20 | 0x80 | 0x08000000);
-        };
+        // Clicks pass to the game, which keeps the focus.
+        SourceInitialized += (_, _) => HudWindow.PassClicks(this, true, HudWindow.Passive);
         Loaded += (_, _) => timer.Start();
         Closed += (_, _) => timer.Stop();
     }
