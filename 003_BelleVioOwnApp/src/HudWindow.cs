@@ -55,7 +55,10 @@ public abstract class HudWindow : Window
     /// <summary>Clicks pass through a locked part to the game, unless the parts are being arranged.</summary>
     public bool Locked { get => _locked; set => SetLocked(value); }
 
-    public Box Bounds => new(Left, Top, ActualWidth > 0 ? ActualWidth : Width, ActualHeight > 0 ? ActualHeight : Height);
+    public Box Bounds => new(Left, Top, ActualWidth > 0 ? ActualWidth : Width, PartHeight);
+
+    /// <summary>The rendered height, else the set height, else the minimum: a part sized to its content has no set height.</summary>
+    double PartHeight => ActualHeight > 0 ? ActualHeight : double.IsFinite(Height) ? Height : MinHeight;
 
     nint Handle => new WindowInteropHelper(this).Handle;
 
@@ -136,10 +139,14 @@ public abstract class HudWindow : Window
             DefaultPlacement(area);
             return;
         }
+        var height = PartHeight;
         Left = ((int)corner & 1) == 0 ? area.Left + x : area.Right - x - Width;
-        Top = ((int)corner & 2) == 0 ? area.Top + y : area.Bottom - y - Height;
+        Top = ((int)corner & 2) == 0 ? area.Top + y : area.Bottom - y - height;
         Left = Math.Max(area.Left, Math.Min(Left, area.Right - Width));
-        Top = Math.Max(area.Top, Math.Min(Top, area.Bottom - Height));
+        Top = Math.Max(area.Top, Math.Min(Top, area.Bottom - height));
+        // Before the first show the height is not yet the rendered one (a widget, the Mini bar):
+        // the part is placed again once it is, so it comes back with the height it was saved with.
+        if (!IsLoaded) Loaded += (_, _) => RestorePlacement();
     }
 
     /// <summary>Snaps the part to near work-area edges, stores it from its nearest corner and saves the settings.</summary>
