@@ -6,7 +6,7 @@ namespace BelleVio.Own.App;
 
 /// <summary>One capture status for the UI; Archive is a fight that ended since the previous update.</summary>
 public sealed record CaptureUpdate(bool AllowVerdicts, CombatView View, TransportStatus Metrics, DateTimeOffset ObservedAt,
-    (Guid Id, CombatView Fight)? Archive, bool CommentaryEnabled, CaptureCommentaryMotion CommentaryMotion,
+    CombatView? Archive, bool CommentaryEnabled, CaptureCommentaryMotion CommentaryMotion,
     IReadOnlyList<CombatEvent> CommentaryEvents);
 
 /// <summary>What the commentator knows of the player's situation: the traffic carries no ground hazard; Ownership is an own target.</summary>
@@ -30,7 +30,9 @@ internal sealed class CaptureRecorder(App app, CancellationToken cancellation, L
 
     public async Task Run(string adapter, string region, string clientVersion, bool record, CancellationToken token)
     {
-        var study = record ? CaptureStudy.Start(SettingsStore.CapturePath, region, clientVersion, adapter) : null;
+        // The study names the adapter the capture uses: the automatic one is resolved as the pump resolves it.
+        var study = record ? CaptureStudy.Start(SettingsStore.CapturePath, region, clientVersion,
+            adapter.Length == 0 ? CapturePump.ResolveAdapter(null).Name : adapter) : null;
         Recording = study?.RecordingPath;
         app.BeginStudy(study);
         TransportStatus? last = null;
@@ -71,7 +73,7 @@ internal sealed class CaptureRecorder(App app, CancellationToken cancellation, L
     private void Publish(TransportStatus status)
     {
         if (_archivePending && publisher.Pending) return;
-        var archive = _ended.TryDequeue(out var fight) ? (Guid.NewGuid(), fight) : ((Guid, CombatView)?)null;
+        var archive = _ended.TryDequeue(out var fight) ? fight : null;
         _archivePending = archive is not null;
         var view = status.Combat!;
         var now = DateTimeOffset.UtcNow;

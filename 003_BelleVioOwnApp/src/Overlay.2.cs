@@ -123,6 +123,8 @@ public sealed partial class Overlay : HudWindow
         headRow.Children.Add(head);
         var settings=DarkFantasyHud.Button(Tr.T("Настроить"),()=>_app.OpenControls(Tr.T("События")));settings.Padding=new(5,1,5,1);settings.FontSize=11;settings.MinHeight=22;settings.ToolTip=_app.ReminderSummary;Grid.SetColumn(settings,1);headRow.Children.Add(settings);
         stack.Children.Add(headRow);
+        // The last batch of reminders stays in the part until the next one.
+        if(_app.LastAlert is{} alert)stack.Children.Add(Wrapped(alert,DarkFantasyHud.Gold));
         var schedule=_app.Upcoming();
         // Events and calendar bosses come from one schedule list, split by IsBoss. Collapsed view
         // shows 2 events and 1 boss, expanded shows 4 of each.

@@ -48,7 +48,7 @@ public sealed partial class Overlay : HudWindow
         [
             layout, combat, collapsed, layoutKey, Locked, Arranging, _historyIndex, _app.Mode, _app.FocusTarget,
             view.Target?.Key ?? 0, view.HasActivity, _app.Loot ?? (object)"", _app.LootVariants.Count, _app.LootCaption,
-            string.Join("|", timers), _app.Settings.TimersExpanded, _app.Settings.HideTimersInCombat, _app.ShowEuBossCalendar,
+            string.Join("|", timers), _app.Settings.TimersExpanded, _app.Settings.HideTimersInCombat, _app.ShowEuBossCalendar, _app.LastAlert,
             _app.TargetWidget?.Enabled == true, _app.TimersWidget?.Enabled == true, _app.LootWidget?.Enabled == true,
             _app.Settings.DiscordWebhook.Length > 0, HotkeyHelp, Tr.Language, _app.Settings.BackgroundAlpha, _app.Settings.OverlayScale,
         ];

@@ -155,7 +155,7 @@ public sealed partial class App : Application
                 Latency = update.Metrics.Latency;
                 if (update.Archive is { } archive)
                 {
-                    if (historyWriter.Enqueue(archive.Fight))
+                    if (historyWriter.Enqueue(archive))
                         Status += "\n" + Tr.T("Сохранение боя в историю…");
                     else
                         Status += "\n" + Tr.T("Бой просмотра закрыт; сохранение истории не прервано.");

@@ -20,7 +20,10 @@ public class CaptureTests : TempFolder
 
         var fight = Assert.Single(capture.Fights!);
         Assert.Equal(EncounterEndReason.TargetsDefeated, fight.Encounter!.EndReason);
-        Assert.True(Assert.Single(fight.Encounter.Targets).Killed);
+        var target = Assert.Single(fight.Encounter.Targets);
+        Assert.True(target.Killed);
+        // A spawn without a name carries the form the app replaces with the catalogue name.
+        Assert.Equal("NPC #" + Wire.NpcId, target.Target.Name);
         var view = capture.Combat;
         Assert.Equal(TimeSpan.FromSeconds(3), view.Elapsed);
         Assert.Equal(5400m, view.Damage);

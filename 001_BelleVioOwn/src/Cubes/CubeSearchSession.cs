@@ -30,7 +30,7 @@ public sealed class CubeSearchSession(HashSet<FlowKey> outbound)
 
     public long DiscoveryRevision => _sequence;
 
-    public void UpdateConnections(HashSet<FlowKey> outbound, DateTimeOffset now) => _outbound = outbound;
+    public void UpdateConnections(HashSet<FlowKey> outbound) => _outbound = outbound;
 
     public void Accept(AttributedCapture capture)
     {

@@ -200,7 +200,7 @@ public static class CapturePump
                         // whenever the directions change.
                         latency = new TcpLatency(outbound);
                     }
-                    cubeSearch.UpdateConnections(nowOutbound, now);
+                    cubeSearch.UpdateConnections(nowOutbound);
                     // Packets held by ingress while their connection was unknown are released
                     // through the same Accept path once the new connection list can attribute
                     // them.

@@ -78,7 +78,7 @@ public sealed partial class CombatDecoder
                 if (_dead.Remove(spawn.Entity)) _engine.ReviveTarget(spawn.Entity);
                 _unreadSpawns.Remove(spawn.Entity);
                 _classed.Remove(spawn.Entity);
-                var target = new KnownTarget(spawn.Entity, spawn.NpcId, null, spawn.Name ?? "Цель " + spawn.NpcId,
+                var target = new KnownTarget(spawn.Entity, spawn.NpcId, null, spawn.Name ?? "NPC #" + spawn.NpcId,
                     spawn.CurrentHealth, spawn.MaximumHealth);
                 _engine.DescribeTarget(target);
                 _npcTypes.Add(spawn.Entity);
