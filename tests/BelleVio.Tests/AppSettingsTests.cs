@@ -69,5 +69,13 @@ public class AppSettingsTests : TempFolder
         var upcoming = new ReminderClock(rules, schedule.Source).Upcoming(new DateTimeOffset(2026, 3, 1, 9, 0, 0, TimeSpan.Zero));
         Assert.Equal(rules.Length, upcoming.Length);
         Assert.All(upcoming, entry => Assert.Equal(new DateTimeOffset(2026, 3, 1, 10, 0, 0, TimeSpan.Zero), entry.StartsAt));
+        // The EU boss calendar lists its shipped (template) time as it is.
+        var eu = Assert.Single(new ReminderClock(schedule.Rules, schedule.Source).Upcoming(new DateTimeOffset(2026, 3, 1, 9, 0, 0, TimeSpan.Zero)));
+        Assert.True(eu.Rule is { Key: "eu-boss", IsBoss: true } && eu.StartsAt > new DateTimeOffset(2026, 3, 1, 9, 0, 0, TimeSpan.Zero));
+
+        // A server id the game reports (1000–2999, as SetOwnCharacter takes it) resolves to exactly one catalogue server.
+        var catalog = BossFeedCatalog.Load(Path.Combine(AppContext.BaseDirectory, "data", "boss-feed.json"));
+        var server = Assert.Single(catalog.Servers, item => item.GameId is >= 1000 and <= 2999);
+        Assert.Same(server, catalog.ResolveServerId(server.GameId));
     }
 }
