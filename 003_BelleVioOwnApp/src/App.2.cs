@@ -14,11 +14,11 @@ using System.Windows.Input;
 
 namespace BelleVio.Own.App;
 public sealed partial class App : Application {
-    public void ApplyProfile(string name) {
+    public bool ApplyProfile(string name) {
         OverlayProfile? profile;
         // An unsaved profile leaves every overlay setting untouched and only reports the problem.
         if (!Settings.OverlayProfiles.TryGetValue(name, out profile)) {
-            Report(Tr.T("Профиль «") + RowSelection.ProfileTitle(name) + Tr.T("» ещё не сохранён.")); return; }
+            Report(Tr.T("Профиль «") + RowSelection.ProfileTitle(name) + Tr.T("» ещё не сохранён.")); return false; }
         Settings.OverlayColumns = profile.Columns;
         Settings.OverlayScale = profile.Scale;
         Settings.OverlayLayout = profile.Layout;
@@ -27,6 +27,7 @@ public sealed partial class App : Application {
         // fields above; settings are saved only after all fields are set.
         Overlay.ApplySize(profile.Width, profile.Height);
         SaveSettings(); Changed?.Invoke();
+        return true;
     }
     public void SwitchProfileFor(int participants) {
         string wanted = RowSelection.ProfileFor(participants);

@@ -142,7 +142,7 @@ public sealed partial class ControlPanel : Window
         }
         var focus = Check(Tr.T("Только цель: DPS по текущей цели (босс) без аддов · живой бой"));
         focus.IsChecked = _app.FocusTarget;
-        // Turning on target focus also stops a running replay, because the focus view is for the
+        // Turning on target focus also pauses a running replay, because the focus view is for the
         // live fight. Turning it off leaves replay state alone.
         focus.Checked += (_, _) => { _app.FocusTarget = true; if (_app.CanControlReplay && !_app.ReplayPaused) _app.ToggleReplayPause(); };
         focus.Unchecked += (_, _) => _app.FocusTarget = false;
@@ -277,7 +277,8 @@ public sealed partial class ControlPanel : Window
                     // A profile is applied onto Settings, and only then is it saved and refreshed.
                     // The column checkboxes and scale slider on this page are built once and are
                     // not updated by this.
-                    _app.ApplyProfile(profileName);
+                    // An unsaved profile is not applied; ApplyProfile has reported it.
+                    if (!_app.ApplyProfile(profileName)) return;
                     _app.SaveSettings(); _app.Refresh();
                     _app.Report(RowSelection.ProfileTitle(profileName) + ": применен");
                     ShowProfiles();
@@ -287,8 +288,8 @@ public sealed partial class ControlPanel : Window
         auto.Checked += (_, _) =>
         {
             _app.Settings.AutoProfile = true;
-            // Switching on runs an immediate check against the current live party size. Refresh
-            // happens only when ApplyForPartySize reports that a profile was applied.
+            // Switching on runs an immediate check against the current party size: SwitchProfileFor
+            // applies the saved profile for it, which refreshes the overlay.
             _app.SwitchProfileFor(_app.View.Participants.Count);
             _app.SaveSettings(); _app.Report(Tr.T("Автопрофиль включен")); ShowProfiles();
         };

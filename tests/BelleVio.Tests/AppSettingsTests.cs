@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using BelleVio.Own;
 using BelleVio.Own.App;
@@ -37,6 +38,26 @@ public class AppSettingsTests : TempFolder
         var loaded = SettingsStore.LoadFrom(path, out var notice);
         Assert.Null(notice);
         Assert.Equal(JsonSerializer.Serialize(settings, SettingsStore.Json), JsonSerializer.Serialize(loaded, SettingsStore.Json));
+    }
+
+    [Fact]
+    public void NewSettingsFileFollowsTheSystemLanguageWhileAnOlderFileStaysRussian()
+    {
+        var (data, culture) = (Environment.GetEnvironmentVariable("XDG_DATA_HOME"), CultureInfo.CurrentUICulture);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder);
+        CultureInfo.CurrentUICulture = CultureInfo.GetCultureInfo("en-US");
+        try
+        {
+            SettingsStore.Save(SettingsStore.Load(out _));
+            Assert.Equal("en", Tr.Resolve(SettingsStore.LoadLanguage()));
+            File.WriteAllText(Path.Combine(SettingsStore.DirectoryPath, "settings.json"), "{\"adapter\": \"\"}");
+            Assert.Equal("ru", Tr.Resolve(SettingsStore.LoadLanguage()));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            CultureInfo.CurrentUICulture = culture;
+        }
     }
 
     [Fact]
