@@ -87,12 +87,13 @@ public class AppSettingsTests : TempFolder
             File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "reminders.json")), SettingsStore.Json)!;
         Assert.False(string.IsNullOrWhiteSpace(schedule.Source));
         var rules = schedule.Rules.Select(rule => rule with { Enabled = true, UtcMinutesOfDay = [600] }).ToArray();
-        var upcoming = new ReminderClock(rules, schedule.Source).Upcoming(new DateTimeOffset(2026, 3, 1, 9, 0, 0, TimeSpan.Zero));
+        var now = new DateTimeOffset(2026, 3, 1, 9, 0, 0, TimeSpan.Zero);
+        var upcoming = new ReminderClock(rules, schedule.Source).Upcoming(now);
         Assert.Equal(rules.Length, upcoming.Length);
         Assert.All(upcoming, entry => Assert.Equal(new DateTimeOffset(2026, 3, 1, 10, 0, 0, TimeSpan.Zero), entry.StartsAt));
         // The EU boss calendar lists its shipped (template) time as it is.
-        var eu = Assert.Single(new ReminderClock(schedule.Rules, schedule.Source).Upcoming(new DateTimeOffset(2026, 3, 1, 9, 0, 0, TimeSpan.Zero)));
-        Assert.True(eu.Rule is { Key: "eu-boss", IsBoss: true } && eu.StartsAt > new DateTimeOffset(2026, 3, 1, 9, 0, 0, TimeSpan.Zero));
+        var eu = Assert.Single(new ReminderClock(schedule.Rules, schedule.Source).Upcoming(now));
+        Assert.True(eu.Rule is { Key: "eu-boss", IsBoss: true } && eu.StartsAt > now);
 
         // A server id the game reports (1000–2999, as SetOwnCharacter takes it) resolves to exactly one catalogue server.
         var catalog = BossFeedCatalog.Load(Path.Combine(AppContext.BaseDirectory, "data", "boss-feed.json"));
