@@ -53,7 +53,7 @@ public sealed class BossFeedAlerts
    {if(handled||!ReminderPhases.TrySignal(startsUtc,seconds,out var signalAt)||signalAt>serverNow)return handled;if(ReminderPhases.InWindow(signalAt,serverNow))due.Add(new(snapshot.ServerKey+":"+boss.Key+":"+state.CycleAt.UtcTicks.ToString(),(boss.Estimated?"Расчётное появление · ":"Ожидаемое появление · ")+boss.Name,startsUtc,"Aion2Timers · "+snapshot.ServerKey+(boss.Estimated?" · оценка источника":" · отчёт источника"),seconds));return true;}
    // When the table is full, new bosses are skipped while known ones keep updating.
    if(old==null&&_states.Count==MaximumStates)continue;
-   var lead=Handle(300,state.LeadHandled);var closing=Handle(60,state.OneMinuteHandled);state=state with{LeadHandled=lead,OneMinuteHandled=closing};if(state!=old)_states[key]=state with{UpdatedAt=now,LastServerTime=serverNow};
+   var lead=Handle(leadMinutes*60,state.LeadHandled);var closing=Handle(60,state.OneMinuteHandled);state=state with{LeadHandled=lead,OneMinuteHandled=closing};if(state!=old)_states[key]=state with{UpdatedAt=now,LastServerTime=serverNow};
   }
   return due.OrderBy(item=>item.StartsAt).ThenByDescending(item=>item.LeadSeconds).ToArray();
  }

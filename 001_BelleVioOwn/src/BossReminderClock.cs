@@ -115,8 +115,8 @@ public sealed class BossReminderClock
                         due.Add(new($"boss:{rule.NpcId}", rule.Name, respawns, Source, seconds));
                     return death;
                 }
-                // 300 and 60 are the five-minute and one-minute phases; each keeps its own marker.
-                var updated = rule with { LastNotifiedDeathAt = Handle(300, rule.LastNotifiedDeathAt), LastOneMinuteNotifiedDeathAt = Handle(60, rule.LastOneMinuteNotifiedDeathAt) };
+                // The rule's lead and 60 s are the lead and one-minute phases; each keeps its own marker.
+                var updated = rule with { LastNotifiedDeathAt = Handle(rule.LeadMinutes * 60, rule.LastNotifiedDeathAt), LastOneMinuteNotifiedDeathAt = Handle(60, rule.LastOneMinuteNotifiedDeathAt) };
                 _rules[i] = updated;
             }
             _lastPoll = now;

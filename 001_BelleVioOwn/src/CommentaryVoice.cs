@@ -123,9 +123,10 @@ public sealed class CommentaryVoiceCache
     public void Invalidate(DateTimeOffset now)
     {
         _pack = null;
-        // An invalidation inside a pending window keeps that window, so repeated signals cannot
-        // push the retry later or double the delay twice.
-        if (_retryAt is not { } retryAt || now >= retryAt) ScheduleRetry(now);
+        // Outside a pending window the next Find rescans at once. An invalidation inside a pending
+        // window keeps that window, so repeated signals cannot push the retry later or double the
+        // delay twice.
+        if (_retryAt is not { } retryAt || now >= retryAt) _retryAt = null;
     }
 
     private void ScheduleRetry(DateTimeOffset now)

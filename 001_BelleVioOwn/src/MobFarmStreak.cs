@@ -50,10 +50,13 @@ public sealed class MobFarmStreak
 		foreach (var fight in normal)
 		{
 			var context = (fight.Player, fight.Server, fight.Role, fight.MapId);
-			// Use a tight gap so older and newer backfilled fights cannot chain into one oversized streak.
+			// Use a tight gap both ways so older and newer backfilled fights cannot chain into one
+			// oversized streak: a fight starting over two minutes after the streak's end, or ending
+			// over two minutes before its start, begins a new one.
 			if (_context is { } poolContext && (poolContext.Player != fight.Player || poolContext.Server != fight.Server
 				|| poolContext.Role != fight.Role || poolContext.MapId != fight.MapId
-				|| fight.Started - _last!.Value > TimeSpan.FromMinutes(2)))
+				|| fight.Started - _last!.Value > TimeSpan.FromMinutes(2)
+				|| _first!.Value - (fight.Started + fight.Elapsed) > TimeSpan.FromMinutes(2)))
 				Clear();
 			// The bounded ID queue makes reprocessing a fight safe.
 			if (!_seen.Add(fight.Id))

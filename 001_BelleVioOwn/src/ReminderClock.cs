@@ -2,7 +2,7 @@ namespace BelleVio.Own;
 
 /// <summary>Отметки фаз по правилам: окна старта, по которым напоминание фазы уже подано.</summary>
 public sealed record ReminderPhaseMarks(
-    /// <summary>Окно старта, которым уже подано напоминание фазы в 300 с.</summary>
+    /// <summary>Окно старта, которым уже подано напоминание фазы упреждения правила.</summary>
     DateTimeOffset? LeadOccurrence = null,
     /// <summary>Окно старта, которым уже подано напоминание фазы в 60 с.</summary>
     DateTimeOffset? OneMinuteOccurrence = null);
@@ -10,9 +10,6 @@ public sealed record ReminderPhaseMarks(
 /// <summary>Фазы напоминания об одном срабатывании.</summary>
 internal static class ReminderPhases
 {
-    /// <summary>Старшая фаза — за 300 с до старта.</summary>
-    internal const int LeadSeconds = 300;
-
     /// <summary>Минутная фаза — за 60 с до старта.</summary>
     internal const int OneMinuteSeconds = 60;
 
@@ -44,7 +41,7 @@ internal static class ReminderPhases
 
 /// <summary>
 /// Часы напоминаний о событиях по расписанию в часовой зоне каждого правила. Каждый опрос заново вычисляет
-/// срабатывания правил и подаёт напоминания двух фаз — за 300 и за 60 секунд до старта, — если сигнал фазы
+/// срабатывания правил и подаёт напоминания двух фаз — за время упреждения правила и за 60 секунд до старта, — если сигнал фазы
 /// наступил не более 5 с назад. Отметки фаз (<see cref="ReminderPhaseMarks"/>) не дают подать одну и ту же
 /// фазу одного срабатывания дважды.
 /// </summary>
@@ -145,9 +142,9 @@ public sealed partial class ReminderClock
                     }
 
                     var marks = _marks.GetValueOrDefault(rule.Key) ?? new ReminderPhaseMarks();
-                    // The lead phase is handled first so that, for one start, the 300 s warning is
-                    // added before the 60 s one; the final sort keeps that order.
-                    var lead = Handle(ReminderPhases.LeadSeconds, marks.LeadOccurrence);
+                    // The lead phase is handled first so that, for one start, the rule's lead warning
+                    // is added before the 60 s one; the final sort keeps that order.
+                    var lead = Handle(rule.LeadMinutes * 60, marks.LeadOccurrence);
                     var oneMinute = Handle(ReminderPhases.OneMinuteSeconds, marks.OneMinuteOccurrence);
                     // The dictionary is written only on change, so rules that never fire get no
                     // entry in Marks.

@@ -76,5 +76,9 @@ public class BossFeedTests
         Assert.Empty(settings.BossFeedAlertStates);
         Assert.True(ReminderPreferenceSave.PollFeed(settings, ref clock, fresh, Fetched.AddSeconds(122), true, () => true, delivered.Add));
         Assert.Equal((spawn, 300), (Assert.Single(delivered).StartsAt, delivered[0].LeadSeconds));
+
+        // A ten-minute lead warns ten minutes ahead.
+        var early = Read(Fetched, TimeSpan.Zero, Fetched.AddSeconds(602));
+        Assert.Equal(600, Assert.Single(new BossFeedAlerts().Poll(early, Fetched.AddSeconds(3), true, 10)).LeadSeconds);
     }
 }

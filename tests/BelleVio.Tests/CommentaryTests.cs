@@ -129,6 +129,11 @@ public class CommentaryRulesTests : TempFolder
         CommentaryJournal.Save(Folder, new CommentaryEntry(1, checkedFarm.Id!, Start, checkedFarm));
         Assert.True(streak.MarkCommentShown(Mob(14), Start.AddMinutes(15)));
         Assert.False(streak.MarkCommentShown(Mob(14), Start.AddMinutes(15)));
+
+        // Fights that ended long before a streak began start over rather than join it.
+        var backfilled = new MobFarmStreak();
+        Assert.Null(backfilled.Observe([.. Enumerable.Range(30, 14).Select(Mob)], new HashSet<int> { 900 }));
+        Assert.Null(backfilled.Observe([Mob(44), Mob(0), Mob(1)], new HashSet<int> { 900 }));
     }
 
     [Fact]

@@ -62,6 +62,24 @@ public class CubeTests : TempFolder
     }
 
     [Fact]
+    public void ARemovedCubeTakesNoLaterEventsAndIsFoundOnlyOnce()
+    {
+        // 35 36 removes a cube (13877), here with reason 4; 3A 36 reports it opened (13882).
+        var snapshot = Search((1, CubeSpawn(42, 1030, 960, 58)), (2, Wire.Frame(0x3536, Wire.Varint(42), [4])),
+            (3, Wire.Frame(0x3A36, Wire.Varint(42), Wire.Varint(7))));
+        Assert.Equal("Исчез / собран", Assert.Single(snapshot.Cubes).State);
+
+        // A cube purged from the snapshot and seen again is no new find.
+        var tracker = new CubeTracker();
+        var spawn = new CubeEvent(CubeEventKind.Spawn, 42, new CubePosition(1, 2, 3), Now);
+        Assert.True(tracker.Apply(spawn));
+        tracker.Apply(spawn with { Kind = CubeEventKind.Removed, Reason = 4 });
+        Assert.Empty(tracker.Snapshot(Now.AddSeconds(31)));
+        Assert.False(tracker.Apply(spawn with { At = Now.AddSeconds(40) }));
+        Assert.Equal(1, tracker.TotalFound);
+    }
+
+    [Fact]
     public void OldOrRepeatedDiscoveriesDoNotAlertAndTheBannerFadesAfterAMinute()
     {
         var cube = new TrackedCube(5, new CubePosition(10, 10, 0), Now, "Открыт", false, Now);

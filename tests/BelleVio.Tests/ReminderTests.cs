@@ -19,5 +19,9 @@ public class ReminderTests
         Assert.Equal((starts, 60), (minute.StartsAt, minute.LeadSeconds));
         Assert.Empty(restored.Poll(starts.AddSeconds(-57)));
         Assert.Equal(starts, Assert.Single(new ReminderClock([new ReminderRule("rift", "Разлом", [1])]).Upcoming(evening)).StartsAt);
+
+        // A ten-minute lead warns ten minutes ahead.
+        var early = new ReminderClock([new ReminderRule("rift", "Разлом", [1], LeadMinutes: 10, Enabled: true)], "расписание");
+        Assert.Equal(600, Assert.Single(early.Poll(starts.AddSeconds(-598))).LeadSeconds);
     }
 }

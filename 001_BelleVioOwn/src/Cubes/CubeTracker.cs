@@ -17,11 +17,13 @@ public sealed record TrackedCube(ulong Id, CubePosition Position, DateTimeOffset
 public sealed class CubeTracker
 {
     private readonly Dictionary<ulong, TrackedCube> cubes = [];
+    // Every id found since the last Reset, so a cube purged by Snapshot or the cap is not found twice.
+    private readonly HashSet<ulong> found = [];
     public CubePosition? Player { get; private set; }
     public DateTimeOffset? PlayerAt { get; private set; }
     public long TotalFound { get; private set; }
 
-    public void Reset() { cubes.Clear(); Player = null; PlayerAt = null; TotalFound = 0; }
+    public void Reset() { cubes.Clear(); found.Clear(); Player = null; PlayerAt = null; TotalFound = 0; }
 
     /// <summary>Applied event; <c>true</c> when a never-seen cube is discovered.</summary>
     public bool Apply(CubeEvent ev)
@@ -34,7 +36,8 @@ public sealed class CubeTracker
             // Cubes with a non-finite position are never tracked, so distance and direction always
             // get finite coordinates.
             if (!ev.Position.IsFinite) return false;
-            var isNew = !cubes.TryGetValue(ev.Id, out var previous);
+            cubes.TryGetValue(ev.Id, out var previous);
+            var isNew = found.Add(ev.Id);
             if (isNew) TotalFound++;
             // A re-sighting keeps the first SeenAt and makes the cube available again, even if it
             // was opened or removed.

@@ -334,7 +334,7 @@ public sealed class CubeTrafficDecoder
                 events.Add(new CubeEvent(kind == 13880 ? CubeEventKind.Opening : CubeEventKind.Opened, id, current, at, damage, 0, cubeTemplate));
                 return;
             case 13877:
-                if (rest.IsEmpty || !cubes.TryGetValue(id, out var removed)) return;
+                if (rest.IsEmpty || !cubes.Remove(id, out var removed)) return;
                 events.Add(new CubeEvent(CubeEventKind.Removed, id, removed, at, 0, rest[0], cubeTemplate));
                 return;
             case 13875 or 13898:

@@ -71,7 +71,7 @@ public static class CaptureAdapterSelection
         {
             // A game connected only over loopback can be captured on the loopback adapter;
             // external addresses always take precedence.
-            if (rawGameAddresses.Any(IPAddress.IsLoopback) && mapped.FirstOrDefault(IsLoopback) is { } loopback) return loopback;
+            if (rawGameAddresses.Select(Normalize).Any(IPAddress.IsLoopback) && mapped.FirstOrDefault(IsLoopback) is { } loopback) return loopback;
             throw new InvalidOperationException("Внешние TCP-соединения AION2.exe пока не найдены. Войдите в игру; для локального подключения выберите адаптер вручную в «Диагностике».");
         }
 
@@ -92,7 +92,7 @@ public static class CaptureAdapterSelection
         var local = gameLocalAddresses.Take(257).ToArray();
         var addresses = GameAddresses(local);
         if (IsLoopback(adapter))
-            return addresses.Length == 0 && local.Any(IPAddress.IsLoopback);
+            return addresses.Length == 0 && local.Select(Normalize).Any(IPAddress.IsLoopback);
 
         return adapter.IsUp is true && addresses.Length != 0 &&
             addresses.All(ip => adapter.LocalAddresses.Any(local => Normalize(local).Equals(ip)));

@@ -96,8 +96,8 @@ public sealed class TcpStreams
                 return;
             }
             if (state?.Pending.Count > 0) Gaps++;
-            // With 256 live streams the least recently seen one is evicted and counted as a gap.
-            if (_streams.Count >= 256)
+            // With 256 live streams a new flow evicts the least recently seen one, counted as a gap.
+            if (state is null && _streams.Count >= 256)
             {
                 _streams.Remove(_streams.MinBy(p => p.Value.Seen).Key);
                 Gaps++;
