@@ -285,6 +285,8 @@ public sealed partial class App : Application
         _updateFailed = false;
         if (_downloadedInstaller is null) await DownloadUpdateAsync();
         await TryInstallUpdateAsync();
+        // A manual attempt that did not restart the app leaves later installs to the background rules.
+        _manualUpdateRequested = false;
     }
     async Task DownloadUpdateAsync()
     {

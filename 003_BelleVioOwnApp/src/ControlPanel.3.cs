@@ -260,10 +260,9 @@ public sealed partial class ControlPanel
             box.Children.Add(Wrap(Tr.T("Уведомления за 5 минут и за 1 минуту"), 11));
             box.Children.Add(Flow(enabled, Button(Tr.T("Сохранить"), () =>
             {
-                // Here the result of ApplyCalendar is not checked, and the baseline is reset
-                // afterwards in either case.
-                ReminderDrafts.ApplyCalendar(_app.Settings, rule.Key, () => _app.ConfigureReminderAlert(rule, enabled.IsChecked == true, 5));
-                editor.Initial = editor.Read();
+                // The editor's baseline is reset only when ApplyCalendar reports success.
+                if (ReminderDrafts.ApplyCalendar(_app.Settings, rule.Key, () => _app.ConfigureReminderAlert(rule, enabled.IsChecked == true, 5)))
+                    editor.Initial = editor.Read();
             })));
             panel.Children.Add(new Border
             {

@@ -47,7 +47,7 @@ public sealed partial class ControlPanel : Window
     private static readonly Brush Playing = Ui.Healing;
     private readonly App _app;
     private bool _sync, _closed, _refreshingAdapters, _updatingBossFeed, _historyLoading, _wasCapturing;
-    private CombatRole? _shownPortrait;
+    private (CombatRole Role, string? Name)? _shownPortrait;
     private LootProfile? _shownLoot;
     private BossReminderRule[] _shownBossRules = [];
     private BossReminderDraft _bossDraftInitial;

@@ -47,13 +47,13 @@ public sealed partial class ControlPanel : Window
 			? Tr.T("Ваш персонаж и сервер — определены по трафику игры")
 			: Tr.T("Нажмите, чтобы указать ник и сервер. Игра присылает свой ник только на экране загрузки.");
 		var role = current?.Role ?? CombatRole.Unknown;
-		// The portrait is rebuilt only when the role changes. This avoids reloading the class icon
-		// and allocating a brush on every status update.
-		if (_shownPortrait == role)
+		// The portrait is rebuilt only when the role or the character changes. This avoids reloading
+		// the class icon and allocating a brush on every status update.
+		if (_shownPortrait == (role, current?.Name))
 		{
 			return;
 		}
-		_shownPortrait = role;
+		_shownPortrait = (role, current?.Name);
 		// With an unknown role no icon is requested, and the role fill is used instead.
 		var image = role == CombatRole.Unknown ? null : Ui.LoadImage(_app.ClassIcon(role));
 		_characterPortrait.Fill = image is not null ? new ImageBrush(image) { Stretch = Stretch.UniformToFill } : Ui.RoleFill(role);
@@ -239,7 +239,7 @@ public sealed partial class ControlPanel : Window
 		page.Children.Add(Section(Tr.T("Записи и демонстрация"), records));
 		page.Children.Add(_performance);
 		page.Children.Add(Button(Tr.T("Перезапустить измерение FPS"), _app.StartPerformance));
-		page.Children.Add(Wrap("Предварительная версия: полнота подсчёта на текущем клиенте игры требует проверки"
+		page.Children.Add(Wrap(Tr.T("Предварительная версия: полнота подсчёта на текущем клиенте игры требует проверки")
 			+ Tr.T(". Поддерживаются распознанные сообщения урона и лечения; захват не подтверждает полноту боя."), 12));
 		return page;
 	}

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Automation;
+using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
@@ -302,9 +303,11 @@ internal sealed class CubeToast : Window
         _coordinates.ToolTip = notice.Coordinates;
         Title = notice.Title;
         // The window is a polite live region, so screen readers announce this name without
-        // interrupting.
+        // interrupting once the live-region change is raised.
         AutomationProperties.SetName(this, $"BELLEVIO. {notice.Title}. {notice.Status}");
         AutomationProperties.SetHelpText(this, $"{notice.Navigation}. {notice.Detail}. {notice.Coordinates}. {notice.FoundAt}");
+        (UIElementAutomationPeer.FromElement(this) ?? UIElementAutomationPeer.CreatePeerForElement(this))
+            ?.RaiseAutomationEvent(AutomationEvents.LiveRegionChanged);
     }
 
     private void Dismiss()

@@ -183,8 +183,8 @@ public sealed partial class Overlay : HudWindow
         var upcoming=_app.UpcomingFieldBosses(now).Take(_app.Settings.TimersExpanded?4:2).ToArray();
         foreach(var boss in upcoming){
             var observed=BossFeedAlerts.ObservationAt(boss);var fresh=BossFeedAlerts.IsObservationFresh(snapshot,boss,now);
-            // server.Name is used here without a null check, although the heading above allows
-            // server to be null.
+            // FieldBossSnapshot is only set while it belongs to the active server, so server is not
+            // null here.
             var note=snapshot.Source+Tr.T("\nСервер: ")+server.Name+Tr.T(" · канал не подтверждён.\n")+(boss.Estimated?Tr.T("Приблизительный прогноз источника."):Tr.T("Ожидаемое время из отчёта источника.")) +Tr.T("\nЗагрузка: ")+snapshot.FetchedAt.ToLocalTime().ToString("HH:mm:ss")+(observed==null?Tr.T("\nВремя отметки неизвестно."):Tr.T("\nОтметка: ")+observed.Value.ToLocalTime().ToString("dd.MM HH:mm:ss"));
             // Only bosses not reported up and with an expected time get a countdown row.
             // Everything else, including an "up" boss with a time, falls back to a plain status
@@ -195,8 +195,8 @@ public sealed partial class Overlay : HudWindow
                 // seconds left shows a compact 90-second value. A fresh exact report shows the due
                 // time. A stale report keeps only the old observation time, with no countdown.
                 string caption(DateTimeOffset timestamp)=>fresh
-                    ? boss.Estimated ? Tr.T("Ожид. появление · ")+Ui.Duration(due-timestamp) : Tr.T("След. отметка · ")+due.ToLocalTime().ToString("dd.MM HH:mm")
-                    : (boss.Estimated ? Tr.T("Старый прогноз · ") : Tr.T("Старая отметка · ")+observed?.ToLocalTime().ToString("dd.MM HH:mm"));
+                    ? boss.Estimated ? Tr.T("Ожид. появление · ")+Ui.Duration(due-BossFeedAlerts.ServerTime(snapshot,timestamp)) : Tr.T("След. отметка · ")+due.ToLocalTime().ToString("dd.MM HH:mm")
+                    : (boss.Estimated ? Tr.T("Старый прогноз · ") : Tr.T("Старая отметка · "))+observed?.ToLocalTime().ToString("dd.MM HH:mm");
                 // The caption is shown once for now, then passed to TimerRow for later updates.
                 // The remaining time is measured against serverNow, not the local clock, so the
                 // countdown follows the feed's clock.

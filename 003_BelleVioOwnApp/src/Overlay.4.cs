@@ -166,10 +166,10 @@ public sealed partial class Overlay : HudWindow
             return;
         }
         var animating = false;
-        var reduceMotion = SystemParameters.ClientAreaAnimation;
+        var animate = SystemParameters.ClientAreaAnimation;
         foreach (var binding in _barBindings)
         {
-            binding.Motion.Advance(elapsed, reduceMotion);
+            binding.Motion.Advance(elapsed, animate);
             // Motion.Value is multiplied by the host's current width, so a value of 0.5 on a 200
             // px host gives a 100 px bar.
             var width = binding.Host.ActualWidth * binding.Motion.Value;
@@ -183,7 +183,7 @@ public sealed partial class Overlay : HudWindow
         }
         foreach (var binding in _rowBindings)
         {
-            binding.Motion.Advance(elapsed, reduceMotion);
+            binding.Motion.Advance(elapsed, animate);
             // Motion.Value is interpolated between row indices; an offset of (Value - TargetIndex)
             // * RowPitch slides the row from its old slot to the new one and reaches 0 once
             // settled.

@@ -414,7 +414,7 @@ public sealed partial class App : Application
         Task<(int, string?)>? work = null;
         try
         {
-            work = Task.Run<(int, string?)>(() => { int saved = 0; string? failure = null; foreach (var item in Enumerable.Reverse(fights)) { try { if (item.Started is null) failure = Tr.T("Бой без игрового содержимого не сохранён."); else { CombatArchive.Save(directory, item); saved++; } } catch (Exception error) when (IsArchiveFailure(error)) { failure = error.Message; } } return (saved, failure); });
+            work = Task.Run<(int, string?)>(() => { int saved = 0; string? failure = null; foreach (var item in fights) { try { if (item.Started is null) failure = Tr.T("Бой без игрового содержимого не сохранён."); else { CombatArchive.Save(directory, item); saved++; } } catch (Exception error) when (IsArchiveFailure(error)) { failure = error.Message; } if (failure != null) break; } return (saved, failure); });
             _historySaveWork = work;
             var result = await work;
             if (mode == DataMode.Pcap) _pcapSavedCount += result.Item1; // повтор сохранит только хвост, а не дублирует бои
