@@ -21,9 +21,9 @@ public sealed class CubeTracker
     private readonly HashSet<ulong> found = [];
     public CubePosition? Player { get; private set; }
     public DateTimeOffset? PlayerAt { get; private set; }
-    public long TotalFound { get; private set; }
+    public long TotalFound => found.Count;
 
-    public void Reset() { cubes.Clear(); found.Clear(); Player = null; PlayerAt = null; TotalFound = 0; }
+    public void Reset() { cubes.Clear(); found.Clear(); Player = null; PlayerAt = null; }
 
     /// <summary>Applied event; <c>true</c> when a never-seen cube is discovered.</summary>
     public bool Apply(CubeEvent ev)
@@ -38,7 +38,6 @@ public sealed class CubeTracker
             if (!ev.Position.IsFinite) return false;
             cubes.TryGetValue(ev.Id, out var previous);
             var isNew = found.Add(ev.Id);
-            if (isNew) TotalFound++;
             // A re-sighting keeps the first SeenAt and makes the cube available again, even if it
             // was opened or removed.
             cubes[ev.Id] = new TrackedCube(ev.Id, ev.Position, previous?.SeenAt ?? ev.At, "Доступен", true, ev.At);
