@@ -27,7 +27,7 @@ public sealed class LootCatalogReader
 		if (!Directory.Exists(_root))
 			throw new DirectoryNotFoundException(_root);
 		using var catalog = ReadJson("catalog.json");
-		var monsters = Array(catalog.RootElement, "monsters", MaximumRecords)
+		var monsters = RequireArray(catalog.RootElement, "monsters", MaximumRecords)
 			.EnumerateArray().Select(ReadMonster).ToList();
 		// Catalog entries are keyed by ID and level together; one NPC may appear at several
 		// levels, but never twice at the same level.
@@ -90,8 +90,8 @@ public sealed class LootCatalogReader
 		// file cannot supply another monster's loot.
 		if (monster.Id != npcId || monster.Level != candidates[0].Level)
 			throw new InvalidDataException("Profile ID or level does not match the catalog and target.");
-		var items = Array(root, "items", MaximumRecords);
-		var paths = Array(root, "paths", 200_000);
+		var items = RequireArray(root, "items", MaximumRecords);
+		var paths = RequireArray(root, "paths", 200_000);
 		var rates = new Dictionary<int, List<decimal?>>();
 		var pathEvidence = new List<string>();
 		foreach (var path in paths.EnumerateArray())
@@ -240,7 +240,7 @@ public sealed class LootCatalogReader
 			catch (DirectoryNotFoundException) { }
 	}
 	static void CheckSize(string path) { if (new FileInfo(path).Length > MaximumFileBytes) throw new InvalidDataException("Catalog files must not exceed 16 MiB."); }
-	static JsonElement Array(JsonElement value, string key, int limit)
+	static JsonElement RequireArray(JsonElement value, string key, int limit)
 	{
 		if (value.ValueKind != JsonValueKind.Object || !value.TryGetProperty(key, out var array)
 			|| array.ValueKind != JsonValueKind.Array || array.GetArrayLength() > limit)

@@ -28,11 +28,11 @@ public sealed class NcCharacterClient
         // Global routes serve the server list only under the en-us path and pick the shard by
         // query; KR and TW use their own prefix and no shard.
         var shared = new List<(string, string)> { ("lang", route.Lang) }; if (route.Shard is not null) shared.Add(("region", route.Shard)); var serversPrefix = route.Shard is null ? route.Prefix : "/en-us";
-        using var servers = await ReadAsync(Url(route.Origin + serversPrefix + "/api/gameinfo/servers", shared), cancellation).ConfigureAwait(false); Object(servers.RootElement);
+        using var servers = await ReadAsync(Url(route.Origin + serversPrefix + "/api/gameinfo/servers", shared), cancellation).ConfigureAwait(false); RequireObject(servers.RootElement);
         int? race = null;
-        foreach (var server in Array(servers.RootElement, "serverList", 512).EnumerateArray())
+        foreach (var server in RequireArray(servers.RootElement, "serverList", 512).EnumerateArray())
         {
-            Object(server);
+            RequireObject(server);
             // Global shards list every region's servers together, so a server ID alone is not
             // enough; the region must match too.
             if (Integer(server, "serverId", 1, 65535) != serverId || !MatchesRegion(server, route)) continue;
@@ -47,10 +47,10 @@ public sealed class NcCharacterClient
         if (race is null) return null;
         var search = new List<(string, string)> { ("keyword", name), ("page", "1"), ("size", "200"), ("serverId", serverId.ToString(CultureInfo.InvariantCulture)) };
         if (route.Shard is not null) { search.Add(("region", route.Shard)); search.Add(("localeInfo", "en-US")); } else { search.Add(("race", race.Value.ToString(CultureInfo.InvariantCulture))); search.Add(("lang", "en")); }
-        using var results = await ReadAsync(Url(route.Search, search), cancellation).ConfigureAwait(false); Object(results.RootElement);
-        var rows = Array(results.RootElement, "list", 200);
+        using var results = await ReadAsync(Url(route.Search, search), cancellation).ConfigureAwait(false); RequireObject(results.RootElement);
+        var rows = RequireArray(results.RootElement, "list", 200);
         if (!results.RootElement.TryGetProperty("pagination", out var page)) throw new InvalidDataException("Search pagination is missing.");
-        Object(page);
+        RequireObject(page);
         if (Integer(page, "page", 1, int.MaxValue) != 1) throw new InvalidDataException("Search returned a different page.");
         // The total must cover every row and the page size every returned row; a zero total with
         // zero rows is a valid empty result.
@@ -64,16 +64,16 @@ public sealed class NcCharacterClient
         // The search highlights hits with strong tags, so they are stripped before the ordinal
         // comparison. Several rows that decode to one ID collapse in the set; distinct IDs with
         // the same exact name make the result ambiguous.
-        foreach (var value in rows.EnumerateArray()) { Object(value); if (Text(value, "name", 256).Replace("<strong>", "", StringComparison.Ordinal).Replace("</strong>", "", StringComparison.Ordinal) == name && Integer(value, "serverId", 1, 65535) == serverId && MatchesRegion(value, route, requireGlobal: true)) ids.Add(CharacterId(Text(value, "characterId", 1536))); }
+        foreach (var value in rows.EnumerateArray()) { RequireObject(value); if (Text(value, "name", 256).Replace("<strong>", "", StringComparison.Ordinal).Replace("</strong>", "", StringComparison.Ordinal) == name && Integer(value, "serverId", 1, 65535) == serverId && MatchesRegion(value, route, requireGlobal: true)) ids.Add(CharacterId(Text(value, "characterId", 1536))); }
         if (ids.Count != 1) return null;
         var expectedId = ids.Single();
         var info = new List<(string, string)>(shared) { ("serverId", serverId.ToString(CultureInfo.InvariantCulture)), ("characterId", expectedId) };
-        using var detail = await ReadAsync(Url(route.Origin + route.Prefix + "/api/character/info", info), cancellation).ConfigureAwait(false); Object(detail.RootElement);
+        using var detail = await ReadAsync(Url(route.Origin + route.Prefix + "/api/character/info", info), cancellation).ConfigureAwait(false); RequireObject(detail.RootElement);
         if (!detail.RootElement.TryGetProperty("profile", out var profile)) throw new InvalidDataException("The character profile is missing.");
         // A null profile means the character is not public or no longer exists, which is a normal
         // miss rather than a data error.
         if (profile.ValueKind == JsonValueKind.Null) return null;
-        Object(profile);
+        RequireObject(profile);
         var actualId = Text(profile, "characterId", 1536);
         // An empty ID in a present profile means no character, not malformed data.
         if (actualId.Length == 0) return null;
@@ -85,29 +85,29 @@ public sealed class NcCharacterClient
         int power = Integer(profile, "combatPower", 0, int.MaxValue);
         // The guild text comes from the regionName field.
         string guild = Text(profile, "regionName", 256);
-        decimal? item = null;
+        decimal? itemLevel = null;
         if (detail.RootElement.TryGetProperty("stat", out var stat) && stat.ValueKind != JsonValueKind.Null)
         {
-            Object(stat);
+            RequireObject(stat);
             // The stat list is optional; item level stays null rather than being inferred from
             // combat power.
             if (stat.TryGetProperty("statList", out _))
-                foreach (var value in Array(stat, "statList", 256).EnumerateArray())
+                foreach (var value in RequireArray(stat, "statList", 256).EnumerateArray())
                 {
-                    Object(value);
+                    RequireObject(value);
                     if (Text(value, "type", 128) == "ItemLevel")
                     {
                         // A second ItemLevel entry is treated as corrupt rather than letting the
                         // last value win.
-                        if (item is not null || !value.TryGetProperty("value", out var number) || number.ValueKind != JsonValueKind.Number || !number.TryGetDecimal(out var decimalNumber) || decimalNumber < 0 || decimalNumber > 1_000_000) throw new InvalidDataException("Invalid or duplicate item-level statistic.");
-                        item = decimalNumber;
+                        if (itemLevel is not null || !value.TryGetProperty("value", out var number) || number.ValueKind != JsonValueKind.Number || !number.TryGetDecimal(out var decimalNumber) || decimalNumber < 0 || decimalNumber > 1_000_000) throw new InvalidDataException("Invalid or duplicate item-level statistic.");
+                        itemLevel = decimalNumber;
                     }
                 }
         }
         // Global profile pages also live under en-us, with the shard kept in the query.
         var pathPrefix = route.Shard is null ? route.Prefix : "/en-us";
         var relative = pathPrefix + "/characters/" + serverId.ToString(CultureInfo.InvariantCulture) + "/" + Uri.EscapeDataString(expectedId);
-        return new NcCharacterProfile(route.Region, serverId, name, role, level, power, guild, item, Url(route.Origin + relative, route.Shard is null ? [] : [("region", route.Shard)]));
+        return new NcCharacterProfile(route.Region, serverId, name, role, level, power, guild, itemLevel, Url(route.Origin + relative, route.Shard is null ? [] : [("region", route.Shard)]));
     }
 
     private async Task<JsonDocument> ReadAsync(Uri uri, CancellationToken cancellation)
@@ -151,17 +151,17 @@ public sealed class NcCharacterClient
     {
         // Both keys and values are escaped, so names containing & or = stay inside their
         // parameter.
-        var q = string.Join("&", query.Select(pair => Uri.EscapeDataString(pair.Item1) + "=" + Uri.EscapeDataString(pair.Item2)));
-        return new(path + (q.Length == 0 ? "" : "?" + q));
+        var queryText = string.Join("&", query.Select(pair => Uri.EscapeDataString(pair.Item1) + "=" + Uri.EscapeDataString(pair.Item2)));
+        return new(path + (queryText.Length == 0 ? "" : "?" + queryText));
     }
 
     private static bool MatchesRegion(JsonElement value, Route route, bool requireGlobal = false)
     {
         // A missing region passes for KR and TW, but global search rows must carry one, because
         // they mix regions.
-        if (!value.TryGetProperty("region", out var r) || r.ValueKind == JsonValueKind.Null) return !requireGlobal || route.Shard is null;
-        if (r.ValueKind != JsonValueKind.String) throw new InvalidDataException("Invalid NC API region.");
-        var text = r.GetString();
+        if (!value.TryGetProperty("region", out var region) || region.ValueKind == JsonValueKind.Null) return !requireGlobal || route.Shard is null;
+        if (region.ValueKind != JsonValueKind.String) throw new InvalidDataException("Invalid NC API region.");
+        var text = region.GetString();
         // The region may come back as either the shard code or the public name, for example "la"
         // or "SA".
         return string.Equals(text, route.Shard ?? route.Region, StringComparison.OrdinalIgnoreCase) || string.Equals(text, route.Region, StringComparison.OrdinalIgnoreCase);
@@ -188,7 +188,7 @@ public sealed class NcCharacterClient
         "CLERIC" => CombatRole.Cleric, "CHANTER" => CombatRole.Chanter, "BRAWLER" => CombatRole.Brawler, _ => CombatRole.Unknown
     };
 
-    private static void Object(JsonElement value)
+    private static void RequireObject(JsonElement value)
     {
         if (value.ValueKind != JsonValueKind.Object) throw new InvalidDataException("An NC API object is required.");
         var names = new HashSet<string>(StringComparer.Ordinal);
@@ -197,7 +197,7 @@ public sealed class NcCharacterClient
         foreach (var property in value.EnumerateObject()) if (!names.Add(property.Name)) throw new InvalidDataException("Duplicate NC API field.");
     }
 
-    private static JsonElement Array(JsonElement value, string name, int maximum)
+    private static JsonElement RequireArray(JsonElement value, string name, int maximum)
     {
         if (!value.TryGetProperty(name, out var result) || result.ValueKind != JsonValueKind.Array || result.GetArrayLength() > maximum) throw new InvalidDataException("Invalid or oversized NC API list.");
         return result;

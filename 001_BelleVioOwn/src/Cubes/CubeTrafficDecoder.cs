@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Collections.ObjectModel;
+using System.Net;
 using BelleVio.Own.Network;
 using K4os.Compression.LZ4;
 
@@ -7,7 +8,6 @@ namespace BelleVio.Own.Cubes;
 
 public sealed class CubeTrafficDecoder
 {
-    private const int MaximumMessageBytes = 65_535;
     private const int MaximumBufferBytes = 131_072;
     private const int MaximumPendingBytes = 262_144;
     private const int MaximumPendingSegments = 128;
@@ -39,7 +39,7 @@ public sealed class CubeTrafficDecoder
 
     public CubeTrafficDecoder(int port = 13328, uint cubeTemplate = 1301199u)
     {
-        if (port is < 0 or > MaximumMessageBytes) throw new ArgumentOutOfRangeException(nameof(port));
+        if (port is < IPEndPoint.MinPort or > IPEndPoint.MaxPort) throw new ArgumentOutOfRangeException(nameof(port));
         serverPort = port;
         this.cubeTemplate = cubeTemplate;
         TemplateCounts = new ReadOnlyDictionary<uint, int>(templates);
@@ -230,8 +230,8 @@ public sealed class CubeTrafficDecoder
         // then dropped too.
         if (bufferLength + bytes.Length > MaximumBufferBytes) bufferLength = 0;
         if (bytes.Length > MaximumBufferBytes) return;
-        // Line 210 keeps bufferLength + bytes.Length within MaximumBufferBytes, so capping growth
-        // there still leaves enough room.
+        // The overflow check above keeps bufferLength + bytes.Length within MaximumBufferBytes, so
+        // capping growth there still leaves enough room.
         if (bufferLength + bytes.Length > buffer.Length) Array.Resize(ref buffer, Math.Min(MaximumBufferBytes, Math.Max(buffer.Length * 2, bufferLength + bytes.Length)));
         bytes.CopyTo(buffer.AsSpan(bufferLength));
         bufferLength += bytes.Length;
@@ -345,9 +345,9 @@ public sealed class CubeTrafficDecoder
                 var marker = kind == 14378 ? 0 : 2;
                 // One tail shape is: repeated id, 1, marker, then a 12-byte position. A second,
                 // 18-byte tail shape is accepted only for the known player.
-                var relative = TailRepeats(body, id, idWidth, 14) && body[^14] == 1 && body[^13] == marker ||
+                var hasPositionTail = TailRepeats(body, id, idWidth, 14) && body[^14] == 1 && body[^13] == marker ||
                     PlayerId == id && TailRepeats(body, id, idWidth, 18) && body[^13] == marker;
-                if (!relative) return;
+                if (!hasPositionTail) return;
                 var eventPosition = ReadPosition(body[^12..]);
                 if (!eventPosition.IsFinite) return;
                 // selfKnown stays set after RedetectPlayer, so position messages cannot pick a
@@ -361,9 +361,9 @@ public sealed class CubeTrafficDecoder
                 return;
             case 14106:
                 if (PlayerId != id || rest.Length < 14) return;
-                var continued = ReadPosition(rest[2..]);
-                if (continued.IsFinite)
-                    events.Add(new CubeEvent(CubeEventKind.PlayerPosition, id, continued, at));
+                var playerPosition = ReadPosition(rest[2..]);
+                if (playerPosition.IsFinite)
+                    events.Add(new CubeEvent(CubeEventKind.PlayerPosition, id, playerPosition, at));
                 return;
         }
     }

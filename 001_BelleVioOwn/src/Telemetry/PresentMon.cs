@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 
 namespace BelleVio.Own.Telemetry;
 
-public static partial class PresentMon
+public static class PresentMon
 {
     public const string FileName = "PresentMon-2.6.0-x64.exe";
     public const string Sha256 = "b2a706bc6ad475749e3b7e3409263aa1e6906d45bdcf993f6dbc0f660188f1af";
@@ -138,7 +138,7 @@ public static partial class PresentMon
                 }
                 // Caps a line at 16,384 characters so output with no newline cannot grow memory
                 // without bound.
-                if (line.Length >= 16_384) throw new InvalidDataException("Слишком длинная строка PresentMon.");
+                if (line.Length >= PresentMonCsv.MaximumLineLength) throw new InvalidDataException("Слишком длинная строка PresentMon.");
                 line.Append(buffer[i]);
             }
         }

@@ -327,7 +327,7 @@ public sealed class ReleaseUpdater
         {
             // At most one byte past the expected size is requested, enough to notice growth; with
             // 10 bytes left it asks for 11.
-            var wanted = (int)Math.Min((long)buffer.Length, installer.Bytes - readBytes + 1);
+            var wanted = (int)Math.Min(buffer.Length, installer.Bytes - readBytes + 1);
             var read = await file.ReadAsync(
                 buffer.AsMemory(0, wanted), cancellation).ConfigureAwait(false);
             if (read == 0)

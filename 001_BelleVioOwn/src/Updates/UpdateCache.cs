@@ -27,9 +27,9 @@ public static class UpdateCache
         var root = Path.GetFullPath(directory);
         // The path is checked before and after creation so a link placed during creation is also
         // caught.
-        PlainPath(root);
+        RejectLinks(root);
         Directory.CreateDirectory(root);
-        PlainPath(root);
+        RejectLinks(root);
         // Lowercasing the digest makes the key independent of hash case in the catalogue.
         var key = release.Version + "-" + release.Installer.Sha256.ToLowerInvariant();
         var name = "BelleVioIndependent-Setup-" + release.Version + ".exe";
@@ -45,7 +45,7 @@ public static class UpdateCache
             var candidate = Path.Combine(entry, name);
             try
             {
-                PlainPath(entry);
+                RejectLinks(entry);
                 if (!File.Exists(candidate))
                 {
                     continue;
@@ -73,9 +73,9 @@ public static class UpdateCache
         {
             target = target + "-" + Guid.NewGuid().ToString("N");
         }
-        PlainPath(target);
+        RejectLinks(target);
         Directory.CreateDirectory(target);
-        PlainPath(target);
+        RejectLinks(target);
         var result = await updater.DownloadAsync(
             release, target, progress, cancellation).ConfigureAwait(false);
         try { Remember(target, release, name); }
@@ -96,7 +96,7 @@ public static class UpdateCache
     {
         cancellation.ThrowIfCancellationRequested();
         var root = Path.GetFullPath(directory);
-        PlainPath(root);
+        RejectLinks(root);
         if (!Directory.Exists(root))
         {
             return 0;
@@ -107,16 +107,16 @@ public static class UpdateCache
             cancellation.ThrowIfCancellationRequested();
             try
             {
-                PlainPath(entry);
+                RejectLinks(entry);
                 var receipt = Path.Combine(entry, ReceiptName);
-                PlainPath(receipt);
+                RejectLinks(receipt);
                 if (!File.Exists(receipt) || new FileInfo(receipt).Length > 64L * 1024)
                 {
                     continue;
                 }
-                var bytes = await File.ReadAllTextAsync(receipt, cancellation)
+                var json = await File.ReadAllTextAsync(receipt, cancellation)
                     .ConfigureAwait(false);
-                var release = JsonSerializer.Deserialize<AppRelease>(bytes);
+                var release = JsonSerializer.Deserialize<AppRelease>(json);
                 // A version newer than the running build is kept because it may still be
                 // installed.
                 if (release is null || !Version.TryParse(release.Version, out var version)
@@ -139,9 +139,9 @@ public static class UpdateCache
                     .ConfigureAwait(false);
                 // Paths are checked again right before deletion in case a link appeared during
                 // verification.
-                PlainPath(entry);
-                PlainPath(installer);
-                PlainPath(receipt);
+                RejectLinks(entry);
+                RejectLinks(installer);
+                RejectLinks(receipt);
                 File.Delete(installer);
                 File.Delete(receipt);
                 Directory.Delete(entry);
@@ -171,7 +171,7 @@ public static class UpdateCache
         stream.Flush(true);
     }
 
-    private static void PlainPath(string path)
+    private static void RejectLinks(string path)
     {
         // Every ancestor up to the root is checked, since a link anywhere in the chain would
         // redirect the whole path.
