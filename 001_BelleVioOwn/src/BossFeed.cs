@@ -70,9 +70,8 @@ public sealed class BossFeedCatalog
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
         using var stream=new FileStream(
             path,FileMode.Open,FileAccess.Read,FileShare.Read);
-        // Checked before allocating so a large file never reaches the buffer; the limit matches
-        // BossFeedJson.MaximumBytes.
-        if(stream.Length>1_048_576)
+        // Checked before allocating so a large file never reaches the buffer.
+        if(stream.Length>BossFeedJson.MaximumBytes)
             throw new InvalidDataException("The boss-feed catalog exceeds 1 MiB.");
         var bytes=new byte[checked((int)stream.Length)];
         stream.ReadExactly(bytes);

@@ -24,10 +24,10 @@ public sealed class BossFeedAlerts
   // days. For example, a kill at 10:00 expected at 12:00 accepts observations up to 2h05m old.
   // Without both times the limit stays one hour, and a non-positive or over-two-day cycle rejects
   // the boss.
-  if(!IsFresh(snapshot,now)||ObservationAt(boss) is not {} observed)return false;DateTimeOffset serverNow;try{serverNow=ServerTime(snapshot,now);}catch(ArgumentOutOfRangeException){return false;}var killCycle=TimeSpan.FromHours(1);if(boss.KilledAt is {} killed&&boss.ExpectedAt is {} expected){var cycle=expected-killed;if(cycle<=TimeSpan.Zero||cycle>TimeSpan.FromDays(2))return false;killCycle=TimeSpan.FromTicks(Math.Clamp((cycle+TimeSpan.FromMinutes(5)).Ticks,TimeSpan.FromHours(1).Ticks,TimeSpan.FromDays(2).Ticks));}
+  if(!IsFresh(snapshot,now)||ObservationAt(boss) is not {} observed)return false;DateTimeOffset serverNow;try{serverNow=ServerTime(snapshot,now);}catch(ArgumentOutOfRangeException){return false;}var ageLimit=TimeSpan.FromHours(1);if(boss.KilledAt is {} killed&&boss.ExpectedAt is {} expected){var cycle=expected-killed;if(cycle<=TimeSpan.Zero||cycle>TimeSpan.FromDays(2))return false;ageLimit=TimeSpan.FromTicks(Math.Clamp((cycle+TimeSpan.FromMinutes(5)).Ticks,TimeSpan.FromHours(1).Ticks,TimeSpan.FromDays(2).Ticks));}
   // Observations are rejected if they are more than two minutes ahead of the derived server time
   // or older than the cycle limit.
-  return observed-serverNow<=TimeSpan.FromMinutes(2)&&serverNow-observed<=killCycle;
+  return observed-serverNow<=TimeSpan.FromMinutes(2)&&serverNow-observed<=ageLimit;
  }
  public DueReminder[] Poll(BossFeedSnapshot snapshot,DateTimeOffset now,bool enabled,int leadMinutes=5)
  {
@@ -53,7 +53,7 @@ public sealed class BossFeedAlerts
    {if(handled||!ReminderPhases.TrySignal(startsUtc,seconds,out var signalAt)||signalAt>serverNow)return handled;if(ReminderPhases.InWindow(signalAt,serverNow))due.Add(new(snapshot.ServerKey+":"+boss.Key+":"+state.CycleAt.UtcTicks.ToString(),(boss.Estimated?"Расчётное появление · ":"Ожидаемое появление · ")+boss.Name,startsUtc,"Aion2Timers · "+snapshot.ServerKey+(boss.Estimated?" · оценка источника":" · отчёт источника"),seconds));return true;}
    // When the table is full, new bosses are skipped while known ones keep updating.
    if(old==null&&_states.Count==MaximumStates)continue;
-   var lead=Handle(leadMinutes*60,state.LeadHandled);var closing=Handle(60,state.OneMinuteHandled);state=state with{LeadHandled=lead,OneMinuteHandled=closing};if(state!=old)_states[key]=state with{UpdatedAt=now,LastServerTime=serverNow};
+   var lead=Handle(leadMinutes*60,state.LeadHandled);var oneMinute=Handle(ReminderPhases.OneMinuteSeconds,state.OneMinuteHandled);state=state with{LeadHandled=lead,OneMinuteHandled=oneMinute};if(state!=old)_states[key]=state with{UpdatedAt=now,LastServerTime=serverNow};
   }
   return due.OrderBy(item=>item.StartsAt).ThenByDescending(item=>item.LeadSeconds).ToArray();
  }

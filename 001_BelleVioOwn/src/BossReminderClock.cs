@@ -116,8 +116,7 @@ public sealed class BossReminderClock
                     return death;
                 }
                 // The rule's lead and 60 s are the lead and one-minute phases; each keeps its own marker.
-                var updated = rule with { LastNotifiedDeathAt = Handle(rule.LeadMinutes * 60, rule.LastNotifiedDeathAt), LastOneMinuteNotifiedDeathAt = Handle(60, rule.LastOneMinuteNotifiedDeathAt) };
-                _rules[i] = updated;
+                _rules[i] = rule with { LastNotifiedDeathAt = Handle(rule.LeadMinutes * 60, rule.LastNotifiedDeathAt), LastOneMinuteNotifiedDeathAt = Handle(ReminderPhases.OneMinuteSeconds, rule.LastOneMinuteNotifiedDeathAt) };
             }
             _lastPoll = now;
             return due.OrderBy(r => r.StartsAt).ThenBy(r => r.Key, StringComparer.Ordinal).ToArray();

@@ -34,46 +34,45 @@ public static class BossVerdicts
         };
         // Baselines take at most the five newest comparable wins, so the medians follow recent
         // form rather than the whole history.
-        var damageBaseline = preferredHistory.Take(BaselineSamples).ToArray();
+        var roleBaseline = preferredHistory.Take(BaselineSamples).ToArray();
         var comparableBaseline = comparable.Take(BaselineSamples).ToArray();
         var healingBaseline = comparableHealing.Take(BaselineSamples).ToArray();
-        var sameCompany = fight.IsComparable(isBoss, role);
+        var fightComparable = fight.IsComparable(isBoss, role);
         decimal? dpsChange = null;
         decimal? healingChange = null;
         decimal? shareChange = null;
-        decimal? deathsChange = null;
+        decimal? medianDeaths = null;
         double? timeChange = null;
         // Best values come from all comparable wins, not only the five-fight baseline, so a record
         // has to beat every earlier comparable win.
         var bestDps = comparable.Length == 0 ? (decimal?)null : comparable.Max(f => f.Dps);
         var bestHealing = comparableHealing.Length == 0 ? null : (decimal?)comparableHealing.Max(HealingRate);
-        var ownScope = "Вариант босса определяется по NPC, карте и максимальному HP; уровень сложности отдельно не передаётся.";
-        var cohort = damageBaseline.Length == 0
+        var caveat = "Вариант босса определяется по NPC, карте и максимальному HP; уровень сложности отдельно не передаётся.";
+        var basis = roleBaseline.Length == 0
             ? "Собираем сопоставимые попытки"
-            : $"Последние {damageBaseline.Length} сопоставимых побед · медиана";
+            : $"Последние {roleBaseline.Length} сопоставимых побед · медиана";
         if (fight.IsComparable(isBoss) && comparableBaseline.Length > 0)
             dpsChange = Change(fight.Dps, Median(comparableBaseline.Select(f => f.Dps)));
         if (fight.IsComparable(isBoss, CommentaryDuty.Healing) && healingBaseline.Length > 0)
             healingChange = Change(HealingRate(fight), Median(healingBaseline.Select(HealingRate)));
-        if (sameCompany && damageBaseline.Length > 0)
+        if (fightComparable && roleBaseline.Length > 0)
         {
-            // Despite the name this holds the median death count itself, not a difference;
-            // SurvivalImproved reads it as "past wins usually had a death".
-            deathsChange = Median(damageBaseline.Select(f => (decimal)f.Deaths));
+            // SurvivalImproved reads the median death count as "past wins usually had a death".
+            medianDeaths = Median(roleBaseline.Select(f => (decimal)f.Deaths));
             // Time and share are judged only against baseline fights with the same non-null
             // cohort. A null cohort on this fight leaves both unset.
-            var timed = damageBaseline.Where(f => fight.Cohort != null && f.Cohort == fight.Cohort).ToArray();
+            var timed = roleBaseline.Where(f => fight.Cohort != null && f.Cohort == fight.Cohort).ToArray();
             if (timed.Length >= MinimumSamples)
             {
                 timeChange = fight.Elapsed.TotalSeconds - (double)Median(timed.Select(f => (decimal)f.Elapsed.TotalSeconds));
                 if (fight.IsComparable(isBoss))
                     shareChange = fight.Share - Median(timed.Select(f => f.Share));
-                ownScope += " Время и доля: одинаковый наблюдаемый состав участников, не подтверждённый состав группы.";
+                caveat += " Время и доля: одинаковый наблюдаемый состав участников, не подтверждённый состав группы.";
             }
-            else ownScope += " Состав участников отличается или неизвестен: время и доля не оцениваются.";
+            else caveat += " Состав участников отличается или неизвестен: время и доля не оцениваются.";
         }
-        var diagnostic = new BossComparison(fight, damageBaseline.Length, dpsChange, timeChange, shareChange,
-            bestDps, cohort, CommentaryCatalog.ForTarget(ownScope, isBoss), healingChange, bestHealing, deathsChange);
+        var comparison = new BossComparison(fight, roleBaseline.Length, dpsChange, timeChange, shareChange,
+            bestDps, basis, CommentaryCatalog.ForTarget(caveat, isBoss), healingChange, bestHealing, medianDeaths);
         var candidates = new List<(CommentaryReason Reason, VerdictMood Mood, int Priority, string Detail)>();
         void Add(CommentaryReason reason, VerdictMood mood, int priority, string detail)
             => candidates.Add((reason, mood, priority, detail));
@@ -86,7 +85,7 @@ public static class BossVerdicts
             Add(CommentaryReason.InsufficientEvidence, VerdictMood.Learning, 0, "Есть пропуски данных или повторное использование сетевого ID. Оценка результата пропущена.");
         else if (!fight.Killed)
             Add(CommentaryReason.InsufficientEvidence, VerdictMood.Learning, 0, "Исход не подтверждён. Остановка, пауза и смена зоны не считаются поражением.");
-        else if (!sameCompany)
+        else if (!fightComparable)
             Add(CommentaryReason.InsufficientEvidence, VerdictMood.Learning, 0, "Смерть босса подтверждена. Для сравнения нужны сведения о персонаже и варианте цели, полный старт и измеренный вклад выбранной роли.");
         else
         {
@@ -126,13 +125,13 @@ public static class BossVerdicts
                 if (record >= minRecord) Add(CommentaryReason.HealingRecord, VerdictMood.Record, 101, $"Личное лечение в этом бою: HPS выше лучшего сопоставимого результата на {record:0.0}%. Это объём наблюдаемого лечения, а не оценка спасений или эффективности.");
                 if (healingChange >= minProgress) Add(CommentaryReason.HealingProgress, VerdictMood.Progress, 91, "Наблюдаемый HPS по сопоставимым боям вырос. Это объём лечения, а не оценка спасений или эффективности.");
             }
-            if (damageBaseline.Length >= MinimumSamples)
+            if (roleBaseline.Length >= MinimumSamples)
             {
                 // Faster requires at least 2 s and at least 10% of the median time. The median is
                 // rebuilt as elapsed minus change, e.g. a median of 60 s needs 6 s saved.
                 if (timeChange is { } elapsedChange && -elapsedChange >= Math.Max(2, (fight.Elapsed.TotalSeconds - elapsedChange) * 0.10))
                     Add(CommentaryReason.FasterVictory, VerdictMood.Progress, 80, $"Наблюдаемый бой завершён быстрее на {-elapsedChange:0} с при том же наблюдаемом составе участников. Это темп боя, не личная заслуга одного игрока.");
-                if (fight.Deaths == 0 && deathsChange >= 1)
+                if (fight.Deaths == 0 && medianDeaths >= 1)
                     Add(CommentaryReason.SurvivalImproved, VerdictMood.Progress, 75, "Победа без личной смерти; медиана прошлых сопоставимых побед содержала хотя бы одну личную смерть.");
                 Add(CommentaryReason.OrdinaryVictory, VerdictMood.Praise, 10, "Победа подтверждена. Результат в обычном диапазоне; небольшие колебания не считаются провалом.");
             }
@@ -147,7 +146,7 @@ public static class BossVerdicts
             // shortfall and keeps First() on a non-empty list.
             if (candidates.Count == 0)
                 Add(CommentaryReason.InsufficientEvidence, VerdictMood.Learning, 0,
-                    $"Победа записана. Для оценки прогресса нужны {MinimumSamples} предыдущие сопоставимые победы; сейчас {damageBaseline.Length}.");
+                    $"Победа записана. Для оценки прогресса нужны {MinimumSamples} предыдущие сопоставимые победы; сейчас {roleBaseline.Length}.");
         }
 
         // The highest priority wins. When priorities tie, the stable sort keeps the candidate that
@@ -158,13 +157,13 @@ public static class BossVerdicts
         // text.
         if (!isBoss && fight.Killed && fight.Reliable && !fight.ReusedIdentity && fight.Elapsed < TimeSpan.FromSeconds(1))
             evidence = "Моб побеждён. Для сравнения DPS нужен измеренный отрезок хотя бы в одну секунду.";
-        var own = $"{fight.Name} · ваш урон {fight.Damage:N0} · DPS {(fight.Elapsed > TimeSpan.Zero ? fight.Dps.ToString("N0") : "не измерен")} · {Clock(fight.Elapsed)}\n{evidence}";
+        var detail = $"{fight.Name} · ваш урон {fight.Damage:N0} · DPS {(fight.Elapsed > TimeSpan.Zero ? fight.Dps.ToString("N0") : "не измерен")} · {Clock(fight.Elapsed)}\n{evidence}";
         if (fight.Workload is { HealingTargetScoped: true, Healing: > 0m, HealingTicks: >= 3 })
-            own += $"\nВаше наблюдаемое лечение {fight.Workload.Healing:N0} · HPS {HealingRate(fight):N0}";
-        if (dpsChange is { } dpsValue) own += $"\nDPS к медиане: {dpsValue:+0.0;-0.0;0}%";
-        if (healingChange is { } healingValue) own += $"\nHPS к медиане: {healingValue:+0.0;-0.0;0}%";
-        if (timeChange is { } timeValue) own += $" · время {timeValue:+0;-0;0} с";
-        var verdict = new BossVerdict(selected.Mood, "", own, diagnostic, null, false, null, isBoss, false, false, null, null, selected.Reason,
+            detail += $"\nВаше наблюдаемое лечение {fight.Workload.Healing:N0} · HPS {HealingRate(fight):N0}";
+        if (dpsChange is { } dpsValue) detail += $"\nDPS к медиане: {dpsValue:+0.0;-0.0;0}%";
+        if (healingChange is { } healingValue) detail += $"\nHPS к медиане: {healingValue:+0.0;-0.0;0}%";
+        if (timeChange is { } timeValue) detail += $" · время {timeValue:+0;-0;0} с";
+        var verdict = new BossVerdict(selected.Mood, "", detail, comparison, null, false, null, isBoss, false, false, null, null, selected.Reason,
             role, candidates.OrderByDescending(c => c.Priority).Select(c => c.Reason).Distinct().ToArray());
         var line = ContextualCommentary.Next(verdict, recent: Array.Empty<string>(), random: random);
         return verdict with { Phrase = line.Text, PhraseId = line.Id };

@@ -122,7 +122,7 @@ public sealed class CombatCommentaryActivity
 
         // Elapsed display time is only granted while motion continues. A still
         // visible old frame may finish a line that has already reached the
-        // bounded queue, but it no longer creates new observed combat (M46).
+        // bounded queue, but it no longer creates new observed combat.
         bool fresh = liveView && own.Damage > 0 && _lastDamageAt is { } freshAt && now - freshAt <= FreshFor;
         if (!fresh)
         {

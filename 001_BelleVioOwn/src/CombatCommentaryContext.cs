@@ -1,7 +1,7 @@
 namespace BelleVio.Own;
 
 /// <summary>
-/// M36: a GUI-session context observer. It observably pauses when the same live
+/// A GUI-session context observer. It observably pauses when the same live
 /// attempt/target and a captured personal action exist but no newer personal action is
 /// known for 30s. A fresh action resets; dead/lost/absent targets and
 /// non-action boundaries are not guessed as boredom.

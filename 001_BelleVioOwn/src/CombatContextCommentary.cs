@@ -1,7 +1,7 @@
 namespace BelleVio.Own;
 
 /// <summary>
-/// M36: picks one fixed, tone-matched frustration joke for an observed pause in
+/// Picks one fixed, tone-matched frustration joke for an observed pause in
 /// personal actions, avoiding lines shown recently.
 /// </summary>
 public static class CombatContextCommentary

@@ -56,9 +56,9 @@ public static class CommentaryAssurance
             // target. Other damage on that target must come at least 30 s after the last own
             // action.
             if (live is not { Finished: null, Activity: { OwnKey: > 0, OwnDead: false, OwnTarget.Health: > 0 } activity } ||
-                activity.LastOwnActionAt is not { } attempt ||
-                activity.LastOtherDamageOnTargetAt is not { } pressure ||
-                pressure - attempt < TimeSpan.FromSeconds(30))
+                activity.LastOwnActionAt is not { } lastOwnAction ||
+                activity.LastOtherDamageOnTargetAt is not { } lastOtherDamage ||
+                lastOtherDamage - lastOwnAction < CombatCommentaryContext.ActionPause)
                 return Missing("Не подтверждена пауза собственных действий на живой цели.");
             // Even when confirmed, a pause stays Limited, because its cause cannot be observed.
             return new CommentaryConfidence(CommentaryConfidenceLevel.Limited, [
@@ -123,17 +123,17 @@ public static class CommentaryAssurance
                 ? High("Наблюдались попадания этой цели по персонажу и победа без личной смерти; агрессия не оценивается.")
                 : Missing("Нет достаточных наблюдений входящих попаданий.");
         var similar = CommentaryFacts.CompatibleWins(fight, prior, verdict.IsBoss, verdict.Duty);
-        var baseline = similar.Take(5).ToArray();
+        var baseline = similar.Take(BaselineSamples).ToArray();
         if (verdict.Reason == CommentaryReason.DpsDecline)
         {
             if (verdict.Duty != CommentaryDuty.Damage || IsSupport(fight)) return Missing("Поддержка не оценивается по падению урона.");
             // The decline baseline is narrowed to the same non-blank cohort. A blank cohort on the
             // current fight leaves it empty, so the result drops to Limited.
-            baseline = similar.Where(f => !string.IsNullOrWhiteSpace(fight.Cohort) && f.Cohort == fight.Cohort).Take(5).ToArray();
+            baseline = similar.Where(f => !string.IsNullOrWhiteSpace(fight.Cohort) && f.Cohort == fight.Cohort).Take(BaselineSamples).ToArray();
         }
         // Fewer than three baseline wins leaves the verdict Limited, with the sample count kept,
         // whatever the reason.
-        if (baseline.Length < 3) return new CommentaryConfidence(CommentaryConfidenceLevel.Limited, ["Нужны хотя бы три подходящие завершённые победы."], baseline.Length);
+        if (baseline.Length < MinimumSamples) return new CommentaryConfidence(CommentaryConfidenceLevel.Limited, ["Нужны хотя бы три подходящие завершённые победы."], baseline.Length);
         // && binds tighter than ||, so the duty check applies only to EpisodeRecovery. The duty
         // checks on the other DPS reasons come earlier, or are absent.
         if (verdict.Reason is CommentaryReason.DpsProgress or CommentaryReason.DpsDecline or CommentaryReason.DpsRecord or CommentaryReason.NearDpsRecord or CommentaryReason.EpisodeRecovery &&
@@ -149,7 +149,7 @@ public static class CommentaryAssurance
         // give a median of 110 and deviations 10, 0, 10, so the MAD is 10 and sigma is about
         // 9.09%. The margin is then max(10, 27.27) = 27.27% for a boss, so a current value of 140
         // (+27.3%) only just passes.
-        decimal current = healingReason ? CommentaryFacts.HealingRate(fight) : fight.Dps, baseDelta = CommentaryFacts.Median(values), delta = CommentaryFacts.Change(current, baseDelta), sigma = CommentaryFacts.RelativeMad(values), margin = Math.Max(verdict.IsBoss ? 10m : 20m, 3m * sigma);
+        decimal current = healingReason ? CommentaryFacts.HealingRate(fight) : fight.Dps, baseMedian = CommentaryFacts.Median(values), delta = CommentaryFacts.Change(current, baseMedian), sigma = CommentaryFacts.RelativeMad(values), margin = Math.Max(verdict.IsBoss ? 10m : 20m, 3m * sigma);
         switch (verdict.Reason)
         {
             case CommentaryReason.DpsProgress or CommentaryReason.HealingProgress:
@@ -172,7 +172,7 @@ public static class CommentaryAssurance
                     : Missing("Близость к рекорду не подтверждена.");
             case CommentaryReason.FasterVictory:
                 var cohortFacts = baseline.Where(f => !string.IsNullOrWhiteSpace(fight.Cohort) && f.Cohort == fight.Cohort).ToArray();
-                if (cohortFacts.Length < 3) return Missing("Для времени нужен одинаковый наблюдаемый состав участников.");
+                if (cohortFacts.Length < MinimumSamples) return Missing("Для времени нужен одинаковый наблюдаемый состав участников.");
                 var seconds = cohortFacts.Select(f => (decimal)f.Elapsed.TotalSeconds).ToArray();
                 var baseSeconds = CommentaryFacts.Median(seconds);
                 // The time gain must be at least 2 seconds and at least max(10%, 3×relative MAD)

@@ -3,8 +3,7 @@ namespace BelleVio.Own;
 public sealed class CommentaryEpisodeMemory
 {
     /// <summary>
-    /// Death-return tracking and weak-attempt memory both expire after this window; Prune repeats
-    /// the same 20 minutes as a literal.
+    /// Death-return tracking and weak-attempt memory both expire after this window.
     /// </summary>
     private static readonly TimeSpan Lifetime = TimeSpan.FromMinutes(20);
     private readonly Dictionary<string, Context> _contexts = new(StringComparer.Ordinal);
@@ -48,7 +47,7 @@ public sealed class CommentaryEpisodeMemory
         // Pause needs a living target, no own action for at least 30 s, and another source hitting
         // that target within 3 s.
         if (activity.OwnTarget is { Health: > 0 } target && activity.LastOwnActionAt is { } lastOwn &&
-            now >= lastOwn && now - lastOwn >= TimeSpan.FromSeconds(30) &&
+            now >= lastOwn && now - lastOwn >= CombatCommentaryContext.ActionPause &&
             activity.LastOtherDamageOnTargetAt is { } other && CommentaryFacts.Fresh(other, now, 3))
         { Set(CommentaryEpisodeState.ActionPause, "По цели «" + target.Name + "» идёт бой, новых собственных действий пока нет; причина неизвестна."); return; }
         var npcId = activity.OwnTarget?.NpcId ?? summary?.NpcId;
@@ -66,7 +65,7 @@ public sealed class CommentaryEpisodeMemory
         // Recovery is offered only for confident, non-preview damage verdicts with at least 3
         // samples and a DPS change of -5% or better.
         if (verdict.IsPreview || verdict.IsActivityComment || verdict.Confidence?.Level != CommentaryConfidenceLevel.High ||
-            verdict.Comparison is not { Samples: >= 3 } comparison || comparison.DpsChange is not >= -5m || verdict.Duty != CommentaryDuty.Damage)
+            verdict.Comparison is not { Samples: >= BossVerdicts.MinimumSamples } comparison || comparison.DpsChange is not >= -5m || verdict.Duty != CommentaryDuty.Damage)
             return verdict;
         // Verdicts that already celebrate growth or a record are left as they are.
         if (verdict.Reason is CommentaryReason.DpsProgress or CommentaryReason.DpsRecord or
@@ -152,11 +151,11 @@ public sealed class CommentaryEpisodeMemory
         // Copied to an array because entries are removed during the loop; a timestamp later than
         // now is kept, not treated as expired.
         foreach (var (key, context) in _contexts.ToArray())
-            if (now >= context.Touched && now - context.Touched > TimeSpan.FromMinutes(20))
+            if (now >= context.Touched && now - context.Touched > Lifetime)
                 _contexts.Remove(key);
             else if (context.Weak is not null && now >= context.WeakShownAt &&
-                     now - context.WeakShownAt > TimeSpan.FromMinutes(20)) context.Weak = null;
-        if (_deathActor is not null && now >= _deathAt && now - _deathAt > TimeSpan.FromMinutes(20))
+                     now - context.WeakShownAt > Lifetime) context.Weak = null;
+        if (_deathActor is not null && now >= _deathAt && now - _deathAt > Lifetime)
             _deathActor = null;
     }
 

@@ -65,41 +65,41 @@ public static class CommentaryJournal
     static void Validate(CommentaryEntry entry)
     {
         // Any schema other than 1, or a missing verdict, is rejected.
-        var v = entry is { Schema: 1 } ? entry.Verdict : null;
-        if (v is null || string.IsNullOrWhiteSpace(entry.AttemptId)
+        var verdict = entry is { Schema: 1 } ? entry.Verdict : null;
+        if (verdict is null || string.IsNullOrWhiteSpace(entry.AttemptId)
             || entry.AttemptId.Length > 512
-            || !Enum.IsDefined(v.Mood) || string.IsNullOrWhiteSpace(v.Phrase)
-            || v.Phrase.Length > 100)
+            || !Enum.IsDefined(verdict.Mood) || string.IsNullOrWhiteSpace(verdict.Phrase)
+            || verdict.Phrase.Length > 100)
             throw new InvalidDataException("Некорректная запись комментатора.");
-        if (v.Confidence is { } confidence
+        if (verdict.Confidence is { } confidence
             && (!Enum.IsDefined(confidence.Level) || confidence.Reasons is null
                 || confidence.Reasons.Length > 16
                 || confidence.Reasons.Any(r => r is null || r.Length > 512)
                 || confidence.Samples is < 0 or > 10_000))
             throw new InvalidDataException("Некорректная запись комментатора.");
-        if (!Enum.IsDefined(v.Reason) || !Enum.IsDefined(v.Duty)
-            || v.Reasons is not null && (v.Reasons.Count > 32
-                                         || v.Reasons.Any(reason => !Enum.IsDefined(reason)))
-            || v.Detail is null || v.Detail.Length > 8192
-            || v.IsPreview
-            || v.IsFarmComment && v.IsBoss
-            || v.Artwork is not null
-               && !CommentaryVisual.Assets(v.Mood).Contains(v.Artwork))
+        if (!Enum.IsDefined(verdict.Reason) || !Enum.IsDefined(verdict.Duty)
+            || verdict.Reasons is not null && (verdict.Reasons.Count > 32
+                                               || verdict.Reasons.Any(reason => !Enum.IsDefined(reason)))
+            || verdict.Detail is null || verdict.Detail.Length > 8192
+            || verdict.IsPreview
+            || verdict.IsFarmComment && verdict.IsBoss
+            || verdict.Artwork is not null
+               && !CommentaryVisual.Assets(verdict.Mood).Contains(verdict.Artwork))
             throw new InvalidDataException("Некорректная запись комментатора.");
         // An activity comment must be keyed by its own activity ID and be either a valid live-pace
         // note or a Roast or Learning remark.
-        if (v.IsActivityComment
-            && (v.Comparison is not null || v.IsBoss || v.IsFarmComment
-                || v.ActivityId is not { Length: > 0 and <= 256 } || v.ActivityId != entry.AttemptId
-                || (v.Situation == "live-pace"
-                    ? !IsLivePace(v)
-                    : v.Mood is not (VerdictMood.Roast or VerdictMood.Learning))))
+        if (verdict.IsActivityComment
+            && (verdict.Comparison is not null || verdict.IsBoss || verdict.IsFarmComment
+                || verdict.ActivityId is not { Length: > 0 and <= 256 } || verdict.ActivityId != entry.AttemptId
+                || (verdict.Situation == "live-pace"
+                    ? !IsLivePace(verdict)
+                    : verdict.Mood is not (VerdictMood.Roast or VerdictMood.Learning))))
             throw new InvalidDataException("Некорректная запись комментатора.");
         // Situation and ActivityId belong only to activity comments, and Situation is limited to
         // two known values.
-        if (!v.IsActivityComment && (v.ActivityId is not null || v.Situation is not null)
-            || v.IsActivityComment
-               && v.Situation is not (null or "action-pause" or "live-pace"))
+        if (!verdict.IsActivityComment && (verdict.ActivityId is not null || verdict.Situation is not null)
+            || verdict.IsActivityComment
+               && verdict.Situation is not (null or "action-pause" or "live-pace"))
             throw new InvalidDataException("Некорректная запись комментатора.");
     }
 
@@ -107,12 +107,12 @@ public static class CommentaryJournal
     /// Live pace is valid only as high-confidence Progress: damage gain for Damage duty, or healing
     /// gain for Healing or Shield duty.
     /// </summary>
-    internal static bool IsLivePace(BossVerdict v) => v is
+    internal static bool IsLivePace(BossVerdict verdict) => verdict is
     {
         Situation: "live-pace",
         Mood: VerdictMood.Progress,
         Confidence.Level: CommentaryConfidenceLevel.High,
-    } && ((v.Reason == CommentaryReason.LivePaceGain && v.Duty == CommentaryDuty.Damage)
-          || (v.Reason == CommentaryReason.LiveHealingGain
-              && v.Duty is CommentaryDuty.Healing or CommentaryDuty.Mixed));
+    } && ((verdict.Reason == CommentaryReason.LivePaceGain && verdict.Duty == CommentaryDuty.Damage)
+          || (verdict.Reason == CommentaryReason.LiveHealingGain
+              && verdict.Duty is CommentaryDuty.Healing or CommentaryDuty.Mixed));
 }

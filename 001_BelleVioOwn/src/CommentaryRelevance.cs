@@ -72,7 +72,7 @@ public sealed class CommentaryRelevance
             && fight.Workload is { DamageTaken: > 0m, IncomingHits: >= 3 } && fight.Deaths == 0)
             return true;
         // Below this point every reason needs at least three comparable earlier fights.
-        if (comparison.Samples < 3)
+        if (comparison.Samples < BossVerdicts.MinimumSamples)
             return Skip("Собираю сопоставимую историю без комментария после каждого моба.");
         if (reason == CommentaryReason.EpisodeRecovery && verdict.Duty == CommentaryDuty.Damage
             && verdict.Confidence?.Level == CommentaryConfidenceLevel.High) return true;
@@ -133,7 +133,7 @@ public sealed class CommentaryRelevance
         while (_deliveries.TryPeek(out var old) && now - old.At >= TimeSpan.FromMinutes(5))
             _deliveries.Dequeue();
         bool important = IsImportant(verdict);
-        int counterBudget = frequency switch
+        int routineBudget = frequency switch
         {
             CommentaryFrequency.Rare => 1,
             CommentaryFrequency.Chatty => 6,
@@ -147,8 +147,8 @@ public sealed class CommentaryRelevance
         };
         // Серьёзное событие не должно потеряться из-за подкола, сказанного секунду
         // назад. Обычная реплика обязана выждать отдельное короткое окно.
-        if (_deliveries.Count(d => d.Important == important) >= (important ? importantBudget : counterBudget)
-            || _deliveries.Count >= counterBudget + importantBudget)
+        if (_deliveries.Count(d => d.Important == important) >= (important ? importantBudget : routineBudget)
+            || _deliveries.Count >= routineBudget + importantBudget)
             return SkipDelivery("Лимит реплик за пять минут. Жду нового свежего события.");
         // Cooldown in seconds for repeating the same family; farm and farm-reflection remarks wait
         // 10 minutes.

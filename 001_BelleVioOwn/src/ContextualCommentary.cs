@@ -13,7 +13,7 @@ public static class ContextualCommentary
     /// This must equal the entry count in the resource file. Load also uses it for the uniqueness
     /// checks and, together with the two-lines-per-tone rule, to cover every reason and tone.
     /// </summary>
-    public const int TotalNewLines = 60;
+    public const int TotalContextLines = 60;
     /// <summary>
     /// The catalog is loaded and validated once, on first access. Lazy caches an exception thrown
     /// by Load, so later calls rethrow the same failure.
@@ -68,12 +68,12 @@ public static class ContextualCommentary
             [(CommentaryReason.PersonalDefeat, CommentaryTone.Banter)] = [3, 4, 6, 9, 11, 14],
             [(CommentaryReason.PersonalDefeat, CommentaryTone.Unfiltered)] = [2, 3, 6, 8, 9, 10, 12, 15, 16]
         };
-    public static IReadOnlyList<ContextualCommentaryEntry> NewLines => Content.Value;
+    public static IReadOnlyList<ContextualCommentaryEntry> ContextLines => Content.Value;
 
     /// <summary>
     /// A new array is built on every access.
     /// </summary>
-    public static IReadOnlyList<string> RequiredTexts => Array.AsReadOnly(NewLines.Select(l => l.Text).ToArray());
+    public static IReadOnlyList<string> RequiredTexts => Array.AsReadOnly(ContextLines.Select(l => l.Text).ToArray());
 
     /// <summary>Picks a line in the supportive tone.</summary>
     public static CommentaryLine Next(BossVerdict verdict, IEnumerable<string> recent, Random? random = null)
@@ -85,26 +85,26 @@ public static class ContextualCommentary
         ArgumentNullException.ThrowIfNull(verdict);
         ArgumentNullException.ThrowIfNull(recent);
         if (!Enum.IsDefined(tone)) throw new ArgumentOutOfRangeException(nameof(tone));
-        var reasonId = ResolveReason(verdict);
+        var reason = ResolveReason(verdict);
         CommentaryLine[] candidates;
         // Reasons with a Facts entry come from the bundled contextual catalog and are also
         // filtered by the verdict's duty. LongFarm uses the farm lines. Everything else is matched
         // by mood in the general catalog.
-        if (Facts.ContainsKey(reasonId))
-            candidates = NewLines.Where(l => l.Reason == reasonId && l.Tone == tone && l.Duties.Contains(verdict.Duty))
-                .Select(l => new CommentaryLine(l.Id, Mood(reasonId), tone, l.Text)).ToArray();
-        else if (reasonId == CommentaryReason.LongFarm)
+        if (Facts.ContainsKey(reason))
+            candidates = ContextLines.Where(l => l.Reason == reason && l.Tone == tone && l.Duties.Contains(verdict.Duty))
+                .Select(l => new CommentaryLine(l.Id, Mood(reason), tone, l.Text)).ToArray();
+        else if (reason == CommentaryReason.LongFarm)
             candidates = FarmCommentary.Lines.Where(l => l.Tone == tone)
                 .Select(l => new CommentaryLine(l.Id, VerdictMood.Roast, tone, l.Text)).ToArray();
         else {
-            var mood = Mood(reasonId);
+            var mood = Mood(reason);
             // The ids in the general catalog follow the pattern "<prefix>-<tone>-NN". Renaming an
             // enum member changes the prefix and silently drops the curated matches.
-            var prefix = $"{Prefix(reasonId)}-{tone.ToString().ToLowerInvariant()}-";
+            var prefix = $"{Prefix(reason)}-{tone.ToString().ToLowerInvariant()}-";
             // When no curated list exists for the reason and tone, ids is null and every line with
             // the matching mood and tone qualifies. Curated numbers are formatted to two digits,
             // so 3 with DpsRecord/Support becomes "record-support-03".
-            var ids = Curated.TryGetValue((reasonId, tone), out var numbers)
+            var ids = Curated.TryGetValue((reason, tone), out var numbers)
                 ? numbers.Select(n => prefix + n.ToString("00")).ToHashSet(StringComparer.Ordinal) : null;
             candidates = CommentaryCatalog.Lines
                 .Where(l => l.Mood == mood && l.Tone == tone && (ids is null || ids.Contains(l.Id))).ToArray();
@@ -113,12 +113,12 @@ public static class ContextualCommentary
         // not as a caller error.
         if (candidates.Length == 0)
             throw new InvalidDataException("Нет подходящих реплик для подтверждённого повода и роли.");
-        var catalogIds = candidates.Select(l => l.Id).ToHashSet(StringComparer.Ordinal);
+        var candidateIds = candidates.Select(l => l.Id).ToHashSet(StringComparer.Ordinal);
         // Only ids that belong to the current candidate set count as recent, and at most
         // candidates.Length - 1 of them are kept, so at least one candidate always stays eligible.
         // Example: with 4 candidates and 10 recent ids, only the last 3 matching ids are excluded,
         // which leaves at least 1 line to pick.
-        var previous = recent.Where(catalogIds.Contains).TakeLast(candidates.Length - 1).ToHashSet(StringComparer.Ordinal);
+        var previous = recent.Where(candidateIds.Contains).TakeLast(candidates.Length - 1).ToHashSet(StringComparer.Ordinal);
         var eligible = candidates.Where(l => !previous.Contains(l.Id)).ToArray();
         var line = eligible[(random ?? Random.Shared).Next(eligible.Length)];
         // The text is adapted to boss or non-boss targets only after selection, so the repeat
@@ -210,19 +210,19 @@ public static class ContextualCommentary
         // case-insensitively, and must not collide with any line in CommentaryCatalog or
         // FarmCommentary.
         if (JsonSerializer.Deserialize<Document>(stream, options) is not
-            { Schema: 1, Language: "ru", Entries.Length: TotalNewLines } doc
+            { Schema: 1, Language: "ru", Entries.Length: TotalContextLines } doc
             || doc.Entries.Any(l => l is not { } || !Facts.TryGetValue(l.Reason, out var required)
                 || !Enum.IsDefined(l.Tone) || string.IsNullOrWhiteSpace(l.Id) || l.Id.Length > 80
                 || string.IsNullOrWhiteSpace(l.Text) || l.Text.Length > 100 || l.Duties is null or []
                 || l.Duties.Any(d => !Enum.IsDefined(d)) || l.RequiredFacts is null
                 || !required.ToHashSet(StringComparer.Ordinal).SetEquals(l.RequiredFacts))
-            || doc.Entries.Select(l => l.Id).Distinct(StringComparer.Ordinal).Count() != TotalNewLines
-            || doc.Entries.Select(l => l.Text).Distinct(StringComparer.OrdinalIgnoreCase).Count() != TotalNewLines
+            || doc.Entries.Select(l => l.Id).Distinct(StringComparer.Ordinal).Count() != TotalContextLines
+            || doc.Entries.Select(l => l.Text).Distinct(StringComparer.OrdinalIgnoreCase).Count() != TotalContextLines
             || doc.Entries.Any(l => CommentaryCatalog.Lines.Any(old => old.Id == l.Id || string.Equals(old.Text, l.Text, StringComparison.OrdinalIgnoreCase))
                 || FarmCommentary.Lines.Any(old => old.Id == l.Id || string.Equals(old.Text, l.Text, StringComparison.OrdinalIgnoreCase))))
             throw new InvalidDataException("Каталог контекстных реплик повреждён.");
         // Each reason in Facts must have exactly two entries per tone. With ten reasons this gives
-        // 10 × tones × 2 lines, which matches TotalNewLines = 60 only when there are three tones.
+        // 10 × tones × 2 lines, which matches TotalContextLines = 60 only when there are three tones.
         if (Facts.Keys.Any(reason => Enum.GetValues<CommentaryTone>().Any(tone =>
             doc.Entries.Count(l => l.Reason == reason && l.Tone == tone) != 2)))
             throw new InvalidDataException("Каталог контекстных реплик повреждён.");

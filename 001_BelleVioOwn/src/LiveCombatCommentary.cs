@@ -51,8 +51,8 @@ public sealed class LiveCombatCommentary
             current.Health is > 0 && !current.OwnDeadAtEnd && current.Deaths <= 0 &&
             !string.IsNullOrWhiteSpace(current.Cohort) && current.IsComparable(true, duty);
         if (!knownContext || duty is not (CommentaryDuty.Damage or CommentaryDuty.Healing or CommentaryDuty.Mixed) ||
-            (activity.OwnTarget is { Key: var targetKey, NpcId: var boss } &&
-             (boss != current.NpcId || targetKey != current.TargetKey || activity.OwnTarget.Health is <= 0)))
+            (activity.OwnTarget is { Key: var targetKey, NpcId: var targetNpcId } &&
+             (targetNpcId != current.NpcId || targetKey != current.TargetKey || activity.OwnTarget.Health is <= 0)))
             return Invalidate("Нет надёжного живого контекста известного босса и подходящей роли.");
         if (duty == CommentaryDuty.Damage && activity.OwnTarget is not { })
             return Invalidate("Не подтверждена собственная цель для сравнения урона.");
@@ -108,16 +108,16 @@ public sealed class LiveCombatCommentary
         bool healing = duty is CommentaryDuty.Healing or CommentaryDuty.Mixed;
         // At most five past wins of the same cohort are used, each needing the same checkpoint
         // with a measured contribution for the role.
-        var history5 = CommentaryFacts.CompatibleWins(current, history, true, duty)
+        var pastCheckpoints = CommentaryFacts.CompatibleWins(current, history, true, duty)
             .Where(f => f.Cohort == current.Cohort)
             .Select(f => f.Progress?.FirstOrDefault(p => p.Seconds == point.Seconds))
             .Where(p => p is not null && (healing
                 ? p.Healing > 0 && p.HealingTicks >= 3
                 : p.Damage > 0 && p.Hits > 0))
             .Select(p => p!).Take(5).ToArray();
-        if (history5.Length < 3)
-            return Invalidate($"Для отметки {point.Seconds} с нужны три сохранённых профиля той же роли и наблюдаемого состава; сейчас {history5.Length}.");
-        decimal[] values = [.. history5.Select(p => healing ? p.Healing : p.Damage)];
+        if (pastCheckpoints.Length < 3)
+            return Invalidate($"Для отметки {point.Seconds} с нужны три сохранённых профиля той же роли и наблюдаемого состава; сейчас {pastCheckpoints.Length}.");
+        decimal[] values = [.. pastCheckpoints.Select(p => healing ? p.Healing : p.Damage)];
         decimal observed = healing ? point.Healing : point.Damage;
         if (observed <= 0 || (healing && point.HealingTicks < 3) || (!healing && point.Hits == 0))
             return Invalidate("В контрольной точке нет измеренного собственного вклада выбранной роли.");
@@ -145,7 +145,7 @@ public sealed class LiveCombatCommentary
         var reason = healing ? CommentaryReason.LiveHealingGain : CommentaryReason.LivePaceGain;
         _pendingSince = now;
         _pending = new BossVerdict(VerdictMood.Progress, "",
-            $"{current.Name} · {point.Seconds} с · {history5.Length} сопоставимых профиля\n" +
+            $"{current.Name} · {point.Seconds} с · {pastCheckpoints.Length} сопоставимых профиля\n" +
             $"Наблюдаемый {(healing ? "объём лечения" : "личный урон")} к медиане на той же отметке: {change:+0.0;-0.0;0}%.\n" +
             "Отличие сохранялось в трёх контрольных точках хотя бы 10 секунд. Итог боя и качество исполнения не предсказываются.",
             null, null, false, IsBoss: false, IsFarmComment: false, IsActivityComment: true,
@@ -153,7 +153,7 @@ public sealed class LiveCombatCommentary
             Reason: reason, Duty: duty, Reasons: [reason],
             Confidence: new CommentaryConfidence(CommentaryConfidenceLevel.High,
                 ["Три реальные контрольные точки текущего боя.",
-                 "Совпадают прошедшее время, роль и наблюдаемый состав; учтён обычный разброс."], history5.Length));
+                 "Совпадают прошедшее время, роль и наблюдаемый состав; учтён обычный разброс."], pastCheckpoints.Length));
         StateText = "Устойчивое положительное отличие подтверждено; живая реплика ожидает показа.";
         return _pending;
     }

@@ -12,7 +12,7 @@ public class CommentaryTests
         Assert.NotEmpty(BossNpcCatalog.Ids);
         Assert.StartsWith("roast-", CombatContextCommentary.NextPause(CommentaryTone.Banter, []).Id);
         Assert.Contains(BossVerdicts.Phrase(VerdictMood.Record), CommentaryCatalog.Lines.Select(line => line.Text));
-        foreach (var entry in ContextualCommentary.NewLines)
+        foreach (var entry in ContextualCommentary.ContextLines)
             foreach (var duty in entry.Duties)
             {
                 var verdict = new BossVerdict(VerdictMood.Progress, "", "", Reason: entry.Reason, Duty: duty);
