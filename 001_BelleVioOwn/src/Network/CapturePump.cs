@@ -146,7 +146,7 @@ public static class CapturePump
             streams = new();
             var latency = new TcpLatency(outbound);
             DateTimeOffset lastConnectionDiscovery = DateTimeOffset.MinValue;
-            DateTimeOffset? adapterLoss = null;
+            DateTimeOffset? connectionsLostAt = null;
             CapturePublicationCadence publication = new();
             var sincePublication = Stopwatch.StartNew();
             var detail = "Адаптер: " + (resolved.InterfaceName ?? resolved.Description) + ". " + activationWarning + ProtocolNotice;
@@ -172,11 +172,11 @@ public static class CapturePump
                     if (nowDirections.Count == 0)
                     {
                         // Without a recording, stop once the game's connections have been gone for 30 seconds.
-                        adapterLoss ??= now;
-                        if (recording is null && now - adapterLoss.Value > TimeSpan.FromSeconds(30))
+                        connectionsLostAt ??= now;
+                        if (recording is null && now - connectionsLostAt.Value > TimeSpan.FromSeconds(30))
                             break;
                     }
-                    else adapterLoss = null;
+                    else connectionsLostAt = null;
                     // An empty discovery result keeps the previous flows and latency state, so a
                     // brief gap in the connection list does not discard tracking while the
                     // 30-second grace period runs.

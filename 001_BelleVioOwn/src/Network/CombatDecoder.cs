@@ -300,7 +300,7 @@ public sealed partial class CombatDecoder
             if (!GameWire.ReadUInt(tail, ref offset, out var length) || length is < 6 or > MaximumFrameBytes || tail.Length - offset < 2)
                 continue;
             var opcode = (ushort)(tail[offset] << 8 | tail[offset + 1]);
-            if (!GameWire.IsKnownOpcode(opcode) && opcode != 65535) continue;
+            if (!GameWire.IsKnownOpcode(opcode) && opcode != GameBundle.Opcode) continue;
             var cursor = attempt.Cursor;
             var confirmed = attempt.CombatEvents;
             // После найденного подтверждения не возвращаемся к более ранней ложной границе:
@@ -309,16 +309,16 @@ public sealed partial class CombatDecoder
             while (cursor < tail.Length)
             {
                 var sub = tail[cursor..];
-                var status = Frame(sub, out var l, out var h, out opcode);
-                if (status >= 0 && h >= 2 && sub.Length >= h)
+                var status = Frame(sub, out var frameLength, out var headerLength, out opcode);
+                if (status >= 0 && headerLength >= 2 && sub.Length >= headerLength)
                 {
-                    var declared = (ushort)(sub[h - 2] << 8 | sub[h - 1]);
+                    var declared = (ushort)(sub[headerLength - 2] << 8 | sub[headerLength - 1]);
                     // After the first frame, or for bundle and metadata frames, the span is
                     // counted as covered even if it is not yet complete, so the search does not go
                     // back into it.
-                    if (cursor > 0 || declared == 65535 || status == 0 && GameMetadata.IsOpcode(declared) && GameWire.TryEvents(declared,
-                            sub[h..], time, []))
-                        resume = Math.Max(resume, start + cursor + l);
+                    if (cursor > 0 || declared == GameBundle.Opcode || status == 0 && GameMetadata.IsOpcode(declared) && GameWire.TryEvents(declared,
+                            sub[headerLength..], time, []))
+                        resume = Math.Max(resume, start + cursor + frameLength);
                 }
                 // An incomplete frame keeps the candidate together with its cursor and its
                 // confirmed count, so the next delivery resumes the walk instead of starting it
@@ -326,8 +326,8 @@ public sealed partial class CombatDecoder
                 if (status == 0) { Keep(new(start, cursor, confirmed)); break; }
                 if (status != 1) break;
                 var pending = new List<object>();
-                var body = sub.Slice(h, l - h);
-                if (opcode == 65535)
+                var body = sub.Slice(headerLength, frameLength - headerLength);
+                if (opcode == GameBundle.Opcode)
                 {
                     if (!ReadAlignmentBundle(body, time, start + cursor, ref bundleAttempts, cache, out var result)) { Keep(new(start, cursor, confirmed)); break; }
                     if (!result.ByteExact) break; pending = result.Events;
@@ -336,7 +336,7 @@ public sealed partial class CombatDecoder
                 {
                     break;
                 }
-                resume = Math.Max(resume, start + cursor + l);
+                resume = Math.Max(resume, start + cursor + frameLength);
                 confirmed += pending.Count(e => e is Hit or Heal);
                 // Two decoded hits or heals in a row of consistent frames are needed before an
                 // offset is accepted as a frame boundary; a single match is too easy to hit by
@@ -346,7 +346,7 @@ public sealed partial class CombatDecoder
                     anchor = start;
                     return true;
                 }
-                cursor += l;
+                cursor += frameLength;
             }
             if (cursor == tail.Length) Keep(new(start, cursor, confirmed));
         }
@@ -378,7 +378,7 @@ public sealed partial class CombatDecoder
             var pending = new List<object>();
             var strong = false;
             var body = tail.Slice(header, length - header);
-            if (opcode == 65535)
+            if (opcode == GameBundle.Opcode)
             {
                 if (!ReadAlignmentBundle(body, time, start, ref attempts, cache, out var result)) return false;
                 if (!result.ByteExact) { state.OuterPossible = false; return false; }
@@ -410,7 +410,7 @@ public sealed partial class CombatDecoder
         // is deferred by returning false without caching a result.
         if (attempts >= 8) return false;
         attempts++;
-        if (GameBundle.Expand(payload, out var messages, out var containerBytes)
+        if (GameBundle.Expand(payload, out var messages, out _)
             && messages.All(frame => !GameWire.IsKnownOpcode(frame.Opcode) || GameWire.TryEvents(frame.Opcode, frame.Body.Span, time, events)))
         {
             result = (true, events, messages.Any(frame => GameMetadata.IsStrongAnchor(frame.Opcode, frame.Body.Span)));
@@ -445,9 +445,9 @@ public sealed partial class CombatDecoder
 
     private void Process(ushort opcode, ReadOnlySpan<byte> payload, DateTimeOffset time)
     {
-        if (opcode == 65535)
+        if (opcode == GameBundle.Opcode)
         {
-            if (!GameBundle.Expand(payload, out var messages, out var extra, out var complete))
+            if (!GameBundle.Expand(payload, out var messages, out var bundles, out var complete))
             {
                 BadBundles++;
                 _engine.MarkIncomplete("Повреждённый или слишком большой LZ4-контейнер целиком пропущен.", true);
@@ -456,7 +456,7 @@ public sealed partial class CombatDecoder
             if (!complete) { BadBundles++; _engine.MarkIncomplete("LZ4-контейнер прочитан до повреждённого внутреннего кадра.", true); }
             // A bundle frame that was already counted once is replaced by its inner messages, so
             // Frames grows by the message count plus the nested containers, minus one.
-            Bundles += extra; Frames += messages.Count + extra - 1;
+            Bundles += bundles; Frames += messages.Count + bundles - 1;
             foreach (var message in messages) ProcessMessage(message.Opcode, message.Body.Span, time);
         }
         else ProcessMessage(opcode, payload, time);
@@ -468,7 +468,7 @@ public sealed partial class CombatDecoder
         MessageSeen?.Invoke(opcode, payload.ToArray());
         if (!GameWire.IsKnownOpcode(opcode))
         {
-            if (opcode == 0x0238 && GameWire.TryCast(payload, time, out var versionedCast)) { Apply(versionedCast, time); return; }
+            if (opcode == GameWire.CastOpcode && GameWire.TryCast(payload, time, out var cast)) { Apply(cast, time); return; }
             var world = new List<object>();
             if (GameWorldStatus.TryRead(opcode, payload, world))
                 foreach (var recognized in world) Apply(recognized, time);
@@ -604,10 +604,10 @@ public sealed partial class CombatDecoder
         var offset = 0;
         // Only these two opcodes can show that a fight did not involve the party; in that case the
         // rejection is recorded as weak loss, not strong.
-        if (opcode is not (0x0438 or 0x0538)
+        if (opcode is not (GameWire.DamageOpcode or GameWire.PeriodicOpcode)
             || !GameWire.ReadUInt(payload, ref offset, out var source) || source is >= 10_000_000 or 0
             || !GameWire.ReadUInt(payload, ref offset, out var kind)) return false;
-        if (opcode == 0x0438)
+        if (opcode == GameWire.DamageOpcode)
         {
             if ((kind & 15) is < 4 or > 7 || !GameWire.ReadUInt(payload, ref offset, out _)) return false;
         }
@@ -615,7 +615,7 @@ public sealed partial class CombatDecoder
         if (!GameWire.ReadUInt(payload, ref offset, out var target) || target is >= 10_000_000 or 0) return false;
         // For 0x0438, a target equal to the source is read as a self-event on the NPC side; for
         // 0x0538, the kinds 1, 9 and 11 put the source on the NPC side.
-        var sourceOnNpcSide = opcode == 0x0438 ? target == source : kind is 1 or 9 or 11;
+        var sourceOnNpcSide = opcode == GameWire.DamageOpcode ? target == source : kind is 1 or 9 or 11;
         return Npc(target) || (sourceOnNpcSide ? Npc(source) : Party(source));
     }
 
@@ -702,10 +702,10 @@ public sealed partial class CombatDecoder
     private void BindByClass(ulong source, uint ability, bool periodic)
     {
         if (source >= 10_000_000 || !_ownerless.Contains((uint)source) || _ownership.ContainsKey((uint)source) || _ownership.Count >= 4096) return;
-        var cast = SkillClassClassifier.Classify(ability, periodic);
-        if (cast is CombatRole.Unknown) return;
-        var candidates = _players.Values.Where(p => p.Role == cast).Select(p => (uint)p.Key)
-            .Concat(_classed.Where(p => p.Value == cast && !_players.ContainsKey(p.Key)).Select(p => p.Key)).Take(2).ToArray();
+        var role = SkillClassClassifier.Classify(ability, periodic);
+        if (role is CombatRole.Unknown) return;
+        var candidates = _players.Values.Where(p => p.Role == role).Select(p => (uint)p.Key)
+            .Concat(_classed.Where(p => p.Value == role && !_players.ContainsKey(p.Key)).Select(p => p.Key)).Take(2).ToArray();
         // A summon is bound only when exactly one known actor has the skill's role, and never to
         // itself.
         if (candidates.Length != 1 || candidates[0] == source) return;

@@ -27,7 +27,7 @@ public static class CombatPcap
     {
         // Rejects oversized files before any parsing, so the per-record total below only has to
         // catch what the file length did not.
-        if (new FileInfo(path).Length > 512L * 1_048_576) throw new InvalidDataException("PCAP превышает 512 МиБ.");
+        if (new FileInfo(path).Length > PcapInspection.MaximumInputBytes) throw new InvalidDataException("PCAP превышает 512 МиБ.");
         TcpStreams streams = new();
         CombatDecoder decoder = new();
         long packets = 0;
@@ -59,7 +59,7 @@ public static class CombatPcap
             // The packet count is capped by the same limit as stored events.
             if (++packets > MaximumStoredEvents) throw new InvalidDataException("PCAP содержит слишком много пакетов.");
             captureBytes += captured.Bytes.Length + 16;
-            if (captureBytes > 512L * 1_048_576) throw new InvalidDataException("PCAP превышает 512 МиБ.");
+            if (captureBytes > PcapInspection.MaximumInputBytes) throw new InvalidDataException("PCAP превышает 512 МиБ.");
             if (TcpPacket.TryParse(captured.Bytes, captured.LinkType, captured.Time, out TcpPiece piece, out _))
                 streams.Accept(piece, Apply);
             // Polling runs on every record, even unparsed ones, so stream timeouts advance with

@@ -43,7 +43,7 @@ internal static class GameMetadata
         // three floats start at 9; otherwise they start at 11. The flag byte sits 18 bytes after
         // them, past three floats and six further bytes.
         bool prefix = body.Length >= 9 && body[7] is 0 or 64 && body[8] == 2
-            && (ushort)BinaryPrimitives.ReadUInt16LittleEndian(body) is 8196 or 8197 or 8204 or 8205;
+            && BinaryPrimitives.ReadUInt16LittleEndian(body) is 8196 or 8197 or 8204 or 8205;
         int separator = prefix ? 9 : 11;
         int position = separator + 18;
         if (body.Length <= position || body[position] != 1)
@@ -55,8 +55,8 @@ internal static class GameMetadata
         // The anchor holds only if both trailing varints are canonical, the first is nonzero and
         // not above the second, and they end the body exactly; any leftover byte disqualifies the
         // packet.
-        return ReadCanonical(body, ref position, out uint identifier) && ReadCanonical(body, ref position, out uint classPair)
-            && identifier > 0 && identifier <= classPair && position == body.Length;
+        return ReadCanonical(body, ref position, out uint currentHealth) && ReadCanonical(body, ref position, out uint maximumHealth)
+            && currentHealth > 0 && currentHealth <= maximumHealth && position == body.Length;
     }
 
     /// <summary>Canonical varints are the protocol here; spare continuation bytes describe another packet.</summary>
@@ -99,24 +99,24 @@ internal static class GameMetadata
             if (!ReadName(bytes, ref offset, nameLength, out string name))
                 return false;
             CombatRole role = CombatRole.Unknown;
-            int? wire = null;
+            int? serverId = null;
             if (bytes.Length - offset >= 6)
             {
-                ushort tail = BinaryPrimitives.ReadUInt16LittleEndian(bytes[offset..]);
-                uint raw = BinaryPrimitives.ReadUInt32LittleEndian(bytes[(offset + 2)..]);
-                // Only a tail in 1000..2999 is kept as the wire value, and only then is the
+                ushort server = BinaryPrimitives.ReadUInt16LittleEndian(bytes[offset..]);
+                uint classCode = BinaryPrimitives.ReadUInt32LittleEndian(bytes[(offset + 2)..]);
+                // Only a tail in 1000..2999 is kept as the server id, and only then is the
                 // following four-byte word mapped to a class.
-                if (tail is >= 1000 and <= 2999)
+                if (server is >= 1000 and <= 2999)
                 {
-                    wire = tail;
-                    role = Role(raw);
+                    serverId = server;
+                    role = Role(classCode);
                 }
                 // For 17718 a failed class lookup falls back to reading the word at the tail
                 // position itself, covering a record laid out without the two-byte tail.
                 if (role == CombatRole.Unknown && code == 17718)
                     role = Role(BinaryPrimitives.ReadUInt32LittleEndian(bytes[offset..]));
             }
-            events.Add(new KnownActor(playerId, name, role, code == 13110, wire));
+            events.Add(new KnownActor(playerId, name, role, code == 13110, serverId));
             return true;
         }
         if (code == 1165)
@@ -129,13 +129,13 @@ internal static class GameMetadata
                 return false;
             // A two-byte value in 1000..2999 after the owner marks an ownership record with a
             // name; anything else falls through to the death reading below.
-            int preamble = bytes.Length - offset >= 2 ? BinaryPrimitives.ReadUInt16LittleEndian(bytes[offset..]) : 0;
-            if (preamble is >= 1000 and <= 2999)
+            int serverId = bytes.Length - offset >= 2 ? BinaryPrimitives.ReadUInt16LittleEndian(bytes[offset..]) : 0;
+            if (serverId is >= 1000 and <= 2999)
             {
                 offset += 2;
                 if (!GameWire.ReadUInt(bytes, ref offset, out uint nameLength) || !ReadName(bytes, ref offset, nameLength, out string ownerName))
                     return false;
-                events.Add(new WireOwner(playerId, ownerId, ownerName, preamble));
+                events.Add(new WireOwner(playerId, ownerId, ownerName, serverId));
                 return true;
             }
             // A death needs a nonzero target and an owner different from the entity; a self-owned
@@ -280,9 +280,9 @@ internal static class GameMetadata
                 current = rawCurrent;
             }
         }
-        bool capture = IsSummonKind(kind);
-        spawn = new WireSpawn(entity, (int)templateId, maximum, capture, null,
-            capture && kind >> 8 != 0x20, null, current);
+        bool summon = IsSummonKind(kind);
+        spawn = new WireSpawn(entity, (int)templateId, maximum, summon, null,
+            summon && kind >> 8 != 0x20, null, current);
         return true;
     }
 

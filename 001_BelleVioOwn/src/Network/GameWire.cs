@@ -227,19 +227,19 @@ public static class GameWire
         }
         // Of the next 8 bytes, only the second 4-byte word is kept. It becomes shape.Index and is
         // later compared with the tail's index.
-        var reference = BinaryPrimitives.ReadUInt32LittleEndian(bytes[(at + 4)..]);
+        var index = BinaryPrimitives.ReadUInt32LittleEndian(bytes[(at + 4)..]);
         at += 8;
         // A lead of zero is followed by one extra varint that is skipped.
         if (!ReadUInt(bytes, ref at, out var lead) || (lead == 0 && !ReadUInt(bytes, ref at, out _)) ||
-            !ReadUInt(bytes, ref at, out var remaining) ||
-            remaining is >= 100_000_000 or 0)
+            !ReadUInt(bytes, ref at, out var amount) ||
+            amount is >= 100_000_000 or 0)
         {
             return false;
         }
         // A link value of 3 marks the hit as critical.
         var critical = link == 3;
-        hit = new Hit(time, source, target, ability, remaining, critical, null, false);
-        shape = new RecordShape(descriptor, flag, reference, at);
+        hit = new Hit(time, source, target, ability, amount, critical, null, false);
+        shape = new RecordShape(descriptor, flag, index, at);
         // When descriptor bit 0x20 is set, consumed covers the whole buffer, which makes the
         // fallback path in TryHits end the packet.
         consumed = (descriptor & 0x20) != 0 ? bytes.Length : at;
@@ -276,7 +276,7 @@ public static class GameWire
         }
         if (!ReadUInt(bytes, ref at, out var nextIndex) || nextIndex != shape.Index ||
             nextIndex is > 1_000 or 0 ||
-            !ReadUInt(bytes, ref at, out var secondReference) || secondReference != 0)
+            !ReadUInt(bytes, ref at, out var trailingZero) || trailingZero != 0)
         {
             return false;
         }
@@ -325,8 +325,8 @@ public static class GameWire
             var at = 0;
             // A second varint whose low nibble is 0 marks the end of the records, and whatever
             // follows is ignored.
-            if (ReadUInt(bytes, ref at, out _) && ReadUInt(bytes, ref at, out var keyTwo) &&
-                (keyTwo & 0x0F) == 0)
+            if (ReadUInt(bytes, ref at, out _) && ReadUInt(bytes, ref at, out var descriptor) &&
+                (descriptor & 0x0F) == 0)
             {
                 return true;
             }

@@ -50,33 +50,33 @@ public static class PcapFile
 {
     public static IEnumerable<CapturedPacket> Read(string path)
     {
-        using var f = File.OpenRead(path);
-        var g = new byte[24];
-        f.ReadExactly(g);
-        var m = BinaryPrimitives.ReadUInt32LittleEndian(g);
-        if (m is not (0xA1B2C3D4 or 0xD4C3B2A1 or 0xA1B23C4D or 0x4D3CB2A1)) throw new InvalidDataException("Поддержан классический PCAP; PCAPNG и другие форматы не поддержаны.");
+        using var file = File.OpenRead(path);
+        var globalHeader = new byte[24];
+        file.ReadExactly(globalHeader);
+        var magic = BinaryPrimitives.ReadUInt32LittleEndian(globalHeader);
+        if (magic is not (0xA1B2C3D4 or 0xD4C3B2A1 or 0xA1B23C4D or 0x4D3CB2A1)) throw new InvalidDataException("Поддержан классический PCAP; PCAPNG и другие форматы не поддержаны.");
         // Magic value decides byte order and timestamp unit: 0xA1B2C3D4 read as written means
         // little-endian microseconds, 0xA1B23C4D little-endian nanoseconds; the swapped pair means
         // big-endian.
-        var le = m is 0xA1B2C3D4 or 0xA1B23C4D; var nano = m is 0xA1B23C4D or 0x4D3CB2A1;
-        if (U16(g, 4, le) is not 2 || U16(g, 6, le) is not 4) throw new InvalidDataException("Версия PCAP должна быть 2.4.");
-        var snap = U32(g, 16, le); var link = U32(g, 20, le);
+        var littleEndian = magic is 0xA1B2C3D4 or 0xA1B23C4D; var nano = magic is 0xA1B23C4D or 0x4D3CB2A1;
+        if (U16(globalHeader, 4, littleEndian) is not 2 || U16(globalHeader, 6, littleEndian) is not 4) throw new InvalidDataException("Версия PCAP должна быть 2.4.");
+        var snapLength = U32(globalHeader, 16, littleEndian); var link = U32(globalHeader, 20, littleEndian);
         // Snapshot length must be 1 to 1048576 and the reserved link-type bits must be zero.
-        if (snap is 0 or > 1048576 || (link & 0x0BFF0000) != 0) throw new InvalidDataException("Некорректный заголовок PCAP.");
-        var h = new byte[16];
+        if (snapLength is 0 or > 1048576 || (link & 0x0BFF0000) != 0) throw new InvalidDataException("Некорректный заголовок PCAP.");
+        var recordHeader = new byte[16];
         while (true)
         {
             // A clean end of file is allowed only before a record header; a truncated header or
             // body throws.
-            int first = f.ReadByte(); if (first < 0) yield break; h[0] = (byte)first; f.ReadExactly(h.AsSpan(1));
-            var sec = U32(h, 0, le); var part = U32(h, 4, le); var captured = U32(h, 8, le); var original = U32(h, 12, le);
+            int first = file.ReadByte(); if (first < 0) yield break; recordHeader[0] = (byte)first; file.ReadExactly(recordHeader.AsSpan(1));
+            var seconds = U32(recordHeader, 0, littleEndian); var fraction = U32(recordHeader, 4, littleEndian); var captured = U32(recordHeader, 8, littleEndian); var original = U32(recordHeader, 12, littleEndian);
             // Sub-second part must stay below one second in its unit, and captured bytes may not
             // exceed the snapshot length or the original length.
-            if (part >= (ulong)(nano ? 1000000000 : 1000000) || captured > snap || captured > original) throw new InvalidDataException("Некорректный заголовок пакета PCAP.");
-            var data = new byte[(int)captured]; f.ReadExactly(data);
+            if (fraction >= (ulong)(nano ? 1000000000 : 1000000) || captured > snapLength || captured > original) throw new InvalidDataException("Некорректный заголовок пакета PCAP.");
+            var data = new byte[(int)captured]; file.ReadExactly(data);
             // One tick is 100 ns, so 1500 µs becomes 15000 ticks and 1500 ns becomes 15 ticks,
             // dropping the remainder.
-            yield return new(DateTimeOffset.FromUnixTimeSeconds((long)sec).AddTicks((long)(nano ? part / 100 : part * 10UL)), (int)link & 0xFFFF, original, data);
+            yield return new(DateTimeOffset.FromUnixTimeSeconds(seconds).AddTicks((long)(nano ? fraction / 100 : fraction * 10UL)), (int)link & 0xFFFF, original, data);
         }
     }
     private static uint U32(byte[] b,int at,bool little)=>little?BinaryPrimitives.ReadUInt32LittleEndian(b.AsSpan(at)):BinaryPrimitives.ReadUInt32BigEndian(b.AsSpan(at));

@@ -76,14 +76,14 @@ public sealed class TcpStreams
         // absorb bytes from a reused flow.
         foreach (var flow in _streams.Where(p => piece.Time - p.Value.Seen > TimeSpan.FromMinutes(2)).Select(p => p.Key).ToArray())
         {
-            var closedStream = _streams[flow];
-            RecoverGap(flow, closedStream, piece.Time, deliver, allowAcknowledged: true);
-            if (closedStream.FinSequence is uint fin && Distance(fin, closedStream.Next) <= 0)
+            var idleStream = _streams[flow];
+            RecoverGap(flow, idleStream, piece.Time, deliver, allowAcknowledged: true);
+            if (idleStream.FinSequence is uint fin && Distance(fin, idleStream.Next) <= 0)
             {
-                CloseStream(flow, closedStream, piece.Time);
+                CloseStream(flow, idleStream, piece.Time);
                 continue;
             }
-            if (closedStream.Pending.Count > 0 || closedStream.FinSequence is not null) Gaps++;
+            if (idleStream.Pending.Count > 0 || idleStream.FinSequence is not null) Gaps++;
             _streams.Remove(flow);
         }
         // A SYN with a new sequence replaces an existing stream as a new connection.
