@@ -52,7 +52,7 @@ public static class CombatArchive
     {
         if (!Directory.Exists(directory)) return [];
         var recovered = new List<ArchiveRecovery>();
-        var samples = 0;
+        var events = 0;
         // Order() makes recovery order, and so which records fall past the limits, the same on
         // every run.
         foreach (var path in Directory.EnumerateFiles(directory, "pending-*.json").Order())
@@ -79,12 +79,12 @@ public static class CombatArchive
                     continue;
                 }
                 // Caps recovery at 1000 records and 100000 events in total. The limit is written
-                // as 100000 - samples so the sum cannot overflow int. A record over the limit is
+                // as 100000 - events so the sum cannot overflow int. A record over the limit is
                 // reported and its file stays on disk for a later run.
-                if (recovered.Count >= 1000 || view.EventCount > 100000 - samples)
+                if (recovered.Count >= 1000 || view.EventCount > 100000 - events)
                     throw new InvalidDataException("Лимит восстановления истории; резервная запись оставлена на диске.");
                 recovered.Add(new ArchiveRecovery(id, view));
-                samples += view.EventCount;
+                events += view.EventCount;
             }
             catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or JsonException)
             {
@@ -207,13 +207,13 @@ public static class CombatArchive
         // Exact decimal seconds, for example 900,000,000 ticks / 10,000,000 = 90.
         var seconds = (decimal)view.Elapsed.Ticks / TimeSpan.TicksPerSecond;
         decimal participantSum = 0, recentSum = 0;
-        var participantSamples = 0;
+        var eventCount = 0;
         ulong? ownKey = null;
         var identities = new Dictionary<ulong, (string Name, CombatRole Role, bool IsOwn, bool Identified)>();
         var keys = new HashSet<ulong>();
         foreach (var participant in view.Participants)
         {
-            // participantSamples is added to inside the condition and carries on through the
+            // eventCount is added to inside the condition and carries on through the
             // healer loop. Hits and ticks together may not pass 100000.
             if (participant is null || participant.Key == 0 || !keys.Add(participant.Key)
                 || string.IsNullOrWhiteSpace(participant.Name) || participant.Name.Length > 128
@@ -222,7 +222,7 @@ public static class CombatArchive
                 || participant.CriticalHits < 0 || participant.CriticalHits > participant.Hits
                 || view.Complete && !participant.Identified
                 || participant.Abilities is null || participant.Abilities.Count > 100000
-                || (participantSamples += participant.Hits) > 100000)
+                || (eventCount += participant.Hits) > FightEngine.MaximumHits)
                 throw new InvalidDataException("Некорректная запись участника.");
             // Records this identity so the same key seen again, including among healers, must
             // agree.
@@ -230,15 +230,15 @@ public static class CombatArchive
             ValidateRecent(participant.Damage, participant.RecentDps, view);
             if (participant.DamageTaken < 0 || participant.Deaths < 0
                 || participant.Timeline is { Count: > 151 } || participant.Timeline?.Any(value => value < 0) == true
-                || participant.Rotation is { Count: > 120 }
+                || participant.Rotation is { Count: > FightEngine.MaximumRotation }
                 || participant.Rotation?.Any(use => use is null || !double.IsFinite(use.At) || use.At < 0) == true
                 || participant.Cadence is { } cadence
                 && (cadence.Casts < 0
                     || new[] { cadence.PerMinute, cadence.LongestGap, cadence.IdleSeconds }.Any(value => !double.IsFinite(value) || value < 0)
                     || cadence.IdleGaps < 0)
-                || participant.DeathRecaps is { Count: > 16 }
+                || participant.DeathRecaps is { Count: > FightEngine.MaximumRecaps }
                 || participant.DeathRecaps?.Any(recap => recap?.Hits is null || !double.IsFinite(recap.At)
-                    || recap.At < 0 || recap.Hits.Count > 8
+                    || recap.At < 0 || recap.Hits.Count > FightEngine.RecapHits
                     || recap.Hits.Any(hit => hit is null || !double.IsFinite(hit.Before) || hit.Before < 0
                         || hit.Amount <= 0 || string.IsNullOrWhiteSpace(hit.Source) || hit.Source.Length > 256)) == true)
                 throw new InvalidDataException("Некорректная запись участника.");
@@ -297,7 +297,7 @@ public static class CombatArchive
                 || view.Complete && !healer.Identified
                 || !healer.Identified && healer.IsOwn
                 || healer.Abilities is null || healer.Abilities.Count > 100000
-                || (participantSamples += healer.Ticks) > 100000)
+                || (eventCount += healer.Ticks) > FightEngine.MaximumHits)
                 throw new InvalidDataException("Некорректная запись целителя.");
             ValidateIdentity(healer.Key, healer.Name, healer.Role, healer.IsOwn, healer.Identified, identities, ref ownKey);
             ValidateRecent(healer.Healing, healer.RecentHps, view);
@@ -358,11 +358,11 @@ public static class CombatArchive
         var scopedTicks = 0;
         // These lookups find the own entry among damage and healing. Below, a missing entry counts
         // as zero, so own workload must then be zero.
-        var identity = evidence.Own is { } key
-            ? view.Participants.FirstOrDefault(participant => participant.Key == key.Key && participant.IsOwn)
+        var ownParticipant = evidence.Own is { } own
+            ? view.Participants.FirstOrDefault(participant => participant.Key == own.Key && participant.IsOwn)
             : null;
-        var healerIdentity = evidence.Own is { } healerKey
-            ? view.Healing?.Participants?.FirstOrDefault(healer => healer?.IsOwn == true && healer.Key == healerKey.Key)
+        var ownHealer = evidence.Own is { } ownActor
+            ? view.Healing?.Participants?.FirstOrDefault(healer => healer?.IsOwn == true && healer.Key == ownActor.Key)
             : null;
         foreach (var attempt in evidence.Targets)
         {
@@ -410,7 +410,7 @@ public static class CombatArchive
                     || workload.DamageTaken < workload.IncomingHits
                     || workload.DamageTaken > (decimal)long.MaxValue * workload.IncomingHits
                     || decimal.Truncate(workload.DamageTaken) != workload.DamageTaken
-                    || workload.Healing > (healerIdentity?.Healing ?? 0) || workload.HealingTicks > (healerIdentity?.Ticks ?? 0)
+                    || workload.Healing > (ownHealer?.Healing ?? 0) || workload.HealingTicks > (ownHealer?.Ticks ?? 0)
                     || workload.HealingTargetScoped && evidence.Targets.Count != 1)
                     throw new InvalidDataException("Некорректные сведения о вкладе игрока в попытку.");
                 if (workload.HealingTargetScoped)
@@ -422,9 +422,9 @@ public static class CombatArchive
                 incomingHits += workload.IncomingHits;
                 // Checked per attempt, so the totals across targets stay within the player's own
                 // healing and damage taken.
-                if (scopedHealing > (healerIdentity?.Healing ?? 0)
-                    || scopedTicks > (healerIdentity?.Ticks ?? 0)
-                    || ownTaken > (identity?.DamageTaken ?? 0) || incomingHits > 100000)
+                if (scopedHealing > (ownHealer?.Healing ?? 0)
+                    || scopedTicks > (ownHealer?.Ticks ?? 0)
+                    || ownTaken > (ownParticipant?.DamageTaken ?? 0) || incomingHits > 100000)
                     throw new InvalidDataException("Суммы вклада по целям превышают итоги игрока.");
             }
         }
@@ -432,11 +432,11 @@ public static class CombatArchive
         {
             // The player's damage across all attempts may not exceed their participant entry, and
             // their name and role must match the attempt identity.
-            if (ownDamage > (identity?.Damage ?? 0) || ownHits > (identity?.Hits ?? 0)
-                || identity is not null
-                && (identity.Name != ownIdentity.Name || identity.Role != ownIdentity.Role)
-                || healerIdentity is not null && (healerIdentity.Name != ownIdentity.Name
-                    || healerIdentity.Role != ownIdentity.Role))
+            if (ownDamage > (ownParticipant?.Damage ?? 0) || ownHits > (ownParticipant?.Hits ?? 0)
+                || ownParticipant is not null
+                && (ownParticipant.Name != ownIdentity.Name || ownParticipant.Role != ownIdentity.Role)
+                || ownHealer is not null && (ownHealer.Name != ownIdentity.Name
+                    || ownHealer.Role != ownIdentity.Role))
                 throw new InvalidDataException("Сведения о своей попытке не совпадают с участником.");
         }
     }
@@ -447,7 +447,7 @@ public static class CombatArchive
         if (progress is null) return;
         // At most 120 samples per attempt, which is 600 s in 5 s steps, and 4096 across all
         // attempts. Samples require a known player.
-        if (progress.Count > 120 || (archiveSamples += progress.Count) > 4096
+        if (progress.Count > CombatProgressLimits.MaximumSamples || (archiveSamples += progress.Count) > CombatProgressLimits.MaximumArchiveSamples
             || progress.Count > 0 && !ownKnown)
             throw new InvalidDataException("Профиль боя превышает допустимый размер.");
         CombatProgressSample? previous = null;
@@ -456,7 +456,8 @@ public static class CombatArchive
             // Samples fall on multiples of 5 seconds within the attempt's length. They are
             // cumulative, so each one has a strictly later time and no smaller amounts than the
             // one before. Healing in samples is allowed only for target-scoped workload.
-            if (sample is null || sample.Seconds <= 0 || sample.Seconds % 5 != 0 || sample.Seconds > 600
+            if (sample is null || sample.Seconds <= 0 || sample.Seconds % CombatProgressLimits.StepSeconds != 0
+                || sample.Seconds > CombatProgressLimits.StepSeconds * CombatProgressLimits.MaximumSamples
                 || sample.Seconds * TimeSpan.TicksPerSecond > attempt.Elapsed.Ticks
                 || sample.Damage < 0 || sample.Damage > attempt.OwnDamage || sample.Damage > sample.TotalDamage
                 || decimal.Truncate(sample.Damage) != sample.Damage || sample.TotalDamage < 0

@@ -91,44 +91,44 @@ public static class EventReplay
         return playback;
     }
 
-    private static Action<FightEngine> Actor(JsonElement j)
+    private static Action<FightEngine> Actor(JsonElement json)
     {
-        if (!Enum.TryParse(j.GetProperty("role").GetString(), out CombatRole role) || !Enum.IsDefined(role))
+        if (!Enum.TryParse(json.GetProperty("role").GetString(), out CombatRole role) || !Enum.IsDefined(role))
             throw new InvalidDataException("Неизвестный класс.");
         var actor = new KnownActor(
-            j.GetProperty("key").GetUInt64(),
-            Text(j, "name", 128),
+            json.GetProperty("key").GetUInt64(),
+            Text(json, "name", 128),
             role,
-            j.TryGetProperty("own", out var own) && own.GetBoolean(),
-            j.TryGetProperty("serverId", out var id) && id.ValueKind != JsonValueKind.Null ? id.GetInt32() : null);
+            json.TryGetProperty("own", out var own) && own.GetBoolean(),
+            json.TryGetProperty("serverId", out var id) && id.ValueKind != JsonValueKind.Null ? id.GetInt32() : null);
         return engine => engine.Identify(actor);
     }
 
-    private static Action<FightEngine> Target(JsonElement j)
+    private static Action<FightEngine> Target(JsonElement json)
     {
         var target = new KnownTarget(
-            j.GetProperty("key").GetUInt64(),
-            j.GetProperty("npcId").GetInt32(),
-            j.TryGetProperty("level", out var level) && level.ValueKind != JsonValueKind.Null ? level.GetInt32() : null,
-            Text(j, "name", 256),
-            j.TryGetProperty("health", out var health) && health.ValueKind != JsonValueKind.Null ? health.GetInt64() : null,
-            j.TryGetProperty("maximumHealth", out var maximum) && maximum.ValueKind != JsonValueKind.Null ? maximum.GetInt64() : null);
+            json.GetProperty("key").GetUInt64(),
+            json.GetProperty("npcId").GetInt32(),
+            json.TryGetProperty("level", out var level) && level.ValueKind != JsonValueKind.Null ? level.GetInt32() : null,
+            Text(json, "name", 256),
+            json.TryGetProperty("health", out var health) && health.ValueKind != JsonValueKind.Null ? health.GetInt64() : null,
+            json.TryGetProperty("maximumHealth", out var maximum) && maximum.ValueKind != JsonValueKind.Null ? maximum.GetInt64() : null);
         return engine => engine.DescribeTarget(target);
     }
 
-    private static Action<FightEngine> Owner(JsonElement j)
+    private static Action<FightEngine> Owner(JsonElement json)
     {
-        ulong summon = j.GetProperty("summon").GetUInt64();
-        ulong owner = j.GetProperty("owner").GetUInt64();
+        ulong summon = json.GetProperty("summon").GetUInt64();
+        ulong owner = json.GetProperty("owner").GetUInt64();
         return engine => engine.BindSummon(summon, owner);
     }
 
-    private static Action<FightEngine> Damage(JsonElement j, DateTimeOffset time)
+    private static Action<FightEngine> Damage(JsonElement json, DateTimeOffset time)
     {
-        var hit = new Hit(time, j.GetProperty("source").GetUInt64(), j.GetProperty("target").GetUInt64(), j.GetProperty("ability").GetUInt32(), j.GetProperty("amount").GetInt64(),
-            j.TryGetProperty("critical", out var cr) && cr.GetBoolean(),
-            j.TryGetProperty("identity", out var ident) && ident.ValueKind != JsonValueKind.Null ? Text(j, "identity", 128) : null,
-            j.TryGetProperty("periodic", out var periodic) && periodic.GetBoolean());
+        var hit = new Hit(time, json.GetProperty("source").GetUInt64(), json.GetProperty("target").GetUInt64(), json.GetProperty("ability").GetUInt32(), json.GetProperty("amount").GetInt64(),
+            json.TryGetProperty("critical", out var critical) && critical.GetBoolean(),
+            json.TryGetProperty("identity", out var identity) && identity.ValueKind != JsonValueKind.Null ? Text(json, "identity", 128) : null,
+            json.TryGetProperty("periodic", out var periodic) && periodic.GetBoolean());
         // Zero keys and non-positive amounts are rejected when the record is read. Whether a hit
         // is a duplicate is decided only by the engine.
         if (hit.Source == 0 || hit.Target == 0 || hit.Amount <= 0) throw new InvalidDataException("Некорректный урон.");
@@ -138,11 +138,11 @@ public static class EventReplay
         };
     }
 
-    private static Action<FightEngine> Healing(JsonElement j, DateTimeOffset time)
+    private static Action<FightEngine> Healing(JsonElement json, DateTimeOffset time)
     {
-        var heal = new Heal(time, j.GetProperty("source").GetUInt64(), j.GetProperty("target").GetUInt64(), j.GetProperty("ability").GetUInt32(), j.GetProperty("amount").GetInt64(),
-            j.TryGetProperty("identity", out var ident) && ident.ValueKind != JsonValueKind.Null ? Text(j, "identity", 128) : null,
-            j.TryGetProperty("periodic", out var periodic) && periodic.GetBoolean());
+        var heal = new Heal(time, json.GetProperty("source").GetUInt64(), json.GetProperty("target").GetUInt64(), json.GetProperty("ability").GetUInt32(), json.GetProperty("amount").GetInt64(),
+            json.TryGetProperty("identity", out var identity) && identity.ValueKind != JsonValueKind.Null ? Text(json, "identity", 128) : null,
+            json.TryGetProperty("periodic", out var periodic) && periodic.GetBoolean());
         if (heal.Source == 0 || heal.Target == 0 || heal.Amount <= 0) throw new InvalidDataException("Некорректное лечение.");
         return engine =>
         {
@@ -150,9 +150,9 @@ public static class EventReplay
         };
     }
 
-    private static Action<FightEngine> Notice(JsonElement j)
+    private static Action<FightEngine> Notice(JsonElement json)
     {
-        string message = Text(j, "message", 512);
+        string message = Text(json, "message", 512);
         return engine => engine.MarkIncomplete(message, true);
     }
 
@@ -160,9 +160,9 @@ public static class EventReplay
     /// A missing property throws from GetProperty. A null, blank or too long value throws
     /// InvalidDataException.
     /// </summary>
-    private static string Text(JsonElement j, string key, int limit)
+    private static string Text(JsonElement json, string key, int limit)
     {
-        string value = j.GetProperty(key).GetString() ?? "";
+        string value = json.GetProperty(key).GetString() ?? "";
         if (string.IsNullOrWhiteSpace(value) || value.Length > limit) throw new InvalidDataException("Некорректный текст события.");
         return value;
     }

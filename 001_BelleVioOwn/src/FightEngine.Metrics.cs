@@ -18,7 +18,7 @@ public sealed partial class FightEngine
             key => key,
             _ => new decimal[(int)(elapsed.TotalSeconds / step) + 1]);
         var rotations = _sums.Keys.ToDictionary(key => key, _ => new List<SkillUse>());
-        var counts = new Dictionary<ulong, (int Uses, double Fastest, int Slow, double SlowGaps)>();
+        var counts = new Dictionary<ulong, (int Uses, double LongestGap, int IdleGaps, double IdleSeconds)>();
         var last = new Dictionary<ulong, (double At, uint Ability)>();
         var casts = new Dictionary<(ulong, uint), int>();
         var end = begin + elapsed;
@@ -27,7 +27,7 @@ public sealed partial class FightEngine
             .Where(lines.ContainsKey).ToHashSet();
         // Explicit cast packets give the safer order. Use their timestamps once a
         // player has explicit casts; otherwise retain the older damage interpretation.
-        var real = _castsComplete
+        var explicitCasters = _castsComplete
             ? _casts.Where(cast => cast.Time >= begin && cast.Time <= end && party.Contains(cast.Source))
                 .Select(cast => cast.Source).ToHashSet()
             : [];
@@ -38,14 +38,14 @@ public sealed partial class FightEngine
                 var at = Math.Max(0, (hit.Time - begin).TotalSeconds);
                 line[Math.Min(line.Length - 1, (int)(at / step))] += hit.Amount;
                 // A repeat of the same ability within one second is treated as the same use.
-                if (!hit.Periodic && !real.Contains(owner) &&
+                if (!hit.Periodic && !explicitCasters.Contains(owner) &&
                     (!last.TryGetValue(owner, out var previous) || previous.Ability != hit.Ability || at - previous.At >= 1))
                     Use(owner, at, hit.Ability);
             }
         }
         foreach (var cast in _casts.OrderBy(cast => cast.Time))
         {
-            if (real.Contains(cast.Source) && cast.Time >= begin && cast.Time <= end)
+            if (explicitCasters.Contains(cast.Source) && cast.Time >= begin && cast.Time <= end)
                 Use(cast.Source, (cast.Time - begin).TotalSeconds, cast.Ability);
         }
         void Use(ulong owner, double at, uint ability)
@@ -54,10 +54,9 @@ public sealed partial class FightEngine
             if (last.TryGetValue(owner, out var previous))
             {
                 var gap = at - previous.At;
-                // Despite its name this keeps the longest gap between uses; gaps of 3 seconds or
-                // more also count as slow.
-                item.Fastest = Math.Max(item.Fastest, gap);
-                if (gap >= 3) { item.Slow++; item.SlowGaps += gap; }
+                // Gaps of IdleGap seconds or more also count as idle.
+                item.LongestGap = Math.Max(item.LongestGap, gap);
+                if (gap >= IdleGap) { item.IdleGaps++; item.IdleSeconds += gap; }
             }
             item.Uses++;
             counts[owner] = item;
@@ -69,8 +68,8 @@ public sealed partial class FightEngine
         // At least one second, so a very short fight cannot divide by zero.
         var minutes = Math.Max(elapsed.TotalMinutes, 1d / 60);
         var cadences = counts.ToDictionary(pair => pair.Key, pair => new Cadence(pair.Value.Uses,
-            Math.Round(pair.Value.Uses / minutes, 1), Math.Round(pair.Value.Fastest, 1), pair.Value.Slow,
-            Math.Round(pair.Value.SlowGaps, 1)));
+            Math.Round(pair.Value.Uses / minutes, 1), Math.Round(pair.Value.LongestGap, 1), pair.Value.IdleGaps,
+            Math.Round(pair.Value.IdleSeconds, 1)));
         return new(finished, _hits.Count, now, step, lines, rotations, cadences, casts);
     }
     public static readonly TimeSpan RecentWindow = TimeSpan.FromSeconds(5);
@@ -99,8 +98,8 @@ public sealed partial class FightEngine
         var recentDamage = new Dictionary<(ulong, uint), decimal>();
         var recentHealing = new Dictionary<(ulong, uint), decimal>();
         if (_finished is not null) return (recentDamage, recentHealing);
-        // Match SkillTracker: the reader clock, not measurement time or the newest event,
-        // defines the recent window. Fixed-size value-only queues retain the invariant.
+        // The reader clock, not measurement time or the newest event, defines the recent
+        // window. Fixed-size value-only queues retain the invariant.
         var end = now.UtcTicks;
         var oldest = end - RecentWindow.Ticks;
         // Divisor is the time since fight start clamped to 1 through 5 seconds, so an early rate

@@ -60,8 +60,7 @@ public sealed partial class FightEngine
         }
         if (!_lastPlayerDeaths.TryGetValue(key, out var death) || observed >= death)
         {
-            var hadDeath = _lastPlayerDeaths.Remove(key);
-            if (hadDeath)
+            if (_lastPlayerDeaths.Remove(key))
             {
                 InvalidateProgress();
             }
@@ -74,10 +73,10 @@ public sealed partial class FightEngine
     /// </summary>
     public void Identify(KnownActor actor)
     {
-        const int ClassSkillStartId = 1000;
-        const int ClassSkillEndId = 2999;
+        const int MinimumServerId = 1000;
+        const int MaximumServerId = 2999;
         if (actor.Key == 0 || string.IsNullOrWhiteSpace(actor.Name) || actor.Name.Length > 128
-            || !Enum.IsDefined(actor.Role) || actor.ServerId is < ClassSkillStartId or > ClassSkillEndId)
+            || !Enum.IsDefined(actor.Role) || actor.ServerId is < MinimumServerId or > MaximumServerId)
         {
             throw new ArgumentException("Некорректная запись игрока.", nameof(actor));
         }
@@ -94,21 +93,21 @@ public sealed partial class FightEngine
         }
         // A trimmed name change or a differing server ID means earlier skill-class evidence may
         // belong to someone else, so it is discarded.
-        var serverChanged = existed && previous!.Name != actor.Name.Trim()
+        var identityChanged = existed && previous!.Name != actor.Name.Trim()
             || existed && previous!.ServerId is {} previousServer && actor.ServerId is {} actorServer && previousServer != actorServer;
-        if (serverChanged)
+        if (identityChanged)
         {
             _skillRoles.Remove(actor.Key);
         }
         // A repeated identification may only widen the previously verified evidence.
-        actor = existed && !serverChanged
+        actor = existed && !identityChanged
             ? actor with { Role = actor.Role == CombatRole.Unknown ? previous!.Role : actor.Role, ServerId = actor.ServerId ?? previous!.ServerId }
             : actor;
         var previousOwn = _ownActor;
         // Existing observations carry no server identity. A name change or server ID
         // witness means we cannot prove they belonged to the selected character.
         if (_first is not null && ((actor.IsOwn && previousOwn is not null && previousOwn != actor.Key)
-            || (serverChanged && previous?.IsOwn == true)))
+            || (identityChanged && previous?.IsOwn == true)))
         {
             _ownIdentityChanged = true;
         }
@@ -237,8 +236,8 @@ public sealed partial class FightEngine
         }
     }
 
-    // Keep a Section 1 player key available for owner resolution. This provides neither
-    // a character name nor class evidence.
+    // Keep a player key known from a class-skill cast available for owner resolution. This
+    // provides neither a character name nor class evidence.
     public void RecognizePlayer(ulong key)
     {
         // Keys already known as actors, NPCs, summons or unnamed players are left alone, so
@@ -463,12 +462,12 @@ public sealed partial class FightEngine
         // An earlier hit arriving later moves the start back and marks it inexact.
         var exact = _targets.TryGetValue(victim, out var target)
             && target.Health is {} current && target.MaximumHealth is {} maximum
-            && (decimal)current >= (decimal)maximum * 0.95m;
+            && current >= maximum * 0.95m;
         _targetStarts[victim] = (hit.Time, exact);
         InvalidateProgress();
     }
 
-    // Match StatsPanel: start NPC means an ally source against a non-player target.
+    // Start NPC means an ally source against a non-player target.
     private bool CountsAsPartyDamage(Hit hit, out ulong owner)
     {
         owner = ResolveOwner(hit.Source);
@@ -825,7 +824,7 @@ public sealed partial class FightEngine
         var target = _targets[key];
         var first = hits.Min(entry => entry.Hit.Time);
         var finished = hits.Max(entry => entry.Hit.Time);
-        var own_hits = hits.Where(entry => entry.Source == own?.Key).ToArray();
+        var ownHits = hits.Where(entry => entry.Source == own?.Key).ToArray();
         // Only a confirmed completion owns the final damage-to-death window.
         // A damage pause, alternate encounter, or character exit must not shorten
         // the shared attempt boundary or manufacture an unrefreshed kill.
@@ -837,9 +836,9 @@ public sealed partial class FightEngine
         var sources = hits.Select(entry => entry.Source).Distinct().ToArray();
         var observedStart = _targetStarts.TryGetValue(key, out var start) && start.At == first && start.Exact;
         // The identity start is set once per key and is never moved later.
-        if (own_hits.Length > 0 && !_targetIdentityStarts.ContainsKey(key))
+        if (ownHits.Length > 0 && !_targetIdentityStarts.ContainsKey(key))
         {
-            _targetIdentityStarts[key] = own_hits[0].Hit.Time;
+            _targetIdentityStarts[key] = ownHits[0].Hit.Time;
         }
         if (!_targetIdentityStarts.ContainsKey(key) && own is not null && workload is
             { HealingTargetScoped: true, Healing: > 0m, HealingTicks: >= 3 })
@@ -854,8 +853,8 @@ public sealed partial class FightEngine
             }
         }
         return new(target, first, finished,
-            own_hits.Sum(entry => entry.Hit.Amount), hits.Sum(entry => entry.Hit.Amount),
-            own_hits.Length, ownDeaths, killed, ownDead, observedStart,
+            ownHits.Sum(entry => entry.Hit.Amount), hits.Sum(entry => entry.Hit.Amount),
+            ownHits.Length, ownDeaths, killed, ownDead, observedStart,
             _reusedTargets.Contains(key), sources.Length,
             ObservedCohort(sources), _targetIdentityStarts.TryGetValue(key, out var identityStart) ? identityStart : null,
             workload,
@@ -952,7 +951,7 @@ public sealed partial class FightEngine
         var ownDamage = new Dictionary<ulong, (decimal Amount, int Hits)>();
         foreach (var hit in _hits)
         {
-            if (CountsAsPartyDamage(hit, out var _))
+            if (CountsAsPartyDamage(hit, out _))
             {
                 victims.Add(ResolveOwner(hit.Target));
             }
@@ -964,26 +963,26 @@ public sealed partial class FightEngine
                 ownDamage[source] = (current.Amount + hit.Amount, current.Hits + 1);
             }
         }
-        var sameVictimHealing = _heals.Where(heal => ResolveOwner(heal.Source) == own.Key
+        var ownHealing = _heals.Where(heal => ResolveOwner(heal.Source) == own.Key
             && !_npcTypes.Contains(ResolveOwner(heal.Target))).ToArray();
         // Healing can be tied to one target only when party damage hit a single victim; otherwise
         // every target gets the whole healing total, marked unscoped.
-        var exactCohort = victims.Count == 1;
+        var singleVictim = victims.Count == 1;
         var workloads = new Dictionary<ulong, CombatWorkload>();
-        if (!exactCohort)
+        if (!singleVictim)
         {
-            var totalHealing = sameVictimHealing.Sum(heal => heal.Amount);
+            var totalHealing = ownHealing.Sum(heal => heal.Amount);
             foreach (var (key, window) in windows)
             {
                 var targetDamage = ownDamage.GetValueOrDefault(key);
-                workloads[key] = new(totalHealing, sameVictimHealing.Length,
+                workloads[key] = new(totalHealing, ownHealing.Length,
                     targetDamage.Amount, targetDamage.Hits, false);
             }
             return workloads;
         }
         foreach (var (key, window) in windows)
         {
-            var healing = sameVictimHealing.Where(heal => heal.Time >= window.Start && heal.Time <= window.LastDamage)
+            var healing = ownHealing.Where(heal => heal.Time >= window.Start && heal.Time <= window.LastDamage)
                 .ToArray();
             var targetDamage = ownDamage.GetValueOrDefault(key);
             workloads[key] = new(healing.Sum(heal => heal.Amount), healing.Length,

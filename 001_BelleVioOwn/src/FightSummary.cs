@@ -137,19 +137,19 @@ public sealed record FightSummary
         {
             // Targets recorded without a workload get one rebuilt from the view's healing data, so
             // older encounters can still be judged for healing.
-            var v = raw.Workload is null
+            var attempt = raw.Workload is null
                 ? raw with { Workload = LegacyWorkload(view, view.Encounter, own) }
                 : raw;
             // A target qualifies through own damage, through three or more target-scoped healing
             // ticks, or through three or more incoming hits with damage taken.
-            var comparable = v.OwnDamage > 0 ||
-                v.Workload is { HealingTargetScoped: true, Healing: > 0, HealingTicks: >= 3 } or
+            var comparable = attempt.OwnDamage > 0 ||
+                attempt.Workload is { HealingTargetScoped: true, Healing: > 0, HealingTicks: >= 3 } or
                 { DamageTaken: > 0, IncomingHits: >= 3 };
             // A target is kept when it ran for some time, or ran for zero time but ended in a
             // kill; zero-length fights without a kill and negative elapsed times are dropped.
-            if (comparable && (v.Elapsed > TimeSpan.Zero || (v.Elapsed == TimeSpan.Zero && v.Killed)))
+            if (comparable && (attempt.Elapsed > TimeSpan.Zero || (attempt.Elapsed == TimeSpan.Zero && attempt.Killed)))
                 yield return FromEvidence(
-                    v, own, view.Encounter.MapId, view.Encounter.Reliable,
+                    attempt, own, view.Encounter.MapId, view.Encounter.Reliable,
                     view.Encounter.EndReason);
         }
     }

@@ -11,7 +11,7 @@ public sealed partial class FightEngine
     private readonly Dictionary<ulong, DateTimeOffset> _lastPlayerDeaths = [];
     private readonly Dictionary<ulong, DateTimeOffset> _lastPlayerAlive = [];
     private readonly List<(ulong Player, DateTimeOffset At)> _playerDeathTimes = [];
-    private FightEngine.TimelineCache? _timeline;
+    private TimelineCache? _timeline;
     private readonly HashSet<string> _identities = new(StringComparer.Ordinal);
     private readonly HashSet<string> _healIdentities = new(StringComparer.Ordinal);
     private readonly Dictionary<ulong, Dictionary<uint, Tally>> _sums = [];

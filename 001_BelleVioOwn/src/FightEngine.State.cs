@@ -18,6 +18,6 @@ public sealed partial class FightEngine
     internal bool AllTargetsDefeated => _encounterTargets.Count > 0 && _encounterTargets.All(_defeatedTargets.Contains);
     internal int? MapId { get; set; }
 
-    // Match MonitoringService's adjacent wait instead of coupling the domain to wall-clock polling.
+    // Gaps between uses of at least this many seconds count as idle.
     public const double IdleGap = 3;
 }
