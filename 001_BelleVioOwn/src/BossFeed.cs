@@ -18,26 +18,26 @@ public sealed class BossFeedCatalog
         // Taking one past each limit lets the length check reject oversized input without
         // enumerating a whole unbounded sequence.
         _servers=servers.Take(513).ToArray();
-        var boss=bosses.Take(129).ToArray();
-        if(_servers.Length is 0 or >512 || boss.Length is 0 or >128)
+        var definitions=bosses.Take(129).ToArray();
+        if(_servers.Length is 0 or >512 || definitions.Length is 0 or >128)
             throw new ArgumentException(
                 "A boss-feed catalog supports 1–512 servers and 1–128 bosses.");
         _byServer=new(StringComparer.Ordinal);
         _byBoss=new(StringComparer.Ordinal);
         var regions=new HashSet<(string Region,int GameId)>();
         foreach(var server in _servers)
-            if(server is null||!BossFeedJson.Key(server.Key)
-                ||!BossFeedJson.Name(server.Name)
+            if(server is null||!BossFeedJson.IsValidKey(server.Key)
+                ||!BossFeedJson.IsValidName(server.Name)
                 ||server.Region is not ("EU" or "SA" or "JP" or "KR" or "TW" or "NAE" or "NAW")
                 ||!server.Key.StartsWith(server.Region.ToLowerInvariant()+"-",StringComparison.Ordinal)
                 ||server.GameId is <=0 or >ushort.MaxValue
                 ||!_byServer.TryAdd(server.Key,server)||!regions.Add((server.Region,server.GameId)))
                 throw new ArgumentException("Invalid or duplicate boss-feed server.");
         var npcIds=new HashSet<int>();
-        _bosses=new BossFeedDefinition[boss.Length];
-        for(var index=0;index<boss.Length;index++)
-            if(boss[index] is not{} entry||!BossFeedJson.Key(entry.Key)
-                ||!BossFeedJson.Name(entry.Name)
+        _bosses=new BossFeedDefinition[definitions.Length];
+        for(var index=0;index<definitions.Length;index++)
+            if(definitions[index] is not{} entry||!BossFeedJson.IsValidKey(entry.Key)
+                ||!BossFeedJson.IsValidName(entry.Name)
                 ||entry.NpcIds is null||entry.NpcIds.Length is 0 or>16
                 ||entry.NpcIds.Any(id=>id<=0||!npcIds.Add(id)))
                 throw new ArgumentException("Invalid or duplicate boss-feed NPC mapping.");
@@ -208,12 +208,12 @@ internal static class BossFeedJson
     /// Allows only lowercase ASCII letters, digits and hyphens, 1 to 128 characters; the ordinal
     /// dictionaries rely on this fixed form.
     /// </summary>
-    internal static bool Key(string? value)=>value is
+    internal static bool IsValidKey(string? value)=>value is
         {Length:>0 and<=128}&&value.All(c=>
             c is >='a' and<='z'or>='0' and<='9'or'-');
     /// <summary>
     /// Names must contain visible text, be at most 256 characters and hold no control characters.
     /// </summary>
-    internal static bool Name(string? value)=>!string.IsNullOrWhiteSpace(value)
+    internal static bool IsValidName(string? value)=>!string.IsNullOrWhiteSpace(value)
         &&value.Length<=256&&!value.Any(char.IsControl);
 }
