@@ -14,7 +14,7 @@ class Program
                        BelleVio.Part export файл.pcap новая-папка
         """;
 
-    static readonly JsonSerializerOptions Report = new()
+    static readonly JsonSerializerOptions ReportOptions = new()
     {
         WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping, Converters = { new JsonStringEnumConverter() }
     };
@@ -45,7 +45,7 @@ class Program
                     return Decode(path, decoder => decoder.Decoded += TraceEntities([.. ids.Select(ulong.Parse)]));
                 case ["streams", var path]:
                     var streams = new TcpStreams();
-                    var packets = Pass(path, streams, piece => streams.Accept(piece, IgnorePayload), IgnoreDelivery);
+                    var packets = ReplayCapture(path, streams, piece => streams.Accept(piece, IgnorePayload), IgnoreDelivery);
                     Print(new { Packets = packets, streams.Count, streams.Gaps, streams.MidstreamStarts, streams.DeliveredBytes,
                         streams.PendingBytes, streams.UnresolvedStreams });
                     return 0;
@@ -76,7 +76,7 @@ class Program
         attach(decoder);
         var frameStreams = new TcpStreams();
         var feed = FeedDecoder(decoder, frameStreams);
-        var packets = Pass(path, frameStreams, piece => frameStreams.Accept(piece, feed), feed);
+        var packets = ReplayCapture(path, frameStreams, piece => frameStreams.Accept(piece, feed), feed);
         var view = decoder.Finish(frameStreams.UnresolvedStreams > 0);
         Print(new
         {
@@ -92,7 +92,7 @@ class Program
     }
 
     /// <summary>Hands every parsed TCP piece of the file to accept, then drains the streams.</summary>
-    static long Pass(string path, TcpStreams streams, Action<TcpPiece> accept, Action<TcpDelivery> deliver)
+    static long ReplayCapture(string path, TcpStreams streams, Action<TcpPiece> accept, Action<TcpDelivery> deliver)
     {
         long packets = 0;
         foreach (var packet in PcapFile.Read(path))
@@ -105,7 +105,7 @@ class Program
         return packets;
     }
 
-    static void Print(object value) => Console.WriteLine(JsonSerializer.Serialize(value, Report));
+    static void Print(object value) => Console.WriteLine(JsonSerializer.Serialize(value, ReportOptions));
 
     static void WriteStatus(TransportStatus status) =>
         Console.WriteLine(JsonSerializer.Serialize(status));
@@ -182,18 +182,18 @@ class Program
         };
 
     static Action<object> TraceEntities(HashSet<ulong> entities) =>
-        item =>
+        decoded =>
         {
             // Hits are printed whenever the traced entity is either the source or the target; all
             // other hits and heals are dropped silently.
-            if (item is Hit hit && (entities.Contains(hit.Source) || entities.Contains(hit.Target)))
+            if (decoded is Hit hit && (entities.Contains(hit.Source) || entities.Contains(hit.Target)))
             {
                 Console.Error.WriteLine($"{hit.Time:HH:mm:ss.fff} {hit.Source}->{hit.Target} {hit.Ability} {hit.Amount}");
                 return;
             }
-            if (item is Hit || item is Heal)
+            if (decoded is Hit || decoded is Heal)
                 return;
-            string? text = item.ToString();
+            string? text = decoded.ToString();
             // Matches the record-style ToString text, where an id appears as "= id," mid-list or
             // "= id }" as the last member.
             if (text != null && entities.Any(id => text.Contains($"= {id},") || text.Contains($"= {id} }}")))
