@@ -60,7 +60,7 @@ public sealed partial class App : Application {
         Performance = new(null, Tr.T("Ожидание кадров AION2.exe"));
         Status = ProtocolNotice;
     }
-    private System.Windows.Forms.ToolStripMenuItem Tray(string text, Action action) {
+    private System.Windows.Forms.ToolStripMenuItem AddTrayItem(string text, Action action) {
         var item = new System.Windows.Forms.ToolStripMenuItem(text, null, (_, _) => action());
         _tray!.ContextMenuStrip!.Items.Add(item);
         return item;
@@ -146,27 +146,27 @@ public sealed partial class App : Application {
         _tray.ContextMenuStrip = menu;
         // The character line has no text until the menu opens; Opening fills it in and hides it
         // together with its separator when no name is known.
-        var character = Tray("", OpenControls);
+        var character = AddTrayItem("", OpenControls);
         character.Font = new(menu.Font, System.Drawing.FontStyle.Bold);
         character.ForeColor = System.Drawing.Color.FromArgb(224, 190, 121);
-        var characterLine = new System.Windows.Forms.ToolStripSeparator();
-        menu.Items.Add(characterLine);
+        var characterSeparator = new System.Windows.Forms.ToolStripSeparator();
+        menu.Items.Add(characterSeparator);
         menu.Opening += (_, _) => {
             // A saved character name takes priority over the one detected from traffic.
             string? name = Settings.LastOwnCharacter?.Name ?? OwnCharacter?.Name;
             character.Text = name is null ? "" : Tr.T("Текущий: ") + name;
-            characterLine.Visible = character.Visible = name is not null;
+            characterSeparator.Visible = character.Visible = name is not null;
         };
-        Tray(Tr.T("Показать оверлей"), ShowOverlay);
-        Tray(Tr.T("Разблокировать оверлей"), () => SetLocked(false));
-        Tray(Tr.T("Вернуть оверлей на экран"), Overlay.ResetPlacement);
-        Tray(Tr.T("Расставить окна"), ToggleArranging);
+        AddTrayItem(Tr.T("Показать оверлей"), ShowOverlay);
+        AddTrayItem(Tr.T("Разблокировать оверлей"), () => SetLocked(false));
+        AddTrayItem(Tr.T("Вернуть оверлей на экран"), Overlay.ResetPlacement);
+        AddTrayItem(Tr.T("Расставить окна"), ToggleArranging);
         menu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
-        var controlsItem = Tray(Tr.T("Управление"), OpenControls);
+        var controlsItem = AddTrayItem(Tr.T("Управление"), OpenControls);
         controlsItem.Font = new(menu.Font, System.Drawing.FontStyle.Bold);
-        Tray(Tr.T("Мастер первого запуска"), ShowWelcome);
+        AddTrayItem(Tr.T("Мастер первого запуска"), ShowWelcome);
         menu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
-        Tray(Tr.T("Выйти"), ExitApp);
+        AddTrayItem(Tr.T("Выйти"), ExitApp);
         _tray.DoubleClick += (_, _) => ShowOverlay();
         _sound.MediaFailed += (_, _) => Report(Tr.T("Системный звук недоступен."));
         // Tooltips are translated lazily at open time only in English, since the source strings
@@ -332,9 +332,7 @@ public sealed partial class App : Application {
     }
     public string? ClassIcon(CombatRole role) {
         try {
-            string? resolved = Catalog?.GetClassIconPath(role);
-            if (resolved is not null) return resolved;
-            return BundledClassIcon(role);
+            return Catalog?.GetClassIconPath(role) ?? BundledClassIcon(role);
         } catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or ArgumentException) {
             DataNotice = Tr.T("Иконка класса недоступна: ") + ex.Message;
             return null;

@@ -649,8 +649,8 @@ public sealed partial class App : Application
     /// </summary>
     public NcCharacterProfile? NcProfile(ulong key, string name) =>
         NcKey(key, name) is { } identity
-        && _ncProfiles.TryGetValue(identity, out var cached) && cached.Item2 > DateTimeOffset.UtcNow
-        ? cached.Item1 : null;
+        && _ncProfiles.TryGetValue(identity, out var cached) && cached.ExpiresAt > DateTimeOffset.UtcNow
+        ? cached.Profile : null;
 
     /// <summary>
     /// A role reported by the game always wins. The profile role only fills in Unknown.

@@ -38,7 +38,7 @@ public sealed partial class App
     }
 
     /// <summary>The capture status: its transport, the players it knows and its cube search.</summary>
-    private void ApplyCubeOwner(CombatView view, TransportStatus status)
+    private void ApplyTransportStatus(CombatView view, TransportStatus status)
     {
         _transport = status;
         RefreshNcActors(status.Actors);

@@ -38,12 +38,12 @@ public sealed partial class App
     /// <summary>The player's earlier attempts, read once from the history folder; a failed read is retried after a minute.</summary>
     async Task<BossAttemptHistory?> CommentaryHistoryAsync()
     {
-        if (_fightSummaries is null && CommentaryNow >= _commentaryHistoryRetryAt)
-            _fightSummaries = Task.Run(() => BossAttemptHistory.Load(SettingsStore.HistoryPath));
-        try { return _fightSummaries is null ? null : await _fightSummaries; }
+        if (_attemptHistory is null && CommentaryNow >= _commentaryHistoryRetryAt)
+            _attemptHistory = Task.Run(() => BossAttemptHistory.Load(SettingsStore.HistoryPath));
+        try { return _attemptHistory is null ? null : await _attemptHistory; }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {
-            _fightSummaries = null;
+            _attemptHistory = null;
             _commentaryHistoryRetryAt = CommentaryNow.AddMinutes(1);
             Report(Tr.T("История попыток для комментатора не прочитана: ") + error.Message);
             return null;
@@ -58,7 +58,7 @@ public sealed partial class App
     {
         var generation = _npcEncounterGeneration;
         // A history not read yet finds these attempts in the archive when it is read.
-        if (catchUp && _fightSummaries is null) return;
+        if (catchUp && _attemptHistory is null) return;
         await _verdictGate.WaitAsync();
         try
         {
@@ -84,7 +84,7 @@ public sealed partial class App
         : [.. FightSummary.FromAll(view).Where(f => f.Started >= _commentaryNotBefore && _liveNpcAttemptIds.Add(f.Id))];
 
     /// <summary>With commentary off or the overlay hidden, a closed encounter still joins the comparison history.</summary>
-    void CheckVerdict(CombatView view)
+    void RecordAttemptsWithoutCommentary(CombatView view)
     {
         if (CanCommentaryCapture && Overlay.IsVisible) return;
         if (TakeFinishedAttempts(view) is { Length: > 0 } attempts) JudgeNpcAttempts(attempts, catchUp: true, allowSelected: false);
@@ -103,8 +103,8 @@ public sealed partial class App
     {
         if (!ViewModels.AllowVerdicts || !CanCommentaryCapture || !Overlay.IsVisible) return;
         var (view, now) = (observation.View, observation.ObservedAt);
-        if (_fightSummaries is null) _ = CommentaryHistoryAsync();
-        IReadOnlyCollection<FightSummary> history = _fightSummaries is { IsCompletedSuccessfully: true } loaded ? loaded.Result.Attempts : [];
+        if (_attemptHistory is null) _ = CommentaryHistoryAsync();
+        IReadOnlyCollection<FightSummary> history = _attemptHistory is { IsCompletedSuccessfully: true } loaded ? loaded.Result.Attempts : [];
         var bosses = CommentaryBossIds();
         var duty = Settings.CommentaryDutyPreference;
         try
@@ -113,7 +113,7 @@ public sealed partial class App
             if (_commentaryActivity.Observe(view, now, Settings.CommentaryFrequency, view.Target is { } target && bosses.Contains(target.NpcId)) is { } farm)
                 OfferCommentary(farm, history, view, now);
             // A player leaving dangerous ground or without a target of their own has a reason to pause.
-            if (Settings.CommentaryPauseReactions && observation.Motion is { DangerousGround: false, Ownership: true }
+            if (Settings.CommentaryPauseReactions && observation.Motion is { DangerousGround: false, HasOwnTarget: true }
                 && _commentaryContext.Observe(view, now, bosses) is { } pause)
                 OfferCommentary(pause, history, view, now);
             if (Settings.CommentaryLiveComparison && _commentaryLive.Observe(view, history, now, bosses, duty) is { } pace)

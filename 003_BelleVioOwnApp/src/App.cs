@@ -650,7 +650,7 @@ public sealed partial class App : System.Windows.Application
     private bool _updateFailed;
     private DateTimeOffset _nextUpdateCheck;
 
-    private Task<BossAttemptHistory>? _fightSummaries;
+    private Task<BossAttemptHistory>? _attemptHistory;
     private readonly SemaphoreSlim _verdictGate = new(1, 1);
     private readonly CommentaryQueue _commentaryQueue = new();
     private readonly MobFarmStreak _mobFarm = new();

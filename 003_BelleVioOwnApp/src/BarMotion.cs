@@ -6,7 +6,7 @@ namespace BelleVio.Own.App;
 public sealed class BarMotion
 {
     /// <summary>
-    /// Ignores completions that are not for the current worker.
+    /// Upper bound of Value and of any target.
     /// </summary>
     private readonly double _maximum;
     private double _velocity;

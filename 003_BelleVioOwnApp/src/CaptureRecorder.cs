@@ -5,12 +5,12 @@ using BelleVio.Own.Network;
 namespace BelleVio.Own.App;
 
 /// <summary>One capture status for the UI; Archive is a fight that ended since the previous update.</summary>
-public sealed record CaptureUpdate(bool AllowVerdicts, CombatView View, TransportStatus Metrics, DateTimeOffset ObservedAt,
+public sealed record CaptureUpdate(bool AllowVerdicts, CombatView View, TransportStatus Status, DateTimeOffset ObservedAt,
     CombatView? Archive, bool CommentaryEnabled, CaptureCommentaryMotion CommentaryMotion,
     IReadOnlyList<CombatEvent> CommentaryEvents);
 
-/// <summary>What the commentator knows of the player's situation: the traffic carries no ground hazard; Ownership is an own target.</summary>
-public sealed record CaptureCommentaryMotion(bool DangerousGround, bool Ownership);
+/// <summary>What the commentator knows of the player's situation: the traffic carries no ground hazard; HasOwnTarget is true while there is an own target.</summary>
+public sealed record CaptureCommentaryMotion(bool DangerousGround, bool HasOwnTarget);
 
 public sealed record CaptureCommentaryObservation(CombatView View, CombatEvent Event, CaptureCommentaryMotion Motion, DateTimeOffset ObservedAt);
 

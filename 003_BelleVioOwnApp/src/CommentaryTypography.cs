@@ -53,7 +53,7 @@ public static class CommentaryTypography
             if (remaining <= 0) return (double.PositiveInfinity, Array.Empty<string>());
             if (memo.TryGetValue((start, remaining), out var cached)) return cached;
 
-            var result = (double.PositiveInfinity, Array.Empty<string>());
+            (double Cost, string[] Lines) result = (double.PositiveInfinity, Array.Empty<string>());
             // The upper bound leaves at least one word for each remaining line.
             for (var end = start + 1; end <= words.Length - remaining + 1; end++)
             {
@@ -64,7 +64,7 @@ public static class CommentaryTypography
                 // Squared slack penalises one very short line more than several slightly short
                 // ones.
                 var cost = slack * slack + rest.Cost;
-                if (cost >= result.Item1) continue;
+                if (cost >= result.Cost) continue;
                 var lines = new string[rest.Lines.Length + 1];
                 lines[0] = current.Text;
                 Array.Copy(rest.Lines, 0, lines, 1, rest.Lines.Length);

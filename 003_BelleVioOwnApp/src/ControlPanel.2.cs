@@ -128,7 +128,7 @@ public sealed partial class ControlPanel : Window
             (OverlayColumns.Deaths, Tr.T("Смерти")),
             (OverlayColumns.Power, Tr.T("CP из профиля NC"))
         ];
-        foreach ((OverlayColumns flag, string labelText) column in columns)
+        foreach (var column in columns)
         {
             var box = Check(column.labelText);
             // HasFlag tests each column bit on its own, so OverlayColumns must be a flags enum
@@ -228,9 +228,7 @@ public sealed partial class ControlPanel : Window
         soundBox.Children.Add(Button(Tr.T("Проверить звук"), _app.PlaySound));
         appear.Children.Add(Section(Tr.T("Звук"), soundBox));
 
-        appear.Children.Add(Wrap("Хил/с — среднее лечение за бой; текущее — за последние 5 секунд. " +
-            "Объём распознанных событий лечения; эффективность и перелечение не определены. " +
-            "Поддерживаются периодическое лечение и прямое самолечение.", 12));
+        appear.Children.Add(Wrap(RowSelection.HealingDisclosure, 12));
         return appear;
 
         void PartBox(string text, bool isChecked, Action<bool> changed)

@@ -26,14 +26,14 @@ public sealed partial class ControlPanel
             HorizontalAlignment = HorizontalAlignment.Left,
             Margin = new Thickness(0, 4, 0, 8)
         };
-        var current_server = current?.ServerId ?? _app.ActiveBossFeedServer?.GameId;
+        var currentServer = current?.ServerId ?? _app.ActiveBossFeedServer?.GameId;
         // When a feed server is active, its region is also matched, so a GameId that appears in
         // several regions picks the entry from the active region.
-        var current_index = Array.FindIndex(servers, item => item.GameId == current_server
+        var currentIndex = Array.FindIndex(servers, item => item.GameId == currentServer
             && (_app.ActiveBossFeedServer is null || item.Region == _app.ActiveBossFeedServer.Region));
         // Slot 0 of the list is the "not set" entry, so the index is shifted by one. FindIndex
         // returns -1 when nothing matches, which becomes 0 and selects "not set".
-        server.SelectedIndex = current_index + 1;
+        server.SelectedIndex = currentIndex + 1;
         var error = Ui.Text("", 12, Ui.Gold);
         var panel = new StackPanel { Margin = new Thickness(20) };
         panel.Children.Add(Wrap(Tr.T("Игра присылает ваш ник только на экране загрузки. Укажите его один раз — после телепорта или входа в локацию игра подтвердит его сама."), 12));
@@ -72,9 +72,10 @@ public sealed partial class ControlPanel
     private UIElement LootPage()
     {
         var panel = Page(Tr.T("Поиск по базе добычи. При нескольких уровнях NPC выберите точный профиль в списке."));
-        // Search is declared before it is assigned so the data-root buttons above can capture it.
+        // The search action is declared before it is assigned so the data-root buttons above can
+        // capture it.
         // Their null-conditional calls do nothing until the assignment below runs.
-        Action? Search = null;
+        Action? search = null;
         var roots = Flow(Button(Tr.T("Внешняя база…"), () =>
         {
             var dialog = new OpenFolderDialog
@@ -88,9 +89,9 @@ public sealed partial class ControlPanel
                 _app.SetDataRoot(dialog.FolderName);
                 // The search reruns only after a folder is actually chosen, so the results come
                 // from the new data root. A cancelled dialog leaves everything unchanged.
-                Search?.Invoke();
+                search?.Invoke();
             }
-        }), Button(Tr.T("Встроенная база"), () => { _app.SetDataRoot(""); Search?.Invoke(); }),
+        }), Button(Tr.T("Встроенная база"), () => { _app.SetDataRoot(""); search?.Invoke(); }),
         Button(Tr.T("Источник профиля"), () =>
         {
             var loot = _app.Loot;
@@ -115,7 +116,7 @@ public sealed partial class ControlPanel
         panel.Children.Add(_data);
         var query = Ui.Input("", 290);
         query.ToolTip = Tr.T("Название монстра или NPC ID");
-        Search = () =>
+        search = () =>
         {
             // With no catalog loaded, the old results are cleared so no stale list stays
             // selectable.
@@ -143,8 +144,8 @@ public sealed partial class ControlPanel
                 _app.Report(Tr.T("Поиск недоступен: ") + error.Message);
             }
         };
-        query.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Enter) Search?.Invoke(); };
-        panel.Children.Add(Flow(query, Button(Tr.T("Найти NPC"), () => Search?.Invoke())));
+        query.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Enter) search?.Invoke(); };
+        panel.Children.Add(Flow(query, Button(Tr.T("Найти NPC"), () => search?.Invoke())));
         panel.Children.Add(_monsters);
         _monsters.SelectionChanged += (_, _) =>
         {
@@ -167,7 +168,7 @@ public sealed partial class ControlPanel
         panel.Children.Add(_drops);
         // The page runs a first search only when a catalog exists, so building the page without
         // data does not report the data notice.
-        if (_app.Catalog is not null) Search?.Invoke();
+        if (_app.Catalog is not null) search?.Invoke();
         return panel;
     }
 
@@ -193,7 +194,7 @@ public sealed partial class ControlPanel
             // Stored minutes of day are shown as HH:mm. For example, 570 becomes "09:30" and 1110
             // becomes "18:30".
             var times = Ui.Input(string.Join(", ", rule.UtcMinutesOfDay.Select(minute => $"{minute / 60:00}:{minute % 60:00}")), 220);
-            times.MaxLength = 10080;
+            times.MaxLength = ReminderDrafts.MaximumTimesLength;
             var editor = new CalendarEditor(rule.Key, enabled, times);
             _calendarEditors.Add(editor);
             // A saved draft takes precedence over the rule's current state, so unsaved choices
@@ -244,7 +245,7 @@ public sealed partial class ControlPanel
         {
             var box = new StackPanel();
             var title = Ui.Text(rule.Name, 14);
-            title.FontWeight = System.Windows.FontWeights.SemiBold;
+            title.FontWeight = FontWeights.SemiBold;
             box.Children.Add(title);
             var next = Wrap("", 12);
             box.Children.Add(next);
@@ -373,10 +374,10 @@ public sealed partial class ControlPanel
                 editor.Enabled.IsChecked = rule.Enabled;
                 editor.Initial = editor.Read();
             }
-            // When no upcoming entry matches, FirstOrDefault returns a default tuple whose Item1
+            // When no upcoming entry matches, FirstOrDefault returns a default tuple whose Rule
             // is null, which selects the "unavailable" text.
-            var item = upcoming.FirstOrDefault(value => value.Item1.Key == editor.Key);
-            notice.Text = item.Item1 is null ? Tr.T("Ближайшее время недоступно.") : Tr.T("По расписанию: ") + item.Item2.ToLocalTime().ToString("dd.MM HH:mm") + Tr.T(" · местное время");
+            var item = upcoming.FirstOrDefault(value => value.Rule.Key == editor.Key);
+            notice.Text = item.Rule is null ? Tr.T("Ближайшее время недоступно.") : Tr.T("По расписанию: ") + item.At.ToLocalTime().ToString("dd.MM HH:mm") + Tr.T(" · местное время");
             notice.ToolTip = _app.ReminderNotice + Tr.T("\nЧасовой пояс расписания: ") + rule.TimeZoneId;
         }
     }

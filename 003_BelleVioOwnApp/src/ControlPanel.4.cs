@@ -18,10 +18,10 @@ public sealed partial class ControlPanel : Window
             "Задайте свой интервал. Отсчёт начнётся после «Убит сейчас» или распознанной смерти NPC в живом захвате. Время возрождения — прогноз, появление босса не подтверждено."), 12));
         panel.Children.Add(_bosses);
         panel.Children.Add(_bossEstimate);
-        _bossName.MaxLength = 512;
+        _bossName.MaxLength = ReminderDrafts.MaximumNameLength;
         _bossEnabled.IsChecked = true;
         foreach (var box in new[] { _bossNpc, _bossInterval })
-            box.MaxLength = 16;
+            box.MaxLength = ReminderDrafts.MaximumNumberLength;
         _bossInterval.ToolTip = Tr.T("Ваш интервал возрождения: 1–10080 минут");
         _bosses.SelectionChanged += (_, _) =>
         {

@@ -136,7 +136,7 @@ public sealed partial class ControlPanel : Window
         foreach (var (glyph, title, page) in sections)
         {
             Button? item = null;
-            item = FooterButton(glyph, title, () => Navigate(item!, title, page));
+            item = NavigationButton(glyph, title, () => Navigate(item!, title, page));
             item.Tag = title;
             _navigation.Add(item);
             rail.Children.Add(item);
@@ -206,7 +206,7 @@ public sealed partial class ControlPanel : Window
 
     private static Ellipse Dot(double size) => new() { Width = size, Height = size, VerticalAlignment = VerticalAlignment.Center, Fill = Ui.LineBrush };
 
-    /// <summary>A navigation or footer label: the glyph, then the title.</summary>
+    /// <summary>A navigation label: the glyph, then the title.</summary>
     private static object IconLabel(string glyph, string title)
     {
         var icon = Ui.Text(glyph, 15, null);

@@ -66,10 +66,10 @@ public sealed partial class ControlPanel : Window
 			? current.Name[..1].ToUpperInvariant() : image is null ? "?" : "";
 	}
 	/// <summary>
-	/// Footer buttons are transparent until hovered or selected. The automation name is set
+	/// Navigation buttons are transparent until hovered or selected. The automation name is set
 	/// explicitly because the content is an icon plus a label rather than plain text.
 	/// </summary>
-	private static Button FooterButton(string glyph, string title, Action action)
+	private static Button NavigationButton(string glyph, string title, Action action)
 	{
 		var button = Ui.Button(title, action);
 		button.Content = IconLabel(glyph, title);

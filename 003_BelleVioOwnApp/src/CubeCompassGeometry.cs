@@ -100,21 +100,21 @@ internal static class CubeCompassGeometry
         const int segments = 12;
         // The shaft ends at height 0.55, where the head's 0.24-radius base starts. The cone tip is
         // (0,1,0).
-        const double shaft = 0.085, hub = 0.24, height = 0.55, head = 0.55;
+        const double shaftRadius = 0.085, headRadius = 0.24, shaftHeight = 0.55, headBaseHeight = 0.55;
         var faces = new List<(Vertex, Vertex, Vertex)>(segments * 5);
         for (var i = 0; i < segments; i++)
         {
             var start = i * Math.PI * 2 / segments;
             var end = (i + 1) * Math.PI * 2 / segments;
-            var a = P(start, shaft, 0); var b = P(end, shaft, 0);
-            var c = P(start, shaft, height); var d = P(end, shaft, height);
+            var a = P(start, shaftRadius, 0); var b = P(end, shaftRadius, 0);
+            var c = P(start, shaftRadius, shaftHeight); var d = P(end, shaftRadius, shaftHeight);
             // Vertex order sets each normal's direction, which Project's back-face test depends
             // on.
             faces.Add((a, c, d)); faces.Add((a, d, b));
             faces.Add((new Vertex(0, 0, 0), a, b));
-            var e = P(start, hub, head); var f = P(end, hub, head);
+            var e = P(start, headRadius, headBaseHeight); var f = P(end, headRadius, headBaseHeight);
             faces.Add((e, new Vertex(0, 1, 0), f));
-            faces.Add((new Vertex(0, head, 0), e, f));
+            faces.Add((new Vertex(0, headBaseHeight, 0), e, f));
         }
         return faces.ToArray();
     }

@@ -13,7 +13,7 @@ internal sealed class CubeCompassView : FrameworkElement
     private Geometry? _shadow;
     private IReadOnlyList<CompassFace> _faces = [];
     private Color _tint = Color.FromRgb(224, 190, 121);
-    private bool _camera;
+    private bool _cameraRelative;
 
     public CubeCompassView()
     {
@@ -24,16 +24,16 @@ internal sealed class CubeCompassView : FrameworkElement
         IsHitTestVisible = false;
     }
 
-    public void SetDirection(CubeFlightDirection? direction, Color? tint = null, bool camera = false)
+    public void SetDirection(CubeFlightDirection? direction, Color? tint = null, bool cameraRelative = false)
     {
         // Same default as the field initializer, so a call without a tint compares equal to the
         // initial state.
         var nextTint = tint ?? Color.FromRgb(224, 190, 121);
         // Projection and shadow are rebuilt, and a render requested, only when an input changes.
-        if (_direction == direction && _tint == nextTint && _camera == camera) return;
+        if (_direction == direction && _tint == nextTint && _cameraRelative == cameraRelative) return;
         _direction = direction;
         _tint = nextTint;
-        _camera = camera;
+        _cameraRelative = cameraRelative;
         _faces = CubeCompassGeometry.Project(direction);
         _shadow = Triangles(CubeCompassGeometry.Shadow(direction));
         InvalidateVisual();
@@ -71,7 +71,7 @@ internal sealed class CubeCompassView : FrameworkElement
         }
         if (!below) DrawArrow(context);
         // Camera mode swaps the cardinal letters for a single label at the top.
-        if (_camera)
+        if (_cameraRelative)
             Centered("▲ взгляд", new CompassPoint(CubeCompassGeometry.Center.X, 6), 9);
         else
         {

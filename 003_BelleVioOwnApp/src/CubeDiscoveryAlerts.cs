@@ -8,14 +8,14 @@ internal sealed class CubeDiscoveryAlerts
     /// <summary>
     /// The highest discovery sequence already seen. Only higher ones are considered.
     /// </summary>
-    private long sequence;
+    private long _highestSequence;
     public CubeDiscovery? Last { get; private set; }
 
     public void Reset()
     {
         // After a reset, any discovery with a positive sequence can alert again. A sequence of 0
         // or below never does.
-        sequence = 0;
+        _highestSequence = 0;
         Last = null;
     }
 
@@ -26,8 +26,8 @@ internal sealed class CubeDiscoveryAlerts
         // stale, future-dated or non-finite entries, so they are never reconsidered.
         foreach (var discovery in snapshot.Discoveries.OrderBy(item => item.Sequence))
         {
-            if (discovery.Sequence <= sequence) continue;
-            sequence = discovery.Sequence;
+            if (discovery.Sequence <= _highestSequence) continue;
+            _highestSequence = discovery.Sequence;
             var age = now - discovery.At;
             // For example, a discovery seen 31 s ago is skipped.
             if (!discovery.Position.IsFinite || discovery.At > now || age > TimeSpan.FromSeconds(30)) continue;

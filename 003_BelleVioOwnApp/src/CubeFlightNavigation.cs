@@ -39,9 +39,9 @@ internal static class CubeFlightNavigation
         if (!double.IsFinite(direct)) return null;
         // At the cube there is no direction, so components are zero and rotation is identity.
         if (direct <= 0.001) return new(cube.Id, 0, 0, 0, horizontal, direct, up, 0, new(0, 0, 0, 1));
-        var direction = (east / direct, up / direct, south / direct);
-        return new(cube.Id, direction.Item1, direction.Item2, direction.Item3, horizontal, direct, up,
-            Math.Atan2(up, horizontal) * 180d / Math.PI, Rotation(direction.Item1, direction.Item2, direction.Item3));
+        var (unitEast, unitUp, unitSouth) = (east / direct, up / direct, south / direct);
+        return new(cube.Id, unitEast, unitUp, unitSouth, horizontal, direct, up,
+            Math.Atan2(up, horizontal) * 180d / Math.PI, Rotation(unitEast, unitUp, unitSouth));
     }
 
     public static CubeFlightDirection RelativeTo(CubeFlightDirection flight, double cameraYawDegrees)

@@ -24,17 +24,17 @@ internal static class CubeGuidancePresentation
         var flight = CubeFlightNavigation.Build(snapshot, now);
         // Without a usable player position only the cube id and a prompt are shown.
         if (flight is null) return new(cube.Id, Tr.T("Нужна позиция персонажа"), "", Tr.T("Остановитесь или приземлитесь, чтобы получить направление."), null);
-        var view = Tr.F("{0} · наклон {1:+0;-0;0}°", Tr.T(CubeTracker.Direction(display.Player!.Value, cube.Position)), flight.ElevationDegrees);
+        var hint = Tr.F("{0} · наклон {1:+0;-0;0}°", Tr.T(CubeTracker.Direction(display.Player!.Value, cube.Position)), flight.ElevationDegrees);
         double? turn = null;
         if (cameraYaw is { } yaw && flight.HasDirection)
         {
             flight = CubeFlightNavigation.RelativeTo(flight, yaw);
             turn = CubeFlightNavigation.Turn(flight);
             // With camera yaw the turn hint gives the side, so the compass text is dropped.
-            view = Tr.F("наклон {0:+0;-0;0}°", flight.ElevationDegrees);
+            hint = Tr.F("наклон {0:+0;-0;0}°", flight.ElevationDegrees);
         }
-        if (display.PlayerStale) view += "\n" + Tr.F("Позиция {0:0} с назад — остановитесь для уточнения", display.PlayerAgeSeconds);
-        return new(cube.Id, Tr.F("{0:0} ед. до куба", flight.DirectDistance), Height(flight), view, flight, display.PlayerStale, turn);
+        if (display.PlayerStale) hint += "\n" + Tr.F("Позиция {0:0} с назад — остановитесь для уточнения", display.PlayerAgeSeconds);
+        return new(cube.Id, Tr.F("{0:0} ед. до куба", flight.DirectDistance), Height(flight), hint, flight, display.PlayerStale, turn);
     }
     /// <summary>
     /// |turn| up to 15 is hot, 45 warm, 110 cool, beyond that cold; the sign picks the side, so -30

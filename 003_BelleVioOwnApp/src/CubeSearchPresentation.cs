@@ -29,7 +29,7 @@ internal static class CubeSearchPresentation
                 .ThenBy(static cube => cube.Id)
                 .ToArray();
         // Without a fresh position no nearest cube is picked, even when cubes exist.
-        var display = new CubeSearchDisplay(player, cubes, player is null ? null : cubes.FirstOrDefault())
+        return new CubeSearchDisplay(player, cubes, player is null ? null : cubes.FirstOrDefault())
         {
             PlayerAgeSeconds = player is null ? 0 : (now - snapshot.PlayerAt!.Value).TotalSeconds,
             Status = cubes.Length == 0
@@ -40,7 +40,6 @@ internal static class CubeSearchPresentation
                     ? "Доступные кубы есть в списке ниже. Ожидание свежей позиции персонажа для расчёта направления и расстояния."
                     : "Поиск включён. Направление и расстояние рассчитаны по последней известной позиции персонажа."
         };
-        return display;
     }
 }
 

@@ -247,8 +247,8 @@ internal sealed class CubeToast : Window
 
         // Only a newly shown card fades in. Calling ShowMessage on a visible card refreshes its
         // text and restarts the countdown without flicker.
-        var created = !IsVisible;
-        if (created)
+        var newlyShown = !IsVisible;
+        if (newlyShown)
         {
             Show();
         }
@@ -257,7 +257,7 @@ internal sealed class CubeToast : Window
         // = 1 would not take effect while a fade-in is still running.
         BeginAnimation(OpacityProperty, null);
         Opacity = 1;
-        if (created && SystemParameters.ClientAreaAnimation)
+        if (newlyShown && SystemParameters.ClientAreaAnimation)
         {
             // FillBehavior.Stop hands Opacity back to the local value 1 when the fade ends, so the
             // next clear never leaves the card at 0.65.
@@ -417,7 +417,7 @@ internal sealed class CubeToast : Window
     private static UIElement CubeBadge()
     {
         var cube = new Canvas { Width = 50, Height = 54, IsHitTestVisible = false };
-        foreach (var face in new[]
+        foreach (var (data, fill) in new[]
                  {
                      ("M 25,5 L 44,16 L 25,27 L 6,16 Z", Solid(224, 190, 121, 46)),
                      ("M 6,16 L 25,27 L 25,49 L 6,38 Z", Solid(224, 190, 121, 14)),
@@ -426,8 +426,8 @@ internal sealed class CubeToast : Window
         {
             cube.Children.Add(new Path
             {
-                Data = Geometry.Parse(face.Item1),
-                Fill = face.Item2,
+                Data = Geometry.Parse(data),
+                Fill = fill,
                 Stroke = DarkFantasyHud.Gold,
                 StrokeThickness = 1.15,
                 StrokeLineJoin = PenLineJoin.Round

@@ -38,24 +38,24 @@ public sealed class DemoBattle
         while (_hits < wanted)
         {
             int shooter = _hits % 6;
-            int tick = _hits / 6;
-            int surge = shooter == 1 && tick is >= 4 and <= 7 || shooter == 0 && tick >= 17
-                ? 4 : shooter == 2 && tick is >= 9 and <= 13 ? 6 : 1;
+            int round = _hits / 6;
+            int surge = shooter == 1 && round is >= 4 and <= 7 || shooter == 0 && round >= 17
+                ? 4 : shooter == 2 && round is >= 9 and <= 13 ? 6 : 1;
             // Example: shooter 0 on round 17 (17 % 3 = 2, surge 4) does 6 · 8500 · 3 · 4 = 612000.
-            int amount = (6 - shooter) * 8500 * (1 + tick % 3) * surge;
+            int amount = (6 - shooter) * 8500 * (1 + round % 3) * surge;
             var when = _start.AddMilliseconds((_hits + 1) * IntervalMs);
             Engine.Accept(new Hit(when, (ulong)shooter + 1, 100, 2001 + (uint)(_hits / 6 % 2),
                 amount, _hits % 7 == 0, null, false));
             int medic = _hits % 6;
-            int rhythm = _hits / 6;
-            int heal_surge = medic == 4 && rhythm is >= 4 and <= 7 || medic == 5 && rhythm >= 17
-                ? 4 : medic == 3 && rhythm is >= 9 and <= 13 ? 6 : 1;
+            int healRound = _hits / 6;
+            int healSurge = medic == 4 && healRound is >= 4 and <= 7 || medic == 5 && healRound >= 17
+                ? 4 : medic == 3 && healRound is >= 9 and <= 13 ? 6 : 1;
             ulong healer = (ulong)medic + 1;
-            // The heal goes to the healer itself when (rhythm + medic) is divisible by 3,
+            // The heal goes to the healer itself when (healRound + medic) is divisible by 3,
             // otherwise to the next actor, wrapping round from 6 to 1.
-            ulong patient = (rhythm + medic) % 3 == 0 ? healer : (ulong)(medic + 1) % 6 + 1;
-            Engine.AcceptHealing(new Heal(when, healer, patient, 3001 + (uint)(rhythm % 2),
-                (medic + 1) * 1800L * (1 + rhythm % 3) * heal_surge, null, false));
+            ulong patient = (healRound + medic) % 3 == 0 ? healer : (ulong)(medic + 1) % 6 + 1;
+            Engine.AcceptHealing(new Heal(when, healer, patient, 3001 + (uint)(healRound % 2),
+                (medic + 1) * 1800L * (1 + healRound % 3) * healSurge, null, false));
             _hits++;
         }
         // End runs on every call once all steps have been played, not only on the first such call.

@@ -128,7 +128,7 @@ public sealed partial class Overlay : HudWindow
         var schedule=_app.Upcoming();
         // Events and calendar bosses come from one schedule list, split by IsBoss. Collapsed view
         // shows 2 events and 1 boss, expanded shows 4 of each.
-        var events=schedule.Where(value=>!value.Item1.IsBoss).ToArray();
+        var events=schedule.Where(value=>!value.Rule.IsBoss).ToArray();
         foreach(var(rule,due) in events.Take(_app.Settings.TimersExpanded?4:2)){
             // Only the part of the name before the first '·' is shown in the row. The full name
             // stays in the tooltip.
@@ -136,7 +136,7 @@ public sealed partial class Overlay : HudWindow
         }
         if(events.Length==0)stack.Children.Add(Wrapped(Tr.T("Расписание событий недоступно."),DarkFantasyHud.Muted));
         if(_app.ShowEuBossCalendar)stack.Children.Add(DarkFantasyHud.Text(Tr.T("Боссы EU · по расписанию"),12,DarkFantasyHud.Gold));
-        var bosses=schedule.Where(value=>value.Item1.IsBoss).ToArray();
+        var bosses=schedule.Where(value=>value.Rule.IsBoss).ToArray();
         foreach(var(rule,due) in bosses.Take(_app.Settings.TimersExpanded?4:1)){
             stack.Children.Add(TimerRow(rule.Name.Split('·')[0].Trim(),due.ToLocalTime().ToString("dd.MM HH:mm")+Tr.T(" местное"),due,true,Tr.T("Календарь EU; появление босса не подтверждено.\n")+_app.ReminderNotice+Tr.T("\nЧасовой пояс расписания: ")+rule.TimeZoneId,(rule.Enabled,()=>_app.ConfigureReminderAlert(rule,!rule.Enabled,rule.LeadMinutes))));
         }
@@ -144,11 +144,11 @@ public sealed partial class Overlay : HudWindow
         // is simply absent.
         if(bosses.Length==0&&_app.ShowEuBossCalendar)stack.Children.Add(Wrapped(Tr.T("Расписание боссов EU недоступно."),DarkFantasyHud.Muted));
         AddFieldBosses(stack);
-        var boss=_app.UpcomingBosses();
-        if(boss.Length>0){
+        var ownBosses=_app.UpcomingBosses();
+        if(ownBosses.Length>0){
             stack.Children.Add(DarkFantasyHud.Text(Tr.T("Свои интервалы · прогноз"),11,DarkFantasyHud.Muted));
         }
-        foreach(var value in boss.Take(_app.Settings.TimersExpanded?4:1)){
+        foreach(var value in ownBosses.Take(_app.Settings.TimersExpanded?4:1)){
             stack.Children.Add(TimerRow(value.Rule.Name,Tr.T("Босс · прогноз на ")+value.RespawnsAt.ToLocalTime().ToString("dd.MM HH:mm"),value.RespawnsAt,true,Tr.T("Прогноз по вашему интервалу после отметки смерти. Появление босса не подтверждено."),null));
         }
         // Unframed mode adds the stack directly without the bordered surface.

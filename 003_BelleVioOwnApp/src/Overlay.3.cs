@@ -34,13 +34,13 @@ public sealed partial class Overlay : HudWindow
         }
         // A boss timer whose time has run out shows the "expected" label instead of a zero or
         // negative duration. A supplied remaining value overrides the gap between due and now.
-        var count=DarkFantasyHud.Text((estimated?"≈ ":"")+(boss && (remaining??due-DateTimeOffset.Now)<=TimeSpan.Zero?Tr.T("Ожидается"):Ui.Duration(remaining??due-DateTimeOffset.Now)),15,boss?DarkFantasyHud.Gold:DarkFantasyHud.Accent);count.FontWeight=FontWeights.SemiBold;
-        count.ToolTip=Tr.T("До начала · ")+due.ToLocalTime().ToString("dd.MM HH:mm:ss");
+        var countdown=DarkFantasyHud.Text((estimated?"≈ ":"")+(boss && (remaining??due-DateTimeOffset.Now)<=TimeSpan.Zero?Tr.T("Ожидается"):Ui.Duration(remaining??due-DateTimeOffset.Now)),15,boss?DarkFantasyHud.Gold:DarkFantasyHud.Accent);countdown.FontWeight=FontWeights.SemiBold;
+        countdown.ToolTip=Tr.T("До начала · ")+due.ToLocalTime().ToString("dd.MM HH:mm:ss");
         // The stored offset is due minus now minus remaining, so a countdown can keep the supplied
         // remaining time instead of the wall clock. Example: due 12:10, now 12:00, remaining 5 min
         // gives an offset of 5 min, and the displayed time becomes due minus offset minus now.
-        _timers.Add(new(count,due,boss,estimated,remaining is {} left?due-DateTimeOffset.UtcNow-left:TimeSpan.Zero));
-        Grid.SetColumn(count,2);grid.Children.Add(count);
+        _timers.Add(new(countdown,due,boss,estimated,remaining is {} left?due-DateTimeOffset.UtcNow-left:TimeSpan.Zero));
+        Grid.SetColumn(countdown,2);grid.Children.Add(countdown);
         return grid;
     }
 
@@ -155,13 +155,13 @@ public sealed partial class Overlay : HudWindow
         // Motion state is keyed by participant and reused when a row is rebuilt, so an existing
         // bar keeps its animated position instead of restarting at the initial value of 1.
         if(!_barMotions.TryGetValue(key,out var motion))_barMotions[key]=motion=new(1);
-        var stack=new Grid{ClipToBounds=true};
+        var layers=new Grid{ClipToBounds=true};
         var fill=new Border{CornerRadius=new(5),HorizontalAlignment=HorizontalAlignment.Left,Width=0,IsHitTestVisible=false,UseLayoutRounding=false,SnapsToDevicePixels=false, OpacityMask=new LinearGradientBrush(new GradientStopCollection{new(Colors.Black,0),new(Colors.Black,.93),new(Colors.Transparent,1)},new Point(0,0),new Point(1,0))};
         // The fill width is derived from the container width each time it resizes. Example: a 300
         // px row with a motion value of 0.4 gives a 120 px bar.
-        stack.SizeChanged+=(_,args)=>fill.Width=args.NewSize.Width*motion.Value;
-        stack.Children.Add(fill);stack.Children.Add(grid);row.Content=stack;
-        var binding=new ParticipantBinding(row,stack,fill,icon,rank,name,values);
+        layers.SizeChanged+=(_,args)=>fill.Width=args.NewSize.Width*motion.Value;
+        layers.Children.Add(fill);layers.Children.Add(grid);row.Content=layers;
+        var binding=new ParticipantBinding(row,layers,fill,icon,rank,name,values);
         // A row with a healer record opens healing details, and any other row opens damage
         // details. This assumes Player has been set by UpdateParticipant before the first click.
         row.Click+=(_,_)=>{if(binding.Healer is{} healer)HealingDetails(healer);else Details(binding.Player!);};
@@ -175,44 +175,44 @@ public sealed partial class Overlay : HudWindow
             ColumnKind.Current => RowSelection.Short(player.RecentDps),
             ColumnKind.Total => RowSelection.Short(player.Damage),
             ColumnKind.Share => player.Share.ToString("0.0"),
-            ColumnKind.Critical => player.Hits>0?((decimal)player.CriticalHits*100m/player.Hits).ToString("0")+"%":"—",
+            ColumnKind.Critical => player.Hits>0?(player.CriticalHits*100m/player.Hits).ToString("0")+"%":"—",
             ColumnKind.Deaths => player.Deaths>0?player.Deaths.ToString():"",
             ColumnKind.Power => player.Identified && _app.NcProfile(player.Key,player.Name) is {CombatPower:>0}profile ? RowSelection.Short(profile.CombatPower) : "—",
             _ => RowSelection.Short(player.DamageTaken)
         };
 
-    private void UpdateParticipant(ParticipantBinding binding,RowPresentation item,decimal leaderDamage,ImageSource? icon=null,bool refreshIcon=false)
+    private void UpdateParticipant(ParticipantBinding binding,RowPresentation presentation,decimal leaderDamage,ImageSource? icon=null,bool refreshIcon=false)
     {
-        var row=item.Row;var p=row.Participant;var healer=item.Healer;var displayedRole=item.Role;var classSource=ClassSource(p.Role,displayedRole,p.Identified);
-        binding.Player=p;binding.Healer=healer;
-        SetCell(binding.Rank,row.Rank.ToString());SetCell(binding.Name,Tr.T(p.Name));
+        var row=presentation.Row;var player=row.Participant;var healer=presentation.Healer;var displayedRole=presentation.Role;var classSource=ClassSource(player.Role,displayedRole,player.Identified);
+        binding.Player=player;binding.Healer=healer;
+        SetCell(binding.Rank,row.Rank.ToString());SetCell(binding.Name,Tr.T(player.Name));
         // The bound is the smaller of the column count and the cell count, so a binding created
         // before a column change is not indexed past its own cells.
         for(int slot=0;slot<_columns.Length && slot<binding.Values.Length;slot++)
-            SetCell(binding.Values[slot],CellValue(_columns[slot].Kind,p));
+            SetCell(binding.Values[slot],CellValue(_columns[slot].Kind,player));
         // Own-row styling changes only when the flag flips, so brushes and borders are not
         // reassigned on every refresh.
-        if(binding.Own!=p.IsOwn)
+        if(binding.Own!=player.IsOwn)
         {
-            binding.Own=p.IsOwn;
-            binding.Name.Foreground=p.IsOwn?DarkFantasyHud.Gold:DarkFantasyHud.Ink;
-            binding.Button.Background=p.IsOwn?DarkFantasyHud.OwnRow:DarkFantasyHud.RowBase;binding.Button.BorderBrush=p.IsOwn?DarkFantasyHud.Gold:Brushes.Transparent;binding.Button.BorderThickness=new(p.IsOwn?3:0,0,0,0);
-            binding.Name.FontWeight=p.IsOwn?FontWeights.SemiBold:FontWeights.Normal;
+            binding.Own=player.IsOwn;
+            binding.Name.Foreground=player.IsOwn?DarkFantasyHud.Gold:DarkFantasyHud.Ink;
+            binding.Button.Background=player.IsOwn?DarkFantasyHud.OwnRow:DarkFantasyHud.RowBase;binding.Button.BorderBrush=player.IsOwn?DarkFantasyHud.Gold:Brushes.Transparent;binding.Button.BorderThickness=new(player.IsOwn?3:0,0,0,0);
+            binding.Name.FontWeight=player.IsOwn?FontWeights.SemiBold:FontWeights.Normal;
         }
         var metric=healer is null?"DPS":"HPS";
-        var npc=p.Identified ? _app.NcProfile(p.Key,p.Name) : null;
-        var npcDetails=npc is null?"":$"\nNC · CP {(npc.CombatPower>0?npc.CombatPower.ToString("N0"):"—")}"+(npc.ItemLevel is {} item_level?" · GS "+item_level.ToString("0.##"):"");
+        var ncProfile=player.Identified ? _app.NcProfile(player.Key,player.Name) : null;
+        var profileDetails=ncProfile is null?"":$"\nNC · CP {(ncProfile.CombatPower>0?ncProfile.CombatPower.ToString("N0"):"—")}"+(ncProfile.ItemLevel is {} itemLevel?" · GS "+itemLevel.ToString("0.##"):"");
         var detailText=(healer is null
-            ? Tr.F("{0} · {1}\n{2} урона · {3} DPS за бой · сейчас {4}\n{5} попаданий · {6} критических · получено {7}",p.Name,Ui.RoleName(displayedRole),Ui.Number(p.Damage),Ui.Number(p.Dps),Ui.Number(p.RecentDps),p.Hits,p.CriticalHits,Ui.Number(p.DamageTaken))
+            ? Tr.F("{0} · {1}\n{2} урона · {3} DPS за бой · сейчас {4}\n{5} попаданий · {6} критических · получено {7}",player.Name,Ui.RoleName(displayedRole),Ui.Number(player.Damage),Ui.Number(player.Dps),Ui.Number(player.RecentDps),player.Hits,player.CriticalHits,Ui.Number(player.DamageTaken))
             : Tr.F("{0} · {1}\n{2} лечения · {3} HPS за бой · сейчас {4}\n{5} событий · себе {6} · другим {7}",healer.Name,Ui.RoleName(displayedRole),Ui.Number(healer.Healing),Ui.Number(healer.Hps),Ui.Number(healer.RecentHps),healer.Ticks,Ui.Number(healer.SelfHealing),Ui.Number(healer.Healing-healer.SelfHealing)))
-            +npcDetails+Tr.T("\nНажмите для навыков.")+(classSource.Length==0?"":"\n"+classSource);
+            +profileDetails+Tr.T("\nНажмите для навыков.")+(classSource.Length==0?"":"\n"+classSource);
         // The tooltip and automation name are assigned only when the text changes. Reassigning
         // identical text would still trigger property change work on every tick.
         if(!Equals(binding.Button.ToolTip,detailText)) binding.Button.ToolTip=detailText;
         // The icon and role tint are rebuilt only when asked and something differs. The image is
         // compared by reference, so a new ImageSource instance counts as a change.
-        if(refreshIcon&&(binding.Role!=displayedRole||binding.OriginalRole!=p.Role||!ReferenceEquals(binding.Image,icon))) {
-            binding.Role=displayedRole;binding.OriginalRole=p.Role;binding.Image=icon;
+        if(refreshIcon&&(binding.Role!=displayedRole||binding.OriginalRole!=player.Role||!ReferenceEquals(binding.Image,icon))) {
+            binding.Role=displayedRole;binding.OriginalRole=player.Role;binding.Image=icon;
             binding.Fill.Background=DarkFantasyHud.RoleFill(displayedRole);
             binding.Icon.Content=DarkFantasyHud.Icon(icon);
             binding.Icon.ToolTip=(displayedRole==CombatRole.Unknown?Tr.T("Класс пока не получен из игровых данных"):icon is null?Ui.RoleName(displayedRole)+Tr.T(": игровая иконка не загружена"):Ui.RoleName(displayedRole))+(classSource.Length==0?"":"\n"+classSource);
@@ -220,8 +220,8 @@ public sealed partial class Overlay : HudWindow
         // The bar grows toward the fraction of the leader's total rather than jumping to it. The
         // SizeChanged handler in CreateParticipant applies the current animated value to the
         // width.
-        _barMotions[p.Key].SetTarget(RowSelection.DamageFraction(p.Damage,leaderDamage));
-        var accessibleDetails=Tr.F("Место {0}, {1}, {2}, {3} {4} за бой, подробности навыков",row.Rank,p.Name,Ui.RoleName(displayedRole),RowSelection.Short(p.Dps),metric);
+        _barMotions[player.Key].SetTarget(RowSelection.DamageFraction(player.Damage,leaderDamage));
+        var accessibleDetails=Tr.F("Место {0}, {1}, {2}, {3} {4} за бой, подробности навыков",row.Rank,player.Name,Ui.RoleName(displayedRole),RowSelection.Short(player.Dps),metric);
         accessibleDetails+=classSource.Length==0?"":". "+classSource;
         if(AutomationProperties.GetName(binding.Button)!=accessibleDetails) AutomationProperties.SetName(binding.Button,accessibleDetails);
     }

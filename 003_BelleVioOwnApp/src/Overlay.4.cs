@@ -60,7 +60,7 @@ public sealed partial class Overlay : HudWindow
             var fps = _app.Performance.FramesPerSecond?.ToString("0") ?? "—";
             var ping = _app.Latency?.Milliseconds.ToString("0") ?? "—";
             _telemetryText.Text = Tr.F("FPS {0}    ·    Пинг {1} мс", fps, ping);
-            _telemetryText.ToolTip = _app.Performance.Message + Tr.T("\nПинг — оценка по подтверждениям TCP ACK, включая задержку подтверждения сервера. Это не ICMP-пинг и не значение клиента игры. ") + (_app.Latency is { } l ? Tr.T("Соединение: ") + l.Peer : Tr.T("Начните захват; подтверждённых измерений пока нет."));
+            _telemetryText.ToolTip = _app.Performance.Message + Tr.T("\nПинг — оценка по подтверждениям TCP ACK, включая задержку подтверждения сервера. Это не ICMP-пинг и не значение клиента игры. ") + (_app.Latency is { } latency ? Tr.T("Соединение: ") + latency.Peer : Tr.T("Начните захват; подтверждённых измерений пока нет."));
             AutomationProperties.SetName(_telemetryText, Tr.F("Частота кадров {0}, оценка пинга {1} миллисекунд", fps, ping));
         }
         var unit = _app.Metric == MeterMetric.Hps ? "HPS" : "DPS";

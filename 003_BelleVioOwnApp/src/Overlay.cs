@@ -427,7 +427,7 @@ public sealed partial class Overlay : HudWindow
         var person = row.Participant;
         var rowHeight = _app.Settings.CompactRows ? 24d : 28d;
         var outer = new Grid { ClipToBounds = true };
-        var fraction = (double)RowSelection.DamageFraction(person.Damage, leader);
+        var fraction = RowSelection.DamageFraction(person.Damage, leader);
         // Each column gets at least a tiny star weight, so a row at 0% or 100% still has two valid
         // columns. For a fraction of 0.25 the fill covers a quarter of the row.
         outer.ColumnDefinitions.Add(new() { Width = new(Math.Max(fraction, .0001), GridUnitType.Star) });

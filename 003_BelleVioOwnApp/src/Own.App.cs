@@ -148,11 +148,11 @@ public sealed partial class App : Application
             update =>
             {
                 ViewModels.Reset(update.AllowVerdicts);
-                ApplyCubeOwner(update.View, update.Metrics);
+                ApplyTransportStatus(update.View, update.Status);
                 _snapshot = update.View; last = update.View;
                 if (Settings.AutoProfile && update.View.HasActivity) SwitchProfileFor(update.View.Participants.Count);
                 _lastPacketAt = update.ObservedAt;
-                Latency = update.Metrics.Latency;
+                Latency = update.Status.Latency;
                 if (update.Archive is { } archive)
                 {
                     if (historyWriter.Enqueue(archive))
@@ -160,10 +160,10 @@ public sealed partial class App : Application
                     else
                         Status += "\n" + Tr.T("Бой просмотра закрыт; сохранение истории не прервано.");
                 }
-                if (Mode == DataMode.Capture) CheckVerdict(update.View);
+                if (Mode == DataMode.Capture) RecordAttemptsWithoutCommentary(update.View);
                 if (Mode == DataMode.Capture && update.CommentaryEnabled)
                 {
-                    CaptureCommentaryMotion motion = new(update.CommentaryMotion.DangerousGround, update.CommentaryMotion.Ownership);
+                    var motion = update.CommentaryMotion;
                     foreach (Own.CombatEvent captured in update.CommentaryEvents)
                     {
                         CaptureCommentaryObservation observation = new(update.View, captured, motion, update.ObservedAt);
@@ -207,11 +207,9 @@ public sealed partial class App : Application
 
         async Task Complete()
         {
-            string path;
             try
             {
                 archiveState = await historyWriter.CompleteAsync();
-                path = SettingsStore.HistoryPath;
             }
             catch (Exception error)
             {
@@ -219,12 +217,11 @@ public sealed partial class App : Application
                     archiveState?.Unretained ?? 0, Failure: error.Message, LastEncounter: null, Pending: 0,
                     RecoveryFailure: error.Message, Recovery: archiveState?.Recovery ?? []);
                 _captureRecoveryFailure = error.Message;
-                path = SettingsStore.HistoryPath;
             }
             if (archiveState.Saved > 0L)
             {
-                CaptureHistoryNotice = Tr.T("История боя: ") + path + ".";
-                if (archiveState.Saved > 75) CaptureHistoryNotice += Tr.F(" Сохранены последние {0}; удалены старшие бои.", CombatArchive.RetainLimit);
+                CaptureHistoryNotice = Tr.T("История боя: ") + SettingsStore.HistoryPath + ".";
+                if (archiveState.Saved > CombatArchive.RetainLimit) CaptureHistoryNotice += Tr.F(" Сохранены последние {0}; удалены старшие бои.", CombatArchive.RetainLimit);
                 if (archiveState.Unretained > 0) CaptureHistoryNotice += Tr.F(" Не удержано снимков: {0}.", archiveState.Unretained);
             }
             else CaptureHistoryNotice = archiveState.Failure ?? Tr.T("Бои для сохранения не подтверждены декодером.");
@@ -411,20 +408,20 @@ public sealed partial class App : Application
             : [View];
         string directory = SettingsStore.HistoryPath;
         Report(Tr.F("Сохранение {0} боёв в собственную историю…", fights.Length));
-        Task<(int, string?)>? work = null;
+        Task<(int Saved, string? Failure)>? work = null;
         try
         {
-            work = Task.Run<(int, string?)>(() => { int saved = 0; string? failure = null; foreach (var item in fights) { try { if (item.Started is null) failure = Tr.T("Бой без игрового содержимого не сохранён."); else { CombatArchive.Save(directory, item); saved++; } } catch (Exception error) when (IsArchiveFailure(error)) { failure = error.Message; } if (failure != null) break; } return (saved, failure); });
+            work = Task.Run<(int Saved, string? Failure)>(() => { int saved = 0; string? failure = null; foreach (var item in fights) { try { if (item.Started is null) failure = Tr.T("Бой без игрового содержимого не сохранён."); else { CombatArchive.Save(directory, item); saved++; } } catch (Exception error) when (IsArchiveFailure(error)) { failure = error.Message; } if (failure != null) break; } return (saved, failure); });
             _historySaveWork = work;
             var result = await work;
-            if (mode == DataMode.Pcap) _pcapSavedCount += result.Item1; // повтор сохранит только хвост, а не дублирует бои
-            if (!_closing) Report(result.Item2 == null
+            if (mode == DataMode.Pcap) _pcapSavedCount += result.Saved; // повтор сохранит только хвост, а не дублирует бои
+            if (!_closing) Report(result.Failure == null
                 ? mode == DataMode.Pcap
                     ? Tr.F("Все {0} боёв PCAP сохранены в собственную историю.", _pcapFights.Count)
                     : Tr.T("Снимки сохранены в собственную историю.")
                 : Tr.F("Сохранено {0} боёв; осталось {1}. Ошибка записи: {2}",
-                    result.Item1, fights.Length - result.Item1, result.Item2));
-            return result.Item2 == null;
+                    result.Saved, fights.Length - result.Saved, result.Failure));
+            return result.Failure == null;
         }
         catch (Exception error)
         {
@@ -500,10 +497,10 @@ public sealed partial class App : Application
         var result = await Task.Run(() =>
         {
             var failures = new List<string>();
-            return ((IReadOnlyList<CombatView>)CombatArchive.Enumerate(directory, failures.Add).ToArray(), failures);
+            return (Fights: CombatArchive.Enumerate(directory, failures.Add).ToArray(), failures);
         });
         if (!_closing && result.failures.Count > 0) Report(Tr.F("История: пропущено записей {0}; файлы сохранены. ", result.failures.Count) + result.failures[0]);
-        return result.Item1;
+        return result.Fights;
     }
 
     public void ShowHistory(CombatView view)

@@ -399,7 +399,7 @@ public sealed partial class Overlay : HudWindow
             // подписаны как наблюдение, не как ошибка. Длинная пауза — крайний случай.
             TextBlock rotation = DarkFantasyHud.Text(
                 Tr.F("Ротация: {0} применений · {1:0.#} в минуту · простоев от {2:0} с: {3} ",
-                    cadence.Casts, cadence.PerMinute, 3.0, cadence.IdleGaps)
+                    cadence.Casts, cadence.PerMinute, FightEngine.IdleGap, cadence.IdleGaps)
                 + Tr.F("({0}) · самая длинная пауза {1:0.#} с", Ui.Duration(TimeSpan.FromSeconds(cadence.IdleSeconds)), cadence.LongestGap),
                 12, cadence.IdleGaps > 0 ? DarkFantasyHud.Gold : DarkFantasyHud.Muted);
             rotation.TextWrapping = TextWrapping.Wrap;
@@ -461,7 +461,7 @@ public sealed partial class Overlay : HudWindow
             foreach (RecapHit hit in recap.Hits)
                 stack.Children.Add(DarkFantasyHud.Text(
                     Tr.F("   −{0:0.0} с · {1} · {2} · {3}", hit.Before, hit.Source,
-                        SkillName(hit.Ability), Ui.Number((decimal)hit.Amount))
+                        SkillName(hit.Ability), Ui.Number(hit.Amount))
                     + (hit.Critical ? Tr.T(" крит") : ""), 11, DarkFantasyHud.Muted));
         }
         return stack;

@@ -217,7 +217,7 @@ internal static class ReminderPreferenceSave
     }
 
     public static string FormatReminder(DueReminder due, string? prefix = null)
-        => $"{(prefix is null ? due.Name : $"{prefix} · {due.Name}")}{" · "}{due.PhaseLabel}{" · "}{due.StartsAt.ToLocalTime():dd.MM HH:mm}";
+        => $"{(prefix is null ? due.Name : $"{prefix} · {due.Name}")} · {due.PhaseLabel} · {due.StartsAt.ToLocalTime():dd.MM HH:mm}";
 
     /// <summary>Advances persisted clock state only when that exact snapshot remains current.</summary>
     public static bool PollCalendar(UserSettings settings, ref ReminderClock clock, DateTimeOffset now, Func<bool> save,

@@ -11,8 +11,8 @@ using System.Windows.Threading;
 /// <summary>Top-right transient alert that never steals the keyboard or game focus.</summary>
 internal sealed class ReminderToast : Window
 {
-    private readonly System.Windows.Controls.TextBlock _title = Ui.Text("BELLEVIO", 11, Ui.Accent);
-    private readonly System.Windows.Controls.TextBlock _message = Ui.Text("", 14);
+    private readonly TextBlock _title = Ui.Text("BELLEVIO", 11, Ui.Accent);
+    private readonly TextBlock _message = Ui.Text("", 14);
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(10) };
 
     /// <summary>Create once and reuse for the overlay lifetime.</summary>

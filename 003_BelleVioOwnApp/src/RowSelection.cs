@@ -77,7 +77,7 @@ public static class RowSelection
             return null;
         // With 2,000,000 health at 5,000 per second this is 400 seconds. Estimates over a day are
         // dropped and the rest are rounded up to whole seconds.
-        var seconds = (double)((decimal)target.Health.Value / dps);
+        var seconds = (double)(target.Health.Value / dps);
         return seconds > 86_400d ? null : TimeSpan.FromSeconds(Math.Ceiling(seconds));
     }
 
@@ -89,7 +89,7 @@ public static class RowSelection
             return null;
         // The result goes negative once the fight runs past its limit. Limits are keyed by the NPC
         // id written in invariant digits.
-        return TimeSpan.FromSeconds((long)limit) - view.Elapsed;
+        return TimeSpan.FromSeconds(limit) - view.Elapsed;
     }
 
     public static int? ParseLimit(string text)

@@ -51,7 +51,7 @@ internal static class Ui
         Recolor(palette);
         // Each key gets a fresh frozen brush because resource entries are replaced rather than
         // mutated; DynamicResource users refresh on the swap.
-        foreach (var entry in new[]
+        foreach (var (key, color) in new[]
         {
             ("PanelCanvas", palette.Canvas), ("PanelSurface", palette.Surface), ("PanelInput", palette.Input),
             ("PanelBorder", palette.Border), ("PanelInk", palette.Ink), ("PanelMuted", palette.Muted),
@@ -61,15 +61,15 @@ internal static class Ui
             ("PanelDisabledInk", palette.DisabledInk), ("PanelTint", palette.Tint), ("PanelScroll", palette.Scroll)
         })
         {
-            var brush = new SolidColorBrush(entry.Item2);
+            var brush = new SolidColorBrush(color);
             brush.Freeze();
-            Theme[entry.Item1] = brush;
+            Theme[key] = brush;
         }
     }
 
     private static void Recolor(PanelPalette palette)
     {
-        foreach (var entry in new[]
+        foreach (var (brush, color) in new[]
         {
             (Ink, palette.Ink), (Muted, palette.Muted), (Gold, palette.Gold), (Accent, palette.Accent),
             (Canvas, palette.Canvas), (Surface, palette.Surface), (LineBrush, palette.Border),
@@ -77,7 +77,7 @@ internal static class Ui
             (InputFill, palette.Input), (OnAccent, palette.OnAccent), (Selected, palette.Selected),
             (SelectedEdge, palette.SelectedEdge)
         })
-            entry.Item1.Color = entry.Item2;
+            brush.Color = color;
     }
 
     public static TextBlock Text(string text, double size = 12, Brush? foreground = null)

@@ -14,9 +14,9 @@ internal sealed record UpdateHandoff(string From, string To)
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         // The data goes to a side file first and is then moved over the target, so a reader never
         // sees a half-written handoff.
-        string text = path + ".tmp";
-        File.WriteAllText(text, JsonSerializer.Serialize(this));
-        File.Move(text, path, overwrite: true);
+        string temporary = path + ".tmp";
+        File.WriteAllText(temporary, JsonSerializer.Serialize(this));
+        File.Move(temporary, path, overwrite: true);
     }
 
     internal static bool Complete(string path, Version runningVersion, bool installerSucceeded)
@@ -26,11 +26,11 @@ internal sealed record UpdateHandoff(string From, string To)
         // real handoff of two short version strings stays far below 4096 bytes.
         if (new FileInfo(path).Length > 4096)
             throw new InvalidDataException(Tr.T("Некорректное подтверждение обновления."));
-        UpdateHandoff value = JsonSerializer.Deserialize<UpdateHandoff>(File.ReadAllText(path))
+        UpdateHandoff handoff = JsonSerializer.Deserialize<UpdateHandoff>(File.ReadAllText(path))
             ?? throw new InvalidDataException(Tr.T("Пустое подтверждение обновления."));
         // A malformed file throws here, before the delete below, so it stays on disk.
-        value.Validate();
-        bool succeeded = installerSucceeded && Version.Parse(value.To) == runningVersion;
+        handoff.Validate();
+        bool succeeded = installerSucceeded && Version.Parse(handoff.To) == runningVersion;
         // Once versions are valid, the file is deleted whether or not the install succeeded, so a
         // failed confirmation is reported only once.
         File.Delete(path);
