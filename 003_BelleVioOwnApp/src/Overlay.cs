@@ -1,493 +1,505 @@
 using System;
-using System.Globalization;
-using System.IO;
+using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
-using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Microsoft.Win32;
+using System.Windows.Threading;
+using BelleVio.Own.App;
 
 namespace BelleVio.Own.App;
 
 public sealed partial class Overlay : HudWindow
 {
-    private void AddHeader(bool combat)
+    private Panel _sink;
+    private bool _inFight;
+    private bool _hooked;
+    private readonly App _app;
+    private readonly ScrollViewer _scroll;
+    private readonly StackPanel _content = new();
+    private readonly Dictionary<ulong, BarMotion> _barMotions = [];
+    private readonly List<(Grid Host, Border Bar, BarMotion Motion)>
+        _barBindings = [];
+    private readonly Dictionary<ulong, BarMotion> _rowMotions = [];
+    private readonly List<(TranslateTransform Translate, int TargetIndex, BarMotion Motion)>
+        _rowBindings = [];
+    private readonly Dictionary<ulong, ParticipantBinding> _participants = [];
+    private RowIdentity[] _rowIdentity = [];
+    private TimerIdentity[] _timerIdentity = [];
+    private readonly List<TimerBinding> _timers = [];
+    private readonly List<Action<DateTimeOffset>> _timerDetails = [];
+    private readonly DispatcherTimer _frameClock = new(DispatcherPriority.Normal)
     {
-        var header = new Grid
-        {
-            Margin = new Thickness(0, 0, 0, 5),
-            Cursor = System.Windows.Input.Cursors.SizeAll,
-            ToolTip = Tr.T("Перетащите за заголовок; у края экрана окно прилипнет. Двойной щелчок — свернуть до итога. ") + HotkeyHelp,
-        };
-        // Column 0 takes the remaining width for the name and character. The clock, layout,
-        // settings and close buttons size to their content.
-        for (var i = 0; i < 5; i++)
-            header.ColumnDefinitions.Add(new() { Width = i == 0 ? new(1, GridUnitType.Star) : GridLength.Auto });
-
-        var identity = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = System.Windows.VerticalAlignment.Center };
-        identity.Children.Add(DarkFantasyHud.Emblem(15));
-        var name = DarkFantasyHud.Text("BELLEVIO", 13, DarkFantasyHud.Gold);
-        name.FontFamily = DarkFantasyHud.DisplayFont;
-        name.Margin = new(7, 0, 0, 0);
-        identity.Children.Add(name);
-        _ownText = DarkFantasyHud.Text("", 12, DarkFantasyHud.Ink);
-        _ownText.Margin = new(8, 0, 0, 0);
-        _ownText.TextTrimming = TextTrimming.CharacterEllipsis;
-        _ownText.ToolTip = Tr.T("Ваш персонаж и сервер — определены по трафику игры");
-        identity.Children.Add(_ownText);
-        header.Children.Add(identity);
-
-        _clockText = DarkFantasyHud.Text("", 12, DarkFantasyHud.Muted);
-        _clockText.Margin = new(8, 0, 8, 0);
-        _clockText.ToolTip = Tr.T("Местное время игрока · ") + TimeZoneInfo.Local.DisplayName;
-        Grid.SetColumn(_clockText, 1);
-        header.Children.Add(_clockText);
-
-        var layout = _app.Settings.OverlayLayout;
-        var layoutButton = HeaderButton(layout switch
-        {
-            OverlayLayout.Combat => Tr.T("Бой"),
-            OverlayLayout.Full => Tr.T("Полный"),
-            OverlayLayout.Mini => Tr.T("Мини"),
-            _ => combat ? Tr.T("Авто · бой") : Tr.T("Авто"),
-        }, CycleLayout,
-        Tr.T("Режим оверлея: «Бой» — только таблица и цель; «Полный» — ещё добыча, события и боссы; «Мини» — одна строка с вашим DPS; «Авто» — «Бой» во время боя. ") + Key(HotkeyAction.Layout),
-        Tr.T("Сменить режим оверлея"));
-        layoutButton.FontSize = 11;
-        Grid.SetColumn(layoutButton, 2);
-        header.Children.Add(layoutButton);
-
-        var settings = HeaderButton("⚙", _app.OpenControls, Tr.T("Управление"), Tr.T("Открыть управление"));
-        Grid.SetColumn(settings, 3);
-        header.Children.Add(settings);
-        var close = HeaderButton("−", () => { Hide(); _app.Refresh(); }, Tr.T("Скрыть · ") + Key(HotkeyAction.Hide) + Tr.T(" или значок в трее"), Tr.T("Скрыть оверлей"));
-        Grid.SetColumn(close, 4);
-        header.Children.Add(close);
-
-        header.MouseLeftButtonDown += (_, e) =>
-        {
-            // Presses that land on any header button, or anywhere while the overlay is locked, are
-            // ignored, so buttons keep their own clicks and are not turned into drags or collapse
-            // toggles.
-            if (Locked || FindButton(e.OriginalSource as DependencyObject) is not null || e.ButtonState != System.Windows.Input.MouseButtonState.Pressed)
-                return;
-            // A double click toggles the collapsed state and saves it at once, so the choice lasts
-            // across restarts.
-            if (e.ClickCount == 2)
-            {
-                _app.Settings.MeterCollapsed = !_app.Settings.MeterCollapsed;
-                _app.SaveSettings();
-                _app.Refresh();
-            }
-            else
-            {
-                // DragMove blocks until the mouse is released, so the placement saved next is the
-                // final position.
-                DragMove();
-                SavePlacement();
-            }
-        };
-
-        _content.Children.Add(header);
-    }
-
-    private Button HeaderButton(string text, Action action, string tooltip, string name)
-    {
-        var button = DarkFantasyHud.Button(text, action);
-        _chrome.Add(button);
-        button.ToolTip = tooltip;
-        button.MinHeight = 24;
-        button.Padding = new(7, 1, 7, 1);
-        button.Margin = new(2, 0, 0, 0);
-        System.Windows.Automation.AutomationProperties.SetName(button, name);
-        return button;
-    }
-
-    private void AddTelemetry()
-    {
-        _telemetryText = DarkFantasyHud.Text("", 11, DarkFantasyHud.Muted);
-        _telemetryText.Margin = new(0, 0, 0, 6);
-        _content.Children.Add(_telemetryText);
-    }
-
-    private void AddSummary(CombatView view, int count)
-    {
-        var summary = new Grid { Margin = new(0, 0, 0, 2) };
-        for (var i = 0; i < 6; i++)
-            summary.ColumnDefinitions.Add(new() { Width = i == 0 ? new(1, GridUnitType.Star) : GridLength.Auto });
-
-        var mode = Browsing
-            ? Tr.F("История · {0}/{1} · ", _historyIndex + 1, _history!.Count) + (view.Started?.ToLocalTime().ToString("dd.MM HH:mm") ?? Tr.T("без даты"))
-            : _app.ModeLabel;
-        summary.Children.Add(DarkFantasyHud.Text(mode, 12, Browsing || _app.Mode == DataMode.Demo ? DarkFantasyHud.Gold : DarkFantasyHud.Muted));
-
-        var browse = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new(4, 0, 4, 0) };
-        var older = SmallButton("◀", () => _ = BrowseAsync(1), Tr.T("Предыдущий бой из истории"));
-        var newer = SmallButton("▶", () => _ = BrowseAsync(-1), Browsing && _historyIndex == 0 ? Tr.T("Вернуться к текущему бою") : Tr.T("Следующий бой"));
-        // "Newer" is available only while browsing, because the live view is already the newest.
-        newer.IsEnabled = Browsing;
-        browse.Children.Add(older);
-        browse.Children.Add(newer);
-        Grid.SetColumn(browse, 1);
-        summary.Children.Add(browse);
-
-        var metrics = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new(0, 0, 4, 0) };
-        metrics.Children.Add(MetricButton(MeterMetric.Dps));
-        metrics.Children.Add(MetricButton(MeterMetric.Hps));
-        Grid.SetColumn(metrics, 2);
-        summary.Children.Add(metrics);
-
-        var copy = SmallButton("⧉", CopySummary, Tr.T("Копировать итог: топ-5 для чата группы"));
-        Grid.SetColumn(copy, 3);
-        summary.Children.Add(copy);
-        var export = SmallButton("⇩", Export, Tr.T("Сохранить бой в CSV (таблица) или JSON (все данные)"));
-        Grid.SetColumn(export, 4);
-        summary.Children.Add(export);
-        // The Discord button appears only when a webhook is set. Whether it is valid is checked
-        // only when sending.
-        if (_app.Settings.DiscordWebhook.Length != 0)
-        {
-            var discord = SmallButton("✉", () => _ = SendToDiscordAsync(), Tr.T("Отправить итог в Discord по вебхуку из раздела «Бой»"));
-            Grid.SetColumn(discord, 5);
-            summary.Children.Add(discord);
-        }
-
-        _content.Children.Add(summary);
-
-        var total = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new(0, 0, 0, 5) };
-        total.Children.Add(_totalText = DarkFantasyHud.Text("", 14, null));
-        _totalText.FontWeight = FontWeights.SemiBold;
-        // The focus-target note is left off for archived fights.
-        _totalText.ToolTip = (_app.Metric == MeterMetric.Hps ? Tr.T("Среднее лечение группы за бой") : Tr.T("Средний урон группы в секунду за бой")) + (_app.FocusTarget && !IsArchive ? Tr.T(". Учитывается только текущая цель.") : ".");
-        total.Children.Add(_currentText = DarkFantasyHud.Text("", 11, DarkFantasyHud.Muted));
-        _currentText.Margin = new(8, 2, 0, 0);
-        _currentText.ToolTip = Tr.T("Текущий показатель — за последние 5 секунд.");
-        _content.Children.Add(total);
-    }
-
-    /// <summary>Saved fights plus the parser's completed in-memory history.</summary>
-    private async Task<IReadOnlyList<CombatView>?> LoadFightsAsync()
-    {
-        try
-        {
-            var saved = await _app.HistoryAsync();
-            // A fight from the in-memory history is added only when no saved fight has the same
-            // start time and damage, so a fight that is both saved and still held by the parser
-            // appears once. The merged list is newest first, matching index 0 as the most recent
-            // fight.
-            return [.. saved.Concat(_app.RecentFights.Where(fight => !saved.Any(old =>
-                    old.Started == fight.Started && old.Damage == fight.Damage)))
-                .OrderByDescending(fight => fight.Started)];
-        }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException)
-        {
-            _app.Report(Tr.T("История недоступна: ") + exception.Message);
-            return null;
-        }
-    }
-
-    /// <summary>
-    /// While browsing, _history is non-null and the index is within it, because BrowseAsync clears
-    /// both together when returning to live.
-    /// </summary>
-    private CombatView CurrentView() => Browsing ? _history![_historyIndex] : _app.View;
-
-    /// <summary>Steps through history: 1 = further back, -1 = forward. Going forward past the
-    /// newest fight returns to the live view.</summary>
-    private async Task BrowseAsync(int step)
-    {
-        // Only the first step back from the live view loads history; later steps and forward steps
-        // reuse the list already held, so a fight saved meanwhile does not show until the player
-        // returns to live and steps back again.
-        if (_historyIndex < 0 && step > 0)
-        {
-            var fights = await LoadFightsAsync();
-            if (fights is null)
-                return;
-            _history = fights;
-            // An empty history leaves the index at -1, so the overlay stays on the live view
-            // instead of clamping to an empty list.
-            if (_history.Count == 0)
-            {
-                _app.Report(Tr.T("В истории ещё нет сохранённых боёв."));
-                return;
-            }
-        }
-
-        // The index runs from -1 (live view) to Count-1 (oldest fight). With 3 fights, stepping
-        // back from index 2 stays at 2, and stepping forward from 0 gives -1, which drops the list
-        // and shows the live fight again.
-        _historyIndex = Math.Clamp(_historyIndex + step, -1, (_history?.Count ?? 0) - 1);
-        if (_historyIndex < 0)
-            _history = null;
-        // Clearing the cached state forces Render to rebuild for the newly selected fight rather
-        // than keep the previous one.
-        _staticState = null;
-        Render();
-    }
-
-    private void CopySummary()
-    {
-        var view = CurrentView();
-        try
-        {
-            Clipboard.SetText(RowSelection.Summary(view, _app.Metric, view.Target?.Name));
-            _app.Report(Tr.T("Итог боя скопирован в буфер обмена."));
-        }
-        catch (Exception exception) when (exception is System.Runtime.InteropServices.ExternalException or InvalidOperationException)
-        {
-            _app.Report(Tr.T("Не удалось скопировать итог: ") + exception.Message);
-        }
-    }
-
-    private void Export()
-    {
-        var view = CurrentView();
-        // A fight with no damage and no healing is not exported, so empty files are never written.
-        if (!view.HasActivity)
-        {
-            _app.Report(Tr.T("Нечего сохранять: в бою нет урона и лечения."));
-            return;
-        }
-
-        var dialog = new SaveFileDialog
-        {
-            Title = Tr.T("Сохранить бой"),
-            Filter = Tr.T("Таблица CSV|*.csv|Все данные JSON|*.json"),
-            FileName = "bellevio-" + (view.Started?.ToLocalTime() ?? DateTimeOffset.Now).ToString("yyyyMMdd-HHmm", CultureInfo.InvariantCulture),
-            AddExtension = true,
-        };
-        if (dialog.ShowDialog(this) != true)
-            return;
-        try
-        {
-            // The chosen extension decides the format. Anything that does not end in .json is
-            // written as CSV.
-            if (dialog.FileName.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
-            {
-                File.WriteAllText(dialog.FileName, JsonSerializer.Serialize(view, new JsonSerializerOptions(JsonSerializerDefaults.Web) { WriteIndented = true }));
-            }
-            else
-            {
-                // The CSV is written with a UTF-8 byte-order mark, so spreadsheet programs read
-                // the Cyrillic names correctly.
-                File.WriteAllText(dialog.FileName, RowSelection.Csv(view, _app.Metric, Ui.RoleName), new UTF8Encoding(true));
-            }
-            _app.Report(Tr.T("Бой сохранён: ") + dialog.FileName);
-        }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or NotSupportedException or System.Security.SecurityException)
-        {
-            _app.Report(Tr.T("Не удалось сохранить бой: ") + exception.Message);
-        }
-    }
-
-    private async Task SendToDiscordAsync()
-    {
-        var url = _app.Settings.DiscordWebhook;
-        // The URL format is checked before anything is sent, so an empty or malformed setting
-        // gives a message instead of a failed request.
-        if (!RowSelection.IsDiscordWebhook(url))
-        {
-            _app.Report(Tr.T("Вебхук Discord не задан или неверен; проверьте раздел «Бой»."));
-            return;
-        }
-
-        var view = CurrentView();
-        var text = RowSelection.Summary(view, _app.Metric, view.Target?.Name);
-        try
-        {
-            // The summary is cut to 1900 characters to stay under Discord's 2000-character message
-            // limit, with room to spare.
-            using var body = new StringContent(JsonSerializer.Serialize(new { content = text.Length > 1900 ? text[..1900] : text }), Encoding.UTF8, "application/json");
-            using var response = await Discord.PostAsync(url, body);
-            _app.Report(response.IsSuccessStatusCode ? Tr.T("Итог отправлен в Discord.")
-                : Tr.T("Discord отклонил отправку: ") + (int)response.StatusCode + " " + response.ReasonPhrase);
-        }
-        catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException)
-        {
-            _app.Report(Tr.T("Не удалось отправить в Discord: ") + exception.Message);
-        }
-    }
-
-    /// <summary>
-    /// This climbs the visual tree, and the logical tree for non-visual nodes such as text runs
-    /// inside a button's content, so a click on a button's label still counts as a click on the
-    /// button.
-    /// </summary>
-    private static Button? FindButton(DependencyObject? source)
-    {
-        for (var current = source; current is not null; current = current is System.Windows.Media.Visual
-            ? System.Windows.Media.VisualTreeHelper.GetParent(current)
-            : System.Windows.LogicalTreeHelper.GetParent(current))
-        {
-            if (current is Button button)
-                return button;
-        }
-        return null;
-    }
-
-    private Button SmallButton(string text, Action action, string tooltip, bool chrome = true)
-    {
-        var button = DarkFantasyHud.Button(text, action);
-        // Only buttons built into the main content are added to _chrome. Buttons built while
-        // output goes to another panel are left out.
-        if (chrome && _sink == _content)
-            _chrome.Add(button);
-        button.Padding = new(6, 0, 6, 0);
-        button.Margin = new(1, 0, 1, 0);
-        button.MinHeight = 22;
-        button.FontSize = 12;
-        // Transparent by default: the summary row sits on the same stripe as the title buttons,
-        // so a filled chip reads as a second (and third) header.
-        button.Background = Brushes.Transparent;
-        button.ToolTip = tooltip;
-        System.Windows.Automation.AutomationProperties.SetName(button, tooltip);
-        return button;
-    }
-
-    private Button MetricButton(MeterMetric metric)
-    {
-        var current = metric == _app.Metric;
-        var accent = metric == MeterMetric.Hps ? DarkFantasyHud.Healing : DarkFantasyHud.Gold;
-        var button = DarkFantasyHud.Button(metric == MeterMetric.Hps ? "HPS" : "DPS", () => _app.SetMetric(metric));
-        button.Padding = new(5, 1, 5, 1);
-        button.Margin = new(1, 0, 1, 0);
-        button.MinHeight = 22;
-        button.FontSize = 11;
-        button.Background = Brushes.Transparent;
-        button.Foreground = current ? accent : DarkFantasyHud.Muted;
-        button.BorderBrush = current ? accent : Brushes.Transparent;
-        button.BorderThickness = new(0, 0, 0, 1);
-        button.ToolTip = (metric == MeterMetric.Hps
-            ? Tr.T("Лечение: среднее за бой, текущее за 5 секунд. ")
-              + Tr.T("Хил/с — среднее лечение за бой; текущее — за последние 5 секунд. Объём распознанных событий лечения; эффективность и перелечение не определены. Поддерживаются периодическое лечение и прямое самолечение.")
-            : Tr.T("Урон: средний DPS за бой, текущий — за 5 секунд.")) + " " + Key(HotkeyAction.Metric);
-        System.Windows.Automation.AutomationProperties.SetName(button, metric == MeterMetric.Hps ? Tr.T("Показать HPS, лечение") : Tr.T("Показать DPS, урон"));
-        System.Windows.Automation.AutomationProperties.SetItemStatus(button, current ? Tr.T("Выбрано") : "");
-        _chrome.Add(button);
-        return button;
-    }
-
-    private static TextBlock Wrapped(string text, Brush? foreground) => new()
-    {
-        Text = Tr.T(text),
-        Foreground = foreground,
-        FontSize = 11,
-        TextWrapping = TextWrapping.Wrap,
-        Margin = new(0, 4, 0, 3),
+        Interval = TimeSpan.FromMilliseconds(100)
     };
-
-    private void RenderHealing(CombatView view)
+    private ParticipantBinding _pinned;
+    private object[] _staticState;
+    private TextBlock _ownText;
+    private TextBlock _clockText;
+    private TextBlock _telemetryText;
+    private TextBlock _totalText;
+    private TextBlock _currentText;
+    private TextBlock _targetText;
+    private TextBlock _targetInfo;
+    private ProgressBar _targetHealth;
+    private LootCatalogReader _imageCatalog;
+    private TimeSpan? _lastFrame;
+    private bool _animating, _dirty;
+    private object _layoutKey;
+    private DateTimeOffset? _fightStart;
+    private int _historyIndex = -1;
+    private IReadOnlyList<CombatView> _history;
+    private (ColumnKind Kind, string Title, double Width, string Tooltip)[]
+        _columns = [];
+    private Window _details;
+    private readonly List<Button> _chrome = [];
+    private TextBlock _cubeBannerText;
+    private readonly Border _cubePinnedHost = new() { Visibility = Visibility.Collapsed };
+    private readonly Border _pinnedHost = new()
     {
-        var widget = _app.HealingWidget;
-        if (widget is null)
-            return;
-        var healing = view.Healing;
-        if (!widget.Enabled || !IsVisible)
+        Visibility = Visibility.Collapsed,
+        Margin = new Thickness(0, 4, 0, 0),
+        BorderBrush = DarkFantasyHud.Edge,
+        BorderThickness = new Thickness(0, 1, 0, 0),
+        Padding = new Thickness(0, 3, 0, 0)
+    };
+    private string _healingKey;
+    private TextBlock _miniText;
+    private bool _miniSized;
+
+    public Overlay(App app) : base(app, "BelleVio", 320, 160, new Thickness(12, 11, 12, 8))
+    {
+        _app = app;
+        Width = Math.Clamp(app.Settings.OverlayWidth, MinWidth, MaxWidth);
+        Height = Math.Clamp(app.Settings.OverlayHeight, MinHeight, MaxHeight);
+        RestorePlacement();
+        _scroll = new(){Content = _content, VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled,Padding=new(0,0,0,6)};
+        _scroll.ScrollChanged += (_, _) => UpdatePinned();
+        DockPanel body=new();
+        DockPanel.SetDock(_cubePinnedHost, Dock.Top);
+        body.Children.Add(_cubePinnedHost);
+        _cubePinnedHost.SizeChanged += (_,_) => EnsureCubeSpace();
+        DockPanel.SetDock(_pinnedHost, Dock.Bottom);
+        body.Children.Add(_pinnedHost);
+        body.Children.Add(_scroll);
+        Frame.Child = body;
+        _sink = _content;
+        // Hiding the overlay also hides every companion panel, and clearing the healing key lets
+        // that panel start fresh when shown again.
+        IsVisibleChanged += (_, _) =>
         {
-            if (widget.IsVisible)
-                widget.Hide();
-            // Resetting the key makes the panel rebuild in full the next time it is shown, since
-            // its rows may be stale.
-            _healingKey = null;
-            return;
-        }
-        var rows = RowSelection.Visible(RowSelection.Project(view, MeterMetric.Hps));
-        // The key covers every value a healing row shows, so the panel is rebuilt only when
-        // something visible changes, not on every refresh. Numbers pass through Short first, so
-        // small changes that round to the same text do not cause a rebuild.
-        var rowKey = string.Join("|", rows.Select(row => $"{row.Rank}:{row.Participant.Key}:{row.Participant.Name}:{row.Participant.Role}:{row.Participant.IsOwn}:{RowSelection.Short(row.Participant.Dps)}:{RowSelection.Short(row.Participant.Damage)}:{row.Participant.Share:0.0}"));
-        // Appearance settings are part of the key because row height and look depend on them.
-        var key = rowKey + $"#{RowSelection.Short(healing?.Hps ?? 0m)}:{_app.Settings.BackgroundAlpha}:{_app.Settings.OverlayScale}:{_app.Settings.CompactRows}";
-        if (key != _healingKey)
+            if (!IsVisible)
+            {
+                _app.TargetWidget?.Hide(); _app.TimersWidget?.Hide();
+                _app.HealingWidget?.Hide(); _app.LootWidget?.Hide();
+                _healingKey = null;
+            }
+        };
+        app.Changed += MarkDirty; app.CombatChanged += MarkDirty;
+        // Changes from the app only set a flag; the 100 ms frame clock renders at most once per
+        // tick, so a burst of events costs a single Render.
+        _frameClock.Tick += (_, _) => { if (_dirty) { _dirty = false; Render(); } };
+        IsVisibleChanged += (_, _) =>
         {
-            _healingKey = key;
-            var body = widget.Body;
-            body.Children.Clear();
-            body.Children.Add(DarkFantasyHud.Text(Tr.F("Лечение · {0} HPS группы", RowSelection.Short(healing?.Hps ?? 0m)), 13, DarkFantasyHud.Gold));
-            if (rows.Count == 0)
-                body.Children.Add(DarkFantasyHud.Text(Tr.T("Лечение появится в бою"), 12, DarkFantasyHud.Muted));
-            // The bar lengths are relative to the top healer. Damage here holds the healing
-            // amount, because the rows are projected with the Hps metric.
-            var leader = rows.Count > 0 ? rows.Max(row => row.Participant.Damage) : 0;
-            foreach (var row in rows)
-                body.Children.Add(HealingWindowRow(row, healing, leader));
+            // Dropping the cached static state on show forces a full rebuild, because settings or
+            // hotkeys may have changed while the window was hidden.
+            if (IsVisible) { _staticState = null; Render(); _frameClock.Start(); }
+            else _frameClock.Stop();
+        };
+        SourceInitialized += (_, _) => RegisterHotkeys();
+        Render();
+        // Unsubscribing from the app events lets a closed overlay stop receiving them; the hotkey
+        // ids use the same "action + 1" scheme as registration.
+        Closed += (_, _) =>
+        {
+            StopAnimation();
+            _frameClock.Stop();
+            app.Changed -= MarkDirty;
+            app.CombatChanged -= MarkDirty;
+            IntPtr handle = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+            foreach (HotkeyAction action in Enum.GetValues<HotkeyAction>())
+                Native.UnregisterHotKey(handle, (int)action + 1);
+        };
+    }
+    private void MarkDirty()
+    {
+        _dirty = true;
+    }
+    public override string PartName => Tr.T("Счётчик");
+    /// <summary>
+    /// Builds the companion panels by pointing _sink at each panel's body in turn and restoring it
+    /// to _content afterwards; the Add* helpers write into whatever _sink holds.
+    /// </summary>
+    private void RenderParts(CombatView view, bool combat)
+    {
+        var target = _app.TargetWidget;
+        if (target is not null)
+        {
+            target.Body.Children.Clear();
+            // The target panel shows only while the overlay is visible and there is a target,
+            // activity or arranging mode; otherwise it is hidden.
+            if (target.Enabled && IsVisible && (view.Target is not null || view.HasActivity || _app.Arranging))
+            {
+                _sink = target.Body;
+                if (view.HasActivity || view.Target is not null)
+                {
+                    AddTarget(view, false);
+                    SatelliteWidget lootWidget = _app.LootWidget;
+                    // The loot button is offered inside the target panel only when the separate
+                    // loot panel is absent or disabled.
+                    if (lootWidget is null || !lootWidget.Enabled) AddLootButton();
+                }
+                else target.Body.Children.Add(DarkFantasyHud.Text(
+                    Tr.T("Цель появится в бою"), 12, DarkFantasyHud.Muted));
+                _sink = _content;
+                target.SetLook(_app.Settings.BackgroundAlpha, _app.Settings.OverlayScale);
+                if (!target.IsVisible) target.Show();
+            }
+            else if (target.IsVisible) target.Hide();
         }
-        widget.SetLook(_app.Settings.BackgroundAlpha, _app.Settings.OverlayScale);
-        if (!widget.IsVisible)
-            widget.Show();
+
+        var loot = _app.LootWidget;
+        if (loot is not null)
+        {
+            loot.Body.Children.Clear();
+            bool available = _app.Loot is not null || _app.LootVariants.Count > 0;
+            if (loot.Enabled && IsVisible)
+            {
+                _sink = loot.Body;
+                if (available) AddLoot();
+                else loot.Body.Children.Add(DarkFantasyHud.Text(
+                    Tr.T("Добыча появится, когда будет известна цель"), 12, DarkFantasyHud.Muted));
+                _sink = _content;
+                loot.SetLook(_app.Settings.BackgroundAlpha, _app.Settings.OverlayScale);
+                if (!loot.IsVisible) loot.Show();
+            }
+            else if (loot.IsVisible) loot.Hide();
+        }
+
+        var timers = _app.TimersWidget;
+        if (timers is not null)
+        {
+            timers.Body.Children.Clear();
+            // Timers stay visible outside combat, when the hide-in-combat setting is off, or while
+            // arranging, so they can always be positioned.
+            if (timers.Enabled && IsVisible && (!combat
+                || !_app.Settings.HideTimersInCombat || _app.Arranging))
+            {
+                _sink = timers.Body;
+                AddTimers(false);
+                _sink = _content;
+                timers.SetLook(_app.Settings.BackgroundAlpha, _app.Settings.OverlayScale);
+                if (!timers.IsVisible) timers.Show();
+            }
+            else if (timers.IsVisible) timers.Hide();
+        }
     }
 
-    private Button HealingWindowRow(RankedParticipant row, HealingView? healing, decimal leader)
+    protected override void OnHoverChanged(bool hovered)
     {
-        var person = row.Participant;
-        var rowHeight = _app.Settings.CompactRows ? 24d : 28d;
-        var outer = new Grid { ClipToBounds = true };
-        var fraction = RowSelection.DamageFraction(person.Damage, leader);
-        // Each column gets at least a tiny star weight, so a row at 0% or 100% still has two valid
-        // columns. For a fraction of 0.25 the fill covers a quarter of the row.
-        outer.ColumnDefinitions.Add(new() { Width = new(Math.Max(fraction, .0001), GridUnitType.Star) });
-        outer.ColumnDefinitions.Add(new() { Width = new(Math.Max(1 - fraction, .0001), GridUnitType.Star) });
-        var fill = new Border
+        UpdateChrome();
+        UpdateFade();
+    }
+    public void UpdateChrome()
+    {
+        bool show = !_app.Settings.HoverControls || Hovered || Arranging;
+        foreach (Button button in _chrome)
+            button.Opacity = show ? 1 : 0;
+    }
+    public void UpdateFade()
+    {
+        // Fading needs every condition at once; a cube banner keeps full opacity so its text stays
+        // readable.
+        Opacity = _app.Settings.FadeOutOfCombat && !_inFight && !Hovered && !Arranging
+            && _app.CubeOverlayText is null
+            ? 0.55 : 1;
+    }
+    protected override (IReadOnlyDictionary<string, double[]> Points, string Preferred) LoadPlacement()
+        => (_app.Settings.OverlayPlacements, _app.Settings.OverlayScreen);
+    protected override void StorePlacement(string screen, double[] point, double width, double height)
+    {
+        UserSettings settings = _app.Settings;
+        // Мониторы подключают и меняют местами: ключи устройств не живут вечно,
+        // поэтому таблица ограничена и при переполнении сворачивается в одну позицию.
+        if (settings.OverlayPlacements.Count >= 16 && !settings.OverlayPlacements.ContainsKey(screen))
+            settings.OverlayPlacements.Clear();
+        settings.OverlayPlacements[screen] = point;
+        settings.OverlayScreen = screen;
+        settings.OverlayWidth = width;
+        // Мини режим обязан оставаться крошечным и не трогает полную высоту.
+        if (!_miniSized) settings.OverlayHeight = height;
+    }
+    protected override void DefaultPlacement(Rect area)
+    {
+        // Старый «ровно по центру» примыкал к краю; небольшой запас сохраняет кольцо вокруг окна.
+        Width = Math.Clamp(Width, MinWidth, Math.Max(MinWidth, area.Width - 48));
+        Height = Math.Clamp(Height, MinHeight, Math.Max(MinHeight, area.Height - 100));
+        // Example: on a 1920-wide area starting at 0 with Width 320, Left = 1920 − 320 − 24 =
+        // 1576; Math.Max keeps it inside the area's left edge.
+        Left = Math.Max(area.Left, area.Right - Width - 24);
+        // Prefers 80 px below the top, but rises so the bottom stays inside the area, and never
+        // goes above its top.
+        Top = Math.Max(area.Top, Math.Min(area.Top + 80, area.Bottom - Height));
+    }
+    /// <summary>
+    /// Returns the gestures that failed to register; it returns an empty array before the window
+    /// handle exists, and SourceInitialized calls it again once the handle is ready.
+    /// </summary>
+    public string[] RegisterHotkeys()
+    {
+        IntPtr handle = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+        if (handle == IntPtr.Zero) return [];
+        // The message hook is added only once, so calling this again after the hotkey map changes
+        // does not route each message twice.
+        if (!_hooked)
         {
-            Background = DarkFantasyHud.RoleFill(person.Role),
-            CornerRadius = new(5),
-            IsHitTestVisible = false,
-        };
-        outer.Children.Add(fill);
-
-        var grid = new Grid { Margin = new(5, 0, 5, 0) };
-        grid.ColumnDefinitions.Add(new() { Width = new(22) });
-        grid.ColumnDefinitions.Add(new() { Width = new(28) });
-        grid.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star), MinWidth = 60 });
-        grid.ColumnDefinitions.Add(new() { Width = new(64) });
-        grid.ColumnDefinitions.Add(new() { Width = new(64) });
-        grid.ColumnDefinitions.Add(new() { Width = new(44) });
-        AddCell(grid, row.Rank.ToString(), 0, 12, DarkFantasyHud.Muted);
-        var icon = new ContentControl
+            System.Windows.Interop.HwndSource.FromHwnd(handle)?.AddHook(OnMessage);
+            _hooked = true;
+        }
+        List<string> failed = [];
+        foreach ((HotkeyAction action, string gesture) in _app.HotkeyMap)
         {
-            Content = DarkFantasyHud.Icon(Ui.LoadImage(_app.ClassIcon(person.Role)) ?? Ui.LoadImage(_app.BundledClassIcon(person.Role))),
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
-            VerticalAlignment = System.Windows.VerticalAlignment.Center,
-        };
-        Grid.SetColumn(icon, 1);
-        grid.Children.Add(icon);
-        var name = AddCell(grid, Tr.T(person.Name), 2, _app.Settings.CompactRows ? 13 : 14, person.IsOwn ? DarkFantasyHud.Gold : null);
-        if (person.IsOwn) name.FontWeight = FontWeights.SemiBold;
-        AddCell(grid, RowSelection.Short(person.Dps), 3, 14, null, right: true).FontWeight = FontWeights.SemiBold;
-        AddCell(grid, RowSelection.Short(person.Damage), 4, 13, null, right: true);
-        AddCell(grid, person.Share.ToString("0.0"), 5, 13, DarkFantasyHud.Muted, right: true);
-        // The text grid spans both columns, so it lies over the full row width while the fill
-        // Border stays in the first column only.
-        Grid.SetColumnSpan(grid, 2);
-        outer.Children.Add(grid);
-
-        var button = new Button
+            // Ids are the action value plus 1, so the first action does not get id 0; OnMessage
+            // and Closed undo the same offset.
+            int id = (int)action + 1;
+            // Unregistering first lets re-registration with a changed gesture reuse the same id.
+            Native.UnregisterHotKey(handle, id);
+            // 0x4000 is the Win32 MOD_NOREPEAT flag, which stops a held key from firing
+            // repeatedly.
+            if (!HotkeyText.TryParse(gesture, out uint modifiers, out uint key, out _)
+                || !Native.RegisterHotKey(handle, id, modifiers | 0x4000, key))
+                failed.Add(gesture);
+        }
+        if (failed.Count > 0) _app.Report(Tr.T("Горячие клавиши заняты другой программой: ")
+            + string.Join(", ", failed) + Tr.T(". Остальные работают; измените их в разделе «Клавиши и профили»."));
+        // Clearing the cached state makes the next render rebuild text that depends on the hotkey
+        // map.
+        _staticState = null;
+        return failed.ToArray();
+    }
+    private IntPtr OnMessage(IntPtr window, int message, IntPtr wParam, IntPtr lParam, ref bool handled)
+    {
+        // 0x312 is the Win32 WM_HOTKEY message; other messages pass through unhandled.
+        if (message != 0x312) return IntPtr.Zero;
+        handled = true;
+        switch ((HotkeyAction)(wParam.ToInt32() - 1))
         {
-            Style = (Style)DarkFantasyHud.Theme["HudRowButton"]!,
-            Background = person.IsOwn ? DarkFantasyHud.OwnRow : DarkFantasyHud.RowBase,
-            Height = rowHeight,
-            MinHeight = rowHeight,
-            Margin = new(0, 1, 0, 1),
-            Padding = new(0),
-            HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch,
-            Cursor = System.Windows.Input.Cursors.Hand,
-            Content = outer,
-            ToolTip = Tr.F("{0} · {1} лечения · {2} HPS за бой · сейчас {3}\nНажмите для навыков.",
-                person.Name, RowSelection.Short(person.Damage), RowSelection.Short(person.Dps), RowSelection.Short(person.RecentDps)),
-        };
-        // The healer is looked up once, when the row is built. If the player has no entry in the
-        // healing data, clicking the row does nothing.
-        var healer = healing?.Participants.FirstOrDefault(item => item.Key == person.Key);
-        button.Click += (_, _) =>
+            case HotkeyAction.Lock: _app.SetLocked(!Locked); break;
+            case HotkeyAction.Reset: _app.ResetFight(); break;
+            case HotkeyAction.Hide:
+                if (IsVisible)
+                {
+                    // Hiding goes through Refresh so the app can react to the overlay being gone;
+                    // showing uses the app's own path.
+                    Hide();
+                    _app.Refresh();
+                }
+                else _app.ShowOverlay();
+                break;
+            case HotkeyAction.Metric: _app.SetMetric(_app.Metric == MeterMetric.Dps ? MeterMetric.Hps : MeterMetric.Dps); break;
+            case HotkeyAction.Layout:
+                CycleLayout();
+                break;
+            case HotkeyAction.Arrange: _app.ToggleArranging(); break;
+            case HotkeyAction.CubeNorth: _app.AnchorCubeCameraNorth(); break;
+            case HotkeyAction.CubeCalibrate: _app.ToggleCubeCameraCalibration(); break;
+        }
+        return IntPtr.Zero;
+    }
+    private void CycleLayout()
+    {
+        // Авто → Боевой → Полный → Мини.
+        UserSettings settings = _app.Settings;
+        // Any value outside the first three cases, Mini included, wraps back to Auto.
+        settings.OverlayLayout = _app.Settings.OverlayLayout switch
         {
-            if (healer is not null)
-                HealingDetails(healer);
+            OverlayLayout.Auto => OverlayLayout.Combat,
+            OverlayLayout.Combat => OverlayLayout.Full,
+            OverlayLayout.Full => OverlayLayout.Mini,
+            _ => OverlayLayout.Auto,
         };
-        return button;
+        _app.SaveSettings();
+        _app.Refresh();
+    }
+    private double RowHeight => _app.Settings.CompactRows ? 26 : 34;
+    private double RowPitch => RowHeight + 2;
+    private string HotkeyHelp => HotkeyText.Help(_app.HotkeyMap);
+    private string Key(HotkeyAction action) => _app.HotkeyMap[action];
+    private bool Browsing => _historyIndex >= 0 && _history is not null && _historyIndex < _history.Count;
+    private bool IsArchive => Browsing || _app.Mode is DataMode.History or DataMode.Replay;
+    private void AddCubeBanner()
+    {
+        _cubeBannerText = DarkFantasyHud.Text("", 12, DarkFantasyHud.Gold);
+        _cubeBannerText.TextWrapping = TextWrapping.Wrap;
+        _cubePinnedHost.Child=new Border
+        {
+            Child=_cubeBannerText,Background=DarkFantasyHud.RowBase,
+            BorderBrush=DarkFantasyHud.Edge,
+            BorderThickness=new Thickness(1),CornerRadius=new CornerRadius(6),
+            Padding=new Thickness(8),Margin=new Thickness(0,3,0,7)
+        };
+        UpdateCubeBanner();
+    }
+    private void EnsureCubeSpace()
+    {
+        // Mini mode keeps its own small size, so the banner never enlarges it.
+        if (_miniSized) return;
+        // With the banner visible, the minimum height covers the banner, the frame padding and 60
+        // px for the content, scaled by the window scale plus 10 px; otherwise it falls back to
+        // 160.
+        double banner = _cubePinnedHost.Visibility==Visibility.Visible
+            ? (_cubePinnedHost.ActualHeight+Frame.Padding.Top+Frame.Padding.Bottom+60)
+                *Scale.ScaleY+10
+            : 160;
+        // MinHeight stays between 160 and MaxHeight even when a long banner would need more.
+        MinHeight = Math.Min(MaxHeight, Math.Max(160, banner));
+        if (Height<MinHeight) Height=MinHeight;
+    }
+    private void UpdateCubeBanner()
+    {
+        TextBlock banner = _cubeBannerText;
+        if (banner is null) return;
+        string text = _app.CubeOverlayText;
+        if (banner.Text != (text ?? "")) banner.Text = text ?? ""; // без лишних сигналов
+        _cubePinnedHost.Visibility = text is null ? Visibility.Collapsed : Visibility.Visible;
+        EnsureCubeSpace();
+    }
+    private static string SkillName(uint id) => RowSelection.SkillName(SkillNames.Value, id);
+    private void Details(ParticipantTotals participant)
+    {
+        StackPanel panel = Ui.Stack();
+        panel.Margin = new Thickness(16);
+        CombatRole displayedRole = DisplayedRole(participant.Key, participant.Name,
+            participant.Role, participant.Identified,
+            participant.Abilities.Select(ability => ability.Key));
+        TextBlock roleName = DarkFantasyHud.Text(participant.Name + " · "
+            + Ui.RoleName(displayedRole), 16);
+        roleName.ToolTip = ClassSource(participant.Role, displayedRole, participant.Identified);
+        panel.Children.Add(roleName);
+        // Zero hits gives 0% instead of dividing by zero.
+        decimal critical = participant.Hits > 0
+            ? participant.CriticalHits * 100m / participant.Hits : 0;
+        panel.Children.Add(DarkFantasyHud.Text(Tr.F("{0} урона · {1} DPS за бой · {2} попаданий · криты {3:0}%",
+            Ui.Number(participant.Damage), Ui.Number(participant.Dps), participant.Hits, critical), 13));
+        if (participant.DamageTaken > 0)
+            panel.Children.Add(DarkFantasyHud.Text(
+                Tr.F("Получено урона: {0}", Ui.Number(participant.DamageTaken)), 12, DarkFantasyHud.Muted));
+        AddNcProfile(panel, participant.Key, participant.Name, participant.Identified);
+        // A graph needs at least two points.
+        if (participant.Timeline is { Count: > 1 } points)
+            panel.Children.Add(Graph(points, ViewStep(participant)));
+        else
+            panel.Children.Add(Wrapped(
+                Tr.T("Для графика DPS пока мало данных."), DarkFantasyHud.Muted));
+        if (participant.Cadence is { } cadence)
+        {
+            // Ротация. Простои зависят от способности игрока (скорость каста, КД оружия) —
+            // подписаны как наблюдение, не как ошибка. Длинная пауза — крайний случай.
+            TextBlock rotation = DarkFantasyHud.Text(
+                Tr.F("Ротация: {0} применений · {1:0.#} в минуту · простоев от {2:0} с: {3} ",
+                    cadence.Casts, cadence.PerMinute, FightEngine.IdleGap, cadence.IdleGaps)
+                + Tr.F("({0}) · самая длинная пауза {1:0.#} с", Ui.Duration(TimeSpan.FromSeconds(cadence.IdleSeconds)), cadence.LongestGap),
+                12, cadence.IdleGaps > 0 ? DarkFantasyHud.Gold : DarkFantasyHud.Muted);
+            rotation.TextWrapping = TextWrapping.Wrap;
+            rotation.Margin = new Thickness(0, 6, 0, 0);
+            rotation.ToolTip = Tr.T("Применение — удар не периодическим навыком; повтор того же навыка быстрее 1 с считается одним применением. Пауза — время между применениями.");
+            panel.Children.Add(rotation);
+        }
+        IEnumerable<SkillRow> rows = participant.Abilities.Select(ability => new SkillRow(
+            SkillName(ability.Key),
+            participant.Damage > 0 ? ability.Damage * 100 / participant.Damage : 0,
+            ability.Damage,
+            ability.Dps,
+            ability.Hits,
+            ability.Hits > 0 ? (decimal)ability.CriticalHits * 100 / ability.Hits : 0,
+            ability.MaxHit, ability.Casts));
+        panel.Children.Add(Table(rows,
+            (Tr.T("Навык"), nameof(SkillRow.Skill), null, 170),
+            (Tr.T("Доля"), nameof(SkillRow.Share), "{0:0.0}%", 60),
+            (Tr.T("Урон"), nameof(SkillRow.Damage), "{0:N0}", 95),
+            ("DPS", nameof(SkillRow.Dps), "{0:N0}", 75),
+            (Tr.T("Удары"), nameof(SkillRow.Hits), null, 60),
+            (Tr.T("Прим."), nameof(SkillRow.Casts), null, 55),
+            (Tr.T("Криты"), nameof(SkillRow.Critical), "{0:0}%", 55),
+            (Tr.T("Макс."), nameof(SkillRow.MaxHit), "{0:N0}", 85)));
+        if (participant.Rotation is { Count: > 0 } rotationRows)
+            panel.Children.Add(Rotation(rotationRows));
+        if (participant.DeathRecaps is { Count: > 0 } recaps)
+            panel.Children.Add(DeathRecaps(recaps));
+        // Практика, а не цифра: какой была прошлая попытка и ближе ли эта к рекорду.
+        TextBlock attempts = Wrapped(
+            Tr.T("Прошлые попытки на эту цель: загрузка истории…"), DarkFantasyHud.Muted);
+        // The attempt lookup runs only for an identified participant while a target is known,
+        // because past fights are matched by player name and target.
+        if (CurrentView() is { Target: { } attemptTarget } current && participant.Identified)
+        {
+            panel.Children.Add(attempts);
+            // The lookup is not awaited, so the window opens at once and the line fills in when
+            // history loads.
+            _ = ShowAttemptsAsync(attempts, current, attemptTarget, participant.Name);
+        }
+        ShowDetails(Tr.T("Навыки · ") + participant.Name, panel, 715);
+    }
+    private static UIElement DeathRecaps(IReadOnlyList<DeathRecap> recaps)
+    {
+        StackPanel stack = new()
+        {
+            Margin = new Thickness(0, 10, 0, 0)
+        };
+        stack.Children.Add(DarkFantasyHud.Text(
+            Tr.F("Смерти · {0} · последние удары за 10 секунд до смерти",
+                recaps.Count), 12, DarkFantasyHud.Gold));
+        foreach (DeathRecap recap in recaps)
+        {
+            stack.Children.Add(DarkFantasyHud.Text($"✝ {Ui.Duration(TimeSpan.FromSeconds(recap.At))}" + Tr.T(" боя")
+                + (recap.Hits.Count == 0 ? Tr.T(" · ударов перед смертью не записано")
+                    : Tr.F(" · {0} урона за последние {1:0.#} с",
+                        Ui.Number(recap.Hits.Sum(hit => (decimal)hit.Amount)),
+                        recap.Hits.Max(hit => hit.Before))), 12));
+            foreach (RecapHit hit in recap.Hits)
+                stack.Children.Add(DarkFantasyHud.Text(
+                    Tr.F("   −{0:0.0} с · {1} · {2} · {3}", hit.Before, hit.Source,
+                        SkillName(hit.Ability), Ui.Number(hit.Amount))
+                    + (hit.Critical ? Tr.T(" крит") : ""), 11, DarkFantasyHud.Muted));
+        }
+        return stack;
+    }
+    private async Task ShowAttemptsAsync(TextBlock line, CombatView current,
+        KnownTarget target, string player)
+    {
+        IReadOnlyList<CombatView> fights = await LoadFightsAsync();
+        if (fights is null) { line.Text = Tr.T("Прошлые попытки: история недоступна."); return; }
+        IReadOnlyList<Attempt> attempts = RowSelection.Attempts(current, fights, player);
+        Attempt[] previous = attempts.Where(attempt => !attempt.Current).ToArray();
+        if (previous.Length == 0)
+        {
+            line.Text = Tr.F("Прошлых попыток на «{0}» с этим игроком в истории нет.",
+                target.Name);
+            return;
+        }
+        // Best is the highest DPS among previous attempts only; the current attempt is compared
+        // against it.
+        Attempt best = previous.MaxBy(attempt => attempt.Dps);
+        Attempt now = attempts.FirstOrDefault(attempt => attempt.Current);
+        line.Text = Tr.F("Прошлые попытки на «{0}»: {1} · рекорд {2} DPS ({3:dd.MM})",
+                target.Name, previous.Length, RowSelection.Short(best.Dps),
+                best.Started?.ToLocalTime())
+            + (now is null || best.Dps <= 0 ? "" : Tr.F(" · сейчас {0} — {1:0}% рекорда",
+                RowSelection.Short(now.Dps), now.Dps * 100 / best.Dps))
+            + Tr.T("\nТренд: ")
+            + string.Join(" → ", attempts.TakeLast(8).Select(attempt =>
+                RowSelection.Short(attempt.Dps) + (attempt.Current ? Tr.T(" (сейчас)") : "")));
+        line.Foreground = now is not null && now.Dps >= best.Dps
+            ? DarkFantasyHud.Gold : DarkFantasyHud.Muted;
+    }
+    private double ViewStep(ParticipantTotals participant)
+    {
+        // When browsing history, the step comes from the viewed fight; it falls back to 1 when the
+        // participant is absent or the step is not positive.
+        CombatView view = Browsing ? _history[_historyIndex] : _app.View;
+        return view.Participants.Any(row => row.Key == participant.Key)
+            && view.TimelineStep > 0 ? view.TimelineStep : 1;
     }
 }
