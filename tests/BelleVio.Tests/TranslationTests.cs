@@ -11,7 +11,7 @@ public class TranslationTests : IDisposable
 {
     static readonly string Dictionary = Path.Combine(AppContext.BaseDirectory, "data", "i18n", "en.json");
 
-    static string AppSource([CallerFilePath] string test = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(test)!, "../../003_BelleVioOwnApp/src"));
+    static string AppSource([CallerFilePath] string test = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(test)!, "../../BelleVio.Own.App/src"));
 
     public void Dispose() => Tr.UseForTests(null);
 
