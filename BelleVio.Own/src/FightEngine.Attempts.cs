@@ -86,7 +86,7 @@ public sealed partial class FightEngine
             // Retain enough budget for every still-reachable write while retried UI
             // requests or cleared engines attempt to reduce summaries.
             var availableProgress = !_progressReservations.TryGetValue(target, out var reserved)
-                ? 4096 - _reservedProgressSamples : reserved;
+                ? CombatProgressLimits.MaximumArchiveSamples - _reservedProgressSamples : reserved;
             var attempt = BuildTargetEvidence(target, hits, own, false, workloads.GetValueOrDefault(target), availableProgress);
             var healingCohortExact = attempt.Workload is
             {

@@ -866,7 +866,8 @@ public sealed partial class FightEngine
     {
         // One sample per full 5 seconds, capped by the limit and MaximumRotation; a 12-second
         // attempt gives 2 samples, under 5 seconds gives none.
-        var count = (int)Math.Min(Math.Min(limit, MaximumRotation), (last - first).Ticks / TimeSpan.FromSeconds(5).Ticks);
+        var stepTicks = TimeSpan.FromSeconds(CombatProgressLimits.StepSeconds).Ticks;
+        var count = (int)Math.Min(Math.Min(limit, MaximumRotation), (last - first).Ticks / stepTicks);
         if (count <= 0)
         {
             return null;
@@ -874,7 +875,7 @@ public sealed partial class FightEngine
 
         // Rounds up to the bucket a time completes: 0 to 5 seconds map to 0, 5.1 to 10 seconds to
         // 1; times past the last sample are dropped.
-        int Bucket(DateTimeOffset at) => (int)Math.Clamp(((at - first).Ticks + TimeSpan.FromSeconds(5).Ticks - 1) / TimeSpan.FromSeconds(5).Ticks - 1, 0, count);
+        int Bucket(DateTimeOffset at) => (int)Math.Clamp(((at - first).Ticks + stepTicks - 1) / stepTicks - 1, 0, count);
         var ownDamage = new decimal[count];
         var allDamage = new decimal[count];
         var ownHits = new int[count];
@@ -921,7 +922,7 @@ public sealed partial class FightEngine
                 healing[index] += healing[index - 1];
                 healingTicks[index] += healingTicks[index - 1];
             }
-            result[index] = new(5 * (index + 1), ownDamage[index], allDamage[index], ownHits[index],
+            result[index] = new(CombatProgressLimits.StepSeconds * (index + 1), ownDamage[index], allDamage[index], ownHits[index],
                 healing[index], healingTicks[index]);
         }
         return Array.AsReadOnly(result);
@@ -1024,7 +1025,7 @@ public sealed partial class FightEngine
         var targets = new List<TargetAttemptEvidence>();
         // Progress samples share a budget of 4096 across the fight, minus those already committed
         // to emitted attempts.
-        var availableProgress = 4096 - _reservedProgressSamples;
+        var availableProgress = CombatProgressLimits.MaximumArchiveSamples - _reservedProgressSamples;
         // Batches of score rows should not claim the turn budget before a boss.
         foreach (var (target, hits) in grouped.OrderByDescending(entry => BossNpcCatalog.Ids.Contains(_targets[entry.Key].NpcId)).ThenBy(entry => entry.Key))
         {
