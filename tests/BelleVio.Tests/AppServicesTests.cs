@@ -84,9 +84,7 @@ public class AppServicesTests : TempFolder
         var fight = Assert.Single(decoded.Fights!);
         var history = Path.Combine(Folder, "history");
         // The app's first capture passes its still empty carry-over state.
-        IReadOnlyList<CombatView>? unsaved = null;
-        IReadOnlyList<ArchiveRecovery>? recovery = null;
-        var writer = new BackgroundArchiveWriter(history, unsaved, 0, null, null, recovery);
+        var writer = new BackgroundArchiveWriter(history);
 
         Assert.True(writer.Enqueue(fight));
         var state = await writer.CompleteAsync();

@@ -20,9 +20,7 @@ public class CubeTests : TempFolder
     // The cube decoder reads the opcode bytes little-endian: 34 36 is a spawn (13876), 2A 38 a position (14378).
     static byte[] CubeSpawn(uint id, float x, float y, float z)
     {
-        var template = new byte[4];
-        BinaryPrimitives.WriteUInt32LittleEndian(template, 1301199);
-        return Wire.Frame(0x3436, Wire.Varint(id), [0, 0], template, Floats(x, y, z));
+        return Wire.Frame(0x3436, Wire.Varint(id), [0, 0], Wire.U32(1301199), Floats(x, y, z));
     }
 
     static byte[] PlayerAt(uint id, float x, float y, float z) => Wire.Frame(0x2A38, Wire.Varint(id), Wire.Varint(id), [1, 0], Floats(x, y, z));
@@ -31,10 +29,12 @@ public class CubeTests : TempFolder
     {
         var server = new Peer(IPAddress.Parse("198.51.100.7"), 13328);
         var client = new Peer(IPAddress.Parse("192.0.2.20"), 50000);
-        var session = new CubeSearchSession([new FlowKey(client, server)]);
+        var flow = new FlowKey(client, server);
+        var session = new CubeSearchSession([flow]);
+        // The capture's ingress attributes each packet to its direction, as the live pump does.
+        var ingress = new CaptureIngress([flow], Wire.Start);
         foreach (var packet in PcapFile.Read(Wire.Pcap(Path.Combine(Folder, "cubes.pcap"), segments)))
-            if (TcpPacket.TryParse(packet.Bytes, packet.LinkType, packet.Time, out var piece, out _) && piece is not null)
-                session.Accept(new AttributedCapture(packet, piece, piece.Flow.Source == client, null));
+            ingress.Accept(packet, packet.Time, session.Accept);
         return session.Read(Now);
     }
 

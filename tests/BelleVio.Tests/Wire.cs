@@ -18,7 +18,7 @@ static class Wire
         return [.. bytes];
     }
 
-    static byte[] U32(uint value) { var b = new byte[4]; BinaryPrimitives.WriteUInt32LittleEndian(b, value); return b; }
+    public static byte[] U32(uint value) { var b = new byte[4]; BinaryPrimitives.WriteUInt32LittleEndian(b, value); return b; }
 
     public static byte[] Frame(ushort opcode, params byte[][] body)
     {
