@@ -38,7 +38,7 @@ public sealed class CubeSearchSession(HashSet<FlowKey> outbound)
             || !_outbound.Contains(new FlowKey(piece.Flow.Destination, piece.Flow.Source))) return;
         try
         {
-            foreach (var cube in _decoder.FeedFrame(capture.Packet.Bytes, capture.Packet.LinkType, capture.Packet.Time))
+            foreach (var cube in _decoder.FeedFromServer(piece))
             {
                 if (_decoder.SessionGeneration != _generation)
                 {

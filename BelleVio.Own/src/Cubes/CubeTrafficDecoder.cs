@@ -62,10 +62,23 @@ public sealed class CubeTrafficDecoder
 
     public IReadOnlyList<CubeEvent> FeedFrame(ReadOnlySpan<byte> frame, int linkType, DateTimeOffset at)
     {
-        // Link types 12 and 228 are parsed as raw IP (101). Only packets from the server port
-        // pass, and port 0 accepts any source.
+        // Link types 12 and 228 are parsed as raw IP (101).
         if (!TcpPacket.TryParse(frame, linkType is 12 or 228 ? 101 : linkType, at, out var piece, out _) ||
-            piece is null || serverPort != 0 && piece.Flow.Source.Port != serverPort)
+            piece is null)
+        {
+            PacketCount++;
+            return [];
+        }
+        return FeedFromServer(piece);
+    }
+
+    /// <summary>
+    /// Takes an already parsed piece. Only pieces from the server port pass, and port 0 accepts
+    /// any source.
+    /// </summary>
+    public IReadOnlyList<CubeEvent> FeedFromServer(TcpPiece piece)
+    {
+        if (serverPort != 0 && piece.Flow.Source.Port != serverPort)
         {
             PacketCount++;
             return [];
