@@ -48,11 +48,11 @@ public sealed partial class Overlay : HudWindow
         [
             layout, combat, collapsed, layoutKey, Locked, Arranging, _historyIndex, _app.Mode, _app.FocusTarget,
             view.Target?.Key ?? 0, view.HasActivity, _app.Loot ?? (object)"", _app.LootVariants.Count, _app.LootCaption,
-            string.Join("|", timers), _app.Settings.TimersExpanded, _app.Settings.HideTimersInCombat, _app.ShowEuBossCalendar, _app.LastAlert,
+            _app.Settings.TimersExpanded, _app.Settings.HideTimersInCombat, _app.ShowEuBossCalendar, _app.LastAlert,
             _app.TargetWidget?.Enabled == true, _app.TimersWidget?.Enabled == true, _app.LootWidget?.Enabled == true,
             _app.Settings.DiscordWebhook.Length > 0, HotkeyHelp, Tr.Language, _app.Settings.BackgroundAlpha, _app.Settings.OverlayScale,
         ];
-        if (_staticState is null || !_staticState.SequenceEqual(state))
+        if (_staticState is null || !_staticState.SequenceEqual(state) || !_timerIdentity.SequenceEqual(timers))
         {
             _staticState = state;
             _timerIdentity = timers;
@@ -135,7 +135,8 @@ public sealed partial class Overlay : HudWindow
             var presentation = new RowPresentation(row, healers?.FirstOrDefault(healer => healer.Key == person.Key)!, role);
             if (!_participants.TryGetValue(person.Key, out var binding))
                 _participants[person.Key] = binding = Bind(person.Key);
-            UpdateParticipant(binding, presentation, leader, RoleIcon(role), true);
+            var icon = RoleIcon(role);
+            UpdateParticipant(binding, presentation, leader, icon, true);
             if (person.IsOwn)
             {
                 if (_pinned?.Player?.Key != person.Key)
@@ -143,7 +144,7 @@ public sealed partial class Overlay : HudWindow
                     _pinned = Bind(person.Key);
                     _pinnedHost.Child = _pinned.Button;
                 }
-                UpdateParticipant(_pinned, presentation, leader, RoleIcon(role), true);
+                UpdateParticipant(_pinned, presentation, leader, icon, true);
             }
         }
         if (!ranked.Any(row => row.Participant.IsOwn))
