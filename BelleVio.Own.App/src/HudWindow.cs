@@ -102,11 +102,12 @@ public abstract class HudWindow : Window
         SavePlacement();
     }
 
+    /// <summary>Moves and stores the part; the caller saves the settings once for all parts.</summary>
     public void MoveTo(double left, double top)
     {
         Left = left;
         Top = top;
-        SavePlacement();
+        SnapAndStorePlacement();
     }
 
     /// <summary>Puts the part back at its default place on the primary monitor.</summary>
@@ -152,6 +153,13 @@ public abstract class HudWindow : Window
     /// <summary>Snaps the part to near work-area edges, stores it from its nearest corner and saves the settings.</summary>
     protected void SavePlacement()
     {
+        SnapAndStorePlacement();
+        Host.SaveSettings();
+    }
+
+    /// <summary>Snaps the part to near work-area edges and stores it from its nearest corner in the settings.</summary>
+    void SnapAndStorePlacement()
+    {
         var screen = CurrentScreen();
         var area = Area(screen);
         var (width, height) = (Bounds.Width, Bounds.Height);
@@ -165,7 +173,6 @@ public abstract class HudWindow : Window
             [(right ? 1 : 0) + (bottom ? 2 : 0), right ? area.Right - Left - width : Left - area.Left,
                 bottom ? area.Bottom - Top - height : Top - area.Top],
             width, height);
-        Host.SaveSettings();
     }
 
     Screen CurrentScreen()
