@@ -263,21 +263,19 @@ public sealed partial class ControlPanel : Window
             page.Children.Add(Flow(Ui.Text(RowSelection.ProfileTitle(profileName), 13),
                 Button(Tr.T("Сохранить текущий вид"), () =>
                 {
-                    // Settings are saved before the profile is taken from them, so the snapshot
-                    // and the stored settings match at the moment of capture.
-                    _app.SaveSettings();
+                    // SaveProfile takes the profile from Settings and saves them together.
                     _app.SaveProfile(profileName);
                     _app.Report(RowSelection.ProfileTitle(profileName) + ": сохранен");
                     ShowProfiles();
                 }),
                 Button(Tr.T("Применить"), () =>
                 {
-                    // A profile is applied onto Settings, and only then is it saved and refreshed.
-                    // The column checkboxes and scale slider on this page are built once and are
-                    // not updated by this.
+                    // ApplyProfile copies the profile onto Settings and saves them; the view is then
+                    // refreshed. The column checkboxes and scale slider on this page are built once
+                    // and are not updated by this.
                     // An unsaved profile is not applied; ApplyProfile has reported it.
                     if (!_app.ApplyProfile(profileName)) return;
-                    _app.SaveSettings(); _app.Refresh();
+                    _app.Refresh();
                     _app.Report(RowSelection.ProfileTitle(profileName) + ": применен");
                     ShowProfiles();
                 })));

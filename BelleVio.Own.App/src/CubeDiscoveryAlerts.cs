@@ -75,6 +75,6 @@ internal sealed class CubeDiscoveryAlerts
             ? Tr.F("{0} · {1:0} ед. · ΔZ {2:+0;-0;0}", Tr.T(CubeTracker.Direction(from, cube)), CubeTracker.Distance(from, cube), cube.Z - from.Z)
             : Coordinates(cube) + Tr.T(" · направление ожидает позицию персонажа");
 
-    private static string Coordinates(CubePosition cube)
+    internal static string Coordinates(CubePosition cube)
         => Tr.F("X {0:0.0} / Y {1:0.0} / Z {2:0.0}", cube.X, cube.Y, cube.Z);
 }

@@ -24,7 +24,7 @@ internal static class CubeNoticePresentation
                     : height > 0 ? Tr.F("Выше на {0:0} ед.", height) : Tr.F("Ниже на {0:0} ед.", -height))
             : (Tr.T("Направление ожидает позицию персонажа"), live is null ? "" : Tr.T("Остановитесь или приземлитесь, чтобы получить направление."));
         return new(Tr.F("Найден куб #{0}", discovery.Id), status, Tr.F("Замечен в {0:HH:mm:ss}", discovery.At.ToLocalTime()),
-            navigation, detail, Tr.F("X {0:0.0} / Y {1:0.0} / Z {2:0.0}", position.X, position.Y, position.Z),
+            navigation, detail, CubeDiscoveryAlerts.Coordinates(position),
             live is not null && display.Player is not null);
     }
 
